@@ -1,0 +1,367 @@
+namespace Addon.Common
+{
+  using AddOn.Interfaces.V1;
+  using FSharpx;
+  using FSharpx.Control;
+  using Microsoft.FSharp.Core;
+  using Microsoft.FSharp.Core.CompilerServices;
+  using Microsoft.FSharp.Collections;
+  using System;
+  using System.Collections;
+  using System.Collections.Generic;
+  using System.Diagnostics;
+  using System.Globalization;
+  using System.Net;
+  using System.Net.Http;
+  using System.Runtime.CompilerServices;
+  using System.Runtime.InteropServices;
+  using static Utilities;
+
+  public static partial class UtilitiesV2
+  {
+    internal sealed partial class SizeMetadataSequence : GeneratedSequenceBase<Tuple<string, string>>
+    {
+      public override Tuple<string, string> LastGenerated
+      {
+        [DebuggerNonUserCode]
+        get
+        {
+          return current;
+        }
+      }
+
+      [DebuggerNonUserCode]
+      public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+      {
+        // Each fresh enumerator restarts the sequence from its initial state, so the map built
+        // from it can enumerate it independently.
+        return new UtilitiesV2.SizeMetadataSequence(requestGuid, _arg3, 0, null);
+      }
+    }
+
+    /// <summary>
+    /// Final step of the chain: logs completion with the HTTP status code in lower case and always
+    /// returns success.
+    /// </summary>
+    [Serializable]
+    internal sealed class LogDownloadCompleteStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<FSharpMap<string, string>> metaData;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public HttpResponseMessage response;
+
+      [DebuggerNonUserCode]
+      internal LogDownloadCompleteStep(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
+      {
+        this.logAndTrack = logAndTrack;
+        this.metaData = metaData;
+        this.response = response;
+      }
+
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+      {
+        HttpStatusCode statusCode = response.StatusCode;
+        // For example, HttpStatusCode.PartialContent is logged as "partialcontent".
+        FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), metaData, LogLevel.Info);
+        return Utilities.either.Return<Unit, ChoiceMessage>((Unit) null);
+      }
+    }
+
+    /// <summary>
+    /// Checks the file written to disk against the expected size and, on success, continues to the
+    /// completion log step.
+    /// </summary>
+    [Serializable]
+    internal sealed class VerifyWrittenFileStep : FSharpFunc<long, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      public IAppStateDataStoreAdapterV1 appstate;
+
+      public ResumeDownloaderResources downloaderResources;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public Guid requestGuid;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<FSharpMap<string, string>> metaData;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public HttpResponseMessage response;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<long> sizeHeader;
+
+      [DebuggerNonUserCode]
+      internal VerifyWrittenFileStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response, FSharpOption<long> sizeHeader)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.mDownLoaderHelper = mDownLoaderHelper;
+        this.logAndTrack = logAndTrack;
+        this.requestGuid = requestGuid;
+        this.metaData = metaData;
+        this.response = response;
+        this.sizeHeader = sizeHeader;
+      }
+
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(long writtenSize)
+      {
+        FSharpx.Choice.EitherBuilder either = Utilities.either;
+        FSharpChoice<Unit, ChoiceMessage> x;
+        // The Content-Length captured before writing takes priority as the expected size; only
+        // without it does the written byte count become both the stored size and the size to
+        // verify against, so a missing header can never fail verification on length alone.
+        if (sizeHeader != null)
+        {
+          FSharpOption<long> some = sizeHeader;
+          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.bjp, downloaderResources.bjq, logAndTrack);
+        }
+        else
+        {
+          FSharpMap<string, string> map = new FSharpMap<string, string>(new UtilitiesV2.SizeMetadataSequence(requestGuid, writtenSize, 0, null));
+          FSharpOption<FSharpMap<string, string>> some1 = FSharpOption<FSharpMap<string, string>>.Some(map);
+          FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), some1, LogLevel.Info);
+          IAppStateDataStoreAdapterV1 appStateDataStoreAdapterV1 = appstate;
+          string bjs = downloaderResources.bjs;
+          // The size is formatted with the invariant culture so the stored text parses the same
+          // way under any user locale; a long is always IFormattable, so the other branches never
+          // run for this value.
+          object obj = (object) writtenSize;
+          string entryValue;
+          if (obj != null)
+          {
+            if (obj is IFormattable formattable)
+            {
+              IFormattable formattable1 = formattable;
+              entryValue = formattable1.ToString((string) null, (IFormatProvider) CultureInfo.InvariantCulture);
+            }
+            else
+            {
+              object o = obj;
+              entryValue = o.ToString();
+            }
+          }
+          else
+            entryValue = "";
+          // The size is saved in app state before verification, so even a failed check leaves the
+          // written length recorded for a later resume attempt.
+          appStateDataStoreAdapterV1.AddEntry(bjs, entryValue);
+          x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.bjp, downloaderResources.bjq, logAndTrack);
+        }
+        // The completion log entry is emitted only when verification succeeds; a failed check
+        // short-circuits the Either chain and skips it.
+        return either.Bind<Unit, ChoiceMessage, Unit>(x, new UtilitiesV2.LogDownloadCompleteStep(logAndTrack, metaData, response));
+      }
+    }
+
+    /// <summary>
+    /// Records the response's entity tag and content length in app state, then writes the body to
+    /// disk and hands the written size to verification.
+    /// </summary>
+    [Serializable]
+    internal sealed class RecordHeadersAndWriteStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      public IAppStateDataStoreAdapterV1 appstate;
+
+      public ResumeDownloaderResources downloaderResources;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public Guid requestGuid;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<FSharpMap<string, string>> metaData;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public HttpResponseMessage response;
+
+      [DebuggerNonUserCode]
+      internal RecordHeadersAndWriteStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.mDownLoaderHelper = mDownLoaderHelper;
+        this.logAndTrack = logAndTrack;
+        this.requestGuid = requestGuid;
+        this.metaData = metaData;
+        this.response = response;
+      }
+
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+      {
+        FSharpOption<string> etagHeader;
+        try
+        {
+          // ETag is null when the server sends no entity tag, which throws here; the catch turns
+          // that, like an empty tag, into None rather than failing the download.
+          string tag = response.Headers.ETag.Tag;
+          etagHeader = string.IsNullOrEmpty(tag) ? (FSharpOption<string>) null : FSharpOption<string>.Some(tag);
+        }
+        catch (Exception)
+        {
+          etagHeader = (FSharpOption<string>) null;
+        }
+        FSharpOption<long> contentLengthHeader;
+        try
+        {
+          // A missing Content-Length yields None through OfNullable; the catch keeps header access
+          // errors from aborting the chain.
+          contentLengthHeader = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+        }
+        catch (Exception)
+        {
+          contentLengthHeader = (FSharpOption<long>) null;
+        }
+        // Size metadata for logging is built only when a Content-Length is present; otherwise
+        // sizeMetaData stays None.
+        FSharpOption<FSharpMap<string, string>> sizeMetaData = OptionModule.Map<string, FSharpMap<string, string>>((FSharpFunc<string, FSharpMap<string, string>>) new UtilitiesV2.act(requestGuid), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.acu(), contentLengthHeader));
+        // The content length is stored in app state only when the header exists; when it is
+        // absent, VerifyWrittenFileStep stores the written size instead.
+        OptionModule.Iterate<string>((FSharpFunc<string, Unit>) new UtilitiesV2.acv(appstate, downloaderResources, logAndTrack, sizeMetaData), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.acw(), contentLengthHeader));
+        // The entity tag is saved before the body is written, so an interrupted write still leaves
+        // the tag available for resuming against the same entity.
+        if (etagHeader != null)
+        {
+          FSharpOption<string> fsharpOption = etagHeader;
+          string etag = fsharpOption.Value;
+          FSharpMap<string, string> map = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>) new UtilitiesV2.acx(requestGuid, etag, 0, null));
+          FSharpOption<FSharpMap<string, string>> o1 = FSharpOption<FSharpMap<string, string>>.Some(map);
+          FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), o1, LogLevel.Info);
+          appstate.AddEntry(downloaderResources.bjr, etag);
+        }
+        else
+        {
+          // A missing entity tag is logged at Info level and does not stop the download; the file
+          // is still written and verified.
+          FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), metaData, LogLevel.Info);
+        }
+        // WriteToDisk yields the number of bytes written; verification runs only if the write
+        // succeeded, and receives the Content-Length option captured above as its expected size.
+        return Utilities.either.Bind<long, ChoiceMessage, Unit>(mDownLoaderHelper.WriteToDisk(response, downloaderResources.bjp, downloaderResources.bjq, logAndTrack), new UtilitiesV2.VerifyWrittenFileStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response, contentLengthHeader));
+      }
+    }
+
+    /// <summary>
+    /// First step of the chain: clears the old download folder before anything is recorded or
+    /// written, so stale partial data cannot be mixed with the new response.
+    /// </summary>
+    [Serializable]
+    internal sealed class DeleteDirectoryStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      public IAppStateDataStoreAdapterV1 appstate;
+
+      public ResumeDownloaderResources downloaderResources;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public Guid requestGuid;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<FSharpMap<string, string>> metaData;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public HttpResponseMessage response;
+
+      [DebuggerNonUserCode]
+      internal DeleteDirectoryStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.mDownLoaderHelper = mDownLoaderHelper;
+        this.logAndTrack = logAndTrack;
+        this.requestGuid = requestGuid;
+        this.metaData = metaData;
+        this.response = response;
+      }
+
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+      {
+        // Header recording and writing run only if the folder deletion succeeded; a deletion
+        // failure ends the chain with its ChoiceMessage.
+        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.bjp, logAndTrack), new UtilitiesV2.RecordHeadersAndWriteStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response));
+      }
+    }
+
+    [Serializable]
+    internal sealed partial class PrepareDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      public IAppStateDataStoreAdapterV1 appstate;
+
+      public ResumeDownloaderResources downloaderResources;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<long> expectedFileSize;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.REQUEST_TYPE requestType;
+
+      [DebuggerNonUserCode]
+      internal PrepareDownloadStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.mDownLoaderHelper = mDownLoaderHelper;
+        this.logAndTrack = logAndTrack;
+        this.expectedFileSize = expectedFileSize;
+        this.requestType = requestType;
+      }
+    }
+
+    [Serializable]
+    internal sealed partial class StartDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    {
+      public IAppStateDataStoreAdapterV1 appstate;
+
+      public ResumeDownloaderResources downloaderResources;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<long> expectedFileSize;
+
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public UtilitiesV1.REQUEST_TYPE requestType;
+
+      [DebuggerNonUserCode]
+      internal StartDownloadStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.mDownLoaderHelper = mDownLoaderHelper;
+        this.logAndTrack = logAndTrack;
+        this.expectedFileSize = expectedFileSize;
+        this.requestType = requestType;
+      }
+    }
+  }
+}

@@ -1,0 +1,496 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using AddOn.Interfaces.V1;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using static Microsoft.FSharp.Core.ExtraTopLevelOperators;
+
+namespace Addon.Common
+{
+    public static partial class UtilitiesV1
+    {
+        internal sealed partial class apw :
+            FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            [DebuggerNonUserCode]
+            internal apw(IDownloadResumeHelper mDownLoaderHelper,
+                IAppStateDataStoreAdapterV1 appstate,
+                Utilities.ResumeDownloaderResources downloaderResources,
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
+                        FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>
+                    >
+                    logAndTrack, FSharpOption<long> expectedFileSize, REQUEST_TYPE requestType)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.expectedFileSize = expectedFileSize;
+                this.requestType = requestType;
+            }
+        }
+
+        [Serializable]
+        internal sealed class DownloadRequestStep :
+            FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            public IDownloadResumeHelper mDownLoaderHelper;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
+                    FSharpFunc<FSharpOption<FSharpMap<string, string>>,
+                        FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            public FSharpOption<long> expectedFileSize;
+            public REQUEST_TYPE requestType;
+            
+            [DebuggerNonUserCode]
+            internal DownloadRequestStep(IDownloadResumeHelper mDownLoaderHelper,
+                IAppStateDataStoreAdapterV1 appstate,
+                Utilities.ResumeDownloaderResources downloaderResources,
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
+                        FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>
+                    >
+                    logAndTrack, FSharpOption<long> expectedFileSize, REQUEST_TYPE requestType)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.expectedFileSize = expectedFileSize;
+                this.requestType = requestType;
+            }
+
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitValue)
+            {
+                FSharpx.Choice.EitherBuilder builder = Utilities.either;
+                FSharpChoice<Unit, Utilities.ChoiceMessage> result;
+                if (requestType is REQUEST_TYPE._NO_REQUEST)
+                {
+                    result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+                }
+                else
+                {
+                    FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+                        download = new apw(mDownLoaderHelper, appstate, downloaderResources,
+                            logAndTrack, expectedFileSize, requestType);
+                    result = download.Invoke((Unit)null);
+                }
+
+                return builder
+                    .ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ConditionalDownloadMultiPartStep<T> :
+            FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            public T addon;
+            public IDownloadResumeHelper mDownLoaderHelper;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>>
+                logFunction;
+
+            public
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
+                    FSharpFunc<FSharpOption<FSharpMap<string, string>>,
+                        FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            
+            [DebuggerNonUserCode]
+            internal ConditionalDownloadMultiPartStep(T addon, IDownloadResumeHelper mDownLoaderHelper,
+                IAppStateDataStoreAdapterV1 appstate,
+                Utilities.ResumeDownloaderResources downloaderResources,
+                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>>
+                    logFunction,
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
+                        FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>
+                    >
+                        logAndTrack)
+            {
+                this.addon = addon;
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logFunction = logFunction;
+                this.logAndTrack = logAndTrack;
+            }
+
+            public override
+                FSharpChoice<Unit, Utilities.ChoiceMessage>
+                Invoke(Unit unitValue)
+            {
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info,
+                    PrintFormatToString<FSharpFunc<string, string>>(
+                        (
+                        PrintfFormat<FSharpFunc<string, string>, Unit, string,
+                            string>)new
+                        PrintfFormat<FSharpFunc<string, string>, Unit, string,
+                            string, string>(
+                            "ConditionalDownloadWithResume called with url: %s"))
+                        .Invoke(downloaderResources.bjo.ToString()));
+                FSharpOption<long>
+                    sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.bjq);
+                FSharpOption<long>
+                    storedSize = OptionModule.Map<string, long>(
+                        (FSharpFunc<string, long>)(new aoz()),
+                        appstate.RequestEntry(downloaderResources.bjs));
+                FSharpOption<string>
+                    partialEntry = appstate.RequestEntry(downloaderResources.bjr);
+                REQUEST_TYPE nextRequest;
+                if (sizeOnDisk != null && storedSize != null && storedSize.Value == sizeOnDisk.Value)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>
+                        .InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(
+                            logAndTrack, Utilities.AddonActionStrings.Verification,
+                            FSharpOption<string>.Some("file_on_disk"), null,
+                            Utilities.LogLevel.Info);
+                    nextRequest = REQUEST_TYPE.NO_REQUEST;
+                }
+                else if (sizeOnDisk != null && partialEntry != null)
+                {
+                    nextRequest = REQUEST_TYPE.NewPARTIAL(partialEntry.Value, sizeOnDisk.Value);
+                }
+                else
+                {
+                    nextRequest = REQUEST_TYPE.FULL;
+                }
+
+                FSharpx.Choice.EitherBuilder
+                    builder = Utilities.either;
+                FSharpChoice<Unit, Utilities.ChoiceMessage> allowed;
+                if (nextRequest is REQUEST_TYPE._NO_REQUEST)
+                {
+                    allowed = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+                }
+                else
+                {
+                    allowed = UtilitiesV1.DownloadAllowedV1(appstate);
+                }
+
+                return builder
+                    .Bind<Unit, Utilities.ChoiceMessage, Unit>(
+                        allowed,
+                        (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>)(
+                            new DownloadRequestStep(mDownLoaderHelper, appstate,
+                                downloaderResources, logAndTrack, storedSize, nextRequest)));
+            }
+        }
+
+        [Serializable]
+        internal sealed class KeyValueFormatTail : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> format;
+
+            [DebuggerNonUserCode]
+            internal KeyValueFormatTail(FSharpFunc<string, string> format)
+            {
+                this.format = format;
+            }
+
+            public override string Invoke(string value)
+            {
+                return format.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class KeyValueFormatHead : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
+
+            [DebuggerNonUserCode]
+            internal KeyValueFormatHead(FSharpFunc<string, FSharpFunc<string, string>> format)
+            {
+                this.format = format;
+            }
+
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                FSharpFunc<string, string> func = format.Invoke(value);
+                return new KeyValueFormatTail(func);
+            }
+        }
+
+        [Serializable]
+        internal sealed class FormatMetaDataEntry : FSharpFunc<KeyValuePair<string, string>, string>
+        {
+            [DebuggerNonUserCode]
+            internal FormatMetaDataEntry()
+            {
+            }
+
+            public override string Invoke(KeyValuePair<string, string> kvp)
+            {
+                FSharpFunc<string, FSharpFunc<string, string>> format =
+                    PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
+                        (PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>
+                            , Unit
+                            , string
+                            , string>)new
+                        PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>
+                            , Unit
+                            , string
+                            , string
+                            , Tuple<string, string>>("%s: %s"));
+                return FSharpFunc<string, string>.InvokeFast<string>(
+                    (FSharpFunc<string, FSharpFunc<string, string>>)new KeyValueFormatHead(format),
+                    kvp.Key, kvp.Value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class FormatMetaData :
+            FSharpFunc<FSharpMap<string, string>, string>
+        {
+            [DebuggerNonUserCode]
+            internal FormatMetaData()
+            {
+            }
+
+            public override string Invoke(
+                FSharpMap<string, string> meta)
+            {
+                return string.Join(";",
+                    SeqModule.Map<KeyValuePair<string, string>, string>(
+                        (FSharpFunc<KeyValuePair<string, string>, string>)(new
+                            FormatMetaDataEntry()), (IEnumerable<KeyValuePair<string, string>>)meta));
+            }
+        }
+
+        [Serializable]
+        internal sealed class SecondFormatTail : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> format;
+
+            [DebuggerNonUserCode]
+            internal SecondFormatTail(FSharpFunc<string, string> format)
+            {
+                this.format = format;
+            }
+
+            public override string Invoke(string value)
+            {
+                return format.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class SecondFormatHead : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
+
+            [DebuggerNonUserCode]
+            internal SecondFormatHead(FSharpFunc<string, FSharpFunc<string, string>> format)
+            {
+                this.format = format;
+            }
+
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                FSharpFunc<string, string> func = format.Invoke(value);
+                return new SecondFormatTail(func);
+            }
+        }
+
+        [Serializable]
+        internal sealed class TripleFormatLast : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> format;
+
+            [DebuggerNonUserCode]
+            internal TripleFormatLast(FSharpFunc<string, string> format)
+            {
+                this.format = format;
+            }
+
+            public override string Invoke(string value)
+            {
+                return format.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class TripleFormatMiddle :
+            FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
+
+            [DebuggerNonUserCode]
+            internal TripleFormatMiddle(FSharpFunc<string, FSharpFunc<string, string>> format)
+            {
+                this.format = format;
+            }
+
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                FSharpFunc<string, string> func = format.Invoke(value);
+                return new TripleFormatLast(func);
+            }
+        }
+
+        [Serializable]
+        internal sealed class TripleFormatHead : FSharpFunc<string,
+            FSharpFunc<string, FSharpFunc<string, string>>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format;
+
+            [DebuggerNonUserCode]
+            internal TripleFormatHead(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format)
+            {
+                this.format = format;
+            }
+
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
+            {
+                FSharpFunc<string, FSharpFunc<string, string>> func = format.Invoke(value);
+                return new TripleFormatMiddle(func);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ThirdFormatTail : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> format;
+
+            [DebuggerNonUserCode]
+            internal ThirdFormatTail(FSharpFunc<string, string> format)
+            {
+                this.format = format;
+            }
+
+            public override string Invoke(string value)
+            {
+                return format.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ThirdFormatHead :
+            FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
+
+            [DebuggerNonUserCode]
+            internal ThirdFormatHead(FSharpFunc<string, FSharpFunc<string, string>> format)
+            {
+                this.format = format;
+            }
+
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                FSharpFunc<string, string> func = format.Invoke(value);
+                return new ThirdFormatTail(func);
+            }
+        }
+
+        [Serializable]
+        internal sealed class TrackActionWithAdapters<T> :
+            FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public Utilities.AddonActionStrings action;
+
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpOption<string> details;
+
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpOption<FSharpMap<string, string>> metaData;
+
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public T addon;
+
+            [DebuggerNonUserCode]
+            internal TrackActionWithAdapters(Utilities.AddonActionStrings action, FSharpOption<string> details,
+                FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                this.action = action;
+                this.details = details;
+                this.metaData = metaData;
+                this.addon = addon;
+            }
+
+            public override Unit Invoke(
+                Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
+            {
+                ITelemetryAdapterV1 telemetry = adapters.Item1;
+                ILoggerAdapterV1 logger = adapters.Item2;
+                throw new NotSupportedException(
+                    "Dynamic invocation of get_Id is not supported");
+            }
+        }
+
+        [Serializable]
+        internal sealed class SelectAdapters :
+            FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+        {
+            [DebuggerNonUserCode]
+            internal SelectAdapters()
+            {
+            }
+
+            public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(
+                LoadParametersV1 p)
+            {
+                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(
+                    p.telemetryAdapter, p.loggerAdapter);
+            }
+        }
+
+        [Serializable]
+        internal sealed class RequestAdaptersMessage :
+            FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
+        {
+            [DebuggerNonUserCode]
+            internal RequestAdaptersMessage()
+            {
+            }
+
+            public override LoadParameterMsgs Invoke(
+                FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc)
+            {
+                return LoadParameterMsgs.NewGetAdapters(rc);
+            }
+        }
+
+        [Serializable]
+        internal sealed class LogAndTrackAction<T>
+            : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>,
+                FSharpOption<FSharpMap<string, string>>, T, Unit>
+        {
+            [DebuggerNonUserCode]
+            internal LogAndTrackAction()
+            {
+            }
+
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details,
+                FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                    (FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)(
+                        new TrackActionWithAdapters<T>(action, details, metaData, addon)),
+                    OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                        (FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)(new SelectAdapters()),
+                        ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
+                            (FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>
+                                , LoadParameterMsgs>)(new RequestAdaptersMessage()), null)));
+                return (Unit)null;
+            }
+        }
+    }
+}
