@@ -5,6 +5,13 @@ namespace Addon.Common
     public static partial class Condition
     {
         /// <summary>
+        /// The condition computation expression's builder; no member of it is called.
+        /// </summary>
+        public sealed class ConditionBuilder
+        {
+        }
+
+        /// <summary>
         /// Condition builder.
         /// </summary>
         public static Condition.ConditionBuilder condition

@@ -97,6 +97,13 @@ namespace Addon.Common {
     }
 
     /// <summary>
+    ///   Some value becomes the success of a Choice; None becomes the given failure.
+    /// </summary>
+    public static FSharpChoice<T, TErr> OptionToChoice<TErr, T>(TErr err, FSharpOption<T> option) {
+      return FSharpx.Choice.ofOption<TErr, T>(err, option);
+    }
+
+    /// <summary>
     /// Yields the index of every upper-case character, in order. For "AbCd" the result is 0 and 2.
     /// char.IsUpper uses Unicode categories, not the current culture.
     /// </summary>
@@ -579,6 +586,21 @@ namespace Addon.Common {
       }
 
       return fsharpChoice;
+    }
+
+    /// <summary>
+    ///   The hosted service-tag list is a GZip-compressed CSV: the tags, separated by commas and line ends.
+    ///   Gives the non-empty entries, or None when the bytes don't decompress.
+    /// </summary>
+    public static FSharpOption<string[]> UncompressServiceTags(byte[] compressed) {
+      try {
+        using (var reader = new StreamReader(new GZipStream(new MemoryStream(compressed), CompressionMode.Decompress))) {
+          return FSharpOption<string[]>.Some(ArrayModule.Filter(new NonEmptyString(),
+                                                                reader.ReadToEnd().Split(',', '\r', '\n')));
+        }
+      } catch (Exception) {
+        return null;
+      }
     }
 
     public static bool CompareParsedCSV(string rawServiceTag, string[] parsedCSV) {
@@ -1416,6 +1438,13 @@ namespace Addon.Common {
         get { return _tag; }
       }
 
+      public static class Tags {
+        public const int Error = 0;
+        public const int Warn = 1;
+        public const int Info = 2;
+        public const int Debug = 3;
+      }
+
       [SpecialName]
       internal object __DebugDisplay() {
         return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LogLevel, string>>(
@@ -1788,6 +1817,10 @@ namespace Addon.Common {
 
       internal VersionDifferenceBinder(string versionB) {
         this.versionB = versionB;
+      }
+
+      public override FSharpChoice<int, ChoiceMessage> Invoke(Version firstVersion) {
+        return FSharpx.Choice.bind<Version, int, ChoiceMessage>(new VersionCompareTo(firstVersion), ParseVersion(versionB));
       }
     }
 
@@ -2223,7 +2256,7 @@ namespace Addon.Common {
         return
           FSharpChoice<IJsonDocument[], ChoiceMessage>.NewChoice1Of2(
                                                                      JsonRuntime.ConvertArray<IJsonDocument>(
-                                                                                                            JsonDocument.Create(new StringReader(content), ""),
+                                                                                                            JsonDocument.Create(new StringReader(content)),
                                                                                                             new Func<IJsonDocument, IJsonDocument>(new TranslationsIdentity().Invoke)));
       }
     }
@@ -2551,7 +2584,7 @@ namespace Addon.Common {
       public override FSharpChoice<string, ChoiceMessage> Invoke(StreamReader reader) {
         var content = reader.ReadToEnd();
         var iJsonDocumentArray =
-          JsonRuntime.ConvertArray<IJsonDocument>(JsonDocument.Create(new StringReader(content), ""),
+          JsonRuntime.ConvertArray<IJsonDocument>(JsonDocument.Create(new StringReader(content)),
                                                   new Func<IJsonDocument, IJsonDocument>(new TranslationIdentity().Invoke));
         var selectTranslation = new TranslationSelector(name, language);
         var choice =

@@ -1,4 +1,4 @@
-using FSharpx.Choice;
+using static FSharpx.Choice;
 using System.Diagnostics;
 
 namespace Addon.Common.Internal
