@@ -62,7 +62,7 @@ namespace Addon.Common
             {
                 // The range entry is read again on every invocation rather than captured at
                 // construction, so it reflects the app state at the moment this step runs.
-                FSharpOption<string> rangeEntry = this.appstate.RequestEntry(this.downloaderResources.RangeKey);
+                FSharpOption<string> rangeEntry = this.appstate.RequestEntry(this.downloaderResources.EtagKey);
                 FSharpChoice<REQUEST_TYPE, ChoiceOverload<Unit>> requestType;
 
                 // A partial request needs both a stored range entry and a nonempty file on disk.
@@ -72,13 +72,13 @@ namespace Addon.Common
                     // The range step decides the request type from the file size and the stored
                     // range value. It is delayed so it runs only inside the either workflow, and a
                     // failure there short-circuits before DownloadStep.
-                    requestType = Utilities.DelayEither<REQUEST_TYPE, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.RangeRequestStep(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, this.fileSizeOption.Value, rangeEntry.Value));
+                    requestType = Utilities.either.Run(new DetermineRequestType(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, this.fileSizeOption.Value, rangeEntry.Value));
                 }
                 else requestType = FSharpChoice<REQUEST_TYPE, ChoiceOverload<Unit>>.NewChoice1Of2(REQUEST_TYPE.FULL);
 
                 // rangeEntry goes to DownloadStep even when the request type is FULL, so that step
                 // sees what was stored regardless of which branch was taken.
-                return Utilities.either.Bind<REQUEST_TYPE, ChoiceOverload<Unit>, Unit>(requestType, new UtilitiesV1.DownloadStep(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, rangeEntry));
+                return Utilities.either.Bind<REQUEST_TYPE, ChoiceOverload<Unit>, Unit>(requestType, new atw(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, rangeEntry));
             }
         }
         
@@ -196,7 +196,7 @@ namespace Addon.Common
             {
                 // Url is converted with ToString before formatting, so a null Url throws here
                 // before any state is read.
-                FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)this.downloaderResources.Url).ToString()));
+                FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)this.downloaderResources.RequestUrl).ToString()));
                 // The recorded content length is a string option. None means no earlier download
                 // stored a length, which rules out the early success below.
                 FSharpOption<string> contentLength = this.appstate.RequestEntry(this.downloaderResources.ContentLengthKey);
@@ -205,13 +205,13 @@ namespace Addon.Common
                 {
                     // A missing file and an empty file both leave fileSizeOption as None. Later
                     // steps read None as "nothing on disk to resume from".
-                    if (!File.Exists(this.downloaderResources.FilePath))
+                    if (!File.Exists(this.downloaderResources.DestPath))
                     {
                         fileSizeOption = null;
                     }
                     else
                     {
-                        len = new System.IO.FileInfo(this.downloaderResources.FilePath).Length;
+                        len = new System.IO.FileInfo(this.downloaderResources.DestPath).Length;
                         // A zero-length file counts as absent, so an empty file never matches a
                         // recorded length of 0 and never triggers a range request.
                         fileSizeOption = len == 0L ? null : FSharpOption<long>.Some(len);
@@ -275,37 +275,6 @@ namespace Addon.Common
             {
                 FSharpFunc<string, string> arg20_ = this.clo1.Invoke(arg10);
                 return new UtilitiesV1.EntryFormatInner(arg20_);
-            }
-        }
-
-        [Serializable]
-        internal sealed class FormatMetaEntry : FSharpFunc<KeyValuePair<string, string>, string>
-        {
-            [DebuggerNonUserCode]
-            internal FormatMetaEntry() {}
-
-            public override string Invoke(KeyValuePair<string, string> kvp)
-            {
-                // The format string is parsed on every call. Its two %s slots are filled by the
-                // curried Outer/Inner wrappers that follow.
-                FSharpFunc<string, FSharpFunc<string, string>> clo1_ = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.EntryFormatOuter(clo1_), kvp.Key, kvp.Value);
-            }
-        }
-        
-        [Serializable]
-        internal sealed class FormatMetaData : FSharpFunc<FSharpMap<string, string>, string>
-        {
-            [DebuggerNonUserCode]
-            internal FormatMetaData() {}
-
-            public override string Invoke(FSharpMap<string, string> meta)
-            {
-                // Each entry is rendered as "key: value", and entries are joined with ";" with no
-                // trailing separator. For example, {a=1; b=2} gives "a: 1;b: 2". FSharpMap
-                // enumerates in key order, so the output is deterministic, and an empty map yields
-                // "".
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.FormatMetaEntry(), meta));
             }
         }
 
@@ -373,25 +342,6 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class TripleFormatMiddle : FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> clo2;
-
-            [DebuggerNonUserCode]
-            internal TripleFormatMiddle(FSharpFunc<string, FSharpFunc<string, string>> clo2)
-            {
-                this.clo2 = clo2;
-            }
-
-            public override FSharpFunc<string, string> Invoke(string arg20)
-            {
-                FSharpFunc<string, string> arg30_ = this.clo2.Invoke(arg20);
-                return new UtilitiesV1.TripleFormatInner(arg30_);
-            }
-        }
-
-        [Serializable]
         internal sealed class TripleFormatOuter : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -451,24 +401,5 @@ namespace Addon.Common
             }
         }
         
-        [Serializable]
-        internal sealed partial class TelemetryLogger<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
-        {
-            /// <summary>
-            /// Captured state for one telemetry call: the action, optional details, optional
-            /// metadata and the add-on. It is applied to a telemetry adapter and logger pair.
-            /// </summary>
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public AddonActionStrings action;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<string> details;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<FSharpMap<string, string>> metaData;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public T addon;
-        }
     }
 }

@@ -20,16 +20,43 @@ namespace Addon.Common
         internal sealed partial class ReadCachedEntryClosure<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
         {
             /// <summary>
-            /// Captures the store, resources and logger used when reading the cached tag and size.
-            /// bhv is kept together with them.
+            /// Captures the store, resources and logger used when requesting the current tag and
+            /// size. typeFunc is kept together with them.
             /// </summary>
             [DebuggerNonUserCode]
-            internal ReadCachedEntryClosure(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.CachedEntryReader bhv)
+            internal ReadCachedEntryClosure(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.ReadResumeStateTypeFunc typeFunc)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                this.bhv = bhv;
+                this.typeFunc = typeFunc;
+            }
+
+            /// <summary>
+            /// Asks the server for the current tag and size with a HEAD request (through the
+            /// configured proxy, if any). A request that throws is logged and becomes an
+            /// EarlyFailure carrying the exception.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar)
+            {
+                Guid requestGuid = Guid.NewGuid();
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new ResumeRequestGuidTags(requestGuid, 0, null)));
+                try
+                {
+                    FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new CreateHttpClient(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new CreateProxyHandler(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
+                    using (HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
+                    {
+                        string etag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                        FSharpOption<string> etagOption = string.IsNullOrEmpty(etag) ? null : FSharpOption<string>.Some(etag);
+                        return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etagOption, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("request"), metaData, Utilities.LogLevel.Error);
+                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
             }
         }
 
@@ -206,7 +233,7 @@ namespace Addon.Common
                     // "1048576" with no group separators whatever the machine locale. This write
                     // happens before either log call, so the stored value is in place before
                     // "size" and "file_on_disk" are reported.
-                    appstate.AddEntry(this.downloaderResources.bjs,
+                    appstate.AddEntry(this.downloaderResources.ContentLengthKey,
                         arg2.Value.ToString(CultureInfo.InvariantCulture));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(
                         logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), someMap, Utilities.LogLevel.Info);

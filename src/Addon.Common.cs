@@ -12,7 +12,6 @@ namespace Addon.Common
         /// <summary>
         /// Executes the logger info function.
         /// </summary>
-        [Serializable]
         internal sealed partial class LogInfoFunc : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
             public override Unit Invoke(string message, int code, string detail)
@@ -49,29 +48,6 @@ namespace Addon.Common
                 ILoggerAdapterV1 logger = this.logger;
                 logger.Debug(message, code, detail);
                 return null;
-            }
-        }
-
-        [Serializable]
-        internal sealed partial class LogToAdapterFunc<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public T addon;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public Utilities.LogLevel level;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public string msg;
-
-            /// <summary>
-            /// It only captures the add-on, level and message. The logger itself arrives later as
-            /// the argument.
-            /// </summary>
-            [DebuggerNonUserCode]
-            internal LogToAdapterFunc(T addon, Utilities.LogLevel level, string msg)
-            {
-                this.addon = addon;
-                this.level = level;
-                this.msg = msg;
             }
         }
 
@@ -129,9 +105,9 @@ namespace Addon.Common
             public override Unit Invoke(T addon, Utilities.LogLevel level, string msg)
             {
                 // The reply is an option of load parameters. When it is None, Map yields None and
-                // Iterate never calls LogToAdapterFunc, so the message is dropped without an
+                // Iterate never calls WriteToLogger, so the message is dropped without an
                 // error. This is how logging is skipped when no logger has been set up.
-                OptionModule.Iterate(new LogToAdapterFunc<T>(addon, level, msg), OptionModule.Map(new GetLoggerAdapterFunc(), ParameterStateV1.PostAndReply(new GetAdaptersMsgFunc(), null)));
+                OptionModule.Iterate(new WriteToLogger<T>(addon, level, msg), OptionModule.Map(new GetLoggerAdapterFunc(), ParameterStateV1.PostAndReply(new GetAdaptersMsgFunc(), null)));
                 return null;
             }
         }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
-using Utilities;
+using static Addon.Common.Utilities;
 using Addon.Interfaces.V2;
 using IReaverAdapter.V1;
 using IReaverAdapter.V2;
@@ -18,7 +18,7 @@ namespace Addon.Common
 {
   public static partial class UtilitiesV2
   {
-    internal sealed partial class AdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>, UtilitiesV2.LoadParameterMsgsV2>
+    internal sealed partial class RequestLoggerAdapters : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>, UtilitiesV2.LoadParameterMsgsV2>
     {
       /// <summary>
       /// Builds the GetAdapters message around the reply channel so the parameter store can answer
@@ -110,6 +110,11 @@ namespace Addon.Common
       {
         this.reaver = reaver;
       }
+
+      public override FSharpOption<Version> Invoke(Unit unitVar)
+      {
+        return reaver.GetVersion();
+      }
     }
 
 
@@ -198,72 +203,6 @@ namespace Addon.Common
         // Forwards the second argument to the partly applied format function and returns the
         // finished string.
         return this.clo2.Invoke(arg20);
-      }
-    }
-
-    [Serializable]
-    internal sealed class KeyValueFormat : FSharpFunc<string, FSharpFunc<string, string>>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<string, FSharpFunc<string, string>> clo1;
-
-      [DebuggerNonUserCode]
-      internal KeyValueFormat(FSharpFunc<string, FSharpFunc<string, string>> clo1)
-      {
-        this.clo1 = clo1;
-      }
-
-      public override FSharpFunc<string, string> Invoke(string arg10)
-      {
-        // Applies the first argument, then wraps the remaining one-argument function so the second
-        // string can be supplied later.
-        FSharpFunc<string, string> a = this.clo1.Invoke(arg10);
-        return new UtilitiesV2.KeyValueFormatTail(a);
-      }
-    }
-
-    [Serializable]
-    internal sealed class FormatKeyValue : FSharpFunc<KeyValuePair<string, string>, string>
-    {
-      [DebuggerNonUserCode]
-      internal FormatKeyValue()
-      {
-      }
-
-      public override string Invoke(KeyValuePair<string, string> kvp)
-      {
-        // The format "%s: %s" yields a curried function taking key then value; for key "os" and
-        // value "win" it produces "os: win".
-        FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
-          (PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-
-        // InvokeFast applies both curried arguments in one call, key first and value second;
-        // swapping them would swap the halves of every formatted pair.
-        return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV2.KeyValueFormat((FSharpFunc<string, FSharpFunc<string, string>>)a), (string)kvp.Key, (string)kvp.Value);
-      }
-    }
-
-    [Serializable]
-    internal sealed class FormatMetaData : FSharpFunc<FSharpMap<string, string>, string>
-    {
-      [DebuggerNonUserCode]
-      internal FormatMetaData()
-      {
-      }
-
-      /// <summary>
-      /// Turns telemetry metadata into one flat string; no entry is escaped, so a key or value
-      /// holding ";" or ": " cannot be split back apart unambiguously.
-      /// </summary>
-      public override string Invoke(FSharpMap<string, string> meta)
-      {
-        // Pairs are joined with ";" and no trailing separator, so a map of os=win and ver=10 gives
-        // "os: win;ver: 10". An empty map gives an empty string. Order follows the map's key
-        // ordering, not insertion order.
-        return string.Join(";",
-            (IEnumerable<string>)SeqModule.Map<KeyValuePair<string, string>, string>(
-              (FSharpFunc<KeyValuePair<string, string>, string>)new UtilitiesV2.FormatKeyValue(),
-              (IEnumerable<KeyValuePair<string, string>>)(IEnumerable<KeyValuePair<string, string>>)meta));
       }
     }
 
@@ -432,6 +371,11 @@ namespace Addon.Common
         this.metaData = metaData;
         this.addon = addon;
       }
+
+      public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+      {
+        return new UtilitiesV2.TelemetryAction<T>(action, details, metaData, addon).Invoke(tupledArg);
+      }
     }
 
     /// <summary>
@@ -502,112 +446,6 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class LogError : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogError(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// The three arguments pass through to Error unchanged and in the same order.
-      /// </summary>
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        this.logger.Error(arg00, arg10, arg20);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogWarn : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogWarn(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        // Forwards to Warn with arguments in their given order.
-        this.logger.Warn(arg00, arg10, arg20);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogInfo : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogInfo(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        // Forwards to Info with arguments in their given order.
-        this.logger.Info(arg00, arg10, arg20);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogDebug : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogDebug(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        // Forwards to Debug with arguments in their given order.
-        this.logger.Debug(arg00, arg10, arg20);
-        return (Unit)null;
-      }
-    }
-
-    /// <summary>
-    /// Captures addon, level and message so they can be written once a logger adapter is available.
-    /// </summary>
-    [Serializable]
-    internal sealed class LogMessage<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public T addon;
-
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public LogLevel level;
-
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public string msg;
-
-      [DebuggerNonUserCode]
-      internal LogMessage(T addon, LogLevel level, string msg)
-      {
-        this.addon = addon;
-        this.level = level;
-        this.msg = msg;
-      }
-    }
-
-    [Serializable]
     internal sealed class GetLogger : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
     {
       [DebuggerNonUserCode]
@@ -629,6 +467,11 @@ namespace Addon.Common
       [DebuggerNonUserCode]
       internal LoggerAdaptersQuery()
       {
+      }
+
+      public override UtilitiesV2.LoadParameterMsgsV2 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> rc)
+      {
+        return UtilitiesV2.LoadParameterMsgsV2.NewGetAdapters(rc);
       }
     }
   }

@@ -19,7 +19,7 @@ namespace Addon.Common
 
   public static partial class UtilitiesV2
   {
-    internal sealed partial class SizeMetadataSequence : GeneratedSequenceBase<Tuple<string, string>>
+    internal sealed partial class FileSizeMetaDataSequence : GeneratedSequenceBase<Tuple<string, string>>
     {
       public override Tuple<string, string> LastGenerated
       {
@@ -35,7 +35,7 @@ namespace Addon.Common
       {
         // Each fresh enumerator restarts the sequence from its initial state, so the map built
         // from it can enumerate it independently.
-        return new UtilitiesV2.SizeMetadataSequence(requestGuid, _arg3, 0, null);
+        return new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, fileSize, 0, null);
       }
     }
 
@@ -124,15 +124,15 @@ namespace Addon.Common
         if (sizeHeader != null)
         {
           FSharpOption<long> some = sizeHeader;
-          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.bjp, downloaderResources.bjq, logAndTrack);
+          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack);
         }
         else
         {
-          FSharpMap<string, string> map = new FSharpMap<string, string>(new UtilitiesV2.SizeMetadataSequence(requestGuid, writtenSize, 0, null));
+          FSharpMap<string, string> map = new FSharpMap<string, string>(new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, writtenSize, 0, null));
           FSharpOption<FSharpMap<string, string>> some1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), some1, LogLevel.Info);
           IAppStateDataStoreAdapterV1 appStateDataStoreAdapterV1 = appstate;
-          string bjs = downloaderResources.bjs;
+          string bjs = downloaderResources.contentLengthKey;
           // The size is formatted with the invariant culture so the stored text parses the same
           // way under any user locale; a long is always IFormattable, so the other branches never
           // run for this value.
@@ -156,7 +156,7 @@ namespace Addon.Common
           // The size is saved in app state before verification, so even a failed check leaves the
           // written length recorded for a later resume attempt.
           appStateDataStoreAdapterV1.AddEntry(bjs, entryValue);
-          x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.bjp, downloaderResources.bjq, logAndTrack);
+          x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack);
         }
         // The completion log entry is emitted only when verification succeeds; a failed check
         // short-circuits the Either chain and skips it.
@@ -229,20 +229,20 @@ namespace Addon.Common
         }
         // Size metadata for logging is built only when a Content-Length is present; otherwise
         // sizeMetaData stays None.
-        FSharpOption<FSharpMap<string, string>> sizeMetaData = OptionModule.Map<string, FSharpMap<string, string>>((FSharpFunc<string, FSharpMap<string, string>>) new UtilitiesV2.act(requestGuid), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.acu(), contentLengthHeader));
+        FSharpOption<FSharpMap<string, string>> sizeMetaData = OptionModule.Map<string, FSharpMap<string, string>>((FSharpFunc<string, FSharpMap<string, string>>) new UtilitiesV2.BuildSizeMetaData(requestGuid), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.FormatSizeInvariant(), contentLengthHeader));
         // The content length is stored in app state only when the header exists; when it is
         // absent, VerifyWrittenFileStep stores the written size instead.
-        OptionModule.Iterate<string>((FSharpFunc<string, Unit>) new UtilitiesV2.acv(appstate, downloaderResources, logAndTrack, sizeMetaData), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.acw(), contentLengthHeader));
+        OptionModule.Iterate<string>((FSharpFunc<string, Unit>) new UtilitiesV2.StoreSizeEntry(appstate, downloaderResources, logAndTrack, sizeMetaData), OptionModule.Map<long, string>((FSharpFunc<long, string>) new UtilitiesV2.FormatLengthInvariant(), contentLengthHeader));
         // The entity tag is saved before the body is written, so an interrupted write still leaves
         // the tag available for resuming against the same entity.
         if (etagHeader != null)
         {
           FSharpOption<string> fsharpOption = etagHeader;
           string etag = fsharpOption.Value;
-          FSharpMap<string, string> map = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>) new UtilitiesV2.acx(requestGuid, etag, 0, null));
+          FSharpMap<string, string> map = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>) new UtilitiesV2.EtagMetaDataSequence(requestGuid, etag, 0, null));
           FSharpOption<FSharpMap<string, string>> o1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), o1, LogLevel.Info);
-          appstate.AddEntry(downloaderResources.bjr, etag);
+          appstate.AddEntry(downloaderResources.etagKey, etag);
         }
         else
         {
@@ -252,7 +252,7 @@ namespace Addon.Common
         }
         // WriteToDisk yields the number of bytes written; verification runs only if the write
         // succeeded, and receives the Content-Length option captured above as its expected size.
-        return Utilities.either.Bind<long, ChoiceMessage, Unit>(mDownLoaderHelper.WriteToDisk(response, downloaderResources.bjp, downloaderResources.bjq, logAndTrack), new UtilitiesV2.VerifyWrittenFileStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response, contentLengthHeader));
+        return Utilities.either.Bind<long, ChoiceMessage, Unit>(mDownLoaderHelper.WriteToDisk(response, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack), new UtilitiesV2.VerifyWrittenFileStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response, contentLengthHeader));
       }
     }
 
@@ -298,12 +298,12 @@ namespace Addon.Common
       {
         // Header recording and writing run only if the folder deletion succeeded; a deletion
         // failure ends the chain with its ChoiceMessage.
-        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.bjp, logAndTrack), new UtilitiesV2.RecordHeadersAndWriteStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response));
+        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.baseDirPath, logAndTrack), new UtilitiesV2.RecordHeadersAndWriteStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response));
       }
     }
 
     [Serializable]
-    internal sealed partial class PrepareDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    internal sealed partial class ConditionalDownloadWithResume2 : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
     {
       public IAppStateDataStoreAdapterV1 appstate;
 
@@ -322,7 +322,7 @@ namespace Addon.Common
       public UtilitiesV1.REQUEST_TYPE requestType;
 
       [DebuggerNonUserCode]
-      internal PrepareDownloadStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+      internal ConditionalDownloadWithResume2(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;
@@ -331,10 +331,51 @@ namespace Addon.Common
         this.expectedFileSize = expectedFileSize;
         this.requestType = requestType;
       }
+
+      /// <summary>
+      /// The request step: a PARTIAL request asks for the rest of the file from the size on disk,
+      /// on condition that the server's copy still carries the stored tag. 200 starts over, 206
+      /// continues the file, 416 clears the saved state and the folder; every answer other than
+      /// 200 and 206 ends the chain with DownloadComplete and the status.
+      /// </summary>
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+      {
+        Guid requestGuid = Guid.NewGuid();
+        FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.RequestGuidMetadata(requestGuid, 0, null)));
+        HttpClient client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new UtilitiesV2.CreateHttpClient(), OptionModule.Map(new UtilitiesV2.CreateHttpClientHandler(), UtilitiesV1.CreateWebProxyV1(appstate))));
+        client.DefaultRequestHeaders.ConnectionClose = true;
+        client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+        if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL partial)
+        {
+          client.DefaultRequestHeaders.Add("Range", $"bytes={partial.Item2}-");
+          client.DefaultRequestHeaders.TryAddWithoutValidation("If-Range", partial.Item1);
+          FSharpOption<FSharpMap<string, string>> partialMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, partial.Item2, 0, null)));
+          FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), partialMetaData, LogLevel.Info);
+        }
+        else
+        {
+          FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), metaData, LogLevel.Info);
+        }
+        HttpResponseMessage response = mDownLoaderHelper.MakeConditionalGetRequest(downloaderResources.requestUrl, client);
+        FSharpChoice<Unit, ChoiceMessage> completed = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), metaData)));
+        switch ((int)response.StatusCode)
+        {
+          case 200:
+            return new UtilitiesV2.DeleteDirectoryStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response).Invoke(null);
+          case 206:
+            return new UtilitiesV2.WriteResponseToDisk(downloaderResources, mDownLoaderHelper, logAndTrack, expectedFileSize, requestGuid, metaData, response).Invoke(null);
+          case 416:
+            appstate.RemoveEntry(downloaderResources.etagKey);
+            appstate.RemoveEntry(downloaderResources.contentLengthKey);
+            return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.baseDirPath, logAndTrack), FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>.FromConverter(deleted => completed));
+          default:
+            return completed;
+        }
+      }
     }
 
     [Serializable]
-    internal sealed partial class StartDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
+    internal sealed partial class ConditionalDownloadWithResume : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
     {
       public IAppStateDataStoreAdapterV1 appstate;
 
@@ -353,7 +394,7 @@ namespace Addon.Common
       public UtilitiesV1.REQUEST_TYPE requestType;
 
       [DebuggerNonUserCode]
-      internal StartDownloadStep(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+      internal ConditionalDownloadWithResume(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;

@@ -14,7 +14,7 @@ namespace Addon.Common
     {
         /// <summary>
         /// Second stage of a resumed download. It checks that downloads are allowed, then passes
-        /// every captured value on to ResumeDownloadStep.
+        /// every captured value on to ChooseRequestType.
         /// </summary>
         [Serializable]
         internal sealed class ResumeDownloadAllowedCheck : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
@@ -80,10 +80,10 @@ namespace Addon.Common
                 else
                 {
                     // Downloads are allowed, so the Unit-valued success hands control to
-                    // ResumeDownloadStep with the same resources and the values found earlier.
+                    // ChooseRequestType with the same resources and the values found earlier.
                     some = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
                 }
-                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(some, new UtilitiesV3.ResumeDownloadStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(some, new UtilitiesV3.ChooseRequestType(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
             }
         }
 
@@ -92,7 +92,7 @@ namespace Addon.Common
         /// file on disk already matches the stored length.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadWithResume<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class DownloadWithResumeBody<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public T addon;
 
@@ -119,7 +119,7 @@ namespace Addon.Common
             public FSharpTypeFunc requestHeader;
 
             [DebuggerNonUserCode]
-            internal DownloadWithResume(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader)
+            internal DownloadWithResumeBody(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader)
             {
                 this.addon = addon;
                 this.appstate = appstate;
@@ -136,14 +136,14 @@ namespace Addon.Common
             {
                 // Logged at Info level for this add-on before any check, so every attempt leaves
                 // the URL in the log.
-                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, PrintfModule.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.Url.ToString()));
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.RequestUrl.ToString()));
                 // The length is looked up under the key the resources supply, so each download
                 // keeps its own record.
                 FSharpOption<string> res = appstate.RequestEntry(downloaderResources.ContentLengthKey);
                 FSharpOption<long> fileSizeOption = null;
-                if (File.Exists(downloaderResources.FilePath))
+                if (File.Exists(downloaderResources.DestPath))
                 {
-                    long length = new FileInfo(downloaderResources.FilePath).Length;
+                    long length = new FileInfo(downloaderResources.DestPath).Length;
                     // A zero-length file is treated as if it were missing, so an empty leftover
                     // never counts as complete, even when the stored length is "0".
                     if (length != 0L)
@@ -236,7 +236,7 @@ namespace Addon.Common
                 FSharpFunc<string, FSharpFunc<string, string>> clo;
                 // The curried formatter takes the key first and then the value. KeyValueFormatKey
                 // feeds them in that order.
-                clo = PrintfModule.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s")); string key = kvp.Key; string value = kvp.Value;
+                clo = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s")); string key = kvp.Key; string value = kvp.Value;
                 return FSharpFunc<string, string>.InvokeFast(new UtilitiesV3.KeyValueFormatKey(clo), key, value);
             }
         }
@@ -442,45 +442,14 @@ namespace Addon.Common
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
             {
                 ITelemetryAdapterV1 item = tupledArg.Item1;
-                ILoggerAdapterV1 item2 = tupledArg.Item2;
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // Id and Version are read at run time, as T carries them as properties.
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                item.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 
-        /// <summary>
-        /// Picks the telemetry and logger adapters out of the loaded parameters, in that order, as
-        /// the pair the tracking code takes.
-        /// </summary>
-        [Serializable]
-        internal sealed class SelectAdapters : FSharpFunc<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
-        {
-            [DebuggerNonUserCode]
-            internal SelectAdapters()
-            {
-            }
 
-            public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV3 p)
-            {
-                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-            }
-        }
-
-        /// <summary>
-        /// Builds the GetAdapters message around the caller's reply channel. The reply is an
-        /// option, so the caller has to handle the case where no parameters are loaded.
-        /// </summary>
-        [Serializable]
-        internal sealed class GetAdaptersMessage : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, UtilitiesV3.LoadParameterMsgsV3>
-        {
-            [DebuggerNonUserCode]
-            internal GetAdaptersMessage()
-            {
-            }
-
-            public override UtilitiesV3.LoadParameterMsgsV3 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>> rc)
-            {
-                return UtilitiesV3.LoadParameterMsgsV3.NewGetAdapters(rc);
-            }
-        }
     }
 }

@@ -35,7 +35,7 @@ namespace Addon.Common
       public override Unit Invoke(string x)
       {
         FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), sizeMetaData, Utilities.LogLevel.Info);
-        appstate.AddEntry(downloaderResources.bjs, x);
+        appstate.AddEntry(downloaderResources.ContentLengthKey, x);
         return null;
       }
     }
@@ -55,191 +55,6 @@ namespace Addon.Common
       public override string Invoke(long value)
       {
         return value.ToString(null, CultureInfo.InvariantCulture);
-      }
-    }
-
-    [Serializable]
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    [CompilationMapping(SourceConstructFlags.Closure)]
-    internal sealed class EtagMetaData : GeneratedSequenceBase<Tuple<string, string>>
-    {
-      public Guid requestGuid;
-      
-      public string s;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public int pc;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public Tuple<string, string> current;
-
-      public EtagMetaData(Guid requestGuid, string s, int pc, Tuple<string, string> current)
-      {
-        this.requestGuid = requestGuid;
-        this.s = s;
-        this.pc = pc;
-        this.current = current;
-      }
-
-      /// <summary>
-      /// Yields request_guid first, then etag; the map built from this sequence carries exactly
-      /// these two keys. pc encodes progress: 0 (or any unset value) starts, 1 means request_guid
-      /// was yielded, 2 means etag was yielded, 3 means finished. Returning 1 means an item is in
-      /// current; returning 0 ends the sequence with current cleared.
-      /// </summary>
-      public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
-      {
-        switch (pc)
-        {
-          case 1:
-            pc = 2;
-            current = new Tuple<string, string>("etag", s);
-            return 1;
-          case 2:
-            pc = 3;
-            break;
-          case 3:
-            break;
-          default:
-            pc = 1;
-            current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
-            return 1;
-        }
-        current = null;
-        return 0;
-      }
-
-      /// <summary>
-      /// Close jumps straight to the finished state; CheckClose is false, so there is no cleanup
-      /// beyond that.
-      /// </summary>
-      public override void Close()
-      {
-        pc = 3;
-      }
-
-      public override bool CheckClose
-      {
-        get { return false; }
-      }
-
-      [DebuggerNonUserCode]
-      public override Tuple<string, string> LastGenerated
-      {
-        get { return this.current; }
-      }
-
-      [DebuggerNonUserCode]
-      public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
-      {
-        // A fresh enumerator restarts at pc 0 with no current item, so enumerating the same
-        // sequence twice yields the same two pairs again.
-        return new UtilitiesV1.EtagMetaData(this.requestGuid, this.s, 0, null);
-      }
-    }
-
-    [Serializable]
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    [CompilationMapping(SourceConstructFlags.Closure)]
-    internal sealed class SizeMetaData : GeneratedSequenceBase<Tuple<string, string>>
-    {
-      public Guid requestGuid;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public long size;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public int pc;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public Tuple<string, string> current;
-
-      public SizeMetaData(Guid requestGuid, long size, int pc, Tuple<string, string> current)
-      {
-        this.requestGuid = requestGuid;
-        this.size = size;
-        this.pc = pc;
-        this.current = current;
-      }
-
-      /// <summary>
-      /// Yields size first, then request_guid, the reverse of EtagMetaData's order. Order does not
-      /// affect the resulting FSharpMap, which is keyed, so both maps end up with the same
-      /// request_guid key alongside their own value key.
-      /// </summary>
-      public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
-      {
-        switch (pc)
-        {
-          case 1:
-            pc = 2;
-            current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
-            return 1;
-          case 2:
-            pc = 3;
-            break;
-          case 3:
-            break;
-          default:
-            pc = 1;
-            current = new Tuple<string, string>("size", size.ToString(null, CultureInfo.InvariantCulture));
-            return 1;
-        }
-        current = null;
-        return 0;
-      }
-
-      public override void Close()
-      {
-        pc = 3;
-      }
-
-      public override bool CheckClose
-      {
-        get { return false; }
-      }
-
-      [DebuggerNonUserCode]
-      public override Tuple<string, string> LastGenerated
-      {
-        get { return this.current; }
-      }
-
-      [DebuggerNonUserCode]
-      public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
-      {
-        return new UtilitiesV1.SizeMetaData(this.requestGuid, this.size, 0, null);
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogDownloadComplete : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
-    {
-      public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-      
-      public FSharpOption<FSharpMap<string, string>> metaData;
-      
-      public HttpResponseMessage response;
-
-      [DebuggerNonUserCode]
-      internal LogDownloadComplete(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
-      {
-        this.logAndTrack = logAndTrack;
-        this.metaData = metaData;
-        this.response = response;
-      }
-
-      /// <summary>
-      /// The response status code is logged as lowercase text, such as "ok" for 200, together with
-      /// the request metadata. This step always succeeds once it is reached.
-      /// </summary>
-      public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
-      {
-        FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> b = this.logAndTrack;
-        Utilities.AddonActionStrings local = Utilities.AddonActionStrings.DownloadComplete;
-        HttpStatusCode statusCode = this.response.StatusCode;
-        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(b, local, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.metaData, Utilities.LogLevel.Info);
-        return Utilities.either.Return<Unit, Utilities.ChoiceMessage>(null);
       }
     }
 
@@ -289,7 +104,7 @@ namespace Addon.Common
         if (this.sizeHeader != null)
         {
           long num = this.sizeHeader.Value;
-          fSharpChoice = this.mDownLoaderHelper.VerifyFile(num, this.requestGuid, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack);
+          fSharpChoice = this.mDownLoaderHelper.VerifyFile(num, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack);
         }
         else
         {
@@ -298,12 +113,12 @@ namespace Addon.Common
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), some, Utilities.LogLevel.Info);
           // Invariant culture keeps the stored number free of group separators, so 1048576 is
           // stored as "1048576" in every locale and can be parsed back reliably.
-          this.appstate.AddEntry(this.downloaderResources.bjs, writtenSize.ToString(null, CultureInfo.InvariantCulture));
-          fSharpChoice = this.mDownLoaderHelper.VerifyFile(writtenSize, this.requestGuid, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack);
+          this.appstate.AddEntry(this.downloaderResources.ContentLengthKey, writtenSize.ToString(null, CultureInfo.InvariantCulture));
+          fSharpChoice = this.mDownLoaderHelper.VerifyFile(writtenSize, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack);
         }
         // The completion log runs only if VerifyFile returned success; a failed check
         // short-circuits and passes its ChoiceMessage through unchanged.
-        return either.Bind<Unit, Utilities.ChoiceMessage, Unit>(fSharpChoice, new UtilitiesV1.LogDownloadComplete(this.logAndTrack, this.metaData, this.response));
+        return either.Bind<Unit, Utilities.ChoiceMessage, Unit>(fSharpChoice, new UtilitiesV1.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
       }
     }
 
@@ -371,7 +186,7 @@ namespace Addon.Common
         // Both the metadata and the stored value come from the same Content-Length, formatted with
         // the invariant culture. When the header is absent, both are None and nothing is logged or
         // stored here.
-        FSharpOption<FSharpMap<string, string>> sizeMetaData = OptionModule.Map<string, FSharpMap<string, string>>(new UtilitiesV1.apm(this.requestGuid), OptionModule.Map<long, string>(new UtilitiesV1.apn(), sizeHeader));
+        FSharpOption<FSharpMap<string, string>> sizeMetaData = OptionModule.Map<string, FSharpMap<string, string>>(new ToSizeMetaDataMap(this.requestGuid), OptionModule.Map<long, string>(new SizeToString(), sizeHeader));
         // Iterate runs StoreSizeEntry only when a size exists, logging first and then writing the
         // app-state entry.
         OptionModule.Iterate<string>(new UtilitiesV1.StoreSizeEntry(this.appstate, this.downloaderResources, this.logAndTrack, sizeMetaData), OptionModule.Map<long, string>(new UtilitiesV1.FormatSize(), sizeHeader));
@@ -381,13 +196,13 @@ namespace Addon.Common
           FSharpMap<string, string> m = new FSharpMap<string, string>(new UtilitiesV1.EtagMetaData(this.requestGuid, s, 0, null));
           FSharpOption<FSharpMap<string, string>> some = FSharpOption<FSharpMap<string, string>>.Some(m);
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), some, Utilities.LogLevel.Info);
-          this.appstate.AddEntry(this.downloaderResources.bjr, s);
+          this.appstate.AddEntry(this.downloaderResources.EtagKey, s);
         }
         else
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), this.metaData, Utilities.LogLevel.Info);
         // The sizeHeader value captured here decides which verification path VerifyWrittenFile
         // takes. A write failure stops the chain before verification or the completion log runs.
-        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack), new UtilitiesV1.VerifyWrittenFile(this.mDownLoaderHelper, this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid, this.metaData, this.response, sizeHeader));
+        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV1.VerifyWrittenFile(this.mDownLoaderHelper, this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid, this.metaData, this.response, sizeHeader));
       }
     }
 
@@ -426,12 +241,12 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
       {
-        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.bjp, this.logAndTrack), new UtilitiesV1.WriteResponseToDisk(this.mDownLoaderHelper, this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid, this.metaData, this.response));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV1.WriteResponseToDisk(this.mDownLoaderHelper, this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid, this.metaData, this.response));
       }
     }
 
     [Serializable]
-    internal sealed partial class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+    internal sealed partial class apw : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
     {
       public IDownloadResumeHelper mDownLoaderHelper;
       

@@ -43,6 +43,12 @@ namespace Addon.Common
         this.expectedFileSize = expectedFileSize;
         this.requestType = requestType;
         }
+
+      // The same HTTP request step as the helper pipeline's.
+      public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+        {
+        return new apw(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, expectedFileSize, requestType).Invoke(null);
+        }
       }
 
     [Serializable]
@@ -134,10 +140,10 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
         {
-        FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(logFunction, addon, LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke(downloaderResources.current_version_url.ToString()));
-        FSharpOption<long> fileSize = mDownLoaderHelper.GetFileSize(downloaderResources.destination_file_path);
-        FSharpOption<long> b = OptionModule.Map<string, long>(new ParseByteCount(), appstate.RequestEntry(downloaderResources.downloaded_bytes));
-        FSharpOption<string> rid = appstate.RequestEntry(downloaderResources.request_id);
+        FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(logFunction, addon, LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke(downloaderResources.RequestUrl.ToString()));
+        FSharpOption<long> fileSize = mDownLoaderHelper.GetFileSize(downloaderResources.DestPath);
+        FSharpOption<long> b = OptionModule.Map<string, long>(new ParseContentLength(), appstate.RequestEntry(downloaderResources.ContentLengthKey));
+        FSharpOption<string> rid = appstate.RequestEntry(downloaderResources.EtagKey);
         REQUEST_TYPE d;
 
         // The download decision is made in this order: no file on disk forces a full download; a
@@ -258,7 +264,7 @@ namespace Addon.Common
         {
         // When telemetry tracking is on, the action goes only to telemetry and nothing is written
         // to the log; the level argument is then unused.
-        if (downloaderResources.track_telemetry)
+        if (downloaderResources.TrackAction)
           {
           return FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, action, description, metaData, addon);
           }
@@ -451,11 +457,23 @@ namespace Addon.Common
         this.logAndTrack = logAndTrack;
         this.factory = factory;
         }
+
+      // Writes the response to DestPath as the default helper does; a failure ends the download
+      // as an EarlyFailure.
+      public override FSharpChoice<long, ChoiceOverload<TValue>> Invoke(HttpResponseMessage response, Guid requestGuid)
+        {
+        FSharpChoice<long, ChoiceMessage> written = ((IDownloadResumeHelper)new DefaultDownloadResumeHelper()).WriteToDisk(response, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
+        if (written is FSharpChoice<long, ChoiceMessage>.Choice2Of2 failure)
+          {
+          return FSharpChoice<long, ChoiceOverload<TValue>>.NewChoice2Of2(ChoiceOverload<TValue>.NewEarlyFailure(failure.Item));
+          }
+        return FSharpChoice<long, ChoiceOverload<TValue>>.NewChoice1Of2(((FSharpChoice<long, ChoiceMessage>.Choice1Of2)written).Item);
+        }
       }
 
     [Serializable]
     [CompilationMapping(SourceConstructFlags.Closure)]
-    internal sealed partial class ResumeRequestGuidHeaders : GeneratedSequenceBase<Tuple<string, string>>
+    internal sealed partial class ClearResourcesLogParams : GeneratedSequenceBase<Tuple<string, string>>
       {
       public Guid requestGuid;
 

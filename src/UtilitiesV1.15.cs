@@ -145,11 +145,11 @@ namespace Addon.Common
           // A missing directory counts as already clear: the method returns success and logs
           // nothing, so the FileDelete "success" entry appears only when something was actually
           // removed.
-          if ((global::System.IO.Directory.Exists(owner.downloaderResources.tempDownloadDirectoryPath))) {
+          if ((global::System.IO.Directory.Exists(owner.downloaderResources.BaseDirPath))) {
             // The delete is recursive, so a partial file and anything else left in the temporary
             // folder by an interrupted download is removed before the retry. Deleting only the
             // file would leave other leftovers that a resumed download could pick up.
-            global::System.IO.Directory.Delete(owner.downloaderResources.tempDownloadDirectoryPath, true);
+            global::System.IO.Directory.Delete(owner.downloaderResources.BaseDirPath, true);
             global::Microsoft.FSharp.Core.FSharpFunc<global::Addon.Common.Utilities.AddonActionStrings, global::Microsoft.FSharp.Core.FSharpOption<string>>.InvokeFast<global::Microsoft.FSharp.Core.FSharpOption<global::Microsoft.FSharp.Collections.FSharpMap<string, string>>, global::Addon.Common.Utilities.LogLevel, global::Microsoft.FSharp.Core.Unit>(owner.logAndTrack, global::Addon.Common.Utilities.AddonActionStrings.FileDelete, global::Microsoft.FSharp.Core.FSharpOption<string>.Some("success"), logParams, global::Addon.Common.Utilities.LogLevel.Info);
           }
         }
@@ -348,7 +348,7 @@ namespace Addon.Common
         // FileInfo.Length throws if the temporary file does not exist. That exception is not
         // caught in this method, so it propagates to the caller instead of becoming an
         // EarlyFailure.
-        long fileSize = new global::System.IO.FileInfo(owner.downloaderResources.tempDownloadFilePath).Length;
+        long fileSize = new global::System.IO.FileInfo(owner.downloaderResources.DestPath).Length;
         // The sizes must match exactly, and both are counted in bytes. For example, an expected
         // length of 1048576 with a file of 1048575 bytes is treated as a bad download. A file
         // larger than expected is rejected the same way.
@@ -363,7 +363,7 @@ namespace Addon.Common
         try {
           // Directory.Delete throws if the folder is already gone. That case is caught below and
           // logged as a delete failure, like any other delete error.
-          global::System.IO.Directory.Delete(owner.downloaderResources.tempDownloadDirectoryPath, true);
+          global::System.IO.Directory.Delete(owner.downloaderResources.BaseDirPath, true);
           global::Microsoft.FSharp.Core.FSharpFunc<global::Addon.Common.Utilities.AddonActionStrings, global::Microsoft.FSharp.Core.FSharpOption<string>>.InvokeFast<global::Microsoft.FSharp.Core.FSharpOption<global::Microsoft.FSharp.Collections.FSharpMap<string, string>>, global::Addon.Common.Utilities.LogLevel, global::Microsoft.FSharp.Core.Unit>(owner.logAndTrack, global::Addon.Common.Utilities.AddonActionStrings.FileDelete, global::Microsoft.FSharp.Core.FSharpOption<string>.Some("success"), logParams, global::Addon.Common.Utilities.LogLevel.Info);
         }
         catch (global::System.Exception caught) {
@@ -493,25 +493,9 @@ namespace Addon.Common
       /// appears only in the failure half of the result.
       /// </summary>
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]public override object Specialize<T>() {
-        return new global::Addon.Common.UtilitiesV1.ReadDownloadStateFunc<T>(this.appstate, this.downloaderResources, this.logAndTrack, this);
+        return new global::Addon.Common.UtilitiesV1.StoredHeaderFunc<T>(this.appstate, this.downloaderResources, this.logAndTrack, this);
       }
       
-    }
-    
-    [global::System.Serializable]
-    internal sealed partial class ReadDownloadStateFunc<T> : global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.FSharpChoice<global::System.Tuple<global::Microsoft.FSharp.Core.FSharpOption<string>, global::Microsoft.FSharp.Core.FSharpOption<long>>, global::Addon.Common.Utilities.ChoiceOverload<T>>>
-    {
-      /// <summary>
-      /// On success the result is a pair of optional values, a string and a long. Either one may be
-      /// absent.
-      /// </summary>
-      public global::AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
-      public global::Addon.Common.Utilities.ResumeDownloaderResources downloaderResources;
-      /// <summary>
-      /// This is the same curried logger as the other helpers: action, outcome, parameters, level.
-      /// </summary>
-      public global::Microsoft.FSharp.Core.FSharpFunc<global::Addon.Common.Utilities.AddonActionStrings, global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.FSharpOption<string>, global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.FSharpOption<global::Microsoft.FSharp.Collections.FSharpMap<string, string>>, global::Microsoft.FSharp.Core.FSharpFunc<global::Addon.Common.Utilities.LogLevel, global::Microsoft.FSharp.Core.Unit>>>> logAndTrack;
-      [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]public global::Addon.Common.UtilitiesV1.ReadDownloadState typeFunc;
     }
     
   }

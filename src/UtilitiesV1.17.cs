@@ -14,6 +14,12 @@ namespace Addon.Common
     {
         internal sealed partial class ClearDownloadState : FSharpFunc<Unit, UnitResult>
         {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public Guid requestGuid;
+            public MetaData defaultMetaData;
+
             /// <summary>
             /// The store, the key names and the deleter are all held only for the clear step. Other
             /// steps do not touch the store.
@@ -38,9 +44,9 @@ namespace Addon.Common
                 // The folder deleter is generic, so it is instantiated at Unit here. The cast must
                 // match its real signature, Guid to result, or it throws at runtime.
                 var deleteBaseDir = (FSharpFunc<Guid, UnitResult>)tryDeleteBaseDir.Specialize<Unit>();
-                // After a successful delete, control passes to CleanupContinuation with the
+                // After a successful delete, control passes to FailOnEtagMismatch with the
                 // default metadata. The delete result decides whether the chain goes on.
-                return Utilities.either.Bind(deleteBaseDir.Invoke(requestGuid), new CleanupContinuation(defaultMetaData));
+                return Utilities.either.Bind(deleteBaseDir.Invoke(requestGuid), new FailOnEtagMismatch(defaultMetaData));
             }
         }
 
@@ -58,39 +64,6 @@ namespace Addon.Common
             public override long Invoke(string value)
             {
                 return LanguagePrimitives.ParseInt64(value);
-            }
-        }
-
-        [Serializable]
-        internal sealed class LogDownloadComplete : FSharpFunc<Unit, UnitResult>
-        {
-            public LogAndTrack logAndTrack;
-            public MetaData defaultMetaData;
-            public HttpResponseMessage response;
-
-            internal LogDownloadComplete(LogAndTrack logAndTrack, MetaData defaultMetaData, HttpResponseMessage response)
-            {
-                this.logAndTrack = logAndTrack;
-                this.defaultMetaData = defaultMetaData;
-                this.response = response;
-            }
-
-            /// <summary>
-            /// The status is logged in lower case, for example OK becomes "ok" and PartialContent
-            /// becomes "partialcontent". The result is always success, because logging has no
-            /// failure path here.
-            /// </summary>
-            public override UnitResult Invoke(Unit unitVar)
-            {
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(
-                    logAndTrack,
-                    Utilities.AddonActionStrings.DownloadComplete,
-                    FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()),
-                    defaultMetaData,
-                    Utilities.LogLevel.Info);
-                // Return with null is the success value for Unit, since F# represents unit as
-                // null.
-                return Utilities.either.Return<Unit, Utilities.ChoiceOverload<Unit>>(null);
             }
         }
 
@@ -248,8 +221,7 @@ namespace Addon.Common
                 {
                     // The clearing step is wrapped in Protect, so its result joins the same
                     // success or failure chain as the other steps.
-                    cleared = Utilities.Protect<Unit, Utilities.ChoiceOverload<Unit>>(
-                        Utilities.either,
+                    cleared = Utilities.either.Run(
                         new ClearDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
                 }
                 else

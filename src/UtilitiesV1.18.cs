@@ -54,7 +54,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
-                var etag = Utilities.either.Bind<string, Utilities.ChoiceOverload<Unit>, Unit>(Utilities.OptionToChoice<Utilities.ChoiceOverload<Unit>, string>(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("etag_missing"), defaultMetaData))), cachedEtag), new atk(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
+                var etag = Utilities.either.Bind<string, Utilities.ChoiceOverload<Unit>, Unit>(Utilities.OptionToChoice<Utilities.ChoiceOverload<Unit>, string>(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("etag_missing"), defaultMetaData))), cachedEtag), new RetrieveEtag(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
 
                 return etag;
             }
@@ -174,9 +174,9 @@ namespace Addon.Common
 
             public override Unit Invoke(long x)
             {
-                // Writes under the same key, downloaderResources.bjs, that VerifyContentLength
+                // Writes under the same key, downloaderResources.ContentLengthKey, that VerifyContentLength
                 // uses. Both paths therefore feed one app state entry.
-                appstate.AddEntry(downloaderResources.bjs, x != null ? x is System.IFormattable ? ((System.IFormattable)x).ToString(null, CultureInfo.InvariantCulture) : x.ToString() : "");
+                appstate.AddEntry(downloaderResources.ContentLengthKey, x != null ? x is System.IFormattable ? ((System.IFormattable)x).ToString(null, CultureInfo.InvariantCulture) : x.ToString() : "");
                 // The log map holds "size" and "request_guid". This replaces, rather than merges
                 // with, any other default metadata.
                 var defaultMetaData = new FSharpMap<string, string>(new SizeMetaData(requestGuid, x, 0, null));
@@ -421,13 +421,13 @@ namespace Addon.Common
                 else
                 {
                     // Without a header length, the received byte count becomes the recorded size.
-                    // It is logged and stored under downloaderResources.bjs before verifyFile
+                    // It is logged and stored under downloaderResources.ContentLengthKey before verifyFile
                     // runs, so the size is kept even if verification then fails.
                     var sizeMetaData = new FSharpMap<string, string>(new DownloadedSizeMetaData(this.requestGuid, downloadedLength, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(sizeMetaData), Utilities.LogLevel.Info);
                     // InvariantCulture keeps the digits free of locale group separators. For
                     // example, 1048576 is always stored as "1048576".
-                    appstate.AddEntry(downloaderResources.bjs, downloadedLength != null ? downloadedLength is System.IFormattable ? ((System.IFormattable)downloadedLength).ToString(null, CultureInfo.InvariantCulture) : downloadedLength.ToString() : "");
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, downloadedLength != null ? downloadedLength is System.IFormattable ? ((System.IFormattable)downloadedLength).ToString(null, CultureInfo.InvariantCulture) : downloadedLength.ToString() : "");
 
                     expectedContentLength = FSharpFunc<long, Guid>.InvokeFast((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)verifyFile.Specialize<Unit>(), downloadedLength, requestGuid);
                 }

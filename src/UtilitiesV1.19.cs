@@ -60,7 +60,7 @@ namespace Addon.Common
                 // is then None and no length is stored, so a later resume has no cached length to
                 // compare against.
                 FSharpOption<long> contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-                OptionModule.Iterate<long>(new UtilitiesV1.atn(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
+                OptionModule.Iterate<long>(new SetContentLengthState(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
                 // An ETag header may be absent; a missing or empty tag is logged as a failure at
                 // Info level but does not stop the download.
                 string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
@@ -70,12 +70,12 @@ namespace Addon.Common
                 }
                 else
                 {
-                    FSharpMap<string, string> value = new FSharpMap<string, string>(new UtilitiesV1.ato(requestGuid, tag, 0, null));
+                    FSharpMap<string, string> value = new FSharpMap<string, string>(new EtagMetaData(requestGuid, tag, 0, null));
                     FSharpOption<FSharpMap<string, string>> etagMetaData = FSharpOption<FSharpMap<string, string>>.Some(value);
                     FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), etagMetaData, LogLevel.Info);
                     // The tag is stored before the body is written, so it is already in app state
                     // even if the write fails afterwards.
-                    appstate.AddEntry(downloaderResources.bjr, tag);
+                    appstate.AddEntry(downloaderResources.EtagKey, tag);
                 }
                 EitherBuilder eitherBuilder = Utilities.either;
                 // The write helper returns the number of bytes written, and on success the bound
@@ -83,7 +83,7 @@ namespace Addon.Common
                 FSharpChoice<long, ChoiceOverload<Unit>> written = ((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)writeHelper.Specialize<Unit>()).Invoke(response).Invoke(requestGuid);
                 // Bind runs the next step only when the write succeeded; a failure choice from the
                 // write is returned unchanged.
-                return eitherBuilder.Bind<long, ChoiceOverload<Unit>, Unit>(written, new UtilitiesV1.atr(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
+                return eitherBuilder.Bind<long, ChoiceOverload<Unit>, Unit>(written, new VerifyContentLength(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
             }
         }
 
@@ -193,7 +193,7 @@ namespace Addon.Common
                     // so any partial data is discarded and the download starts over.
                     case HttpStatusCode.OK:
                         {
-                            result = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.RestartFullDownload(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                            result = Utilities.either.Run(new UtilitiesV1.RestartFullDownload(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
                             break;
                         }
                     case HttpStatusCode.PartialContent:
@@ -201,14 +201,14 @@ namespace Addon.Common
                             // Resuming is given the cached length and ETag, presumably to check
                             // that the server copy has not changed since the earlier part was
                             // stored.
-                            result = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.atl(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+                            result = Utilities.either.Run(new VerifyCachedEtag(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
                             break;
                         }
                     // 416 means the stored offset lies outside the current file on the server;
                     // this branch is given no write helper, so it writes no body.
                     case HttpStatusCode.RequestedRangeNotSatisfiable:
                         {
-                            result = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.atb(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+                            result = Utilities.either.Run(new UtilitiesV1.ResetResumeStateThenContinue(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
                             break;
                         }
                     default:
@@ -277,7 +277,7 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // Every log entry for this attempt carries the request guid, so the steps of one
                 // download can be correlated.
-                FSharpMap<string, string> value = new FSharpMap<string, string>(new UtilitiesV1.asy(requestGuid, 0, null));
+                FSharpMap<string, string> value = new FSharpMap<string, string>(new RequestGuidMetaData(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(value);
                 if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
                 {
@@ -290,7 +290,7 @@ namespace Addon.Common
                     // The range goes on DefaultRequestHeaders, which touches every request sent by
                     // this client, so the client here serves only this one download.
                     client.DefaultRequestHeaders.Add("Range", range);
-                    FSharpMap<string, string> partialValue = new FSharpMap<string, string>(new UtilitiesV1.asz(requestGuid, bytes, 0, null));
+                    FSharpMap<string, string> partialValue = new FSharpMap<string, string>(new SizeAndRequestGuidMetaData(requestGuid, bytes, 0, null));
                     FSharpOption<FSharpMap<string, string>> partialMetaData = FSharpOption<FSharpMap<string, string>>.Some(partialValue);
                     FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), partialMetaData, LogLevel.Info);
                 }
@@ -302,11 +302,11 @@ namespace Addon.Common
                 // ResponseHeadersRead makes GetAsync return once the headers arrive, leaving the
                 // body as a stream for the write step instead of buffering the whole file in
                 // memory first.
-                FSharpAsync<HttpResponseMessage> request = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.bjo, HttpCompletionOption.ResponseHeadersRead));
+                FSharpAsync<HttpResponseMessage> request = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead));
                 // Blocks the calling thread until the headers are in; a network failure surfaces
                 // as an exception here, not as a failure choice.
                 HttpResponseMessage response = FSharpAsync.RunSynchronously<HttpResponseMessage>(request, null, null);
-                return Utilities.bjf<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>(eitherBuilder, response, new UtilitiesV1.HandleDownloadResponse(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
+                return Utilities.Using(eitherBuilder, response, new UtilitiesV1.HandleDownloadResponse(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
             }
         }
 
@@ -353,10 +353,10 @@ namespace Addon.Common
                 EitherBuilder eitherBuilder = Utilities.either;
                 // When CreateWebProxyV1 yields no proxy, the option stays None and a plain
                 // HttpClient with default settings is used instead.
-                FSharpOption<HttpClient> httpClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV1.asw(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV1.asx(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                FSharpOption<HttpClient> httpClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
                 // The HttpClient is created here and handed to the request chain; it is never
                 // disposed in this method.
-                return Utilities.bjf<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(eitherBuilder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), httpClient), new UtilitiesV1.SendDownloadRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+                return Utilities.Using(eitherBuilder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), httpClient), new UtilitiesV1.SendDownloadRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
             }
         }
     }

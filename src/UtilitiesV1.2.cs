@@ -24,16 +24,16 @@ namespace Addon.Common
         {
             // wrappedTelemetry must be built first because the log, elevate, resource and matching
             // closures below all capture it.
-            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> wrappedTelemetry = new UtilitiesV1.download_with_resume_helper_telemetryV1<T>(addon, downloaderResources, telemetryFunction, logFunction);
-            FSharpTypeFunc wrappedLogFunction = new UtilitiesV1.download_with_resume_helper_logV1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc elevateAsync = new UtilitiesV1.download_with_resume_helper_elevateV1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc retrieveDownloaderResources = new UtilitiesV1.download_with_resume_helper_resourcesV1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc isActiveDownloadMatching = new UtilitiesV1.download_with_resume_helper_matchingV1(appstate, downloaderResources, wrappedTelemetry);
+            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> wrappedTelemetry = new LogAndTrack<T>(addon, downloaderResources, telemetryFunction, logFunction);
+            FSharpTypeFunc wrappedLogFunction = new ResponseHandlerFactory(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc elevateAsync = new ClearDownloadResources(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc retrieveDownloaderResources = new ValidateDownloadSize(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc isActiveDownloadMatching = new ReadDownloadState(appstate, downloaderResources, wrappedTelemetry);
             FSharpChoice<Unit, ChoiceOverload<Unit>> eitherChoiceOverload;
 
             try
             {
-                eitherChoiceOverload = Utilities.runEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.download_with_resume_helperV1<T>(addon, appstate, downloaderResources, logFunction, wrappedTelemetry, wrappedLogFunction, elevateAsync, retrieveDownloaderResources, isActiveDownloadMatching));
+                eitherChoiceOverload = Utilities.either.Run(new DownloadWithResumeStep<T>(addon, appstate, downloaderResources, logFunction, wrappedTelemetry, wrappedLogFunction, elevateAsync, retrieveDownloaderResources, isActiveDownloadMatching));
             }
             catch (Exception exception)
             {
@@ -74,18 +74,18 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<Unit, ChoiceMessage> DownloadWithResumeV1<T>(T addon, IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources)
         {
-            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.download_with_resume_v1<T>();
-            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.download_with_resume_overload_v1<T>();
-            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> wrappedTelemetry = new UtilitiesV1.download_with_resume_overload_telemetry_v1<T>(addon, downloaderResources, telemetryFunction, logFunction);
-            FSharpTypeFunc wrappedLogFunction = new UtilitiesV1.download_with_resume_overload_log_v1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc elevateAsync = new UtilitiesV1.download_with_resume_overload_elevate_v1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc retrieveDownloaderResources = new UtilitiesV1.download_with_resume_overload_resources_v1(downloaderResources, wrappedTelemetry);
-            FSharpTypeFunc isActiveDownloadMatching = new UtilitiesV1.download_with_resume_overload_matching_v1(appstate, downloaderResources, wrappedTelemetry);
+            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new LogAndTrackAction<T>();
+            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogToAdapter<T>();
+            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> wrappedTelemetry = new LogAndTrack<T>(addon, downloaderResources, telemetryFunction, logFunction);
+            FSharpTypeFunc wrappedLogFunction = new ResponseHandlerFactory(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc elevateAsync = new ClearDownloadResources(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc retrieveDownloaderResources = new ValidateDownloadSize(downloaderResources, wrappedTelemetry);
+            FSharpTypeFunc isActiveDownloadMatching = new ReadDownloadState(appstate, downloaderResources, wrappedTelemetry);
             FSharpChoice<Unit, ChoiceOverload<Unit>> eitherChoiceOverload;
 
             try
             {
-                eitherChoiceOverload = Utilities.runEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.download_with_resume_overload_v10<T>(addon, appstate, downloaderResources, logFunction, wrappedTelemetry, wrappedLogFunction, elevateAsync, retrieveDownloaderResources, isActiveDownloadMatching));
+                eitherChoiceOverload = Utilities.either.Run(new ResumableDownload<T>(addon, appstate, downloaderResources, logFunction, wrappedTelemetry, wrappedLogFunction, elevateAsync, retrieveDownloaderResources, isActiveDownloadMatching));
             }
             catch (Exception exception)
             {
@@ -121,7 +121,7 @@ namespace Addon.Common
 
             try
             {
-                eitherChoiceMessage = Utilities.runEither<Unit, ChoiceMessage>(Utilities.either, new UtilitiesV1.execute_process_with_exit_code<T>(addon, executablePath, reaverAdapter, trackAddon));
+                eitherChoiceMessage = Utilities.either.Run(new ExecutableRunner<T>(addon, executablePath, reaverAdapter, trackAddon));
             }
             catch (Exception exception)
             {
@@ -140,7 +140,7 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileHelperV1<T>(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction, Boolean trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String manifestUrl)
         {
-            return Utilities.runEither<byte[], ChoiceMessage>(Utilities.either, new UtilitiesV1.download_manifest_file_helperV1<T>(telemetryFunction, logFunction, trackAction, addon, downloader, appstate, manifestUrl));
+            return Utilities.either.Run(new bah<T>(telemetryFunction, logFunction, trackAction, addon, downloader, appstate, manifestUrl));
         }
 
         /// <summary>
@@ -149,10 +149,10 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileV1<T>(Boolean trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String manifestUrl)
         {
-            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.download_manifest_file_v1<T>();
-            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.download_manifest_file_overload_v1<T>();
+            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new baw<T>();
+            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogAddonMsgFunc<T>();
 
-            return Utilities.runEither<byte[], ChoiceMessage>(Utilities.either, new UtilitiesV1.download_manifest_file_overload_v10<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
+            return Utilities.either.Run(new DownloadIfAllowedFunc<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<Unit, ChoiceMessage> ServiceTagInCSVHelperV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> retrieveEtag, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], Boolean>> compareParsedCSV, String csvUrl, String serviceTag, String etagKey, String targetedKey, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger)
         {
-            return Utilities.runEither<Unit, ChoiceMessage>(Utilities.either, new UtilitiesV1.service_tag_in_csv_helperV1<T>(addon, downloader, appstate, retrieveEtag, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, logger));
+            return Utilities.either.Run(new bbq<T>(addon, downloader, appstate, retrieveEtag, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, logger));
         }
 
         /// <summary>
@@ -173,10 +173,10 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<Unit, ChoiceMessage> ServiceTagInCSVV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String csvUrl, String serviceTag, String etagKey, String targetedKey, Boolean trackAction)
         {
-            FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader = new UtilitiesV1.service_tag_in_csv_overload_v1<T>(trackAction);
-            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new UtilitiesV1.service_tag_in_csv_overload_v10<T>();
+            FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader = new DefaultGetBytes<T>(trackAction);
+            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogToAdapter<T>();
 
-            return Utilities.runEither<Unit, ChoiceMessage>(Utilities.either, new UtilitiesV1.service_tag_in_csv_overload_v100<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, logger));
+            return Utilities.either.Run(new bdi<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, logger));
         }
 
         /// <summary>
@@ -187,12 +187,12 @@ namespace Addon.Common
         {
             // The lookup involves name, language, defaultLanguage and the resources in
             // notificationAssembly.
-            return Utilities.runEither<String, ChoiceMessage>(Utilities.either, new UtilitiesV1.get_default_translation_helperV1<T>(addon, name, language, defaultLanguage, notificationAssembly));
+            return Utilities.either.Bind<FSharp.Data.Runtime.BaseTypes.IJsonDocument[], ChoiceMessage, String>(Utilities.LoadJsonTranslationsFromAssembly(notificationAssembly), FSharpFunc<FSharp.Data.Runtime.BaseTypes.IJsonDocument[], FSharpChoice<String, ChoiceMessage>>.FromConverter(jsonTranslations => GetTranslationFromJson<T>(addon, name, language, defaultLanguage, jsonTranslations, DriveLogging<T>())));
         }
 
         public static FSharpChoice<String, ChoiceMessage> GetDefaultTranslationV1<T>(T addon, String name, String language, String defaultLanguage, Assembly notificationAssembly)
         {
-            return Utilities.runEither<String, ChoiceMessage>(Utilities.either, new UtilitiesV1.get_default_translation_overload_v1<T>(addon, name, language, defaultLanguage, notificationAssembly));
+            return Utilities.either.Bind<FSharp.Data.Runtime.BaseTypes.IJsonDocument[], ChoiceMessage, String>(Utilities.LoadJsonTranslationsFromAssembly(notificationAssembly), FSharpFunc<FSharp.Data.Runtime.BaseTypes.IJsonDocument[], FSharpChoice<String, ChoiceMessage>>.FromConverter(jsonTranslations => GetTranslationFromJson<T>(addon, name, language, defaultLanguage, jsonTranslations, DriveLogging<T>())));
         }
 
         /// <summary>
@@ -201,15 +201,15 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<String, ChoiceMessage> GetDefaultTranslationFromJsonHelperV1<T>(T addon, String name, String language, String defaultLanguage, FSharp.Data.Runtime.BaseTypes.IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction)
         {
-            return Utilities.runEither<String, ChoiceMessage>(Utilities.either, new UtilitiesV1.get_default_translation_from_json_helperV1<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+            return GetTranslationFromJson<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction);
         }
 
         public static FSharpChoice<String, ChoiceMessage> GetDefaultTranslationFromJsonV1<T>(T addon, String name, String language, String defaultLanguage, FSharp.Data.Runtime.BaseTypes.IJsonDocument[] jsonTranslations)
         {
             // The built-in logger stands in for a caller-supplied one.
-            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.get_default_translation_from_json_overload_v1<T>();
+            FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = DriveLogging<T>();
 
-            return Utilities.runEither<String, ChoiceMessage>(Utilities.either, new UtilitiesV1.get_default_translation_from_json_overload_v10<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+            return GetTranslationFromJson<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction);
         }
 
         [Serializable]

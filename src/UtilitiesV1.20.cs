@@ -25,20 +25,47 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack;
 
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public UtilitiesV1.avn biz;
+            public UtilitiesV1.ReadDownloadState biz;
 
             [DebuggerNonUserCode]
-            internal StoredHeaderFunc(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, UtilitiesV1.avn b)
+            internal StoredHeaderFunc(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, UtilitiesV1.ReadDownloadState b)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.biz = b;
             }
+
+            /// <summary>
+            /// A HEAD request for the server's current ETag and Content-Length, either of which may
+            /// be missing. A failed request ends the download as an EarlyFailure.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                try
+                {
+                    FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
+                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl))
+                    {
+                        request.Headers.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpResponseMessage response = client.Send(request))
+                        {
+                            string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                            FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "DownloadWithResumeHelperV1"))));
+                }
+            }
         }
 
         [Serializable]
-        internal sealed class SizeMetaData : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed class SizeOnlyMetaData : GeneratedSequenceBase<Tuple<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public long fSize;
@@ -49,7 +76,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Tuple<string, string> current;
 
-            public SizeMetaData(long fSize, int pc, Tuple<string, string> current)
+            public SizeOnlyMetaData(long fSize, int pc, Tuple<string, string> current)
             {
                 this.fSize = fSize;
                 this.pc = pc;
@@ -107,7 +134,7 @@ namespace Addon.Common
             [DebuggerNonUserCode]
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
-                return new SizeMetaData(fSize, 0, null);
+                return new SizeOnlyMetaData(fSize, 0, null);
             }
         }
 
@@ -150,12 +177,12 @@ namespace Addon.Common
                     // The stored size is written back, not fSize. The condition makes them equal,
                     // so either gives the same text, for example 1048576 is stored as "1048576".
                     long value = tuple.Item2.Value;
-                    FSharpMap<string, string> defaultMetaData = new FSharpMap<string, string>(new SizeMetaData(fSize, 0, null));
+                    FSharpMap<string, string> defaultMetaData = new FSharpMap<string, string>(new SizeOnlyMetaData(fSize, 0, null));
 
                     // The size goes into app state as invariant-culture text so that reading it
                     // back does not depend on the machine's locale. For example 1234567 is always
                     // "1234567", never "1,234,567".
-                    appstate.AddEntry(downloaderResources.bjs, value.ToString(null, CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, value.ToString(null, CultureInfo.InvariantCulture));
                     logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("size")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(defaultMetaData)).Invoke(Utilities.LogLevel.Info);
                     FSharpOption<FSharpMap<string, string>> none = null;
                     logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(none).Invoke(Utilities.LogLevel.Info);
@@ -283,7 +310,7 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// This follows the same single-pair pattern as SizeMetaData, but yields
+            /// This follows the same single-pair pattern as SizeOnlyMetaData, but yields
             /// "request_guid".
             /// </summary>
             public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
@@ -440,7 +467,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class avx : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<Microsoft.FSharp.Core.Unit>>>
+        internal sealed partial class ResetResumeStateThenContinue : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<Microsoft.FSharp.Core.Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -459,7 +486,7 @@ namespace Addon.Common
             public HttpResponseMessage _arg6;
 
             [DebuggerNonUserCode]
-            internal avx(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
+            internal ResetResumeStateThenContinue(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;

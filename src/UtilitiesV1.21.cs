@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using AddOn.Interfaces.V1;
-using FSharpx.Choice;
+using static FSharpx.Choice;
 using System.Net;
 using System.Net.Http;
 
@@ -24,14 +24,14 @@ namespace Addon.Common
         // Both resume entries are removed before the base directory is deleted and whatever the
         // delete returns. If the delete fails, the saved offset is already gone, so a later
         // attempt cannot resume into a half-cleared directory.
-        this.appstate.RemoveEntry(this.downloaderResources.lastResumptionMetadataProperty);
-        this.appstate.RemoveEntry(this.downloaderResources.startPositionProperty);
+        this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
+        this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
         EitherBuilder either = Utilities.@either;
         FSharpTypeFunc fSharpTypeFunc = this.tryDeleteBaseDir;
         Guid arg = this.requestGuid;
         // Bind runs the continuation only when the delete returns Choice1Of2. A failed delete is
         // returned as is, and avw is skipped.
-        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new avw(this.defaultMetaData, this._arg6));
+        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new StatusFailure(this.defaultMetaData, this._arg6));
       }
     }
     /// <summary>
@@ -91,8 +91,8 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unitVar)
       {
-        this.appstate.RemoveEntry(this.downloaderResources.lastResumptionMetadataProperty);
-        this.appstate.RemoveEntry(this.downloaderResources.startPositionProperty);
+        this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
+        this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
         EitherBuilder either = Utilities.@either;
         FSharpTypeFunc fSharpTypeFunc = this.tryDeleteBaseDir;
         Guid arg = this.requestGuid;
@@ -101,63 +101,6 @@ namespace Addon.Common
         return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new FailOnEtagMismatch(this.defaultMetaData));
       }
     }
-    /// <summary>
-    /// Converts the cached content-length string to a long. It is used through Option.Map, so it
-    /// only runs when a value was cached.
-    /// </summary>
-    [Serializable]
-    internal sealed class ParseContentLength : FSharpFunc<string, long>
-    {
-      [DebuggerNonUserCode]
-      internal ParseContentLength()
-      {
-      }
-
-      public override long Invoke(string value)
-      {
-        // A non-numeric or out-of-range string throws here rather than becoming a Choice2Of2, so
-        // it escapes the either chain.
-        return LanguagePrimitives.ParseInt64(value);
-      }
-    }
-
-    /// <summary>
-    /// Last step of the download chain. It records DownloadComplete with the response status and
-    /// then succeeds.
-    /// </summary>
-    [Serializable]
-    internal sealed class LogDownloadComplete : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
-
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpOption<FSharpMap<string, string>> defaultMetaData;
-
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public HttpResponseMessage response;
-
-      [DebuggerNonUserCode]
-      internal LogDownloadComplete(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
-      {
-        this.logAndTrack = logAndTrack;
-        this.defaultMetaData = defaultMetaData;
-        this.response = response;
-      }
-
-      public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unitVar)
-      {
-        FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> fSharpFunc = this.logAndTrack;
-        AddonActionStrings Download = AddonActionStrings.DownloadComplete;
-        HttpStatusCode statusCode = this.response.StatusCode;
-        // The status detail is the lower-cased enum name: 200 gives "ok" and 206 gives
-        // "partialcontent".
-        FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(fSharpFunc, Download, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.defaultMetaData, LogLevel.Info);
-        // F# unit is represented as null, so this is a plain success value.
-        return Utilities.@either.Return<Unit, ChoiceOverload<Unit>>(null);
-      }
-    }
-
     /// <summary>
     /// Receives the byte count from writeHelper, but verifyFile is checked against the cached
     /// length captured at construction.

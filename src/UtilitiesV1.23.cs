@@ -93,13 +93,13 @@ namespace Addon.Common
                             // A full 200 reply gets no cached length or entity tag, unlike the 206
                             // branch. When the server ignores the Range header it sends the whole
                             // body, and nothing from an earlier partial download applies to it.
-                            result = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.awp(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
+                            result = Utilities.either.Run(new UtilitiesV1.awp(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
                             break;
                         case 206 - 200:
                             // A 206 reply also carries the cached content length and entity tag.
                             // These let the partial body be checked against what was stored before
                             // it is appended to the existing file.
-                            result = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.awh(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
+                            result = Utilities.either.Run(new VerifyCachedEtag(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
                             break;
                         default:
                             switch (unchecked(((int)statusCode) - 416))
@@ -109,7 +109,7 @@ namespace Addon.Common
                                     // is not inside the server's current entity. This branch gets
                                     // no logAndTrack, writeHelper or verifyFile, so it does not
                                     // write the body the way the 200 and 206 branches can.
-                                    result = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.avx(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
+                                    result = Utilities.either.Run(new UtilitiesV1.ResetResumeStateThenContinue(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
                                     break;
                                 default:
                                     // Every status other than 200, 206 and 416 becomes an early
@@ -186,7 +186,7 @@ namespace Addon.Common
                     // for every call.
                     client.DefaultRequestHeaders.ConnectionClose = true;
                     client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
-                    var baseMetaData = new FSharpMap<string, string>(new UtilitiesV1.avu(this.requestGuid, 0, null));
+                    var baseMetaData = new FSharpMap<string, string>(new RequestGuidMetaData(this.requestGuid, 0, null));
                     var metaData = FSharpOption<FSharpMap<string, string>>.Some(baseMetaData);
                     FSharpMap<string, string> partialMetaData;
                     if (this.requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
@@ -202,7 +202,7 @@ namespace Addon.Common
                         // The partial metadata adds the offset to the request guid. It is used
                         // only for the DownloadStart log, while the response handler gets the base
                         // metadata without the offset.
-                        partialMetaData = new FSharpMap<string, string>(new UtilitiesV1.avv(this.requestGuid, offset, 0, null));
+                        partialMetaData = new FSharpMap<string, string>(new SizeAndRequestGuidMetaData(this.requestGuid, offset, 0, null));
                         FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(partialMetaData), Utilities.LogLevel.Info);
                     }
                     else
@@ -213,10 +213,10 @@ namespace Addon.Common
                     // ResponseHeadersRead lets the call finish once the headers arrive, so the
                     // body can be streamed to disk instead of held in memory. The body stays open
                     // on the response that is passed to the handler.
-                    var responseAsync = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(this.downloaderResources.bjo, HttpCompletionOption.ResponseHeadersRead));
+                    var responseAsync = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(this.downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead));
                     // RunSynchronously blocks the calling thread until the headers arrive. The
                     // whole chain is synchronous and returns a single choice value.
-                    return Utilities.bjf<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(builder, FSharpAsync.RunSynchronously<HttpResponseMessage>(responseAsync, null, null), new UtilitiesV1.ResponseHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, metaData));
+                    return Utilities.Using(builder, FSharpAsync.RunSynchronously<HttpResponseMessage>(responseAsync, null, null), new UtilitiesV1.ResponseHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, metaData));
                 }
         }
 
@@ -271,8 +271,8 @@ namespace Addon.Common
                     var builder = Utilities.either;
                     // A proxy client is built only when CreateWebProxyV1 returns a proxy.
                     // Otherwise a plain HttpClient with default handling is used.
-                    var proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV1.avs(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV1.avt(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
-                    return Utilities.bjf<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(builder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient), new UtilitiesV1.RequestSender(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
+                    var proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
+                    return Utilities.Using(builder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient), new UtilitiesV1.RequestSender(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
                 }
         }
 
@@ -326,9 +326,9 @@ namespace Addon.Common
                 public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
                 {
                     // The entity tag is read from app state under the key in
-                    // downloaderResources.bjr. A null result is the F# None case, and that means
+                    // downloaderResources.EtagKey. A null result is the F# None case, and that means
                     // no tag was stored.
-                    var cachedEtag = this.appstate.RequestEntry(this.downloaderResources.bjr);
+                    var cachedEtag = this.appstate.RequestEntry(this.downloaderResources.EtagKey);
                     var builder = Utilities.either;
                     FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
                     // Resuming needs both a stored entity tag and a known local file size. If
@@ -341,7 +341,7 @@ namespace Addon.Common
                         // avr decides between a partial and a full request from the file size and
                         // the tag. It can also return a failure, which Bind below passes through
                         // without creating a client.
-                        requestType = Utilities.bje<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.avr(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, fileSize, etag));
+                        requestType = Utilities.either.Run(new DetermineRequestType(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, fileSize, etag));
                     }
                     else
                     {

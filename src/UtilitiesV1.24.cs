@@ -51,7 +51,7 @@ namespace Addon.Common {
         }
         // StartResumedDownload runs only when the download is allowed; it receives the same
         // helpers and the size values worked out earlier.
-        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(allowedResult, new StartResumedDownload(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(allowedResult, new awt(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
       }
     }
 
@@ -83,15 +83,15 @@ namespace Addon.Common {
       }
 
       public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar) {
-        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources._url.ToString()));
+        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.RequestUrl.ToString()));
         // Read before any file access; a null result means no stored size, and the download is
         // never skipped.
-        var info = appstate.RequestEntry(downloaderResources._fileDownloadIndex);
+        var info = appstate.RequestEntry(downloaderResources.ContentLengthKey);
         // Stays null when the file is missing or empty, which the size check and later steps read
         // as no usable partial file.
         FSharpOption<long> fileSizeOption = null;
-        if (File.Exists(downloaderResources._fileLocation)) {
-          var fileInfoLength = new FileInfo(downloaderResources._fileLocation).Length;
+        if (File.Exists(downloaderResources.DestPath)) {
+          var fileInfoLength = new FileInfo(downloaderResources.DestPath).Length;
           // A zero-length file is treated as absent, so an empty leftover file never counts as a
           // finished download.
           if (fileInfoLength != 0L) {
@@ -297,12 +297,5 @@ namespace Addon.Common {
       }
     }
 
-    internal sealed partial class LogToLogger<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
-      /// <summary>
-      /// Captured state for LogToLogger: the addon and the message sent to the logger adapter.
-      /// </summary>
-      public T addon;
-      public string msg;
-    }
   }
 }

@@ -247,10 +247,10 @@ namespace Addon.Common
       {
         ITelemetryAdapterV1 item1 = tupledArg.Item1;
         ILoggerAdapterV1 item2 = tupledArg.Item2;
-        // Always throws before reading any captured field, so a direct call never logs or records
-        // telemetry. The tuple members are bound only to match the signature. This closure has to
-        // be inlined at its call site, where the add-on type is known, to do any work.
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        // The add-on's Id is read at run time, so T must expose a readable Id property.
+        string id = ((dynamic)addon).Id;
+        item1.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
+        return null;
       }
     }
 
@@ -345,9 +345,11 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        // Throws on every call and never touches the logger, so a message is written only when
-        // this step is inlined where the add-on type is known.
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        // The add-on's Id and Version are read at run time, as the logger's source and id.
+        string id = ((dynamic)addon).Id;
+        int version = ((dynamic)addon).Version;
+        logger.Info(id, version, msg);
+        return null;
       }
     }
 
@@ -575,9 +577,10 @@ namespace Addon.Common
       {
         ITelemetryAdapterV1 item1 = tupledArg.Item1;
         ILoggerAdapterV1 item2 = tupledArg.Item2;
-        // Throws like the other add-on step. The captured action, details and metadata are never
-        // read here, so changing them has no effect on a direct call.
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        // Sent the same way as the process-start step.
+        string id = ((dynamic)addon).Id;
+        item1.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
+        return null;
       }
     }
 

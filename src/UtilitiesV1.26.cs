@@ -41,24 +41,10 @@ namespace Addon.Common
 
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
-            }
-        }
-
-        /// Selects the logger from the load parameters.
-        internal sealed class LoggerSelector : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>
-        {
-            internal LoggerSelector()
-            {
-            }
-
-            /// <summary>
-            /// Only the logger adapter is taken from the parameters. Telemetry adapters are not
-            /// needed when tracking is off.
-            /// </summary>
-            public override ILoggerAdapterV1 Invoke(LoadParametersV1 parameters)
-            {
-                return parameters.loggerAdapter;
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                logger.Info(id, version, msg);
+                return null;
             }
         }
 
@@ -102,9 +88,9 @@ namespace Addon.Common
                     // its optional detail.
                     string exitCodeText = exitCode.ToString(CultureInfo.InvariantCulture);
                     OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                        new ProcessCompleteTelemetry<T>(addon, Utilities.AddonActionStrings.ProcessComplete, exitCodeText, FSharpOption<string>.Some(exitCodeText), null),
+                        new LogAndTelemeterC<T>(addon, Utilities.AddonActionStrings.ProcessComplete, exitCodeText, FSharpOption<string>.Some(exitCodeText), null),
                         OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                            new TelemetryAdaptersSelector(),
+                            new AdaptersSelectorC(),
                             ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new ProcessCompleteAdaptersRequest(), null)));
                 }
                 else
@@ -118,9 +104,14 @@ namespace Addon.Common
                             new LoggerSelector(),
                             ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new ProcessCompleteLoggerRequest(), null)));
                 }
-                // Success is returned whatever happened to the report. When the parameter state
-                // replies with no load parameters, Iterate does nothing and the exit code goes
-                // unreported.
+                // The outcome does not depend on the report. When the parameter state replies with
+                // no load parameters, Iterate does nothing and the exit code goes unreported. Only
+                // exit code 0 succeeds; any other code fails as "driver_install_failure", the tag
+                // ExecuteProcessWithExitCode gives its failures.
+                if (exitCode != 0)
+                {
+                    return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(new Exception(string.Format(CultureInfo.InvariantCulture, "exit code {0}", exitCode)), "driver_install_failure")));
+                }
                 return Utilities.either.Return<Unit, Utilities.ChoiceMessage>(null);
             }
         }
@@ -148,19 +139,19 @@ namespace Addon.Common
                 if (trackAddon)
                 {
                     OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                        new ProcessStartTelemetry<T>(addon, executablePath, Utilities.AddonActionStrings.ProcessStart, FSharpOption<string>.Some(executablePath), null),
+                        new LogAndTelemeterA<T>(addon, executablePath, Utilities.AddonActionStrings.ProcessStart, FSharpOption<string>.Some(executablePath), null),
                         OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                            new ProcessStartAdaptersSelector(),
-                            ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new ProcessStartAdaptersRequest(), null)));
+                            new AdaptersSelectorA(),
+                            ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersRequestB(), null)));
                 }
                 else
                 {
                     string message = string.Format("{0}: {1}", Utilities.AddonActionStrings.ProcessStart.ToString(), executablePath);
                     OptionModule.Iterate<ILoggerAdapterV1>(
-                        new ProcessStartLogger<T>(addon, message),
+                        new LogMessageB<T>(addon, message),
                         OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(
-                            new ProcessStartLoggerSelector(),
-                            ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new ProcessStartLoggerRequest(), null)));
+                            new LoggerSelectorB(),
+                            ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersRequestC(), null)));
                 }
 
                 // This is built before the run, but it is only used when

@@ -7,7 +7,7 @@ namespace Addon.Common {
   using System.Collections.Generic;
   
   public static partial class UtilitiesV1 {
-    internal sealed partial class baf<T> : FSharpFunc<Uri, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
+    internal sealed partial class DownloadContentsFunc<T> : FSharpFunc<Uri, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
       /// <summary>
       /// Reports the start first, then downloads, so a start is recorded even when the download
       /// later fails.
@@ -21,7 +21,7 @@ namespace Addon.Common {
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Microsoft.FSharp.Core.Unit>(telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(manifestUrl), null, addon);
         } else {
           FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, string>>("%s: %s"));
-          FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Microsoft.FSharp.Core.Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.bab(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
+          FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Microsoft.FSharp.Core.Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new StartFormatFunc(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
         }
         // The error is built before the download whether or not it is needed. It is only used when
         // the downloader returns None, and it is then reported as FailureServiceTagCsv with the
@@ -30,7 +30,7 @@ namespace Addon.Common {
         // OptionToChoice turns None into the error above, which ends the chain. Some(bytes) is
         // passed on to bae, which gets the same reporting settings so it can report the outcome
         // the same way.
-        return eitherBuilder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(error, downloader.DownloadByteArray(_arg3)), new UtilitiesV1.bae<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
+        return eitherBuilder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(error, downloader.DownloadByteArray(_arg3)), new DownloadCompleteTracker<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
       }
     }
     /// <summary>
@@ -61,9 +61,9 @@ namespace Addon.Common {
         this.manifestUrl = manifestUrl;
       }
       /// <summary>
-      /// Turns manifestUrl into a Uri, then continues into baf. A failure here returns a Parsing
+      /// Turns manifestUrl into a Uri, then continues into DownloadContentsFunc. A failure here returns a Parsing
       /// action with the text "Failed to parse url", and no download-start event is sent because
-      /// baf never runs.
+      /// DownloadContentsFunc never runs.
       /// </summary>
       public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit _arg1) {
         FSharpx.Choice.EitherBuilder eitherBuilder = Utilities.either;
@@ -78,7 +78,7 @@ namespace Addon.Common {
           Utilities.ChoiceMessage error = Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null));
           result = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(error);
         }
-        return eitherBuilder.Bind<Uri, Utilities.ChoiceMessage, byte[]>(result, new UtilitiesV1.baf<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
+        return eitherBuilder.Bind<Uri, Utilities.ChoiceMessage, byte[]>(result, new UtilitiesV1.DownloadContentsFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
       }
     }
     /// <summary>
@@ -269,28 +269,6 @@ namespace Addon.Common {
       }
     }
     /// <summary>
-    /// Captures one telemetry call (action, details, metadata, add-on) so it can be run later
-    /// against the adapters, if any are found.
-    /// </summary>
-    [Serializable]
-    internal sealed class bat<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Microsoft.FSharp.Core.Unit> {
-      [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-      public Utilities.AddonActionStrings action;
-      [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-      public FSharpOption<string> details;
-      [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-      public FSharpOption<FSharpMap<string, string>> metaData;
-      [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
-      public T addon;
-      [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bat(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
-        this.action = action;
-        this.details = details;
-        this.metaData = metaData;
-        this.addon = addon;
-      }
-    }
-    /// <summary>
     /// Picks out only the telemetry and logger adapters from the load parameters.
     /// </summary>
     [Serializable]
@@ -328,7 +306,7 @@ namespace Addon.Common {
         // Asks ParameterStateV1 synchronously for the current load parameters. If it answers None,
         // Iterate does nothing, so the event is dropped without any error reaching the caller.
         OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-          new UtilitiesV1.bat<T>(action, details, metaData, addon), 
+          new UtilitiesV1.TrackActionWithAdapters<T>(action, details, metaData, addon), 
           OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
             new UtilitiesV1.bau(), 
             ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
@@ -376,11 +354,11 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed partial class baz : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
+    internal sealed partial class LogInfoFunc : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public ILoggerAdapterV1 logger;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal baz(ILoggerAdapterV1 logger) {
+      internal LogInfoFunc(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
     }

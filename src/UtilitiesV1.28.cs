@@ -23,7 +23,7 @@ namespace Addon.Common
     using System.IO.Compression;
     public static partial class UtilitiesV1
     {
-        internal sealed partial class bbn : FSharpFunc<string[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed partial class CompareServiceTagsFunc : FSharpFunc<string[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(string[] _arg2)
             {
@@ -56,7 +56,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Continuation after a successful download: it decompresses the bytes into rows and hands
-        /// them to bbn together with the state keys and the hosted tag.
+        /// them to CompareServiceTagsFunc together with the state keys and the hosted tag.
         /// </summary>
         internal sealed class bbo : FSharpFunc<byte[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
@@ -88,11 +88,11 @@ namespace Addon.Common
 
             /// <summary>
             /// A None from decompressCSV becomes a FailureServiceTagCsv action with detail
-            /// "decompressing". In that case bbn never runs and app state is left untouched.
+            /// "decompressing". In that case CompareServiceTagsFunc never runs and app state is left untouched.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(byte[] _arg1)
             {
-                return Utilities.either.Bind<string[], Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, string[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), (FSharpOption<FSharpMap<string, string>>)null)), this.decompressCSV.Invoke(_arg1)), new UtilitiesV1.bbn(this.appstate, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
+                return Utilities.either.Bind<string[], Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, string[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), (FSharpOption<FSharpMap<string, string>>)null)), this.decompressCSV.Invoke(_arg1)), new UtilitiesV1.CompareServiceTagsFunc(this.appstate, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
             }
         }
 
@@ -245,7 +245,7 @@ namespace Addon.Common
                         // The freshly retrieved tag is passed on as hostedEtag, and it is stored
                         // only after decompression works. A failed download or decompression
                         // therefore leaves the old tag in place, and the next call retries.
-                        result2 = Utilities.bje<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.bbp<T>(this.addon, this.downloader, this.appstate, this.csvDownloader, this.decompressCSV, this.compareParsedCSV, this.csvUrl, this.serviceTag, this.etagKey, this.targetedKey, item));
+                        result2 = Utilities.either.Run(new UtilitiesV1.bbp<T>(this.addon, this.downloader, this.appstate, this.csvDownloader, this.decompressCSV, this.compareParsedCSV, this.csvUrl, this.serviceTag, this.etagKey, this.targetedKey, item));
                     }
                 }
                 return choice.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result2);
@@ -457,34 +457,10 @@ namespace Addon.Common
             }
         }
 
-        internal sealed partial class bcc<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public Utilities.AddonActionStrings action;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<string> details;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<FSharpMap<string, string>> metaData;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public T addon;
-
-            [DebuggerNonUserCode]
-            internal bcc(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) : base()
-            {
-                this.action = action;
-                this.details = details;
-                this.metaData = metaData;
-                this.addon = addon;
-            }
-        }
-
-        internal sealed partial class bcd : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+        internal sealed partial class SelectTracingLogging : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
         {
             [DebuggerNonUserCode]
-            internal bcd() : base()
+            internal SelectTracingLogging() : base()
             {
             }
         }

@@ -53,137 +53,8 @@ namespace Addon.Common
         // The parameter state is queried synchronously on every call, with no timeout. If it holds
         // no loaded parameters the reply is None, and the action is silently dropped rather than
         // raising.
-        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)new UtilitiesV1.TrackWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)new UtilitiesV1.SelectTracingLogging(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetAdaptersRequest(), (FSharpOption<int>)null)));
+        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)new UtilitiesV1.TrackActionWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)new UtilitiesV1.SelectTracingLogging(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetAdaptersRequest(), (FSharpOption<int>)null)));
         return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogErrorClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogErrorClosure(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// Forwards to the logger's Error with the caller's file and line.
-      /// </summary>
-      public override Unit Invoke(string message, int line, string file)
-      {
-        this.logger.Error(message, line, file);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogWarnClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogWarnClosure(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// Forwards to the logger's Warn with the caller's file and line.
-      /// </summary>
-      public override Unit Invoke(string message, int line, string file)
-      {
-        this.logger.Warn(message, line, file);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogInfoClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogInfoClosure(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// Forwards to the logger's Info with the caller's file and line.
-      /// </summary>
-      public override Unit Invoke(string message, int line, string file)
-      {
-        this.logger.Info(message, line, file);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogDebugClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogDebugClosure(ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// Forwards to the logger's Debug with the caller's file and line.
-      /// </summary>
-      public override Unit Invoke(string message, int line, string file)
-      {
-        this.logger.Debug(message, line, file);
-        return (Unit)null;
-      }
-    }
-
-    [Serializable]
-    internal sealed partial class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-    {
-      /// <summary>
-      /// The add-on, level and message are captured here so they can be applied once a logger
-      /// adapter is found.
-      /// </summary>
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public T addon;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public Utilities.LogLevel level;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public string msg;
-
-      [DebuggerNonUserCode]
-      internal LogToAdapter(T addon, Utilities.LogLevel level, string msg)
-      {
-        this.addon = addon;
-        this.level = level;
-        this.msg = msg;
-      }
-    }
-
-    [Serializable]
-    internal sealed class SelectLogger : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>
-    {
-      [DebuggerNonUserCode]
-      internal SelectLogger()
-      {
-      }
-
-      /// <summary>
-      /// Keeps only the logger adapter; the telemetry adapter in the same parameters is ignored
-      /// here.
-      /// </summary>
-      public override ILoggerAdapterV1 Invoke(LoadParametersV1 p)
-      {
-        return p.loggerAdapter;
       }
     }
 
@@ -216,7 +87,7 @@ namespace Addon.Common
         // Same lookup as for telemetry: when no parameters are loaded yet, the message is dropped
         // without error. The blocking reply means each log call waits for the parameter state to
         // answer.
-        OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1, Unit>)new UtilitiesV1.LogToAdapter<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>((FSharpFunc<LoadParametersV1, ILoggerAdapterV1>)new UtilitiesV1.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetLoggerRequest(), (FSharpOption<int>)null)));
+        OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1, Unit>)new UtilitiesV1.WriteToLogger<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>((FSharpFunc<LoadParametersV1, ILoggerAdapterV1>)new UtilitiesV1.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetLoggerRequest(), (FSharpOption<int>)null)));
         return (Unit)null;
       }
     }

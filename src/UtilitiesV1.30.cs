@@ -11,9 +11,9 @@ namespace Addon.Common
     {
         // HTTP utils
 
-        internal sealed partial class bcu<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+        internal sealed partial class DownloadManifestClosure<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
         {
-            internal bcu(bool trackAction, T addon, IDownloaderV1 downloader, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            internal DownloadManifestClosure(bool trackAction, T addon, IDownloaderV1 downloader, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
             {
                 this.trackAction = trackAction;
                 this.addon = addon;
@@ -42,7 +42,7 @@ namespace Addon.Common
 
                 // Bind calls the next step only for Choice1Of2. A parse failure is returned
                 // unchanged.
-                return either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(parsedUri, new bct<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+                return either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(parsedUri, new DownloadStartStep<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
             }
         }
 
@@ -75,7 +75,7 @@ namespace Addon.Common
             {
                 // Order matters: DownloadAllowedV1 is checked first. If it returns Choice2Of2, the
                 // URL is never parsed and nothing is downloaded.
-                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), new bcu<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), new DownloadManifestClosure<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
             }
         }
 
@@ -95,11 +95,11 @@ namespace Addon.Common
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
             {
                 // These are the default telemetry and log functions used when no others are given.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new bcf<T>();
-                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new bcn<T>();
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new TrackActionClosure<T>();
+                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogMsgSinkClosure<T>();
                 // The whole chain (allowed check, URL parse, download) is wrapped in the either
                 // builder through bje, so each step short-circuits on the first Choice2Of2.
-                return Utilities.bje<byte[], Utilities.ChoiceMessage>(Utilities.either, new GetBytesIfAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
+                return Utilities.either.Run(new GetBytesIfAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
             }
         }
 
@@ -209,7 +209,9 @@ namespace Addon.Common
                         write = new ErrorWriter(logger);
                         break;
                 }
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                return write.Invoke(id, version, msg);
             }
         }
 
@@ -408,6 +410,34 @@ namespace Addon.Common
                 this.targetedKey = targetedKey;
                 this.csvDownloader = csvDownloader;
                 this.logger = logger;
+            }
+
+            /// <summary>
+            /// Same outcomes as the helper's check, with the ETag read by ETagRequestV1: without a
+            /// hosted tag the stored targeted flag decides; a hosted tag equal to the stored one
+            /// with a targeted flag stored skips the download; otherwise the list is downloaded,
+            /// decompressed and compared.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logger, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string>("CSV URL: %s")).Invoke(csvUrl));
+                FSharpChoice<string, Utilities.ChoiceMessage> hosted = UtilitiesV1.ETagRequestV1(csvUrl, appstate);
+                FSharpChoice<Unit, Utilities.ChoiceMessage> result;
+                if (hosted is FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)
+                {
+                    result = appstate.RequestEntry(targetedKey) == null
+                        ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)))
+                        : FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+                }
+                else
+                {
+                    string hostedEtag = ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice1Of2)hosted).Item;
+                    FSharpOption<string> storedEtag = appstate.RequestEntry(etagKey);
+                    result = storedEtag != null && appstate.RequestEntry(targetedKey) != null && string.Equals(storedEtag.Value, hostedEtag)
+                        ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null)
+                        : Utilities.either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
+                }
+                return Utilities.either.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result);
             }
         }
     }

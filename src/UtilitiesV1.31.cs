@@ -35,9 +35,8 @@ namespace Addon.Common
         public static Microsoft.FSharp.Core.FSharpChoice<string, ChoiceMessage> GetTranslationFromJson<T>(T addon, string name, string language, string defaultLanguage,
             IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction)
         {
-            // The lookup runs inside the either builder's Delay, so nothing is read or logged
-            // until the builder runs the delayed body.
-            return Utilities.either.Delay(FuncConvert.FromFunc<Unit, FSharpChoice<string, ChoiceMessage>>(_ =>
+            // The lookup runs inside the either builder's Delay, and Run runs the delayed body.
+            return Utilities.either.Run(Utilities.either.Delay(FuncConvert.FromFunc<Unit, FSharpChoice<string, ChoiceMessage>>(_ =>
             {
                 var firstT = Utilities.GetTranslationFromJson(name, language, jsonTranslations);
 
@@ -68,7 +67,7 @@ namespace Addon.Common
                 {
                     return Utilities.either.ReturnFrom(firstT);
                 }
-            }));
+            })));
         }
 
         /// <summary>
@@ -125,16 +124,16 @@ namespace Addon.Common
                     switch (level.Tag)
                     {
                         case LogLevel.Tags.Error:
-                            logger.Error(msg);
+                            logger.Error(((dynamic)addon).Id, ((dynamic)addon).Version, msg);
                             break;
                         case LogLevel.Tags.Info:
-                            logger.Info(msg);
+                            logger.Info(((dynamic)addon).Id, ((dynamic)addon).Version, msg);
                             break;
                         case LogLevel.Tags.Warn:
-                            logger.Warn(msg);
+                            logger.Warn(((dynamic)addon).Id, ((dynamic)addon).Version, msg);
                             break;
                         case LogLevel.Tags.Debug:
-                            logger.Debug(msg);
+                            logger.Debug(((dynamic)addon).Id, ((dynamic)addon).Version, msg);
                             break;
                     }
                     // Null stands for F# unit here.

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 namespace Addon.Common {
   public static partial class UtilitiesV1 {
     internal sealed partial class aks : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
+      public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1;
       internal aks(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) {
         this.clo1 = clo1;
       }
@@ -17,7 +18,7 @@ namespace Addon.Common {
       /// </summary>
       public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10) {
         FSharpFunc<string, FSharpFunc<string, string>> next = clo1.Invoke(arg10);
-        return new akr(next);
+        return new PrefixArg2Closure(next);
       }
     }
 
@@ -45,27 +46,6 @@ namespace Addon.Common {
       public override FSharpFunc<string, string> Invoke(string arg10) {
         FSharpFunc<string, string> next = clo1.Invoke(arg10);
         return new PrefixArg3Closure(next);
-      }
-    }
-
-    /// <summary>
-    /// Captures the arguments of a telemetry send so that they can be applied once the telemetry
-    /// and logger adapters are available.
-    /// </summary>
-    [Serializable]
-    internal sealed class SendTelemetryClosure<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit> {
-      public Utilities.AddonActionStrings action;
-      public FSharpOption<string> details;
-      public FSharpOption<FSharpMap<string, string>> metaData;
-      public T addon;
-      /// <summary>
-      /// details and metaData are F# options; null stands for None.
-      /// </summary>
-      internal SendTelemetryClosure(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
-        this.action = action;
-        this.details = details;
-        this.metaData = metaData;
-        this.addon = addon;
       }
     }
 
@@ -199,21 +179,6 @@ namespace Addon.Common {
       }
     }
 
-    /// <summary>
-    /// Captures the severity and message until a logger adapter is supplied.
-    /// </summary>
-    [Serializable]
-    internal sealed class LoggerFunctionClosure<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
-      public T addon;
-      public Utilities.LogLevel level;
-      public string msg;
-      internal LoggerFunctionClosure(T addon, Utilities.LogLevel level, string msg) {
-        this.addon = addon;
-        this.level = level;
-        this.msg = msg;
-      }
-    }
-
     [Serializable]
     internal sealed class LoggerSelector : FSharpFunc<LoadParametersV1, ILoggerAdapterV1> {
       internal LoggerSelector() {
@@ -233,15 +198,6 @@ namespace Addon.Common {
       /// </summary>
       public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc) {
         return LoadParameterMsgs.NewGetAdapters(rc);
-      }
-    }
-
-    /// <summary>
-    /// Returns an optional bool per string key; no Invoke body appears here.
-    /// </summary>
-    [Serializable]
-    internal sealed class TrackActionDefaultClosure : FSharpFunc<string, FSharpOption<bool>> {
-      internal TrackActionDefaultClosure() {
       }
     }
 

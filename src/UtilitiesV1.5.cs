@@ -201,35 +201,9 @@ namespace Addon.Common {
       public override Unit Invoke(Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> tupledArg) {
         AddOn.Interfaces.V1.ITelemetryAdapterV1 telemetry = tupledArg.Item1;
         AddOn.Interfaces.V1.ILoggerAdapterV1 logger = tupledArg.Item2;
-        throw new System.NotSupportedException("Dynamic invocation of get_Id is not supported");
-      }
-    }
-    
-    [Serializable]
-    internal sealed class SelectAdapters : FSharpFunc<AddOn.Interfaces.V1.LoadParametersV1, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>> {
-      [DebuggerNonUserCode]
-      internal SelectAdapters() {
-      }
-      /// <summary>
-      /// Pairs the telemetry and logger adapters, which the download-start tracking takes as a
-      /// single tupled argument.
-      /// </summary>
-      public override Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> Invoke(AddOn.Interfaces.V1.LoadParametersV1 p) {
-        return new Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-      }
-    }
-    
-    [Serializable]
-    internal sealed class GetAdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>, LoadParameterMsgs> {
-      [DebuggerNonUserCode]
-      internal GetAdaptersRequest() {
-      }
-      /// <summary>
-      /// Wraps the reply channel in a GetAdapters message, so PostAndReply can wait for the current
-      /// load parameters or None.
-      /// </summary>
-      public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>> rc) {
-        return LoadParameterMsgs.NewGetAdapters(rc);
+        string id = ((dynamic)addon).Id;
+        telemetry.TrackEvent(new AddOn.Interfaces.V1.TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
+        return null;
       }
     }
     
@@ -275,35 +249,10 @@ namespace Addon.Common {
         this.msg = msg;
       }
       public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
-        throw new System.NotSupportedException("Dynamic invocation of get_Id is not supported");
-      }
-    }
-    
-    [Serializable]
-    internal sealed class SelectLogger : FSharpFunc<AddOn.Interfaces.V1.LoadParametersV1, AddOn.Interfaces.V1.ILoggerAdapterV1> {
-      [DebuggerNonUserCode]
-      internal SelectLogger() {
-      }
-      /// <summary>
-      /// Takes only the logger adapter from the load parameters, for the path where no telemetry is
-      /// sent.
-      /// </summary>
-      public override AddOn.Interfaces.V1.ILoggerAdapterV1 Invoke(AddOn.Interfaces.V1.LoadParametersV1 p) {
-        return p.loggerAdapter;
-      }
-    }
-    
-    [Serializable]
-    internal sealed class GetLoggerRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>, LoadParameterMsgs> {
-      [DebuggerNonUserCode]
-      internal GetLoggerRequest() {
-      }
-      /// <summary>
-      /// This sends the same GetAdapters message as GetAdaptersRequest, so the reply holds the full
-      /// load parameters. SelectLogger then keeps only the logger.
-      /// </summary>
-      public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>> rc) {
-        return LoadParameterMsgs.NewGetAdapters(rc);
+        string id = ((dynamic)addon).Id;
+        int version = ((dynamic)addon).Version;
+        logger.Info(id, version, msg);
+        return null;
       }
     }
     
@@ -345,7 +294,19 @@ namespace Addon.Common {
         this.downloadProgressCallback = downloadProgressCallback;
       }
       public override FSharpAsync<bool> Invoke(Unit unitVar) {
-        throw new System.NotSupportedException("Dynamic invocation of get_Id is not supported");
+        // The host's downloader fetches the installer and the bytes are written to destFullPath. A
+        // failed download (None) or a failed write counts as not downloaded.
+        FSharpOption<Tuple<bool, Exception>> result = null;
+        try {
+          FSharpOption<byte[]> bytes = downloader.DownloadByteArray(new Uri(installerUrl));
+          if ((object) bytes != null) {
+            System.IO.File.WriteAllBytes(destFullPath, bytes.Value);
+            result = FSharpOption<Tuple<bool, Exception>>.Some(new Tuple<bool, Exception>(false, null));
+          }
+        } catch (Exception e) {
+          result = FSharpOption<Tuple<bool, Exception>>.Some(new Tuple<bool, Exception>(false, e));
+        }
+        return new UtilitiesV1.DownloadResultToBool().Invoke(result);
       }
     }
     

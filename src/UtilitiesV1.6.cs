@@ -14,25 +14,6 @@ namespace Addon.Common
   public static partial class UtilitiesV1
   {
     /// <summary>
-    /// Flattens event metadata into a single text value.
-    /// </summary>
-    [Serializable]
-    internal sealed class JoinMetaData : FSharpFunc<FSharpMap<string, string>, string>
-    {
-      internal JoinMetaData()
-      {
-      }
-
-      public override string Invoke(FSharpMap<string, string> meta)
-      {
-        // Entries come out in the map's sorted key order and are separated by ";" without
-        // escaping, so a ";" inside an entry cannot be told apart from a separator; an empty map
-        // gives an empty string.
-        return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new ant(), meta));
-      }
-    }
-
-    /// <summary>
     /// Builds a telemetry event from the add-on Id and the action name and sends it to the
     /// telemetry adapter.
     /// </summary>
@@ -79,19 +60,6 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class RequestAdapters : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
-    {
-      internal RequestAdapters()
-      {
-      }
-
-      public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc)
-      {
-        return LoadParameterMsgs.NewGetAdapters(rc);
-      }
-    }
-
-    [Serializable]
     internal sealed class LogErrorMessage<T> : FSharpFunc<ILoggerAdapterV1, Unit>
     {
       public T addon;
@@ -105,7 +73,10 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        string id = ((dynamic)addon).Id;
+        int version = ((dynamic)addon).Version;
+        logger.Error(id, version, msg);
+        return null;
       }
     }
 
@@ -164,14 +135,14 @@ namespace Addon.Common
         // Three days is 259,200,000 ms, which still fits in an int (max 2,147,483,647); a limit
         // above about 24.8 days would overflow this cast.
         int milliseconds = (int)TimeSpan.FromDays(3.0).TotalMilliseconds;
-        FSharpFunc<DownloadProgressChangedEventArgs, Unit> progress = new amv();
-        FSharpAsync<bool> download = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(new anq<T>(addon, downloader, destFullPath, installerUrl, trackAction, progress));
+        FSharpFunc<DownloadProgressChangedEventArgs, Unit> progress = new IgnoreDownloadProgress();
+        FSharpAsync<bool> download = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(new DownloadInstaller<T>(addon, downloader, destFullPath, installerUrl, trackAction, progress));
         bool downloaded;
         try
         {
           // Only cancellation is caught here; any other exception from the download propagates out
           // of Invoke.
-          downloaded = Utilities.bjg<bool>(download, milliseconds, cancellationToken);
+          downloaded = FSharpAsync.RunSynchronously<bool>(download, FSharpOption<int>.Some(milliseconds), FSharpOption<CancellationToken>.Some(cancellationToken));
         }
         catch (OperationCanceledException)
         {
@@ -275,10 +246,10 @@ namespace Addon.Common
 
       public override FSharpOption<WebProxy> Invoke(Utilities.ProxySettings proxySettings)
       {
-        FSharpOption<string> ipAddress = proxySettings.ipAddress;
-        FSharpOption<int> port = proxySettings.port;
-        FSharpOption<string> username = proxySettings.username;
-        FSharpOption<string> password = proxySettings.password;
+        FSharpOption<string> ipAddress = proxySettings.ProxyUrl;
+        FSharpOption<int> port = proxySettings.ProxyPort;
+        FSharpOption<string> username = proxySettings.ProxyUser;
+        FSharpOption<string> password = proxySettings.ProxyPassword;
         // Both address and port are required; without either one no proxy is built.
         if ((object)ipAddress == null || (object)port == null)
         {
@@ -331,12 +302,12 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed partial class DownloadResultRequest : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+    internal sealed partial class FetchEtagThunk : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
     {
       public string url;
       public IAppStateDataStoreAdapterV1 appstate;
 
-      internal DownloadResultRequest(string url, IAppStateDataStoreAdapterV1 appstate)
+      internal FetchEtagThunk(string url, IAppStateDataStoreAdapterV1 appstate)
       {
         this.url = url;
         this.appstate = appstate;

@@ -9,11 +9,10 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using AddOn.Interfaces.V1;
 using Addon.Common;
-using AddOnFileCache;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Utilities;
+using static Addon.Common.Utilities;
 
 namespace Addon.Common
 {
@@ -438,7 +437,7 @@ namespace Addon.Common
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                     // The proxy is applied only when CreateWebProxyV1 returns Some. With None, the
                     // request keeps the default proxy settings of WebRequest.
-                    OptionModule.Iterate<WebProxy>(new SetRequestProxy(httpWebRequest), CreateWebProxyV1(appstate));
+                    OptionModule.Iterate<WebProxy>(new ApplyProxy(httpWebRequest), CreateWebProxyV1(appstate));
                     httpWebRequest.UserAgent = "MelvaTo Addon";
                     // A HEAD request gets the headers without downloading the body, which is all
                     // that is needed to read the ETag.

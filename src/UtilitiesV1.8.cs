@@ -82,6 +82,44 @@ namespace Addon.Common
               (Utilities.AddonActionStrings.FileWrite,
                 Microsoft.FSharp.Core.FSharpOption<string>.Some("invalid_size"), headerMapOpt2)));
     }
+
+    // Appends the response body to destPath, creating baseDir first, so a 206 reply continues the
+    // partial file and a 200 reply (after the folder was cleared) writes it whole. Returns the
+    // number of bytes written; a failure is logged at Error and returned as Except.
+    Microsoft.FSharp.Core.FSharpChoice<long,Utilities.ChoiceMessage> UtilitiesV1.IDownloadResumeHelper.WriteToDisk(HttpResponseMessage response,
+            string baseDir,
+            string destPath,
+            Microsoft.FSharp.Core.FSharpFunc<Utilities.AddonActionStrings,Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>,Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string,string>>,Microsoft.FSharp.Core.FSharpFunc<Utilities.LogLevel,Microsoft.FSharp.Core.Unit>>>>
+                logAndTrack) {
+      try {
+        Directory.CreateDirectory(baseDir);
+        using (var file = new FileStream(destPath, FileMode.Append, FileAccess.Write))
+        using (var body = response.Content.ReadAsStream()) {
+          long before = file.Length;
+          body.CopyTo(file);
+          return Microsoft.FSharp.Core.FSharpChoice<long, Utilities.ChoiceMessage>.NewChoice1Of2(file.Length - before);
+        }
+      } catch(Exception e) {
+        Microsoft.FSharp.Core.FSharpFunc<Utilities.AddonActionStrings, Microsoft.FSharp.Core.FSharpOption<string>>.InvokeFast(
+          logAndTrack, Utilities.AddonActionStrings.FileWrite, Microsoft.FSharp.Core.FSharpOption<string>.Some("failure"), null,
+          Utilities.LogLevel.Error);
+        return Microsoft.FSharp.Core.FSharpChoice<long, Utilities.ChoiceMessage>.NewChoice2Of2(
+          Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "WriteToDisk")));
+      }
+    }
+
+    // The size of the file on disk, or None when there is no file.
+    Microsoft.FSharp.Core.FSharpOption<long> UtilitiesV1.IDownloadResumeHelper.GetFileSize(string filePath) {
+      return File.Exists(filePath)
+        ? Microsoft.FSharp.Core.FSharpOption<long>.Some(new FileInfo(filePath).Length)
+        : null;
+    }
+
+    // Sends the GET with the headers already set on the client (Range, If-Range) and returns as
+    // soon as the headers arrive, leaving the body to be streamed by WriteToDisk.
+    HttpResponseMessage UtilitiesV1.IDownloadResumeHelper.MakeConditionalGetRequest(Uri url, HttpClient clientRequest) {
+      return clientRequest.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
+    }
     }
   }
 }

@@ -221,11 +221,11 @@ namespace Addon.Common
                 // Both resume-state entries are removed before the folder is deleted. Even if the
                 // deletion fails, a later attempt will not try to resume from a folder that may be
                 // gone.
-                this.appstate.RemoveEntry(this.downloaderResources.md5FileName);
-                this.appstate.RemoveEntry(this.downloaderResources.md5LinkNameMetadata);
+                this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
+                this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
                 // FailWithStatusStep runs only when the deletion succeeds. If the deletion fails,
                 // its own failure result is returned in place of the status report.
-                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.mFilePath, this.logAndTrack), new UtilitiesV1.FailWithStatusStep(this.metaData, this.response));
+                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV1.FailWithStatusStep(this.metaData, this.response));
             }
         }
         /// <summary>
@@ -284,7 +284,7 @@ namespace Addon.Common
 
             public override FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceMessage> Invoke(long _arg6)
             {
-                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, ChoiceMessage, Microsoft.FSharp.Core.Unit>((this.mDownLoaderHelper).VerifyFile(_arg6, this.requestGuid, (this.downloaderResources).mFilePath, (this.downloaderResources).mSubPath, this.logAndTrack), new UtilitiesV1.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
+                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, ChoiceMessage, Microsoft.FSharp.Core.Unit>((this.mDownLoaderHelper).VerifyFile(_arg6, this.requestGuid, (this.downloaderResources).BaseDirPath, (this.downloaderResources).DestPath, this.logAndTrack), new UtilitiesV1.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
             }
         }
         /// <summary>
@@ -375,7 +375,7 @@ namespace Addon.Common
                 // A write failure stops the chain here. The size check and the verification never
                 // see a partially written file.
                 return Utilities.either.Bind<long, ChoiceMessage, Microsoft.FSharp.Core.Unit>
-                    (mDownLoaderHelper.WriteToDisk(this.response, (this.downloaderResources).mFilePath, (this.downloaderResources).mSubPath, this.logAndTrack), 
+                    (mDownLoaderHelper.WriteToDisk(this.response, (this.downloaderResources).BaseDirPath, (this.downloaderResources).DestPath, this.logAndTrack), 
                     new UtilitiesV1.CheckExpectedSizeStep(mDownLoaderHelper, this.downloaderResources, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
             }
         }
@@ -486,7 +486,7 @@ namespace Addon.Common
             }
         }
         [Serializable]
-        internal sealed partial class StoredEntryHandler : FSharpFunc<string, Microsoft.FSharp.Core.Unit>
+        internal sealed partial class StoreSizeEntry : FSharpFunc<string, Microsoft.FSharp.Core.Unit>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 

@@ -22,12 +22,12 @@ namespace Addon.Common
         [CompilationMapping(SourceConstructFlags.Value)]
         public static FSharpMailboxProcessor<LoadParameterMsgs> ParameterStateV1
         {
-            get { return bja; }
+            get { return Addon.Common.Startup.UtilitiesV1.parameterState; }
         }
 
         internal static FSharpAsync<TResult> Loop<TResult>(FSharpMailboxProcessor<Addon.Common.UtilitiesV1.LoadParameterMsgs> inbox, FSharpOption<AddOn.Interfaces.V1.LoadParametersV1> parameters)
         {
-            return DefaultAsyncBuilder.Delay<TResult>(new Addon.Common.UtilitiesV1.ajy<TResult>(inbox, parameters));
+            return LoadParametersLoop<TResult>(inbox, parameters);
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1 })]
@@ -37,18 +37,18 @@ namespace Addon.Common
             // until it replies. A null timeout means the call waits without limit. When no
             // parameters are loaded (None), no telemetry is sent.
             OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-              new Addon.Common.UtilitiesV1.akv<T>(action, details, metaData, addon), 
+              new TrackActionWithAdapters<T>(action, details, metaData, addon), 
               OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                new Addon.Common.UtilitiesV1.akw(), 
+                new TelemetryAndLoggerSelector(), 
                 ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
-                  new Addon.Common.UtilitiesV1.akx(), 
+                  new TelemetryAndLoggerRequest(), 
                   null)));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1 })]
         public static void LogAddonHelperV1<T>(T addon, Utilities.LogLevel level, string msg, ILoggerAdapterV1 logger)
         {
-            throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+            new WriteToLogger<T>(addon, level, msg).Invoke(logger);
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1 })]
@@ -57,11 +57,11 @@ namespace Addon.Common
             // Logging goes through the same blocking request as telemetry. It is silently skipped
             // while the parameter store holds None.
             OptionModule.Iterate<ILoggerAdapterV1>(
-              new Addon.Common.UtilitiesV1.alg<T>(addon, level, msg), 
+              new WriteToLogger<T>(addon, level, msg), 
               OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(
-                new Addon.Common.UtilitiesV1.alh(), 
+                new LoggerSelector(), 
                 ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
-                  new Addon.Common.UtilitiesV1.ali(), 
+                  new LoggerRequest(), 
                   null)));
         }
 
@@ -69,7 +69,7 @@ namespace Addon.Common
         public static FSharpOption<bool> RequestAppstateValueBoolV1(Addon.Common.Utilities.AppStateKey key, IAppStateDataStoreAdapterV1 appState)
         {
             // The key is built from the AppStateKey before lookup. A missing entry gives None.
-            return OptionModule.Bind<string, bool>(new Addon.Common.UtilitiesV1.alj(), appState.RequestEntry(Addon.Common.Utilities.BuildAppStateKey(key)));
+            return OptionModule.Bind<string, bool>(new StringToBoolClosure(), appState.RequestEntry(Addon.Common.Utilities.BuildAppStateKey(key)));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1 })]
@@ -97,9 +97,8 @@ namespace Addon.Common
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1 })]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsHelperV1<T>(T addon, bool trackAction, IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction)
         {
-            return Common.Utilities.bje<Unit, Utilities.ChoiceMessage>(
-              Addon.Common.Utilities.either, 
-              new Addon.Common.UtilitiesV1.aln<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
+            return Addon.Common.Utilities.either.Run( 
+              new CountAttemptClosure<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1 })]
@@ -107,22 +106,22 @@ namespace Addon.Common
         {
             // This overload fixes the telemetry function. The helper variant accepts one as an
             // argument instead.
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> callFromTailDummy = new Addon.Common.UtilitiesV1.amc<T>();
-            return Common.Utilities.bje<Unit, Utilities.ChoiceMessage>(Addon.Common.Utilities.either, new Addon.Common.UtilitiesV1.amg<T>(addon, trackAction, appstate, maxAttemptKey, callFromTailDummy));
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> callFromTailDummy = new LogAndTrackAction<T>();
+            return Addon.Common.Utilities.either.Run(new CountAttemptClosure<T>(addon, trackAction, appstate, maxAttemptKey, callFromTailDummy));
         }
 
         public static FSharpList<DeviceV1> FlattenDeviceTreeV1(DeviceV1 device)
         {
             // The result is in pre-order: the given device comes first, followed by the flattened
             // lists built from its children in order.
-            return FSharpList<DeviceV1>.Cons(device, SeqModule.ToList<DeviceV1>(SeqModule.Collect<DeviceV1, FSharpList<DeviceV1>, DeviceV1>(new Addon.Common.UtilitiesV1.amh(), device.children)));
+            return FSharpList<DeviceV1>.Cons(device, SeqModule.ToList<DeviceV1>(SeqModule.Collect<DeviceV1, FSharpList<DeviceV1>, DeviceV1>(FSharpFunc<DeviceV1, FSharpList<DeviceV1>>.FromConverter(FlattenDeviceTreeV1), device.children)));
         }
 
         public static FSharpList<DevicePropertyV1> FlattenPropertyTreeV1(DevicePropertyV1 property)
         {
             // The given property comes first, followed by the lists built from its nested
             // properties in order.
-            return FSharpList<DevicePropertyV1>.Cons(property, SeqModule.ToList<DevicePropertyV1>(SeqModule.Collect<DevicePropertyV1, FSharpList<DevicePropertyV1>, DevicePropertyV1>(new Addon.Common.UtilitiesV1.ami(), property.properties)));
+            return FSharpList<DevicePropertyV1>.Cons(property, SeqModule.ToList<DevicePropertyV1>(SeqModule.Collect<DevicePropertyV1, FSharpList<DevicePropertyV1>, DevicePropertyV1>(FlattenProperty(), property.properties)));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1 })]
@@ -136,10 +135,10 @@ namespace Addon.Common
             str = PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Current sysinfo hash: %s")).Invoke(str2);
             // Both hash values are logged before comparing, so a mismatch can be diagnosed from
             // the logs.
-            OptionModule.Iterate<ILoggerAdapterV1>(new Addon.Common.UtilitiesV1.amj<T>(addon, str), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new Addon.Common.UtilitiesV1.amk(), ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new Addon.Common.UtilitiesV1.aml(), null)));
+            OptionModule.Iterate<ILoggerAdapterV1>(new LogMessageB<T>(addon, str), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new LoggerSelector(), ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new LoggerRequest(), null)));
             FSharpOption<string> option = appstate.RequestEntry(addonHashKey);
             str = PrintFormatToString<FSharpFunc<FSharpOption<string>, string>>(new PrintfFormat<FSharpFunc<FSharpOption<string>, string>, Unit, string, string, FSharpOption<string>>("Cached sysinfo hash: %A")).Invoke(option);
-            OptionModule.Iterate<ILoggerAdapterV1>(new Addon.Common.UtilitiesV1.amm<T>(addon, str), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new Addon.Common.UtilitiesV1.amn(), ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new Addon.Common.UtilitiesV1.amo(), null)));
+            OptionModule.Iterate<ILoggerAdapterV1>(new LogMessageB<T>(addon, str), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new LoggerSelector(), ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new LoggerRequest(), null)));
             // Returns false and writes nothing only when a cached hash exists and matches exactly.
             // For example, cached "12345" with current "12345" gives false. With no cached entry,
             // or a different one, the new hash is stored and true is returned.
@@ -159,12 +158,12 @@ namespace Addon.Common
         {
             // The device's own properties, flattened through their nested properties, are searched
             // before any child device. The first matching property wins.
-            FSharpOption<DevicePropertyV1> option = SeqModule.TryFind<DevicePropertyV1>(new Addon.Common.UtilitiesV1.amp(key), SeqModule.Collect<DevicePropertyV1, FSharpList<DevicePropertyV1>, DevicePropertyV1>(new Addon.Common.UtilitiesV1.amq(), device.properties));
+            FSharpOption<DevicePropertyV1> option = SeqModule.TryFind<DevicePropertyV1>(HasKey(key), SeqModule.Collect<DevicePropertyV1, FSharpList<DevicePropertyV1>, DevicePropertyV1>(FlattenProperty(), device.properties));
             if (option == null)
             {
                 // Children are searched only when no own property matched. The fold starts from
                 // None.
-                return SeqModule.Fold<DeviceV1, FSharpOption<string>>(new Addon.Common.UtilitiesV1.amr(key), null, device.children);
+                return SeqModule.Fold<DeviceV1, FSharpOption<string>>(FindInChildren(key), null, device.children);
             }
             FSharpOption<DevicePropertyV1> option2 = option;
             DevicePropertyV1 property = option2.Value;
@@ -175,20 +174,20 @@ namespace Addon.Common
 
         public static FSharpOption<string> GetServiceTagV1(FSharpOption<DeviceV1> root)
         {
-            return OptionModule.Bind<DeviceV1, string>(new Addon.Common.UtilitiesV1.ams(), root);
+            return OptionModule.Bind<DeviceV1, string>(FSharpFunc<DeviceV1, FSharpOption<string>>.FromConverter(device => FindDeviceTreePropV1("ServiceTag", device)), root);
         }
 
         [CompilationArgumentCounts(new[] { 1, 1 })]
         public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV1(IReaverAdapterV1 reaver, string suffix)
         {
-            return Utilities.BuildLocalDestinationPathHelper(new Addon.Common.UtilitiesV1.amt(reaver), suffix);
+            return Utilities.BuildLocalDestinationPathHelper(FSharpFunc<Unit, FSharpOption<Version>>.FromConverter(unitVar => reaver.GetVersion()), suffix);
         }
 
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadAllowedV1(IAppStateDataStoreAdapterV1 appstate)
         {
             // Only an entry that maps to false blocks the download. An absent "phobos.download"
             // entry, or one that yields no bool, leaves downloading allowed.
-            FSharpOption<bool> option = OptionModule.Bind<string, bool>(new Addon.Common.UtilitiesV1.amu(), appstate.RequestEntry("phobos.download"));
+            FSharpOption<bool> option = OptionModule.Bind<string, bool>(new StringToBoolClosure(), appstate.RequestEntry("phobos.download"));
             if (option != null)
             {
                 FSharpOption<bool> option2 = option;
@@ -203,7 +202,7 @@ namespace Addon.Common
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static FSharpChoice<string, Utilities.ChoiceMessage> DownloadFileV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, CancellationToken cancellationToken, string destDir, string destFullPath, string installerUrl, bool trackAction)
         {
-            return Common.Utilities.bje<string, Utilities.ChoiceMessage>(Addon.Common.Utilities.either, new Addon.Common.UtilitiesV1.aoj<T>(addon, downloader, appstate, cancellationToken, destDir, destFullPath, installerUrl, trackAction));
+            return Addon.Common.Utilities.either.Run(new DownloadInstallerBody<T>(addon, downloader, appstate, cancellationToken, destDir, destFullPath, installerUrl, trackAction));
         }
 
         public static FSharpOption<Utilities.ProxySettings> GetProxySettingsV1(IAppStateDataStoreAdapterV1 appstate)
@@ -217,7 +216,7 @@ namespace Addon.Common
                 // The port is optional. It stays None when "phobos.proxyport" is absent or yields
                 // no int, and the URL, user and password are passed through as optional values
                 // too.
-                FSharpOption<int> option2 = OptionModule.Bind<string, int>(new Addon.Common.UtilitiesV1.aok(), appstate.RequestEntry("phobos.proxyport"));
+                FSharpOption<int> option2 = OptionModule.Bind<string, int>(new ParseIntOption(), appstate.RequestEntry("phobos.proxyport"));
                 return FSharpOption<Utilities.ProxySettings>.Some(new Utilities.ProxySettings(appstate.RequestEntry("phobos.proxyurl"), option2, appstate.RequestEntry("phobos.proxyuser"), appstate.RequestEntry("phobos.proxypassword")));
             }
             return null;
@@ -227,7 +226,7 @@ namespace Addon.Common
         {
             // Yields None whenever GetProxySettingsV1 does, that is, when no manual proxy is
             // configured.
-            return OptionModule.Bind<Utilities.ProxySettings, WebProxy>(new Addon.Common.UtilitiesV1.aol(), Addon.Common.UtilitiesV1.GetProxySettingsV1(appstate));
+            return OptionModule.Bind<Utilities.ProxySettings, WebProxy>(new CreateProxy(), Addon.Common.UtilitiesV1.GetProxySettingsV1(appstate));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1 })]
@@ -235,17 +234,17 @@ namespace Addon.Common
         {
             // The ETag request runs only when DownloadAllowedV1 returns Choice1Of2. Otherwise its
             // DownloadNotEnabled action is passed on unchanged.
-            return FSharpx.Choice.bind<Unit, string, Utilities.ChoiceMessage>(new Addon.Common.UtilitiesV1.aon(url, appstate), Addon.Common.UtilitiesV1.DownloadAllowedV1(appstate));
+            return FSharpx.Choice.bind<Unit, string, Utilities.ChoiceMessage>(new Addon.Common.UtilitiesV1.FetchEtagThunk(url, appstate), Addon.Common.UtilitiesV1.DownloadAllowedV1(appstate));
         }
 
         [CompilationArgumentCounts(new[] { 1, 1, 1, 1, 1, 1 })]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> ConditionalDownloadWithResumeHelperV1<T>(T addon, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
         {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> TelemetryFunctionWrapper = new Addon.Common.UtilitiesV1.aoy<T>(addon, downloaderResources, telemetryFunction, logFunction);
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> TelemetryFunctionWrapper = new LogAndTrack<T>(addon, downloaderResources, telemetryFunction, logFunction);
             FSharpChoice<Unit, Utilities.ChoiceMessage> choice;
             try
             {
-                return Common.Utilities.bje<Unit, Utilities.ChoiceMessage>(Addon.Common.Utilities.either, new Addon.Common.UtilitiesV1.apy<T>(addon, mDownLoaderHelper, appstate, downloaderResources, logFunction, TelemetryFunctionWrapper));
+                return Addon.Common.Utilities.either.Run(new ConditionalDownloadMultiPartStep<T>(addon, mDownLoaderHelper, appstate, downloaderResources, logFunction, TelemetryFunctionWrapper));
             }
             catch (Exception exception)
             {
@@ -265,13 +264,13 @@ namespace Addon.Common
             // The default resume helper is used here. ConditionalDownloadWithResumeHelperV1 takes
             // an IDownloadResumeHelper so that a different one can be supplied.
             UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new Addon.Common.UtilitiesV1.aqn<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new Addon.Common.UtilitiesV1.aqv<T>();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> TelemetryFunctionWrapper = new Addon.Common.UtilitiesV1.aqy<T>(addon, downloaderResources, telemetryFunction, logFunction);
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new LogAndTrackAction<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogToAdapter<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> TelemetryFunctionWrapper = new LogAndTrack<T>(addon, downloaderResources, telemetryFunction, logFunction);
             FSharpChoice<Unit, Utilities.ChoiceMessage> choice;
             try
             {
-                return Common.Utilities.bje<Unit, Utilities.ChoiceMessage>(Addon.Common.Utilities.either, new Addon.Common.UtilitiesV1.asa<T>(addon, appstate, downloaderResources, downloadResumeHelper, logFunction, TelemetryFunctionWrapper));
+                return Addon.Common.Utilities.either.Run(new ConditionalDownloadWithResumeBody<T>(addon, appstate, downloaderResources, downloadResumeHelper, logFunction, TelemetryFunctionWrapper));
             }
             catch (Exception exception)
             {

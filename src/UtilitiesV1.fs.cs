@@ -30,6 +30,55 @@ namespace Addon.Common
                 this.expectedFileSize = expectedFileSize;
                 this.requestType = requestType;
             }
+
+            /// <summary>
+            /// The HTTP request step: a GET (with "bytes=N-" and If-Range for a PARTIAL request)
+            /// through the helper, then 200 clears the folder and writes the whole body, 206
+            /// appends and verifies against the stored size, 416 clears the resume state and
+            /// fails, and any other status fails with the status name.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                Guid requestGuid = Guid.NewGuid();
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidMetaDataSequence(requestGuid, 0, null)));
+                FSharpOption<System.Net.Http.HttpClient> proxyClient = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new HttpClientFromHandler(), OptionModule.Map<System.Net.WebProxy, System.Net.Http.HttpClientHandler>(new HandlerFromProxy(), CreateWebProxyV1(appstate)));
+                System.Net.Http.HttpClient client = OptionModule.DefaultValue<System.Net.Http.HttpClient>(new System.Net.Http.HttpClient(), proxyClient);
+                client.DefaultRequestHeaders.ConnectionClose = true;
+                client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                if (requestType is REQUEST_TYPE.PARTIAL partial)
+                {
+                    client.DefaultRequestHeaders.Add("Range", PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(partial.item2));
+                    // With If-Range the server sends the whole file (200) when its ETag is no
+                    // longer the stored one, and only the rest (206) when it still is.
+                    client.DefaultRequestHeaders.TryAddWithoutValidation("If-Range", partial.item1);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new SizeMetaDataSequence(requestGuid, partial.item2, 0, null))), Utilities.LogLevel.Info);
+                }
+                else
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), metaData, Utilities.LogLevel.Info);
+                }
+                return Utilities.Using(Utilities.either, client, FSharpFunc<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceMessage>>.FromConverter(c =>
+                    Utilities.Using(Utilities.either, mDownLoaderHelper.MakeConditionalGetRequest(downloaderResources.RequestUrl, c), FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceMessage>>.FromConverter(response =>
+                    {
+                        FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> step;
+                        switch (response.StatusCode)
+                        {
+                            case System.Net.HttpStatusCode.OK:
+                                step = new DeleteThenWrite(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, requestGuid, metaData, response);
+                                break;
+                            case System.Net.HttpStatusCode.PartialContent:
+                                step = new WriteResponseStep(mDownLoaderHelper, downloaderResources, logAndTrack, expectedFileSize, requestGuid, metaData, response);
+                                break;
+                            case System.Net.HttpStatusCode.RequestedRangeNotSatisfiable:
+                                step = new ResetDownloadStep(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, requestGuid, metaData, response);
+                                break;
+                            default:
+                                step = new FailWithStatusStep(metaData, response);
+                                break;
+                        }
+                        return Utilities.either.Run(step);
+                    }))));
+            }
         }
 
         [Serializable]
@@ -134,15 +183,15 @@ namespace Addon.Common
                         PrintfFormat<FSharpFunc<string, string>, Unit, string,
                             string, string>(
                             "ConditionalDownloadWithResume called with url: %s"))
-                        .Invoke(downloaderResources.bjo.ToString()));
+                        .Invoke(downloaderResources.RequestUrl.ToString()));
                 FSharpOption<long>
-                    sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.bjq);
+                    sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.DestPath);
                 FSharpOption<long>
                     storedSize = OptionModule.Map<string, long>(
-                        (FSharpFunc<string, long>)(new aoz()),
-                        appstate.RequestEntry(downloaderResources.bjs));
+                        (FSharpFunc<string, long>)(new ParseContentLength()),
+                        appstate.RequestEntry(downloaderResources.ContentLengthKey));
                 FSharpOption<string>
-                    partialEntry = appstate.RequestEntry(downloaderResources.bjr);
+                    partialEntry = appstate.RequestEntry(downloaderResources.EtagKey);
                 REQUEST_TYPE nextRequest;
                 if (sizeOnDisk != null && storedSize != null && storedSize.Value == sizeOnDisk.Value)
                 {
@@ -180,43 +229,6 @@ namespace Addon.Common
                         (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>)(
                             new DownloadRequestStep(mDownLoaderHelper, appstate,
                                 downloaderResources, logAndTrack, storedSize, nextRequest)));
-            }
-        }
-
-        [Serializable]
-        internal sealed class KeyValueFormatTail : FSharpFunc<string, string>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, string> format;
-
-            [DebuggerNonUserCode]
-            internal KeyValueFormatTail(FSharpFunc<string, string> format)
-            {
-                this.format = format;
-            }
-
-            public override string Invoke(string value)
-            {
-                return format.Invoke(value);
-            }
-        }
-
-        [Serializable]
-        internal sealed class KeyValueFormatHead : FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> format;
-
-            [DebuggerNonUserCode]
-            internal KeyValueFormatHead(FSharpFunc<string, FSharpFunc<string, string>> format)
-            {
-                this.format = format;
-            }
-
-            public override FSharpFunc<string, string> Invoke(string value)
-            {
-                FSharpFunc<string, string> func = format.Invoke(value);
-                return new KeyValueFormatTail(func);
             }
         }
 
@@ -322,46 +334,6 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class TripleFormatMiddle :
-            FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> format;
-
-            [DebuggerNonUserCode]
-            internal TripleFormatMiddle(FSharpFunc<string, FSharpFunc<string, string>> format)
-            {
-                this.format = format;
-            }
-
-            public override FSharpFunc<string, string> Invoke(string value)
-            {
-                FSharpFunc<string, string> func = format.Invoke(value);
-                return new TripleFormatLast(func);
-            }
-        }
-
-        [Serializable]
-        internal sealed class TripleFormatHead : FSharpFunc<string,
-            FSharpFunc<string, FSharpFunc<string, string>>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format;
-
-            [DebuggerNonUserCode]
-            internal TripleFormatHead(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format)
-            {
-                this.format = format;
-            }
-
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
-            {
-                FSharpFunc<string, FSharpFunc<string, string>> func = format.Invoke(value);
-                return new TripleFormatMiddle(func);
-            }
-        }
-
-        [Serializable]
         internal sealed class ThirdFormatTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -430,25 +402,9 @@ namespace Addon.Common
             {
                 ITelemetryAdapterV1 telemetry = adapters.Item1;
                 ILoggerAdapterV1 logger = adapters.Item2;
-                throw new NotSupportedException(
-                    "Dynamic invocation of get_Id is not supported");
-            }
-        }
-
-        [Serializable]
-        internal sealed class SelectAdapters :
-            FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
-        {
-            [DebuggerNonUserCode]
-            internal SelectAdapters()
-            {
-            }
-
-            public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(
-                LoadParametersV1 p)
-            {
-                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(
-                    p.telemetryAdapter, p.loggerAdapter);
+                string id = ((dynamic)addon).Id;
+                telemetry.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
+                return null;
             }
         }
 

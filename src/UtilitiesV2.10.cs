@@ -42,16 +42,16 @@ namespace Addon.Common
         this.cachedContentLength = cachedContentLength;
         this.requestGuid = requestGuid;
         this.defaultMetaData = defaultMetaData;
-        this._arg6 = response;
+        this.response = response;
       }
 
       /// <summary>
       /// Runs after RequireCachedEtag has unwrapped the cached tag; this step reads the server's
-      /// tag and passes both to CompareEtags.
+      /// tag and passes both to TryDeleteDirectoryAndResume.
       /// </summary>
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(string cachedEtag)
       {
-        var tags = _arg6.Headers.ETag;
+        var tags = response.Headers.ETag;
         // The ETag header can be absent, so a null header value is treated the same as an empty
         // tag.
         var etagTag = tags == null ? null : tags.Tag;
@@ -66,9 +66,10 @@ namespace Addon.Common
         {
           etagChoice = FSharpChoice<string, ChoiceOverload<Unit>>.NewChoice1Of2(etagTag);
         }
-        // Bind only calls CompareEtags on Choice1Of2, so an early failure passes through unchanged
-        // and CompareEtags never runs.
-        return either.Bind<string, ChoiceOverload<Unit>, Unit>(etagChoice, new CompareEtags(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, _arg6, cachedEtag));
+        // Bind only calls TryDeleteDirectoryAndResume on Choice1Of2, so an early failure passes
+        // through unchanged and the comparison never runs.
+        return either.Bind<string, ChoiceOverload<Unit>, Unit>(etagChoice, FSharpFunc<string, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
+          serverEtag => TryDeleteDirectoryAndResume(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response, cachedEtag, serverEtag)));
       }
     }
 
@@ -167,7 +168,7 @@ namespace Addon.Common
       {
         // The size is stored as an invariant-culture string, matching the string form in which a
         // cached content length is read back.
-        appstate.AddEntry(downloaderResources.SizeEntryKey, size.ToString(null, CultureInfo.InvariantCulture));
+        appstate.AddEntry(downloaderResources.contentLengthKey, size.ToString(null, CultureInfo.InvariantCulture));
         // The map is built from key/value pairs; duplicate keys would keep only the last value,
         // but the two keys here differ.
         var metaData = new FSharpMap<string, string>(sizeMetaData(requestGuid, size));

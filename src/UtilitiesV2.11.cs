@@ -80,12 +80,12 @@ namespace Addon.Common
         {
           // The metadata map ties the stored size to this request's Guid, so log entries for one
           // download can be grouped.
-          FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.afs(requestGuid, _arg8, 0, null)));
+          FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, _arg8, 0, null)));
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), metaData, Utilities.LogLevel.Info);
           // The count is written with the invariant culture, so 1048576 is stored as "1048576"
           // with no group separators whatever the machine locale. That keeps the stored text a
           // plain digit string that reads back the same on any culture.
-          appstate.AddEntry(downloaderResources.bjs, _arg8.ToString(CultureInfo.InvariantCulture));
+          appstate.AddEntry(downloaderResources.contentLengthKey, _arg8.ToString(CultureInfo.InvariantCulture));
           tupledArg = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(
             (FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)(object)verifyFile.Specialize<Unit>(),
             _arg8,
@@ -93,7 +93,7 @@ namespace Addon.Common
         }
         // Runs only when the size check returns Choice1Of2; a verification failure skips the
         // continuation and is passed on unchanged as the result.
-        return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(tupledArg, new UtilitiesV2.aft(logAndTrack, defaultMetaData, _arg6));
+        return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(tupledArg, new UtilitiesV2.LogDownloadComplete(logAndTrack, defaultMetaData, _arg6));
       }
     }
 
@@ -153,7 +153,7 @@ namespace Addon.Common
         // missing header into None, and Iterate then runs the size-recording step only when a
         // value exists.
         FSharpOption<long> contentLength = OptionModule.OfNullable<long>(_arg6.Content.Headers.ContentLength);
-        OptionModule.Iterate<long>(new UtilitiesV2.afq(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
+        OptionModule.Iterate<long>(new UtilitiesV2.StoreDownloadSize(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
         // A missing ETag header and an empty tag are treated alike. Both are logged at Info level
         // as a failure to retrieve the tag and nothing is stored, so the download itself still
         // continues.
@@ -164,11 +164,11 @@ namespace Addon.Common
         }
         else
         {
-          FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.afr(requestGuid, etag, 0, null)));
+          FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.EtagMetaDataSequence(requestGuid, etag, 0, null)));
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), metaData, Utilities.LogLevel.Info);
           // The tag is stored before the body is written. A later resume can then send it back,
           // even if this transfer is cut off part way.
-          appstate.AddEntry(downloaderResources.bjr, etag);
+          appstate.AddEntry(downloaderResources.etagKey, etag);
         }
         FSharpx.Choice.EitherBuilder either = Utilities.either;
         // The write result is bound, so VerifySizeStep runs only after a successful write. A
@@ -319,10 +319,9 @@ namespace Addon.Common
         switch (statusCode - 200)
         {
           case 0:
-            // Each branch is wrapped through bje with the builder rather than being run directly,
-            // so the step executes inside the either workflow and any failure it returns comes
-            // back as this method's result.
-            tupledArg = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(either, new FreshDownloadStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, _arg6));
+            // Each branch is run through the builder, so the step executes inside the either
+            // workflow and any failure it returns comes back as this method's result.
+            tupledArg = either.Run(new FreshDownloadStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, _arg6));
             break;
           default:
             switch (statusCode - 206)
@@ -330,14 +329,14 @@ namespace Addon.Common
               case 0:
                 // A 206 answer also gets the cached length and ETag, which the resume path needs
                 // to match the partial data with what is already on disk.
-                tupledArg = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(either, new UtilitiesV2.afo(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
+                tupledArg = either.Run(new UtilitiesV2.RequireCachedEtag(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
                 break;
               default:
                 if (statusCode == 416)
                 {
                   // 416 means the requested range did not fit the server's copy; this path clears
                   // the directory again through tryDeleteBaseDir.
-                  tupledArg = Utilities.bje<Unit, Utilities.ChoiceOverload<Unit>>(either, new UtilitiesV2.afe(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, _arg6));
+                  tupledArg = validateDownload(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, _arg6);
                 }
                 else
                 {

@@ -57,9 +57,9 @@ namespace Addon.Common
                 // CreateClientForRequest builds a new client for every request, so these header
                 // Adds never stack on a client that already has them.
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
-                // This context is built for both branches because HandleResponse always receives
+                // This context is built for both branches because ResponseStep always receives
                 // it, even after a partial request logged its own map.
-                var startLogMap = new StringMap(new StartLogEntries(requestGuid, 0, null));
+                var startLogMap = new StringMap(new RequestGuidMetadata(requestGuid, 0, null));
                 var startLogContext = FSharpOption<StringMap>.Some(startLogMap);
 
                 // PARTIAL is an F# union case, so it shows up here as a subclass that can be
@@ -73,7 +73,7 @@ namespace Addon.Common
                     client.DefaultRequestHeaders.Add("Range", rangeInBytes);
                     // The partial start log carries the start byte, so a resumed download can be
                     // told apart from a full one in the log.
-                    var partialLogMap = new StringMap(new PartialLogEntries(requestGuid, startByte, 0, null));
+                    var partialLogMap = new StringMap(new FileSizeMetaDataSequence(requestGuid, startByte, 0, null));
                     // logAndTrack is curried, so InvokeFast passes all four arguments in one call:
                     // action, label, context and level.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.DownloadStart,
@@ -87,13 +87,12 @@ namespace Addon.Common
 
                 var either = Utilities.either;
                 // With ResponseHeadersRead, GetAsync completes once the headers arrive. The body
-                // is left unbuffered for HandleResponse to read.
-                var responseAsync = FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.Item1, HttpCompletionOption.ResponseHeadersRead));
+                // is left unbuffered for ResponseStep to read.
+                var responseAsync = FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.requestUrl, HttpCompletionOption.ResponseHeadersRead));
                 // RunSynchronously blocks the calling thread until the response headers arrive or
                 // the request fails.
-                return Utilities.bindValue(either, FSharpAsync.RunSynchronously(responseAsync, null, null),
-                    new HandleResponse(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag,
-                        requestGuid, startLogContext));
+                return new ResponseStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag,
+                        requestGuid, startLogContext).Invoke(FSharpAsync.RunSynchronously(responseAsync, null, null));
             }
         }
 
@@ -134,10 +133,9 @@ namespace Addon.Common
                 var either = Utilities.either;
                 // CreateWebProxyV1 returns an option, and only a configured proxy leads to a
                 // handler-based client. Without one, a plain HttpClient is used.
-                var proxyClient = OptionModule.Map(new CreateClientFromHandler(), OptionModule.Map(new CreateHandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
-                return Utilities.bindValue(either, OptionModule.DefaultValue(new HttpClient(), proxyClient),
-                    new SendRequestWithClient(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag,
-                        requestType, requestGuid));
+                var proxyClient = OptionModule.Map(new CreateHttpClient(), OptionModule.Map(new CreateHttpClientHandler(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                return new SendRequestWithClient(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag,
+                        requestType, requestGuid).Invoke(OptionModule.DefaultValue(new HttpClient(), proxyClient));
             }
         }
 
@@ -176,7 +174,7 @@ namespace Addon.Common
             {
                 // The cached entry is looked up by the resource key. In F# a None option is null
                 // here.
-                var cachedEtag = appstate.RequestEntry(downloaderResources.Key);
+                var cachedEtag = appstate.RequestEntry(downloaderResources.etagKey);
                 var either = Utilities.either;
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
 
@@ -184,17 +182,16 @@ namespace Addon.Common
                 // local file size. If either is missing, the download starts over in full.
                 if (cachedEtag != null && fileSizeOption != null)
                 {
-                    // CheckPartialRequest makes the final choice and can still yield a failure.
+                    // checkRangeRequestSupported makes the final choice and can still yield a failure.
                     // That result goes through the same Bind as a plain FULL.
-                    requestType = Utilities.runEither(Utilities.either,
-                        new CheckPartialRequest(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
+                    requestType = checkRangeRequestSupported(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value);
                 }
                 else
                 {
                     requestType = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
                 }
 
-                // The option from the cache lookup is passed on unchanged, so HandleResponse sees
+                // The option from the cache lookup is passed on unchanged, so ResponseStep sees
                 // the same cached value used in this decision.
                 return either.Bind(requestType,
                     new CreateClientForRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));

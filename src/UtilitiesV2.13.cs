@@ -38,13 +38,13 @@ public static partial class UtilitiesV2 {
     }
     public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar) {
       // Logged before any check, so every attempt leaves a trace, including ones that end early.
-      FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.bjo.ToString()));
-      // This is None when the store holds no entry under bjs, and then the download always
+      FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.requestUrl.ToString()));
+      // This is None when the store holds no entry under contentLengthKey, and then the download always
       // proceeds.
-      FSharpOption<string> storedSize = appstate.RequestEntry(downloaderResources.bjs);
+      FSharpOption<string> storedSize = appstate.RequestEntry(downloaderResources.contentLengthKey);
       FSharpOption<long> sizeOnDisk;
-      if (System.IO.File.Exists(downloaderResources.bjq)) {
-        long length = new System.IO.FileInfo(downloaderResources.bjq).Length;
+      if (System.IO.File.Exists(downloaderResources.destPath)) {
+        long length = new System.IO.FileInfo(downloaderResources.destPath).Length;
         FSharpOption<long> found;
         // An empty file is treated the same as a missing one. A zero-byte leftover therefore never
         // matches a stored size and never short-circuits the download.
@@ -69,10 +69,10 @@ public static partial class UtilitiesV2 {
       } else {
         check = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
       }
-      // Bind runs agb only on Choice1Of2, so the early success above bypasses it. Both sizes read
-      // here are handed on, so agb works from the same snapshot instead of reading disk and store
-      // again.
-      return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(check, new UtilitiesV2.agb(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, storedSize, sizeOnDisk));
+      // Bind runs CheckDownloadAllowed only on Choice1Of2, so the early success above bypasses it.
+      // Both sizes read here are handed on, so it works from the same snapshot instead of reading
+      // disk and store again.
+      return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(check, new UtilitiesV2.CheckDownloadAllowed(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, storedSize, sizeOnDisk));
     }
   }
   [Serializable]
@@ -210,8 +210,7 @@ public static partial class UtilitiesV2 {
   [Serializable]
   internal sealed partial class TrackWithAdapters<T> : FSharpFunc<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit> {
     /// <summary>
-    /// Holds TrackAction's arguments until the adapters are known. The step that applies them is in
-    /// the other part of this partial class.
+    /// Holds TrackAction's arguments until the adapters are known, then sends them.
     /// </summary>
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public Utilities.AddonActionStrings action;
@@ -228,17 +227,8 @@ public static partial class UtilitiesV2 {
       this.metaData = metaData;
       this.addon = addon;
     }
-  }
-  /// <summary>
-  /// Keeps only the telemetry and logger adapters from the loaded parameters.
-  /// </summary>
-  [Serializable]
-  internal sealed class SelectAdapters : FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>> {
-    [DebuggerNonUserCode()]
-    internal SelectAdapters() {
-    }
-    public override Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> Invoke(Addon.Interfaces.V2.LoadParametersV2 p) {
-      return new Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
+    public override Unit Invoke(Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> tupledArg) {
+      return new UtilitiesV2.TelemetryAction<T>(action, details, metaData, addon).Invoke(tupledArg);
     }
   }
   /// <summary>
@@ -319,8 +309,7 @@ public static partial class UtilitiesV2 {
   [Serializable]
   internal sealed partial class agw<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit> {
     /// <summary>
-    /// Captures addon, level and msg for a later call with a logger. That call is in the other part
-    /// of this partial class.
+    /// Captures addon, level and msg for a later call with a logger.
     /// </summary>
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public T addon;
@@ -333,6 +322,9 @@ public static partial class UtilitiesV2 {
       this.addon = addon;
       this.level = level;
       this.msg = msg;
+    }
+    public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+      return new UtilitiesV2.LogMessage<T>(addon, level, msg).Invoke(logger);
     }
   }
 }

@@ -25,25 +25,6 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Builds the GetAdapters request; the parameter state replies on the given channel with
-        /// the current parameters or None.
-        /// </summary>
-        [Serializable]
-        internal sealed class GetAdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2>
-        {
-            [DebuggerNonUserCode]
-            internal GetAdaptersRequest()
-            {
-            }
-
-            public override LoadParameterMsgsV2 Invoke(
-              FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>> rc)
-            {
-                return LoadParameterMsgsV2.NewGetAdapters(rc);
-            }
-        }
-
-        /// <summary>
         /// Logs through the host's adapter once load parameters exist. The addon value is passed
         /// along to the message closure but plays no part in the lookup.
         /// </summary>
@@ -286,36 +267,6 @@ namespace Addon.Common
             /// that failure is returned as is.
             /// </summary>
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar) => Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(this.appstate), (FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV2.ParseManifestUrl<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
-        }
-
-        /// <summary>
-        /// Second stage of the key/value formatter; the value completes it.
-        /// </summary>
-        [Serializable]
-        internal sealed class KeyValueFormatRest : FSharpFunc<string, string>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, string> format;
-
-            [DebuggerNonUserCode]
-            internal KeyValueFormatRest(FSharpFunc<string, string> format) => this.format = format;
-
-            public override string Invoke(string second) => this.format.Invoke(second);
-        }
-
-        /// <summary>
-        /// Curried wrapper over "%s: %s" for one key/value pair; the key comes first.
-        /// </summary>
-        [Serializable]
-        internal sealed class KeyValueFormat : FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> format;
-
-            [DebuggerNonUserCode]
-            internal KeyValueFormat(FSharpFunc<string, FSharpFunc<string, string>> format) => this.format = format;
-
-            public override FSharpFunc<string, string> Invoke(string first) => (FSharpFunc<string, string>) new UtilitiesV2.KeyValueFormatRest(this.format.Invoke(first));
         }
 
         [Serializable]

@@ -6,7 +6,7 @@ namespace Addon.Common {
   using System;
 
   public static partial class UtilitiesV2 {
-    internal sealed partial class JoinMetaData : FSharpFunc<FSharpMap<string, string>, string> {
+    internal sealed partial class ahl : FSharpFunc<FSharpMap<string, string>, string> {
       public override string Invoke(FSharpMap<string, string> meta) {
         // Entries are joined with ";" in the map's key order, because FSharpMap enumerates sorted
         // by key. An empty map gives an empty string. The entry format never escapes ";", so a key
@@ -116,10 +116,13 @@ namespace Addon.Common {
         this.metaData = metaData;
         this.addon = addon;
       }
+      public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg) {
+        return new TelemetryAction<T>(action, details, metaData, addon).Invoke(tupledArg);
+      }
     }
     [Serializable]
-    internal sealed class SelectAdapters : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> {
-      internal SelectAdapters() {
+    internal sealed class SelectAdaptersV1 : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> {
+      internal SelectAdaptersV1() {
       }
       public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV1 p) {
         // Both adapters are taken together from one snapshot, so telemetry and logging for one
@@ -145,71 +148,8 @@ namespace Addon.Common {
         // Adapters are fetched on every call by a blocking post-and-reply to the shared parameter
         // state, so each telemetry event waits for that agent to answer. The None timeout means
         // the caller waits with no limit.
-        OptionModule.Iterate(new TrackActionWithAdapters<T>(action, details, metaData, addon), OptionModule.Map(new SelectAdapters(), UtilitiesV1.ParameterStateV1.PostAndReply(new RequestAdaptersForTelemetry(), null)));
+        OptionModule.Iterate(new TrackActionWithAdapters<T>(action, details, metaData, addon), OptionModule.Map(new SelectAdaptersV1(), UtilitiesV1.ParameterStateV1.PostAndReply(new RequestAdaptersForTelemetry(), null)));
         return null;
-      }
-    }
-    [Serializable]
-    internal sealed class LogError : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
-      public ILoggerAdapterV1 logger;
-      internal LogError(ILoggerAdapterV1 logger) {
-        this.logger = logger;
-      }
-      /// <summary>
-      /// Forwards the path, line and message unchanged, so the logger receives the caller's own
-      /// location.
-      /// </summary>
-      public override Unit Invoke(string path, int line, string message) {
-        logger.Error(path, line, message);
-        return null;
-      }
-    }
-    [Serializable]
-    internal sealed class LogWarn : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
-      public ILoggerAdapterV1 logger;
-      internal LogWarn(ILoggerAdapterV1 logger) {
-        this.logger = logger;
-      }
-      public override Unit Invoke(string path, int line, string message) {
-        logger.Warn(path, line, message);
-        return null;
-      }
-    }
-    [Serializable]
-    internal sealed class LogInfo : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
-      public ILoggerAdapterV1 logger;
-      internal LogInfo(ILoggerAdapterV1 logger) {
-        this.logger = logger;
-      }
-      public override Unit Invoke(string path, int line, string message) {
-        logger.Info(path, line, message);
-        return null;
-      }
-    }
-    [Serializable]
-    internal sealed class LogDebug : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
-      public ILoggerAdapterV1 logger;
-      internal LogDebug(ILoggerAdapterV1 logger) {
-        this.logger = logger;
-      }
-      public override Unit Invoke(string path, int line, string message) {
-        logger.Debug(path, line, message);
-        return null;
-      }
-    }
-    /// <summary>
-    /// Holds the level and message until a logger is available; the level picks which of the
-    /// LogError, LogWarn, LogInfo or LogDebug wrappers is used.
-    /// </summary>
-    [Serializable]
-    internal sealed class LogWithAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
-      public T addon;
-      public Utilities.LogLevel level;
-      public string msg;
-      internal LogWithAdapter(T addon, Utilities.LogLevel level, string msg) {
-        this.addon = addon;
-        this.level = level;
-        this.msg = msg;
       }
     }
     [Serializable]
@@ -285,7 +225,7 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed partial class ProcessDownloadedPackage<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>> {
+    internal sealed partial class DownloadCompleteStep<T> : FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>> {
       /// <summary>
       /// When trackAction is false the telemetry function is not meant to be called for this
       /// package, but log messages can still go out.
@@ -306,7 +246,7 @@ namespace Addon.Common {
       /// Curried as addon, level, then message, which matches LogFunction.
       /// </summary>
       public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
-      internal ProcessDownloadedPackage(bool trackAction, T addon, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
+      internal DownloadCompleteStep(bool trackAction, T addon, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
         this.trackAction = trackAction;
         this.addon = addon;
         this.manifestUrl = manifestUrl;

@@ -28,7 +28,7 @@ namespace Addon.Common
                     T addon = this.addon;
                     Utilities.LogLevel info = Utilities.LogLevel.Info;
                     FSharpFunc<string, FSharpFunc<string, string>> format = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV2.DownloadCompleteFormatter(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV2.PairFormatFirstD(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
                 return Utilities.either.Return<byte[], Utilities.ChoiceMessage>(bytes);
             }
@@ -87,7 +87,7 @@ namespace Addon.Common
                     // action name, a colon, then the manifest URL, for example "DownloadStart:
                     // <manifestUrl>".
                     FSharpFunc<string, FSharpFunc<string, string>> format = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV2.DownloadStartFormatter(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV2.PairFormatFirstC(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
                 // A null result from DownloadByteArray becomes a failure tagged
                 // FailureServiceTagCsv with the text "downloading", so DownloadCompleteStep only
@@ -211,11 +211,11 @@ namespace Addon.Common
             {
                 // The telemetry and log functions are created fresh on each call instead of being
                 // passed in, so every caller uses the default ones.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new DefaultTelemetryFunction<T>();
-                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new DefaultLogFunction<T>();
-                // RunInBuilder starts the chain inside the either builder. All fields are copied
-                // into each step so that later steps can still reach them.
-                return Utilities.RunInBuilder(Utilities.either, new CheckDownloadAllowedStep<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TelemetryFunction<T>();
+                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogFunction<T>();
+                // Run starts the chain inside the either builder. All fields are copied into each
+                // step so that later steps can still reach them.
+                return Utilities.either.Run(new CheckDownloadAllowedStep<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
             }
         }
 
@@ -306,40 +306,17 @@ namespace Addon.Common
                 this.level = level;
                 this.msg = msg;
             }
-        }
 
-        [Serializable]
-        internal class GetLoggerAdapter : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
-        {
-            internal GetLoggerAdapter()
+            public override Unit Invoke(ILoggerAdapterV1 logger)
             {
+                return new UtilitiesV2.LogMessage<T>(addon, level, msg).Invoke(logger);
             }
-
-            /// <summary>
-            /// Picks the logger adapter out of the load parameters so that Option.map can project
-            /// it.
-            /// </summary>
-            public override ILoggerAdapterV1 Invoke(LoadParametersV2 p) => p.loggerAdapter;
         }
 
         [Serializable]
-        internal class GetAdaptersMessage : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>, UtilitiesV2.LoadParameterMsgsV2>
+        internal class ServiceTagLogHandler<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
         {
-            internal GetAdaptersMessage()
-            {
-            }
-
-            /// <summary>
-            /// Wraps the reply channel in a GetAdapters message, which is the form PostAndReply
-            /// needs to build its request.
-            /// </summary>
-            public override UtilitiesV2.LoadParameterMsgsV2 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> rc) => UtilitiesV2.LoadParameterMsgsV2.NewGetAdapters(rc);
-        }
-
-        [Serializable]
-        internal class LogMessage<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
-        {
-            internal LogMessage()
+            internal ServiceTagLogHandler()
             {
             }
 
@@ -360,7 +337,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal partial class EtagCheckStep : FSharpFunc<string[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal partial class ServiceTagMatch : FSharpFunc<string[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -373,7 +350,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public string hostedEtag;
 
-            internal EtagCheckStep(IAppStateDataStoreAdapterV1 appstate, string serviceTag, string etagKey, string targetedKey, string hostedEtag)
+            internal ServiceTagMatch(IAppStateDataStoreAdapterV1 appstate, string serviceTag, string etagKey, string targetedKey, string hostedEtag)
             {
                 this.appstate = appstate;
                 this.serviceTag = serviceTag;

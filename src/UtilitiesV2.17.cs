@@ -185,7 +185,7 @@ namespace Addon.Common
                     }
                     // The ETag from this request is passed on, so the value stored after parsing
                     // belongs to the list that was actually checked.
-                    result = Utilities.bje<Unit, Utilities.ChoiceMessage>(either, new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, headEtag));
+                    result = either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, headEtag));
                 }
 
                 return either.ReturnFrom(result);
@@ -250,23 +250,7 @@ namespace Addon.Common
 
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
-            }
-        }
-
-        /// <summary>
-        /// Takes the logger adapter out of the load parameters returned by the parameter state.
-        /// </summary>
-        internal class SelectLogger : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>
-        {
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal SelectLogger()
-            {
-            }
-
-            public override ILoggerAdapterV1 Invoke(LoadParametersV1 p)
-            {
-                return p.loggerAdapter;
+                return new UtilitiesV2.LogMessage<T>(addon, Utilities.LogLevel.Warn, msg).Invoke(logger);
             }
         }
 
@@ -274,10 +258,10 @@ namespace Addon.Common
         /// Builds the GetAdapters request posted to ParameterStateV1. The reply channel receives
         /// the current load parameters, if any.
         /// </summary>
-        internal class GetAdaptersMessage : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>
+        internal class GetAdaptersMessageV1 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal GetAdaptersMessage()
+            internal GetAdaptersMessageV1()
             {
             }
 
@@ -303,7 +287,7 @@ namespace Addon.Common
 
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                return new UtilitiesV2.LogMessage<T>(addon, Utilities.LogLevel.Info, msg).Invoke(logger);
             }
         }
 
@@ -380,7 +364,7 @@ namespace Addon.Common
                         // The message is logged only when the parameter state replies with Some. A
                         // None reply skips logging, and the fallback still runs.
                         OptionModule.Iterate(new UtilitiesV2.LogMissingTranslation<T>(addon, msg),
-                            OptionModule.Map(new UtilitiesV2.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetAdaptersMessage(), (FSharpOption<int>)null)));
+                            OptionModule.Map(new UtilitiesV2.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetAdaptersMessageV1(), (FSharpOption<int>)null)));
 
                         msg = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Attempting to retrieve default language: %s")).Invoke(defaultLanguage);
 

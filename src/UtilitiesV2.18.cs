@@ -38,26 +38,6 @@ namespace Addon.Common {
     }
 
     [Serializable]
-    internal sealed partial class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public T addon;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public Utilities.LogLevel level;
-      
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public string msg;
-      
-      [DebuggerNonUserCode]
-      internal LogToAdapter(T addon, Utilities.LogLevel level, string msg)
-        : base() {
-        this.addon = addon;
-        this.level = level;
-        this.msg = msg;
-      }
-    }
-
-    [Serializable]
     internal sealed class GetLoggerAdapter : FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, ILoggerAdapterV1> {
       [DebuggerNonUserCode]
       internal GetLoggerAdapter()
@@ -74,25 +54,9 @@ namespace Addon.Common {
     }
 
     [Serializable]
-    internal sealed class GetAdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2> {
+    internal sealed class TranslationJsonLogHandler<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit> {
       [DebuggerNonUserCode]
-      internal GetAdaptersRequest()
-        : base() {
-      }
-
-      /// <summary>
-      /// Wraps the reply channel in a GetAdapters message so the mailbox can answer with its stored
-      /// parameters, or None.
-      /// </summary>
-      public override LoadParameterMsgsV2 Invoke(FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>> rc) {
-        return LoadParameterMsgsV2.NewGetAdapters(rc);
-      }
-    }
-
-    [Serializable]
-    internal sealed class LogMessage<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit> {
-      [DebuggerNonUserCode]
-      internal LogMessage()
+      internal TranslationJsonLogHandler()
         : base() {
       }
 
@@ -102,43 +66,6 @@ namespace Addon.Common {
         // is dropped without error.
         OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>(new UtilitiesV2.GetLoggerAdapter(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>(new UtilitiesV2.GetAdaptersRequest(), (FSharpOption<int>)null)));
         return default(Unit);
-      }
-    }
-
-    [Serializable]
-    internal sealed class FormatSecondArgument : FSharpFunc<string, string> {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<string, string> clo2;
-      
-      [DebuggerNonUserCode]
-      internal FormatSecondArgument(FSharpFunc<string, string> clo2)
-        : base() {
-        this.clo2 = clo2;
-      }
-
-      public override string Invoke(string arg20) {
-        return this.clo2.Invoke(arg20);
-      }
-    }
-
-    [Serializable]
-    internal sealed class FormatFirstArgument : FSharpFunc<string, FSharpFunc<string, string>> {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<string, FSharpFunc<string, string>> clo1;
-      
-      [DebuggerNonUserCode]
-      internal FormatFirstArgument(FSharpFunc<string, FSharpFunc<string, string>> clo1)
-        : base() {
-        this.clo1 = clo1;
-      }
-
-      /// <summary>
-      /// Applying the first argument yields the partly applied formatter, which is wrapped so the
-      /// second argument can be supplied by a separate Invoke.
-      /// </summary>
-      public override FSharpFunc<string, string> Invoke(string arg10) {
-        FSharpFunc<string, string> clo2 = clo1.Invoke(arg10);
-        return new UtilitiesV2.FormatSecondArgument(clo2);
       }
     }
 

@@ -158,7 +158,7 @@ namespace Addon.Common
             {
                 // The agent starts with null, which is the F# representation of None, so a
                 // GetAdapters request that arrives before any Load is answered with None.
-                return UtilitiesV2.bic<Unit>(inbox, null);
+                return UtilitiesV2.ParameterStateLoopV2<Unit>(inbox, null);
             }
         }
         /// <summary>
@@ -196,7 +196,7 @@ namespace Addon.Common
                     rc.Reply(parameters);
                     // The loop continues with the unchanged parameters so that later requests see
                     // the same values.
-                    return UtilitiesV2.bic<TResult>(inbox, parameters);
+                    return UtilitiesV2.ParameterStateLoopV2<TResult>(inbox, parameters);
                 }
                 else
                 {
@@ -205,7 +205,7 @@ namespace Addon.Common
                     // Load replaces any earlier parameters outright and sends no reply, so the
                     // last Load received wins. Loads and requests are handled one at a time in
                     // mailbox order, so a request posted after a Load sees that Load.
-                    return UtilitiesV2.bic<TResult>(inbox, FSharpOption<Addon.Interfaces.V2.LoadParametersV2>.Some(p));
+                    return UtilitiesV2.ParameterStateLoopV2<TResult>(inbox, FSharpOption<Addon.Interfaces.V2.LoadParametersV2>.Some(p));
                 }
             }
         }
@@ -442,7 +442,7 @@ namespace Addon.Common
             }
         }
         [Serializable]
-        internal sealed partial class TrackAction<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
+        internal sealed partial class TelemetryAction<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
         {
             /// <summary>
             /// These fields are the values captured for one tracking call, and they are applied
@@ -454,12 +454,24 @@ namespace Addon.Common
             public T addon;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal TrackAction(Addon.Common.Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            internal TelemetryAction(Addon.Common.Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
             {
                 this.action = action;
                 this.details = details;
                 this.metaData = metaData;
                 this.addon = addon;
+            }
+
+            /// <summary>
+            /// Sends the action as a telemetry event under the add-on's Id. The details option must
+            /// be Some, because a None option is null and .Value would throw.
+            /// </summary>
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            {
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                string id = ((dynamic)addon).Id;
+                telemetry.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
+                return null;
             }
         }
         [Serializable]
@@ -591,27 +603,39 @@ namespace Addon.Common
                 this.level = level;
                 this.msg = msg;
             }
-        }
-        [Serializable]
-        internal sealed class SelectLogger : FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, ILoggerAdapterV1>
-        {
-            [System.Diagnostics.DebuggerNonUserCode]
-            internal SelectLogger()
-            {
-            }
 
-            public override ILoggerAdapterV1 Invoke(Addon.Interfaces.V2.LoadParametersV2 p)
+            /// <summary>
+            /// Warn, Info and Debug get their own writer; any other level, Error included, goes to
+            /// the error writer. The add-on's Id and Version are read at run time.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                // Only the logger is taken from the parameters. Callers that need telemetry use
-                // the tuple selector instead.
-                return p.loggerAdapter;
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
+                switch (level.Tag)
+                {
+                    case Addon.Common.Utilities.LogLevel.Tags.Warn:
+                        write = new LogWarn(logger);
+                        break;
+                    case Addon.Common.Utilities.LogLevel.Tags.Info:
+                        write = new LogInfo(logger);
+                        break;
+                    case Addon.Common.Utilities.LogLevel.Tags.Debug:
+                        write = new LogDebug(logger);
+                        break;
+                    default:
+                        write = new LogError(logger);
+                        break;
+                }
+                string id = ((dynamic)addon).Id;
+                int version = ((dynamic)addon).Version;
+                return write.Invoke(id, version, msg);
             }
         }
         [Serializable]
-        internal sealed partial class GetAdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, Addon.Common.UtilitiesV2.LoadParameterMsgsV2>
+        internal sealed partial class RequestLoggerAdapters : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, Addon.Common.UtilitiesV2.LoadParameterMsgsV2>
         {
             [System.Diagnostics.DebuggerNonUserCode]
-            internal GetAdaptersRequest()
+            internal RequestLoggerAdapters()
             {
             }
         }

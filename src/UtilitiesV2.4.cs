@@ -9,23 +9,6 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 namespace Addon.Common {
   public static partial class UtilitiesV2 {
-    internal sealed partial class LogDownloadCompleted : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> {
-      /// <summary>
-      /// Last step of the chain. It logs DownloadComplete at Info level with the response status
-      /// and returns a success value.
-      /// </summary>
-      public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit verified) {
-        FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
-        Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadComplete;
-        HttpStatusCode statusCode = this.response.StatusCode;
-        // The status name is lowercased with invariant rules, so OK becomes "ok" and
-        // PartialContent becomes "partialcontent". A code with no enum name is logged as its
-        // number, for example "299".
-        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(log, action, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.metaData, Utilities.LogLevel.Info);
-        // This step always yields success. The chain's outcome is decided by the earlier steps.
-        return Utilities.either.Return<Unit, Utilities.ChoiceMessage>((Unit)null);
-      }
-    }
     [Serializable]
     internal sealed class VerifyDownloadedFile : FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceMessage>> {
       public Utilities.ResumeDownloaderResources downloaderResources;
@@ -55,7 +38,7 @@ namespace Addon.Common {
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(long expectedSize) {
         // The final path and the temp path are both passed to the helper. Completion is logged
         // only through the continuation that Bind receives.
-        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.VerifyFile(expectedSize, this.requestGuid, this.downloaderResources.FilePath, this.downloaderResources.TempFilePath, this.logAndTrack), new UtilitiesV2.LogDownloadCompleted(this.logAndTrack, this.metaData, this.response));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.VerifyFile(expectedSize, this.requestGuid, this.downloaderResources.baseDirPath, this.downloaderResources.destPath, this.logAndTrack), new UtilitiesV2.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
       }
     }
     [Serializable]
@@ -127,7 +110,7 @@ namespace Addon.Common {
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
         // WriteToDisk reports a byte count, which is handed on to CheckExpectedFileSize as its
         // argument.
-        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.FilePath, this.downloaderResources.TempFilePath, this.logAndTrack), new UtilitiesV2.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
+        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.baseDirPath, this.downloaderResources.destPath, this.logAndTrack), new UtilitiesV2.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
       }
     }
     [Serializable]
@@ -300,7 +283,7 @@ namespace Addon.Common {
         // The size is stored as text under the key that downloaderResources provides. Callers are
         // expected to pass an invariant-formatted number, such as the output of
         // FormatSizeInvariant.
-        this.appstate.AddEntry(this.downloaderResources.SizeEntryKey, sizeText);
+        this.appstate.AddEntry(this.downloaderResources.contentLengthKey, sizeText);
         return null;
       }
     }

@@ -11,6 +11,7 @@ namespace Addon.Common
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using Microsoft.FSharp.Collections;
+    using Microsoft.FSharp.Control;
     using Microsoft.FSharp.Core.CompilerServices;
 
     /// <summary>Provides common operations required by producer and consumer addons about file management V2.</summary>
@@ -239,7 +240,7 @@ namespace Addon.Common
                 // FileInfo.Length throws FileNotFoundException when the file is absent, and
                 // nothing here catches it. The caller must make sure the download file exists
                 // before this check runs.
-                long e = new FileInfo(r.downloaderResources.bjq).Length;
+                long e = new FileInfo(r.downloaderResources.destPath).Length;
                 // Only an exact byte match counts as success. For example, 1048575 bytes against
                 // an expected 1048576 is a mismatch and takes the cleanup path, the same as a
                 // larger file does.
@@ -256,7 +257,7 @@ namespace Addon.Common
                 {
                     // The delete is recursive and removes everything under the folder, not only
                     // the mismatched file. A retry must therefore start from an empty folder.
-                    Directory.Delete(r.downloaderResources.bjp, true);
+                    Directory.Delete(r.downloaderResources.baseDirPath, true);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(r.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), b, Utilities.LogLevel.Info);
                 }
                 catch (Exception)
@@ -431,6 +432,22 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.owner = b;
             }
+
+            /// <summary>
+            /// Asks the server for the file's tag and length with a HEAD request, through the
+            /// configured proxy when there is one. A missing or empty tag and a missing length are
+            /// None.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>> Invoke(Unit unitVar)
+            {
+                HttpClient client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new CreateHttpClient(), OptionModule.Map(new CreateHttpClientHandler(), UtilitiesV1.CreateWebProxyV1(appstate))));
+                client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                HttpResponseMessage response = FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.SendAsync(new HttpRequestMessage(HttpMethod.Head, downloaderResources.requestUrl))), null, null);
+                string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                FSharpOption<long> length = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, length));
+            }
         }
 
         [Serializable]
@@ -529,6 +546,46 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.fSize = fSize;
                 this.cEtag = cEtag;
+            }
+
+            /// <summary>
+            /// Compares the server's tag and length from the header request with the cached tag and
+            /// the size on disk, and picks the request to make.
+            /// </summary>
+            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> tupledArg)
+            {
+                var etag = tupledArg.Item1;
+                var size = tupledArg.Item2;
+                FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> result;
+                // Etag and size both match the saved values, so the file is already complete.
+                // The size is stored and the chain stops with EarlySuccess, so no download
+                // request is made. An F# None option is null here, so the null checks test for
+                // Some.
+                if (etag != null && size != null && string.Equals(etag.Value, cEtag) && size.Value == fSize)
+                {
+                    var requestMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new FileSizeMetadata(fSize, 0, null)));
+                    appstate.AddEntry(downloaderResources.contentLengthKey, size.Value.ToString(CultureInfo.InvariantCulture));
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue,
+                        FSharpOption<string>.Some("size"), requestMetaData, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification,
+                        FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
+                    result = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(
+                        Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                }
+                else if (etag != null && string.Equals(etag.Value, cEtag))
+                {
+                    // The same etag with a different or missing size means the server copy is
+                    // unchanged, so the download resumes from fSize.
+                    result = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(
+                        UtilitiesV1.REQUEST_TYPE.NewPARTIAL(cEtag, fSize));
+                }
+                else
+                {
+                    // A missing or changed etag makes the saved bytes unusable, so the whole
+                    // file is fetched again.
+                    result = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
+                }
+                return Utilities.either.ReturnFrom(result);
             }
         }
     }

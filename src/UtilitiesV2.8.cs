@@ -51,42 +51,7 @@ namespace Addon.Common
                 requestHeader.Specialize<Microsoft.FSharp.Core.Unit>();
             // If the header request fails, that failure passes through and the comparison never
             // runs.
-            return either.Bind(headerRequest.Invoke(null),
-                FuncConvert.FromFunc((Tuple<FSharpOption<string>, FSharpOption<long>> _arg3) =>
-                {
-                    var etag = _arg3.Item1;
-                    var size = _arg3.Item2;
-                    FSharpChoice<REQUEST_TYPE, ChoiceOverload<Microsoft.FSharp.Core.Unit>> result;
-                    // Etag and size both match the saved values, so the file is already complete.
-                    // The size is stored and the chain stops with EarlySuccess, so no download
-                    // request is made. An F# None option is null here, so the null checks test for
-                    // Some.
-                    if (etag != null && size != null && string.Equals(etag.Value, cEtag) && size.Value == fSize)
-                    {
-                        var requestMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(GetLogMeta(fSize)));
-                        appstate.AddEntry(downloaderResources.SizeKey, size.Value.ToString(CultureInfo.InvariantCulture));
-                        FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, AddonActionStrings.SetAppstateValue,
-                            FSharpOption<string>.Some("size"), requestMetaData, LogLevel.Info);
-                        FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, AddonActionStrings.Verification,
-                            FSharpOption<string>.Some("file_on_disk"), null, LogLevel.Info);
-                        result = FSharpChoice<REQUEST_TYPE, ChoiceOverload<Microsoft.FSharp.Core.Unit>>.NewChoice2Of2(
-                            ChoiceOverload<Microsoft.FSharp.Core.Unit>.NewEarlySuccess(null));
-                    }
-                    else if (etag != null && string.Equals(etag.Value, cEtag))
-                    {
-                        // The same etag with a different or missing size means the server copy is
-                        // unchanged, so the download resumes from fSize.
-                        result = FSharpChoice<REQUEST_TYPE, ChoiceOverload<Microsoft.FSharp.Core.Unit>>.NewChoice1Of2(
-                            REQUEST_TYPE.NewPARTIAL(cEtag, fSize));
-                    }
-                    else
-                    {
-                        // A missing or changed etag makes the saved bytes unusable, so the whole
-                        // file is fetched again.
-                        result = FSharpChoice<REQUEST_TYPE, ChoiceOverload<Microsoft.FSharp.Core.Unit>>.NewChoice1Of2(REQUEST_TYPE.FULL);
-                    }
-                    return either.ReturnFrom(result);
-                }));
+            return either.Bind(headerRequest.Invoke(null), new EvaluateRemoteMetadata(appstate, downloaderResources, logAndTrack, fSize, cEtag));
         }
 
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceOverload<Microsoft.FSharp.Core.Unit>>
@@ -104,8 +69,8 @@ namespace Addon.Common
                 // The response etag must contain the request guid. Otherwise the saved range and
                 // size are dropped before the folder is deleted, so a failed delete still leaves
                 // no stale state. A delete failure then replaces the mismatch result.
-                appstate.RemoveEntry(downloaderResources.RangeKey);
-                appstate.RemoveEntry(downloaderResources.SizeKey);
+                appstate.RemoveEntry(downloaderResources.etagKey);
+                appstate.RemoveEntry(downloaderResources.contentLengthKey);
                 return either.Bind(deleteBaseDir.Invoke(requestGuid), FuncConvert.FromFunc((Microsoft.FSharp.Core.Unit _arg12) =>
                     either.ReturnFrom(
                         FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceOverload<Microsoft.FSharp.Core.Unit>>.NewChoice2Of2(
@@ -119,8 +84,8 @@ namespace Addon.Common
             // A finished download also ends through EarlyFailure, so no later step in the chain
             // runs. The status code becomes lowercase detail; for example, PartialContent gives
             // "partialcontent".
-            appstate.RemoveEntry(downloaderResources.RangeKey);
-            appstate.RemoveEntry(downloaderResources.SizeKey);
+            appstate.RemoveEntry(downloaderResources.etagKey);
+            appstate.RemoveEntry(downloaderResources.contentLengthKey);
             return either.Bind(deleteBaseDir.Invoke(requestGuid), FuncConvert.FromFunc((Microsoft.FSharp.Core.Unit _arg17) =>
             {
                 return either.ReturnFrom(

@@ -106,7 +106,7 @@ namespace Addon.Common
                                     )
                                 ), 
                                 OptionModule.Map(
-                                    FSharpFunc<string, long>.FromConverter(ParseContentLength),
+                                    parseInt64,
                                     cachedContentLength)),
                         FSharpFunc<long, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
                             (fs) => WriteFromStreamAndVerifyFile(logAndTrack,writeHelper,verifyFile, requestGuid, defaultMetaData, response, fs))
@@ -115,8 +115,28 @@ namespace Addon.Common
         }
         
         /// <summary>
-        /// Clears the old download folder and saved state when the hashes differ, then reads the
-        /// content length, writes and verifies.
+        /// Drops the saved tag and length, deletes the download folder and stops the chain with a
+        /// tag mismatch.
+        /// </summary>
+        internal static FSharpChoice<Unit, ChoiceOverload<Unit>> ResetDownloadState(
+            IAppStateDataStoreAdapterV1 appstate,
+            ResumeDownloaderResources downloaderResources,
+            FSharpTypeFunc tryDeleteBaseDir,
+            Guid requestGuid,
+            FSharpOption<FSharpMap<string, string>> defaultMetaData)
+        {
+            appstate.RemoveEntry(downloaderResources.etagKey);
+            appstate.RemoveEntry(downloaderResources.contentLengthKey);
+            var deleteBaseDir = (FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>();
+            return either.Bind(deleteBaseDir.Invoke(requestGuid), FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
+                (u) => either.ReturnFrom(FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(
+                    ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(Tuple.Create(
+                        AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("mismatch"), defaultMetaData)))))));
+        }
+
+        /// <summary>
+        /// Clears the old download folder and saved state when the hashes differ, which stops the
+        /// chain; otherwise reads the content length, writes and verifies.
         /// </summary>
         internal static FSharpChoice<Unit, ChoiceOverload<Unit>> TryDeleteDirectoryAndResume(
             IAppStateDataStoreAdapterV1 appstate,
@@ -138,7 +158,7 @@ namespace Addon.Common
             // they match, a success value is passed on so the content-length read still runs.
             return either.Bind<Unit, ChoiceOverload<Unit>, Unit>( 
                     !string.Equals(cachedHash, currentHash)
-                        ? Utilities.RunDelayed<Unit, ChoiceOverload<Unit>>(either,
+                        ? either.Run(
                             FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
                                 (u) => ResetDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData)))
                         : FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit)null),
@@ -150,7 +170,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class HashCheckContinuation : FSharpFunc<string, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+        internal sealed partial class CheckResponseEtag : FSharpFunc<string, FSharpChoice<Unit, ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;

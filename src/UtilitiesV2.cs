@@ -171,7 +171,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.parameterStateV2;
+                return global::d.j.Common.UtilitiesV2.parameterStateV2;
             }
         }
         
@@ -181,7 +181,7 @@ namespace Addon.Common
         /// </summary>
         internal static FSharpAsync<TResult> ParameterStateLoopV2<TResult>(FSharpMailboxProcessor<UtilitiesV2.LoadParameterMsgsV2> inbox, FSharpOption<LoadParametersV2> parameters)
         {
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new Addon.Common.UtilitiesV2.ParameterStateLoop<TResult>(inbox, parameters));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new Addon.Common.UtilitiesV2.ReceiveNext<TResult>(inbox, parameters));
         }
         
         [CompilationArgumentCounts(new int[]
@@ -196,7 +196,7 @@ namespace Addon.Common
             // Blocks until the mailbox replies. The null timeout is None, which means wait with no
             // limit. If no parameters have been loaded the reply is None and nothing is reported,
             // and no error is raised.
-            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new Addon.Common.UtilitiesV2.TelemetryAction<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new Addon.Common.UtilitiesV2.SelectTelemetryAdapters(), Addon.Common.UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new Addon.Common.UtilitiesV2.RequestTelemetryAdapters(), null)));
+            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new Addon.Common.UtilitiesV2.TelemetryAction<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new Addon.Common.UtilitiesV2.SelectAdapters(), Addon.Common.UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new Addon.Common.UtilitiesV2.GetAdaptersMessage(), null)));
         }
         
         [CompilationArgumentCounts(new int[]
@@ -221,7 +221,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.flattenDeviceTreeV2;
+                return global::d.j.Common.UtilitiesV2.getDeviceClassList;
             }
         }
         
@@ -230,7 +230,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.flattenPropertyTreeV2;
+                return global::d.j.Common.UtilitiesV2.getDevicePropertiesForDevice;
             }
         }
         
@@ -243,7 +243,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.findDeviceTreePropV2;
+                return global::d.j.Common.UtilitiesV2.getSimpleDevicePropertyFromDevice;
             }
         }
         
@@ -255,7 +255,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.getServiceTagV2;
+                return global::d.j.Common.UtilitiesV2.getDeviceId;
             }
         }
         
@@ -268,7 +268,7 @@ namespace Addon.Common
         {
             // Path building is shared with other versions. This version only supplies how the
             // reaver gives its destination.
-            return Utilities.BuildLocalDestinationPathHelper(new Addon.Common.UtilitiesV2.ReaverDestinationPath(reaver), suffix);
+            return Utilities.BuildLocalDestinationPathHelper(new Addon.Common.UtilitiesV2.ReaverVersion(reaver), suffix);
         }
         
         /// <summary>
@@ -280,7 +280,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.downloadAllowedV2;
+                return global::d.j.Common.UtilitiesV2.getStateChoice;
             }
         }
         
@@ -289,7 +289,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.getProxySettingsV2;
+                return global::d.j.Common.UtilitiesV2.getProxySettings;
             }
         }
         
@@ -298,7 +298,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.createWebProxyV2;
+                return global::d.j.Common.UtilitiesV2.getWinProxy;
             }
         }
         
@@ -311,7 +311,7 @@ namespace Addon.Common
         {
             get
             {
-                return StartupCode.Common.UtilitiesV2.eTagRequestV2;
+                return global::d.j.Common.UtilitiesV2.getAppStateFilePath;
             }
         }
         
@@ -331,16 +331,16 @@ namespace Addon.Common
             // Resume state is kept by the default helper from the V1 utilities; this version does
             // not supply its own.
             downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
-            handler = new Addon.Common.UtilitiesV2.ConditionalTelemetryHandler<T>();
-            logHandler = new Addon.Common.UtilitiesV2.ConditionalLogHandler<T>();
+            handler = new Addon.Common.UtilitiesV2.LogAction<T>();
+            logHandler = new Addon.Common.UtilitiesV2.LogToAdapters<T>();
             // The curried log handler captures the add-on and resources, so the steps inside the
             // body only pass the action, details, metadata and level.
-            curriedLogHandler = new Addon.Common.UtilitiesV2.ConditionalCurriedLogHandler<T>(addon, downloaderResources, handler, logHandler);
+            curriedLogHandler = new Addon.Common.UtilitiesV2.LogOrTrack<T>(addon, downloaderResources, handler, logHandler);
             try
             {
-                // tryCatch turns exceptions raised inside the body into a second-choice result.
-                // The surrounding catch is a backstop for anything it lets through.
-                res = Utilities.tryCatch<Unit, Utilities.ChoiceMessage>(Utilities.either, new Addon.Common.UtilitiesV2.ConditionalDownloadBody<T>(addon, appstate, downloaderResources, downloadResumeHelper, logHandler, curriedLogHandler));
+                // Run executes the body inside the either builder. The surrounding catch turns any
+                // exception raised inside it into a second-choice result.
+                res = Utilities.either.Run(new Addon.Common.UtilitiesV2.ConditionalDownloadWithResume<T>(addon, appstate, downloaderResources, downloadResumeHelper, logHandler, curriedLogHandler));
             }
             catch (Exception exn6)
             {
@@ -348,8 +348,7 @@ namespace Addon.Common
                 // carried in the Except message.
                 object curr = exn6 is RuntimeWrappedException ? ((RuntimeWrappedException)exn6).WrappedException : exn6;
                 Exception ex = (Exception)curr;
-                // The outer catch only handles exceptions that escape tryCatch. The failure key is
-                // the same one the resume download uses.
+                // The failure key is the same one the resume download uses.
                 res = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "failure_download_resume_helper")));
             }
             return res;
@@ -366,24 +365,24 @@ namespace Addon.Common
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> handler;
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logHandler;
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> curriedLogHandler;
-            FSharpTypeFunc tryCreateWebProxy;
-            FSharpTypeFunc tryDownload;
-            FSharpTypeFunc resumeDownload;
-            FSharpTypeFunc tryAppend;
+            FSharpTypeFunc writeHelper;
+            FSharpTypeFunc tryDeleteBaseDir;
+            FSharpTypeFunc verifyFile;
+            FSharpTypeFunc requestHeader;
             FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> x;
             FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> res;
-            handler = new Addon.Common.UtilitiesV2.ResumeTelemetryHandler<T>();
-            logHandler = new Addon.Common.UtilitiesV2.ResumeLogHandler<T>();
-            curriedLogHandler = new Addon.Common.UtilitiesV2.ResumeCurriedLogHandler<T>(addon, downloaderResources, handler, logHandler);
-            // Each step shares the same resources and curried logger. The proxy is created first,
-            // then the download is tried, then resumed, then appended.
-            tryCreateWebProxy = new Addon.Common.UtilitiesV2.TryCreateWebProxy(downloaderResources, curriedLogHandler);
-            tryDownload = new Addon.Common.UtilitiesV2.TryDownload(downloaderResources, curriedLogHandler);
-            resumeDownload = new Addon.Common.UtilitiesV2.ResumeDownload(downloaderResources, curriedLogHandler);
-            tryAppend = new Addon.Common.UtilitiesV2.TryAppend(appstate, downloaderResources, curriedLogHandler);
+            handler = new Addon.Common.UtilitiesV2.LogAndTrackCustomEventWithPayload3<T>();
+            logHandler = new Addon.Common.UtilitiesV2.LogToAdapters<T>();
+            curriedLogHandler = new Addon.Common.UtilitiesV2.LogOrTrack<T>(addon, downloaderResources, handler, logHandler);
+            // Each step shares the same resources and curried logger: the writer of the response
+            // body, the folder delete, the file length check and the header request.
+            writeHelper = new Addon.Common.UtilitiesV2.HandleResponseTypeFunc(downloaderResources, curriedLogHandler);
+            tryDeleteBaseDir = new Addon.Common.UtilitiesV2.CleanupTypeFunc(downloaderResources, curriedLogHandler);
+            verifyFile = new Addon.Common.UtilitiesV2.VerifyLocalFileLengthTypeFunc(downloaderResources, curriedLogHandler);
+            requestHeader = new Addon.Common.UtilitiesV2.GetLengthAndETagTypeFunc(appstate, downloaderResources, curriedLogHandler);
             try
             {
-                x = Utilities.tryCatch<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new Addon.Common.UtilitiesV2.DownloadWithResumeBody<T>(addon, appstate, downloaderResources, logHandler, curriedLogHandler, tryCreateWebProxy, tryDownload, resumeDownload, tryAppend));
+                x = Utilities.either.Run(new Addon.Common.UtilitiesV2.ResumeDownloadCheck<T>(addon, appstate, downloaderResources, logHandler, curriedLogHandler, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
             }
             catch (Exception exn)
             {
@@ -423,11 +422,10 @@ namespace Addon.Common
         {
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> handler;
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logHandler;
-            handler = new Addon.Common.UtilitiesV2.ManifestTelemetryHandler<T>();
-            logHandler = new Addon.Common.UtilitiesV2.ManifestLogHandler<T>();
-            // Any exception while fetching the manifest becomes a ChoiceMessage, never a throw.
+            handler = new Addon.Common.UtilitiesV2.TrackAction<T>();
+            logHandler = new Addon.Common.UtilitiesV2.agz<T>();
             // trackAction is passed to the body along with the telemetry and log handlers.
-            return Utilities.tryCatch<byte[], Utilities.ChoiceMessage>(Utilities.either, new Addon.Common.UtilitiesV2.DownloadManifestBody<T>(trackAction, addon, downloader, appstate, manifestUrl, handler, logHandler));
+            return Utilities.either.Run(new Addon.Common.UtilitiesV2.ahh<T>(trackAction, addon, downloader, appstate, manifestUrl, handler, logHandler));
         }
         
         [CompilationArgumentCounts(new int[]
@@ -447,11 +445,11 @@ namespace Addon.Common
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logHandler;
             // The manifest download is curried over trackAction so the CSV body can fetch the file
             // with the same telemetry choice the caller asked for.
-            inner = new Addon.Common.UtilitiesV2.ServiceTagManifestDownload<T>(trackAction);
+            inner = new Addon.Common.UtilitiesV2.DownloadManifest<T>(trackAction);
             logHandler = new Addon.Common.UtilitiesV2.ServiceTagLogHandler<T>();
             // Succeeds with unit. A service tag not found in the CSV, or a download failure, comes
             // back as a ChoiceMessage.
-            return Utilities.tryCatch<Unit, Utilities.ChoiceMessage>(Utilities.either, new Addon.Common.UtilitiesV2.ServiceTagInCsvBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, inner, logHandler));
+            return Utilities.either.Run(new Addon.Common.UtilitiesV2.CheckServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, inner, logHandler));
         }
         
         [CompilationArgumentCounts(new int[]
@@ -465,7 +463,7 @@ namespace Addon.Common
         public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV2<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
         {
             // Lookup errors come back as a ChoiceMessage instead of a thrown exception.
-            return Utilities.tryCatch<string, Utilities.ChoiceMessage>(Utilities.either, new Addon.Common.UtilitiesV2.DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
+            return Utilities.either.Run(new Addon.Common.UtilitiesV2.TranslationWithFallback<T>(addon, name, language, defaultLanguage, notificationAssembly));
         }
         
         [CompilationArgumentCounts(new int[]
@@ -482,7 +480,7 @@ namespace Addon.Common
             logHandler = new Addon.Common.UtilitiesV2.TranslationJsonLogHandler<T>();
             // Same contract as the assembly-based lookup, but it reads from translation documents
             // that are already parsed.
-            return Utilities.tryCatch<string, Utilities.ChoiceMessage>(Utilities.either, new Addon.Common.UtilitiesV2.TranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, logHandler));
+            return Utilities.either.Run(new Addon.Common.UtilitiesV2.GetTranslationWithFallback<T>(addon, name, language, defaultLanguage, jsonTranslations, logHandler));
         }
     }
 }

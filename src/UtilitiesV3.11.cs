@@ -25,7 +25,7 @@ namespace Addon.Common
         internal sealed class DownloadIfAllowed<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
         {
             /// <summary>
-            /// Passed through to xj unchanged. This class never reads it.
+            /// Passed through to ParseManifestUrl unchanged. This class never reads it.
             /// </summary>
             public bool trackAction;
             public T addon;
@@ -55,11 +55,11 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
-                // The bind runs the xj step only when DownloadAllowedV1 reports success. When the
+                // The bind runs the ParseManifestUrl step only when DownloadAllowedV1 reports success. When the
                 // stored app state disallows the download, that failure ChoiceMessage is returned
                 // as is, and nothing is downloaded, tracked or logged. appstate is used only for
-                // this check and is not passed on to xj.
-                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), new xj<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+                // this check and is not passed on to ParseManifestUrl.
+                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), new ParseManifestUrl<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
             }
         }
 
@@ -105,46 +105,7 @@ namespace Addon.Common
             }
         }
 
-        [Serializable]
-        internal sealed class FormatMetaEntry : FSharpFunc<KeyValuePair<string, string>, string>
-        {
-            [DebuggerNonUserCode]
-            internal FormatMetaEntry()
-            {
-            }
-            /// <summary>
-            /// Formats one map entry.
-            /// </summary>
-            public override string Invoke(KeyValuePair<string, string> kvp)
-            {
-                // "%s: %s" puts a colon and one space between key and value. For example, key
-                // "mode" and value "fast" give "mode: fast". The format is rebuilt for every
-                // entry.
-                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                // Applies key then value through the curried KeyValueFormat chain. The key must
-                // come first to match the format's placeholders.
-                return FSharpFunc<string, string>.InvokeFast<string>(new KeyValueFormat(format), kvp.Key, kvp.Value);
-            }
-        }
 
-        [Serializable]
-        internal sealed class JoinMetaData : FSharpFunc<FSharpMap<string, string>, string>
-        {
-            [DebuggerNonUserCode]
-            internal JoinMetaData()
-            {
-            }
-            /// <summary>
-            /// Turns metadata into a single telemetry-friendly string.
-            /// </summary>
-            public override string Invoke(FSharpMap<string, string> meta)
-            {
-                // An FSharpMap enumerates in ascending key order, so the output is deterministic.
-                // For example, {b=2, a=1} gives "a: 1;b: 2". An empty map gives an empty string.
-                // No separator follows the last entry.
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new FormatMetaEntry(), meta));
-            }
-        }
 
         [Serializable]
         internal sealed class TwoArgFormatLast : FSharpFunc<string, string>
@@ -200,24 +161,6 @@ namespace Addon.Common
             }
         }
 
-        [Serializable]
-        internal sealed class ThreeArgFormatSecond : FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> clo2;
-
-            [DebuggerNonUserCode]
-            internal ThreeArgFormatSecond(FSharpFunc<string, FSharpFunc<string, string>> clo2)
-            {
-                this.clo2 = clo2;
-            }
-            public override FSharpFunc<string, string> Invoke(string arg20)
-            {
-                // Fixes the second argument and leaves the third for ThreeArgFormatLast.
-                FSharpFunc<string, string> next = clo2.Invoke(arg20);
-                return new ThreeArgFormatLast(next);
-            }
-        }
 
         [Serializable]
         internal sealed class ThreeArgFormat : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
@@ -274,33 +217,12 @@ namespace Addon.Common
             }
         }
 
-        [Serializable]
-        internal sealed partial class TrackWithAdapters<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public Utilities.AddonActionStrings action;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<string> details;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<FSharpMap<string, string>> metaData;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public T addon;
-
-            [DebuggerNonUserCode]
-            internal TrackWithAdapters(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
-            {
-                this.action = action;
-                this.details = details;
-                this.metaData = metaData;
-                this.addon = addon;
-            }
-        }
 
         [Serializable]
-        internal sealed class SelectAdapters : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+        internal sealed class SelectAdaptersV1 : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
         {
             [DebuggerNonUserCode]
-            internal SelectAdapters()
+            internal SelectAdaptersV1()
             {
             }
             /// <summary>
@@ -345,7 +267,7 @@ namespace Addon.Common
                 // PostAndReply blocks the caller until the parameter agent replies. null here is
                 // the F# None timeout, so there is no time limit. If no load parameters have been
                 // registered, the reply is None, and the event is dropped silently with no error.
-                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new SelectAdapters(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new RequestAdaptersForTelemetry(), null)));
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new SelectAdaptersV1(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new RequestAdaptersForTelemetry(), null)));
                 // null is the only value of F# Unit.
                 return null;
             }
@@ -435,24 +357,6 @@ namespace Addon.Common
             }
         }
 
-        [Serializable]
-        internal sealed partial class LogWithLogger<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public T addon;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public Utilities.LogLevel level;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public string msg;
-
-            [DebuggerNonUserCode]
-            internal LogWithLogger(T addon, Utilities.LogLevel level, string msg)
-            {
-                this.addon = addon;
-                this.level = level;
-                this.msg = msg;
-            }
-        }
 
         [Serializable]
         internal sealed class SelectLogger : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>

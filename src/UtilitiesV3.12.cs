@@ -11,22 +11,22 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV3
     {
-        internal sealed partial class yj : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed partial class ThirdTwoArgFormat : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [System.Diagnostics.DebuggerNonUserCode()]
-            internal yj(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+            internal ThirdTwoArgFormat(FSharpFunc<string, FSharpFunc<string, string>> clo1)
             {
                 this.clo1 = clo1;
             }
 
             /// <summary>
-            /// Applies the first format argument and wraps the result in yi, which takes the second
+            /// Applies the first format argument and wraps the result in ThirdTwoArgFormatLast, which takes the second
             /// argument.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string first)
             {
                 FSharpFunc<string, string> formatted = this.clo1.Invoke(first);
-                return new yi(formatted);
+                return new ThirdTwoArgFormatLast(formatted);
             }
         }
 
@@ -177,7 +177,7 @@ namespace Addon.Common
                 {
                     string action = Utilities.AddonActionStrings.DownloadStart.ToString();
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    string message = FSharpFunc<string, string>.InvokeFast<string>(new yj(format), action, manifestUrl);
+                    string message = FSharpFunc<string, string>.InvokeFast<string>(new ThirdTwoArgFormat(format), action, manifestUrl);
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, message);
                 }
 
@@ -304,103 +304,18 @@ namespace Addon.Common
             {
                 // Both sinks are built anew on each call. Every stage below receives these same
                 // two instances, so the start and completion events go through the same functions.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> item = new xz<T>();
-                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> item2 = new yh<T>();
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> item = new TrackAction<T>();
+                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> item2 = new LogMessage<T>();
 
-                // The whole chain is wrapped in a function of Unit and handed to bje with the
-                // either builder. Nothing below runs until bje invokes that function.
-                return Utilities.bje<byte[], Utilities.ChoiceMessage>(Utilities.either, new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, item, item2));
+                // The whole chain is wrapped in a function of Unit and handed to Run on the
+                // either builder. Nothing below runs until Run invokes that function.
+                return Utilities.either.Run(new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, item, item2));
             }
         }
 
-        /// <summary>
-        /// Adapts ILoggerAdapterV1.Error to a curried F# function. It returns null because Unit is
-        /// represented by null.
-        /// </summary>
-        [Serializable]
-        internal sealed class LogError : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public ILoggerAdapterV1 logger;
 
-            [System.Diagnostics.DebuggerNonUserCode()]
-            internal LogError(ILoggerAdapterV1 logger)
-            {
-                this.logger = logger;
-            }
 
-            public override Unit Invoke(string name, int eventId, string message)
-            {
-                this.logger.Error(name, eventId, message);
-                return null;
-            }
-        }
 
-        /// <summary>
-        /// Same adapter shape as LogError, for Warn.
-        /// </summary>
-        [Serializable]
-        internal sealed class LogWarn : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public ILoggerAdapterV1 logger;
-
-            [System.Diagnostics.DebuggerNonUserCode()]
-            internal LogWarn(ILoggerAdapterV1 logger)
-            {
-                this.logger = logger;
-            }
-
-            public override Unit Invoke(string name, int eventId, string message)
-            {
-                this.logger.Warn(name, eventId, message);
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// Same adapter shape as LogError, for Info.
-        /// </summary>
-        [Serializable]
-        internal sealed class LogInfo : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public ILoggerAdapterV1 logger;
-
-            [System.Diagnostics.DebuggerNonUserCode()]
-            internal LogInfo(ILoggerAdapterV1 logger)
-            {
-                this.logger = logger;
-            }
-
-            public override Unit Invoke(string name, int eventId, string message)
-            {
-                this.logger.Info(name, eventId, message);
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// Same adapter shape as LogError, for Debug.
-        /// </summary>
-        [Serializable]
-        internal sealed class LogDebug : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public ILoggerAdapterV1 logger;
-
-            [System.Diagnostics.DebuggerNonUserCode()]
-            internal LogDebug(ILoggerAdapterV1 logger)
-            {
-                this.logger = logger;
-            }
-
-            public override Unit Invoke(string name, int eventId, string message)
-            {
-                this.logger.Debug(name, eventId, message);
-                return null;
-            }
-        }
 
         [Serializable]
         internal sealed partial class yv<T> : FSharpFunc<ILoggerAdapterV1, Unit>
@@ -420,6 +335,29 @@ namespace Addon.Common
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
+            }
+
+            /// <summary>
+            /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger) {
+              // T carries Id and Version as properties the F# code read through a member constraint.
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+              if (level.IsError) {
+                log = new LogError(logger);
+              }
+              else if (level.IsWarn) {
+                log = new LogWarn(logger);
+              }
+              else if (level.IsInfo) {
+                log = new LogInfo(logger);
+              }
+              else {
+                log = new LogDebug(logger);
+              }
+              return log.Invoke(id, version, msg);
             }
         }
 

@@ -245,7 +245,7 @@ namespace Addon.Common
                 EitherBuilder builder = either;
                 // Choice1Of2 carries the hosted ETag string, and Choice2Of2 carries any failure
                 // from the request.
-                FSharpChoice<string, ChoiceMessage> etagResult = FSharpFunc<string, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1>.InvokeFast(UtilitiesV3.ETagRequestV3, csvUrl, appstate);
+                FSharpChoice<string, ChoiceMessage> etagResult = UtilitiesV3.ETagRequestV3(csvUrl, appstate);
                 FSharpChoice<Unit, ChoiceMessage> result;
                 // The ETag request failed, so the hosted list cannot be checked. The cached match
                 // flag decides instead: any stored value counts as on the list, because the flag
@@ -271,7 +271,7 @@ namespace Addon.Common
                     if (storedEtag != null && targeted != null && string.Equals(storedEtag.Value, hostedEtag))
                         result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit)null);
                     else
-                        result = bje<Unit, ChoiceMessage>(either, new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
+                        result = either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
                 }
                 // Both branches already produce a full Choice, and ReturnFrom returns it as is.
                 return builder.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(result);
@@ -333,6 +333,16 @@ namespace Addon.Common
                 this.addon = addon;
                 this.msg = msg;
             }
+
+            /// <summary>
+            /// Logs msg through the adapter's Warn, under the add-on's Id and Version.
+            /// </summary>
+            public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              logger.Warn(id, version, msg);
+              return null;
+            }
         }
 
         /// <summary>
@@ -379,6 +389,16 @@ namespace Addon.Common
                 this.addon = addon;
                 this.msg = msg;
             }
+
+            /// <summary>
+            /// Logs msg through the adapter's Info, under the add-on's Id and Version.
+            /// </summary>
+            public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              logger.Info(id, version, msg);
+              return null;
+            }
         }
 
         /// <summary>
@@ -414,7 +434,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class zl<T> : FSharpFunc<Unit, FSharpChoice<string, ChoiceMessage>>
+        internal sealed partial class TranslationWithFallback<T> : FSharpFunc<Unit, FSharpChoice<string, ChoiceMessage>>
         {
             public T addon;
             public string name;
@@ -422,7 +442,7 @@ namespace Addon.Common
             public string defaultLanguage;
             public Assembly notificationAssembly;
 
-            internal zl(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+            internal TranslationWithFallback(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
             {
                 this.addon = addon;
                 this.name = name;

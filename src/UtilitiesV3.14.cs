@@ -31,16 +31,16 @@ namespace Addon.Common
                             new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>(
                                 "warning: %s_%s_missing"));
                         var warning2 = FSharpFunc<string, string>.InvokeFast<string>(
-                            new TranslationWarningFormat(warning1), language, name);
+                            new CurriedStringFormatter(warning1), language, name);
 
-                        var f01 = new LogTranslationWarning<T>(addon, warning2);
+                        var f01 = new LogMessageToAdapterV1<T>(addon, warning2);
                         // The logger adapter comes from the shared V1 parameter state; if no load
                         // parameters have been stored yet the option is None and the warning is
                         // silently dropped.
                         var val01 = OptionModule.Map<AddOn.Interfaces.V1.LoadParametersV1, AddOn.Interfaces.V1.ILoggerAdapterV1>(
-                            new SelectWarningLoggerAdapter(),
+                            new LoggerAdapterOfParametersV1(),
                             UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(
-                                new RequestWarningAdapters(), null));
+                                new GetAdaptersMessageV1(), null));
                         // Iterate runs the log call only when an adapter is present, so logging
                         // never blocks the fallback when the host has not supplied parameters.
                         OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>(f01, val01);
@@ -49,14 +49,14 @@ namespace Addon.Common
                             new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>(
                                 "Attempting to retrieve default language: %s")).Invoke(defaultLanguage);
 
-                        var f02 = new LogDefaultLanguageAttempt<T>(addon, warning4);
+                        var f02 = new LogTextToAdapterV1<T>(addon, warning4);
                         // The state is queried a second time for the info message rather than
                         // reusing the first reply; each PostAndReply waits for the mailbox to
                         // answer.
                         var val02 = OptionModule.Map<AddOn.Interfaces.V1.LoadParametersV1, AddOn.Interfaces.V1.ILoggerAdapterV1>(
-                            new SelectInfoLoggerAdapter(),
+                            new LoggerAdapterOfParametersV1B(),
                             UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(
-                                new RequestInfoAdapters(), null));
+                                new GetAdaptersMessageV1B(), null));
                         OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>(f02, val02);
 
                         // The default-language result is returned as is, even if it also fails, so
@@ -187,6 +187,29 @@ namespace Addon.Common
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
+            }
+
+            /// <summary>
+            /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
+            /// </summary>
+            public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+              // T carries Id and Version as properties the F# code read through a member constraint.
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+              if (level.IsError) {
+                log = new ErrorLogCall(logger);
+              }
+              else if (level.IsWarn) {
+                log = new WarnLogCall(logger);
+              }
+              else if (level.IsInfo) {
+                log = new InfoLogCall(logger);
+              }
+              else {
+                log = new DebugLogCall(logger);
+              }
+              return log.Invoke(id, version, msg);
             }
         }
 
@@ -378,14 +401,6 @@ namespace Addon.Common.Startup
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly FSharpMailboxProcessor<Addon.Common.UtilitiesV3.LoadParameterMsgsV3> parameterStateV3;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Addon.Common.Utilities.ChoiceMessage>> appStateCheck;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<Addon.Common.Utilities.ProxySettings>> proxySettingsLookup;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<System.Net.WebProxy>> webProxyLookup;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpFunc<string, FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>> appStateValueLookup;
 
         /// <summary>
         /// The mailbox is started in the type initializer, so its loop is running before any member
@@ -395,13 +410,7 @@ namespace Addon.Common.Startup
         static UtilitiesV3()
         {
             parameterStateV3 = FSharpMailboxProcessor<Addon.Common.UtilitiesV3.LoadParameterMsgsV3>.Start(
-                new Addon.Common.UtilitiesV3.ParameterStateV3Loop(), null);
-            // The lookup functions are built once and shared; each takes the data store adapter as
-            // an argument, so they hold no per-call state.
-            appStateCheck = new Addon.Common.UtilitiesV3.AppStateCheck();
-            proxySettingsLookup = new Addon.Common.UtilitiesV3.ProxySettingsLookup();
-            webProxyLookup = new Addon.Common.UtilitiesV3.WebProxyLookup();
-            appStateValueLookup = new Addon.Common.UtilitiesV3.AppStateValueLookup();
+                new Addon.Common.UtilitiesV3.AgentLoop(), null);
         }
     }
 }

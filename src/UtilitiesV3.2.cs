@@ -204,7 +204,7 @@ namespace Addon.Common
       
       public override global::Microsoft.FSharp.Control.FSharpAsync<global::Microsoft.FSharp.Core.Unit> Invoke(global::Microsoft.FSharp.Control.FSharpMailboxProcessor<UtilitiesV3.LoadParameterMsgsV3> inbox) {
         // The agent starts with null, which is F# None: no parameters have been loaded yet.
-        return UtilitiesV3.bhr<Unit>(inbox, null
+        return UtilitiesV3.ParameterStateLoop<Unit>(inbox, null
         );
       }
 
@@ -226,7 +226,7 @@ namespace Addon.Common
       }
       
       /// <summary>
-      /// Handles one message and hands the resulting state to bhr. A GetAdapters request never
+      /// Handles one message and hands the resulting state to ParameterStateLoop. A GetAdapters request never
       /// changes the stored parameters. A Load replaces them outright, so the last Load received
       /// wins and nothing is merged.
       /// </summary>
@@ -240,7 +240,7 @@ namespace Addon.Common
           // GetAdapters branch replies exactly once, and a caller waiting on the channel depends
           // on that.
           rc.Reply(this.parameters);
-          return UtilitiesV3.bhr<TResult>(this.inbox, this.parameters
+          return UtilitiesV3.ParameterStateLoop<TResult>(this.inbox, this.parameters
           );
         }
         UtilitiesV3.LoadParameterMsgsV3.Load objLoad;
@@ -249,7 +249,7 @@ namespace Addon.Common
         // A Load sends no reply, so its sender cannot tell when the new parameters are in place.
         // Only a later GetAdapters on the same agent is sure to see them, because the mailbox
         // handles messages in order.
-        return UtilitiesV3.bhr<TResult>(this.inbox, FSharpOption<global::Addon.Interfaces.V3.LoadParametersV3>.Some(loadParameters)
+        return UtilitiesV3.ParameterStateLoop<TResult>(this.inbox, FSharpOption<global::Addon.Interfaces.V3.LoadParametersV3>.Some(loadParameters)
         );
       }
 
@@ -503,29 +503,6 @@ namespace Addon.Common
 
       }
 
-    [global::System.Serializable]
-    internal sealed partial class TrackAction<T> : global::Microsoft.FSharp.Core.FSharpFunc<global::System.Tuple<global::AddOn.Interfaces.V1.ITelemetryAdapterV1, global::AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit>
-    {
-      /// <summary>
-      /// The action to report, together with optional details and metadata. Both options may be
-      /// None.
-      /// </summary>
-      public Utilities.AddonActionStrings action;
-      public global::Microsoft.FSharp.Core.FSharpOption<string> details;
-      public global::Microsoft.FSharp.Core.FSharpOption<global::Microsoft.FSharp.Collections.FSharpMap<string, string>> metaData;
-      /// <summary>
-      /// The add-on instance the action refers to.
-      /// </summary>
-      public T addon;
-      [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal TrackAction(Utilities.AddonActionStrings action, global::Microsoft.FSharp.Core.FSharpOption<string> details, global::Microsoft.FSharp.Core.FSharpOption<global::Microsoft.FSharp.Collections.FSharpMap<string, string>> metaData, T addon) {
-        this.action = action;
-        this.details = details;
-        this.metaData = metaData;
-        this.addon = addon;
-      }
-
-      }
 
     [global::System.Serializable]
     internal sealed class SelectAdapters : global::Microsoft.FSharp.Core.FSharpFunc<global::Addon.Interfaces.V3.LoadParametersV3, global::System.Tuple<global::AddOn.Interfaces.V1.ITelemetryAdapterV1, global::AddOn.Interfaces.V1.ILoggerAdapterV1>>
@@ -577,13 +554,9 @@ namespace Addon.Common
       }
 
     [global::System.Serializable]
-    internal sealed partial class qr : global::Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<string, int, string, Unit>
+    internal sealed partial class sa : global::Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<string, int, string, Unit>
     {
       public global::AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
-      [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal qr(global::AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
-        this.logger = logger;
-      }
     }
   }
 }

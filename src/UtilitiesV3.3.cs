@@ -15,7 +15,7 @@ namespace Addon.Common
             // "serial". A null key on either side throws. The result is an empty list when nothing
             // matches, and it holds every match, in order.
             return ListModule.OfSeq(
-                device.deviceProperties
+                device.properties
                     .SelectMany(v => FlattenPropertyTreeV3(v))
                     .Where(prop => string.Equals(prop.key.Trim().ToLowerInvariant(), key.Trim().ToLowerInvariant())));
         }

@@ -21,19 +21,20 @@ namespace Addon.Common {
     /// A curried function that tracks one action against the loaded telemetry and logger adapters.
     /// </summary>
     [Serializable]
-    internal sealed class TrackWithAdapters<T> : FSCore.OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSCore.FSharpOption<string>, FSCore.FSharpOption<FSharpMap<string, string>>, T, Unit> {
+    internal sealed class TrackActionV3<T> : FSCore.OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSCore.FSharpOption<string>, FSCore.FSharpOption<FSharpMap<string, string>>, T, Unit> {
       [DebuggerNonUserCode]
-      internal TrackWithAdapters() {
+      internal TrackActionV3() {
       }
       /// <summary>
       /// Asks ParameterStateV3 for the load parameters and waits for the reply. If no parameters
       /// have been loaded, the reply is None and the action is dropped without error. If they have,
-      /// tw picks out the telemetry and logger adapters, and tv handles the action with them.
+      /// SelectAdapters picks out the telemetry and logger adapters, and TrackWithAdapters handles
+      /// the action with them.
       /// </summary>
       public override Unit Invoke(Utilities.AddonActionStrings action, FSCore.FSharpOption<string> details, FSCore.FSharpOption<FSharpMap<string, string>> metaData, T addon) {
         // ParameterStateV3 is asked once per call, so each tracked action sees the adapters
         // current at that moment, not ones cached when this closure was built.
-        FSCore.OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new tv<T>(action, details, metaData, addon), FSCore.OptionModule.Map<Addon.Interfaces.V3.LoadParametersV3, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new tw(), ParameterStateV3.PostAndReply<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>(new tx(), null)));
+        FSCore.OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), FSCore.OptionModule.Map<Addon.Interfaces.V3.LoadParametersV3, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new SelectAdapters(), ParameterStateV3.PostAndReply<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>(new tx(), null)));
         return null;
       }
     }
@@ -111,6 +112,29 @@ namespace Addon.Common {
         this.level = level;
         this.msg = msg;
       }
+
+      /// <summary>
+      /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
+      /// </summary>
+      public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+        // T carries Id and Version as properties the F# code read through a member constraint.
+        string id = ((dynamic)addon).Id;
+        int version = ((dynamic)addon).Version;
+        FSCore.OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+        if (level.IsError) {
+          log = new LoggerErrorCall(logger);
+        }
+        else if (level.IsWarn) {
+          log = new LoggerWarnCall(logger);
+        }
+        else if (level.IsInfo) {
+          log = new LoggerInfoCall(logger);
+        }
+        else {
+          log = new LoggerDebugCall(logger);
+        }
+        return log.Invoke(id, version, msg);
+      }
     }
     [Serializable]
     internal sealed class GetLoggerAdapter : FSCore.FSharpFunc<Addon.Interfaces.V3.LoadParametersV3, AddOn.Interfaces.V1.ILoggerAdapterV1> {
@@ -175,7 +199,7 @@ namespace Addon.Common {
     }
     /// <summary>
     /// Routes one add-on action either to telemetry or to the log at the given level, depending on
-    /// downloaderResources.bjt.
+    /// downloaderResources.TrackAction.
     /// </summary>
     [Serializable]
     internal sealed class LogPostAsResource<T> : FSCore.OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSCore.FSharpOption<string>, FSCore.FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit> {
@@ -205,12 +229,12 @@ namespace Addon.Common {
         return value.ToString();
       }
       /// <summary>
-      /// Either sends the action to telemetry or logs it, never both: when downloaderResources.bjt
+      /// Either sends the action to telemetry or logs it, never both: when downloaderResources.TrackAction
       /// is true the telemetry function gets the action, description and metadata, and nothing is
       /// logged at all.
       /// </summary>
       public override Unit Invoke(Utilities.AddonActionStrings action, FSCore.FSharpOption<string> description, FSCore.FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level) {
-        if (downloaderResources.bjt)
+        if (downloaderResources.TrackAction)
           return FSCore.FSharpFunc<Utilities.AddonActionStrings, FSCore.FSharpOption<string>>.InvokeFast<FSCore.FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, action, description, metaData, addon);
         // On the log path the metadata map is dropped; only the action and the optional
         // description reach the log text.
@@ -324,6 +348,27 @@ namespace Addon.Common {
         this.downloaderResources = downloaderResources;
         this.logAndTrack = logAndTrack;
         this.typeFunc = typeFunc;
+      }
+      /// <summary>
+      /// Appends the response body to the destination file, creating the file and its folder when
+      /// missing, and returns the number of bytes written. A failure is logged and becomes an
+      /// EarlyFailure carrying the exception.
+      /// </summary>
+      public override FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>> Invoke(System.Net.Http.HttpResponseMessage response, System.Guid requestGuid) {
+        FSCore.FSharpOption<FSharpMap<string, string>> tags = FSCore.FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null)));
+        try {
+          System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(downloaderResources.DestPath)));
+          using (System.IO.Stream body = response.Content.ReadAsStream())
+          using (System.IO.FileStream file = new System.IO.FileStream(downloaderResources.DestPath, System.IO.FileMode.Append, System.IO.FileAccess.Write)) {
+            long start = file.Position;
+            body.CopyTo(file);
+            return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice1Of2(file.Position - start);
+          }
+        }
+        catch (Exception ex) {
+          logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSCore.FSharpOption<string>.Some("failure")).Invoke(tags).Invoke(Utilities.LogLevel.Error);
+          return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice2Of2(Utilities.ChoiceOverload<TValue>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(Tuple.Create(ex, "DownloadWithResumeHelperV1"))));
+        }
       }
     }
     [Serializable]

@@ -62,11 +62,11 @@ namespace Addon.Common
 
         try
         {
-          if (System.IO.Directory.Exists(downloaderResources.resumeDir))
+          if (System.IO.Directory.Exists(downloaderResources.BaseDirPath))
           {
             // A recursive delete is needed because the folder may still hold partial files.
             // Without it, a non-empty folder would throw.
-            System.IO.Directory.Delete(downloaderResources.resumeDir, true);
+            System.IO.Directory.Delete(downloaderResources.BaseDirPath, true);
             logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(tagsOption).Invoke(Utilities.LogLevel.Info);
           }
           return FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice1Of2(null);
@@ -298,7 +298,7 @@ namespace Addon.Common
         FSharpMap<string, string> tags = new FSharpMap<string, string>(new[] { Tuple.Create("request_guid", requestGuid.ToString()) });
         FSharpOption<FSharpMap<string, string>> tagsOption = FSharpOption<FSharpMap<string, string>>.Some(tags);
 
-        var fileInfo = new System.IO.FileInfo(downloaderResources.partialDownloadFile);
+        var fileInfo = new System.IO.FileInfo(downloaderResources.DestPath);
         long fileSize = fileInfo.Length;
 
         // A zero expected length passes only for an empty file. A negative expected length can
@@ -317,7 +317,7 @@ namespace Addon.Common
             // The whole resume folder goes, not just the partial file, so the next attempt starts
             // from scratch instead of resuming from bad data. Unlike CleanupResumeDirectory there
             // is no Exists check; a missing folder throws and is logged as a failure.
-            System.IO.Directory.Delete(downloaderResources.resumeDir, true);
+            System.IO.Directory.Delete(downloaderResources.BaseDirPath, true);
             logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(tagsOption).Invoke(Utilities.LogLevel.Info);
           }
           catch (Exception)
@@ -456,12 +456,12 @@ namespace Addon.Common
       [DebuggerNonUserCode()]
       public override object Specialize<a>()
       {
-        return (object)(new uy<a>(appstate, downloaderResources, logAndTrack, this));
+        return (object)(new ReadCachedEntryClosure<a>(appstate, downloaderResources, logAndTrack, this));
       }
     }
 
     [Serializable]
-    internal sealed partial class uy<a> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>>
+    internal sealed partial class ReadCachedEntryClosure<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
     {
       public IAppStateDataStoreAdapterV1 appstate;
       public Utilities.ResumeDownloaderResources downloaderResources;

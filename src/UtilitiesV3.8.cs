@@ -27,11 +27,44 @@ namespace Addon.Common {
 
         internal sealed partial class EtagMetadataSequence : GeneratedSequenceBase<Tuple<string, string>> {
             /// <summary>
+            /// Yields ("request_guid", guid) and then ("etag", s), and then ends; pc goes 0, 1, 2
+            /// and 3 is the finished state.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next) {
+                switch (pc) {
+                    case 0:
+                        pc = 1;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                    case 1:
+                        pc = 2;
+                        current = new Tuple<string, string>("etag", s);
+                        return 1;
+                    default:
+                        pc = 3;
+                        current = null;
+                        return 0;
+                }
+            }
+
+            public override void Close() {
+                pc = 3;
+            }
+
+            public override bool CheckClose {
+                get { return false; }
+            }
+
+            public override Tuple<string, string> LastGenerated {
+                get { return current; }
+            }
+
+            /// <summary>
             /// Each enumeration starts a fresh sequence from state 0 with the captured request guid
             /// and etag, so the metadata can be enumerated more than once.
             /// </summary>
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
-                return new EtagMetadataSequence(requestGuid, etag, 0, null);
+                return new EtagMetadataSequence(requestGuid, s, 0, null);
             }
         }
 
@@ -117,7 +150,7 @@ namespace Addon.Common {
                     // The size entry is stored as an invariant-culture string so later reads parse
                     // the same digits regardless of the device locale. Example: 1048576 is stored
                     // as "1048576", with no group separators.
-                    appstate.AddEntry(downloaderResources.SizeEntryKey, writtenLength.ToString(null, CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, writtenLength.ToString(null, CultureInfo.InvariantCulture));
                     verification = VerifyFile(verifyFile, writtenLength, requestGuid);
                 }
                 // The completion log is emitted only when verification succeeds; a failed
@@ -169,7 +202,7 @@ namespace Addon.Common {
                     var etags = new FSharpMap<string, string>(new EtagMetadataSequence(requestGuid, etag, 0, null));
                     var logsEtags = FSharpOption<FSharpMap<string, string>>.Some(etags);
                     Log(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), logsEtags, LogLevel.Info);
-                    appstate.AddEntry(downloaderResources.EtagEntryKey, etag);
+                    appstate.AddEntry(downloaderResources.EtagKey, etag);
                 }
 
                 // Writing Resources
@@ -205,5 +238,29 @@ namespace Addon.Common {
                 this.response = response;
             }
         }
-    }
+        /// <summary>
+        /// Stores the response's content length under ContentLengthKey, then logs SetAppstateValue
+        /// "size" with the size and request_guid.
+        /// </summary>
+        [Serializable]
+        internal sealed class ContentLengthEntryClosure : FSharpFunc<long, Unit> {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public ResumeDownloaderResources downloaderResources;
+            public LogAndTrack logAndTrack;
+            public Guid requestGuid;
+
+            internal ContentLengthEntryClosure(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, LogAndTrack logAndTrack, Guid requestGuid) {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.requestGuid = requestGuid;
+            }
+
+            public override Unit Invoke(long x) {
+                appstate.AddEntry(downloaderResources.ContentLengthKey, x.ToString(null, CultureInfo.InvariantCulture));
+                Log(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(SizeMetadata(requestGuid, x))), LogLevel.Info);
+                return null;
+            }
+        }
+}
 }

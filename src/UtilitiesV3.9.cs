@@ -18,19 +18,19 @@ namespace Addon.Common
     public static partial class UtilitiesV3
     {
         #region #general
-        internal sealed partial class vz : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+        internal sealed partial class ProcessDownloadResponseClosure : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
         {
             public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
                 // A 200 carries the whole body, so tryDeleteBaseDir runs for requestGuid before
-                // vy. Bind stops on a Choice2Of2, so if the delete fails, vy never runs and that
+                // RetrieveProcessFilesClosure. Bind stops on a Choice2Of2, so if the delete fails, it never runs and that
                 // failure is returned.
                 EitherBuilder b = Utilities.either;
                 Guid a = requestGuid;
                 // tryDeleteBaseDir is generic and is instantiated at Unit before being called with
                 // the request Guid.
                 FSharpTypeFunc c = tryDeleteBaseDir;
-                return b.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)c.Specialize<Unit>()).Invoke(a), new UtilitiesV3.vy(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
+                return b.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)c.Specialize<Unit>()).Invoke(a), new UtilitiesV3.RetrieveProcessFilesClosure(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
             }
         }
 
@@ -80,7 +80,7 @@ namespace Addon.Common
                 HttpStatusCode a = _arg6.StatusCode;
                 FSharpChoice<Unit, ChoiceOverload<Unit>> f;
                 // Each nested switch subtracts one status value and takes case 0 only on an exact
-                // match. So 200 goes to vz, 206 to vr, 416 to vh, and any other status falls to
+                // match. So 200 goes to ProcessDownloadResponseClosure, 206 to vr, 416 to CacheDownloadClosure, and any other status falls to
                 // the innermost default.
                 switch ((int)a - (int)HttpStatusCode.OK)
                 {
@@ -108,20 +108,20 @@ namespace Addon.Common
                                         break;
                                     case 0:
                                         // 416 means the requested range start lies at or beyond
-                                        // the end of the server's resource. vh is given
+                                        // the end of the server's resource. CacheDownloadClosure is given
                                         // tryDeleteBaseDir but not writeHelper or verifyFile.
-                                        f = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.vh(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, _arg6));
+                                        f = Utilities.either.Run(new UtilitiesV3.CacheDownloadClosure(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, _arg6));
                                         break;
                                 }
                             break;
                             case 0:
                                 // Only the 206 path receives cachedContentLength and cachedEtag.
-                                f = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.vr(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
+                                f = Utilities.either.Run(new UtilitiesV3.vr(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
                                 break;
                         }
                     break;
                     case 0:
-                        f = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.vz(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, _arg6));
+                        f = Utilities.either.Run(new UtilitiesV3.ProcessDownloadResponseClosure(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, _arg6));
                         break;
                 }
                 return c.ReturnFrom<FSharpChoice<Unit, ChoiceOverload<Unit>>>(f);
@@ -177,7 +177,7 @@ namespace Addon.Common
                 // with this client. Invoking this twice on the same client would add a second
                 // User-Agent value and a second Range value.
                 _arg5.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
-                FSharpMap<string, string> a = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV3.ve(requestGuid, 0, null));
+                FSharpMap<string, string> a = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV3.RequestGuidMetaDataSequence(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> b = FSharpOption<FSharpMap<string, string>>.Some(a);
                 UtilitiesV1.REQUEST_TYPE.PARTIAL c;
                 long e;
@@ -194,7 +194,7 @@ namespace Addon.Common
                     // requested as a range.
                     f = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string>("bytes=%i-")).Invoke(e);
                     _arg5.DefaultRequestHeaders.Add("Range", f);
-                    m = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV3.vf(requestGuid, e, 0, null));
+                    m = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV3.DefaultMetaDataSequence(requestGuid, e, 0, null));
                     // The partial start log uses m, which is built from the request Guid and the
                     // offset e. The full start log uses b.
                     FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(m), Utilities.LogLevel.Info);
@@ -207,14 +207,14 @@ namespace Addon.Common
                 // ResponseHeadersRead completes as soon as the headers arrive and leaves the body
                 // unread. The handlers can then stream it rather than have the whole file buffered
                 // in memory.
-                FSharpAsync<HttpResponseMessage> p = FSharpAsync.AwaitTask<HttpResponseMessage>(_arg5.GetAsync(downloaderResources.bjo, HttpCompletionOption.ResponseHeadersRead));
+                FSharpAsync<HttpResponseMessage> p = FSharpAsync.AwaitTask<HttpResponseMessage>(_arg5.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead));
                 // For both request kinds, b, the map built without the offset, is passed as
                 // defaultMetaData. m is used only for the start log entry.
                 FSharpFunc<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>> q = new UtilitiesV3.HandleResponse(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, b);
                 // RunSynchronously blocks this thread until the headers arrive. No cancellation
                 // token is passed, so only the client's Timeout bounds the wait. An exception from
                 // GetAsync propagates out of Invoke instead of becoming a Choice2Of2.
-                return Utilities.bjf<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>(r, FSharpAsync.RunSynchronously<HttpResponseMessage>(p, (FSharpOption<int>)null, (FSharpOption<System.Threading.CancellationToken>)null), q);
+                return Utilities.Using<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>(r, FSharpAsync.RunSynchronously<HttpResponseMessage>(p, (FSharpOption<int>)null, (FSharpOption<System.Threading.CancellationToken>)null), q);
             }
         }
 
@@ -255,18 +255,18 @@ namespace Addon.Common
             public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(UtilitiesV1.REQUEST_TYPE _arg4)
             {
                 // A new Guid is made on every call. It goes into the log maps and later to
-                // tryDeleteBaseDir through vz.
+                // tryDeleteBaseDir through ProcessDownloadResponseClosure.
                 Guid a = Guid.NewGuid();
                 EitherBuilder c = Utilities.either;
                 FSharpOption<WebProxy> b = UtilitiesV1.CreateWebProxyV1(appstate);
-                FSharpFunc<WebProxy, HttpClientHandler> d = new UtilitiesV3.vd();
+                FSharpFunc<WebProxy, HttpClientHandler> d = new UtilitiesV3.CreateHandlerClosure();
                 // When CreateWebProxyV1 gives None, both Map steps leave None, and DefaultValue
                 // falls back to a plain HttpClient.
                 FSharpOption<HttpClientHandler> h = Microsoft.FSharp.Core.OptionModule.Map<WebProxy, HttpClientHandler>(d, b);
-                FSharpFunc<HttpClientHandler, HttpClient> f = new UtilitiesV3.vc();
+                FSharpFunc<HttpClientHandler, HttpClient> f = new UtilitiesV3.CreateClientClosure();
                 FSharpOption<HttpClient> g = Microsoft.FSharp.Core.OptionModule.Map<HttpClientHandler, HttpClient>(f, h);
                 FSharpOption<HttpClient> q = g;
-                return Utilities.bjf<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(c, Microsoft.FSharp.Core.OptionModule.DefaultValue<HttpClient>(new HttpClient(), q), new UtilitiesV3.SendRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, _arg4, a));
+                return Utilities.Using<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(c, Microsoft.FSharp.Core.OptionModule.DefaultValue<HttpClient>(new HttpClient(), q), new UtilitiesV3.SendRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, _arg4, a));
             }
         }
 
@@ -309,7 +309,7 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit _arg2)
             {
-                FSharpOption<string> a = appstate.RequestEntry(downloaderResources.bjr);
+                FSharpOption<string> a = appstate.RequestEntry(downloaderResources.EtagKey);
                 EitherBuilder m = Utilities.either;
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>> f;
 
@@ -323,9 +323,9 @@ namespace Addon.Common
                         FSharpOption<long> c = fileSizeOption;
                         long e = c.Value;
                         string strUrl = requestEntry.Value;
-                        // vb receives the known size and the stored entry. Its result is bound
+                        // PrepareCacheRequestClosure receives the known size and the stored entry. Its result is bound
                         // into CreateClient the same way FULL is.
-                        f = Utilities.bje<UtilitiesV1.REQUEST_TYPE, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.vb(appstate, downloaderResources, logAndTrack, requestHeader, e, strUrl));
+                        f = Utilities.either.Run(new UtilitiesV3.PrepareCacheRequestClosure(appstate, downloaderResources, logAndTrack, requestHeader, e, strUrl));
                     }
                     else
                     {

@@ -117,20 +117,20 @@ namespace Addon.Common {
       get {
         // Exposes the shared mailbox that holds the loaded adapters; every logging and telemetry
         // helper here queries it.
-        return ParameterState;
+        return Startup.UtilitiesV3.parameterStateV3;
       }
     }
     
     internal static FSharpAsync<TResult> ParameterStateLoop<TResult>(FSharpMailboxProcessor<LoadParameterMsgsV3> inbox, FSharpOption<LoadParametersV3> parameters) {
       // Delay means the loop body does not run until the async is started.
-      return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ParameterStateLoopClosure<TResult>(inbox, parameters));
+      return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ReceiveNext<TResult>(inbox, parameters));
     }
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
     public static void TelemetryAddonActionV3<T>(AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
       // Adapters are fetched by a blocking PostAndReply with no timeout; when no parameters have
       // been loaded yet the reply is None and the telemetry call is silently dropped.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TelemetryAddonActionClosure<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TelemetryAdaptersSelector(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new TelemetryGetAdaptersRequest(), null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new SelectAdapters(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new NewGetAdaptersMessage(), null)));
       return;
     }
     
@@ -138,7 +138,7 @@ namespace Addon.Common {
     public static void LogAddonV3<T>(T addon, LogLevel level, string msg) {
       // Same lookup as telemetry: logging before a Load message has been posted does nothing
       // rather than failing, and the call blocks until the mailbox answers.
-      OptionModule.Iterate<ILoggerAdapterV1>(new LogAddonClosure<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new LoggerAdapterSelector(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new LogGetAdaptersRequest(), null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new sd<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new se(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new sf(), null)));
       return;
     }
     
@@ -185,45 +185,17 @@ namespace Addon.Common {
       return Utilities.BuildLocalDestinationPathHelper(new ReaverAdapterWrapper(reaver), suffix);
     }
     
-    [CompilationMapping(SourceConstructFlags.Value)]
-    public static FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>> DownloadAllowedV3 {
-      get {
-        return DownloadAllowed;
-      }
-    }
-    
-    [CompilationMapping(SourceConstructFlags.Value)]
-    public static FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<Utilities.ProxySettings>> GetProxySettingsV3 {
-      get {
-        return GetProxySettings;
-      }
-    }
-    
-    [CompilationMapping(SourceConstructFlags.Value)]
-    public static FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<WebProxy>> CreateWebProxyV3 {
-      get {
-        return CreateWebProxy;
-      }
-    }
-    
-    [CompilationMapping(SourceConstructFlags.Value)]
-    public static FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> ETagRequestV3 {
-      get {
-        return ETagRequest;
-      }
-    }
-    
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, ChoiceMessage> ConditionalDownloadWithResumeV3<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources) {
       // A fresh default resume helper is built for every call, so no resume state is kept here
       // between calls.
       UtilitiesV1.IDownloadResumeHelper helper = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new ConditionalLogAction<T>();
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new ConditionalLogger<T>();
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new ConditionalLogWithLevel<T>(addon, downloaderResources, logAction, logger);
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new TrackActionV3<T>();
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new sg<T>();
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new sj<T>(addon, downloaderResources, logAction, logger);
       FSharpChoice<Unit, ChoiceMessage> result;
       try {
-        result = Utilities.RunEither<Unit, ChoiceMessage>(Utilities.either, new ConditionalDownloadBody<T>(addon, appstate, downloaderResources, helper, logger, logWithLevel));
+        result = Utilities.either.Run(new ConditionalDownloadBody<T>(addon, appstate, downloaderResources, helper, logger, logWithLevel));
       }
       catch (Exception ex) {
         // Non-Exception objects thrown from other languages arrive wrapped; unwrapping gives the
@@ -239,16 +211,16 @@ namespace Addon.Common {
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, ChoiceMessage> DownloadWithResumeV3<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources) {
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new ResumeLogAction<T>();
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new ResumeLogger<T>();
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new ResumeLogWithLevel<T>(addon, downloaderResources, logAction, logger);
-      FSharpTypeFunc onHTTPAvailableResumeFileHandleRequestError = new ResumeFileHandleErrorHandler(downloaderResources, logWithLevel);
-      FSharpTypeFunc onHTTPAvailableResumeMemoryStreamHandleRequestError = new ResumeMemoryStreamErrorHandler(downloaderResources, logWithLevel);
-      FSharpTypeFunc onDownloadAnalyzeOffsetsHandleRequestError = new AnalyzeOffsetsErrorHandler(downloaderResources, logWithLevel);
-      FSharpTypeFunc onDownloadFailedSizeGreaterOrEqualHandleRequestError = new SizeGreaterOrEqualErrorHandler(appstate, downloaderResources, logWithLevel);
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new TrackActionV3<T>();
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogV3<T>();
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new LogPostAsResource<T>(addon, downloaderResources, logAction, logger);
+      FSharpTypeFunc onHTTPAvailableResumeFileHandleRequestError = new GetResumeOffsetTypeFunc(downloaderResources, logWithLevel);
+      FSharpTypeFunc onHTTPAvailableResumeMemoryStreamHandleRequestError = new uo(downloaderResources, logWithLevel);
+      FSharpTypeFunc onDownloadAnalyzeOffsetsHandleRequestError = new VerifyDownloadSizeTypeFunc(downloaderResources, logWithLevel);
+      FSharpTypeFunc onDownloadFailedSizeGreaterOrEqualHandleRequestError = new ReadResumeStateTypeFunc(appstate, downloaderResources, logWithLevel);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> source;
       try {
-        source = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, logger, logWithLevel, onHTTPAvailableResumeFileHandleRequestError, onHTTPAvailableResumeMemoryStreamHandleRequestError, onDownloadAnalyzeOffsetsHandleRequestError, onDownloadFailedSizeGreaterOrEqualHandleRequestError));
+        source = Utilities.either.Run(new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, logger, logWithLevel, onHTTPAvailableResumeFileHandleRequestError, onHTTPAvailableResumeMemoryStreamHandleRequestError, onDownloadAnalyzeOffsetsHandleRequestError, onDownloadFailedSizeGreaterOrEqualHandleRequestError));
       }
       catch (Exception ex) {
         object wrappedException = ex is RuntimeWrappedException ? ((RuntimeWrappedException)ex).WrappedException : ex;
@@ -272,31 +244,125 @@ namespace Addon.Common {
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileV3<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl) {
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new ManifestLogAction<T>();
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new ManifestLogger<T>();
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new TrackActionV3<T>();
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogV3<T>();
       // No try block here, unlike the download helpers, so exceptions thrown outside the either
       // workflow reach the caller.
-      return Utilities.RunEither<byte[], ChoiceMessage>(Utilities.either, new DownloadManifestBody<T>(trackAction, addon, downloader, appstate, manifestUrl, logAction, logger));
+      return Utilities.either.Run(new DownloadIfAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, logAction, logger));
     }
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1, 1 })]
     public static FSharpChoice<Unit, ChoiceMessage> ServiceTagInCSVV3<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction) {
-      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> requestCSV = new RequestCsvClosure<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new CsvLogger<T>();
+      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> requestCSV = new BaseDownloadFunc<T>(trackAction);
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogToAdapterV3<T>();
       // The CSV request closure carries trackAction, so telemetry for the CSV fetch follows the
       // caller's flag.
-      return Utilities.RunEither<Unit, ChoiceMessage>(Utilities.either, new ServiceTagInCsvBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, requestCSV, logger));
+      return Utilities.either.Run(new CheckServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, requestCSV, logger));
     }
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, ChoiceMessage> GetDefaultTranslationV3<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) {
-      return Utilities.RunEither<string, ChoiceMessage>(Utilities.either, new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
+      return Utilities.either.Run(new TranslationWithFallback<T>(addon, name, language, defaultLanguage, notificationAssembly));
     }
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, ChoiceMessage> GetDefaultTranslationFromJsonV3<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations) {
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new TranslationJsonLogger<T>();
-      return Utilities.RunEither<string, ChoiceMessage>(Utilities.either, new DefaultTranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, logger));
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogThroughParameterState<T>();
+      return Utilities.either.Run(new JsonTranslationWithFallback<T>(addon, name, language, defaultLanguage, jsonTranslations, logger));
+    }
+
+    [Serializable]
+    internal sealed class FlattenDeviceChildren : FSharpFunc<DeviceV3, FSharpList<DeviceV3>> {
+      internal FlattenDeviceChildren() {
+      }
+
+      public override FSharpList<DeviceV3> Invoke(DeviceV3 child) {
+        return FlattenDeviceTreeV3(child);
+      }
+    }
+
+    [Serializable]
+    internal sealed class FlattenPropertyChildren : FSharpFunc<DevicePropertyV3, FSharpList<DevicePropertyV3>> {
+      internal FlattenPropertyChildren() {
+      }
+
+      public override FSharpList<DevicePropertyV3> Invoke(DevicePropertyV3 property) {
+        return FlattenPropertyTreeV3(property);
+      }
+    }
+
+    [Serializable]
+    internal sealed class FlattenDeviceProperties : FSharpFunc<DevicePropertyV3, FSharpList<DevicePropertyV3>> {
+      internal FlattenDeviceProperties() {
+      }
+
+      public override FSharpList<DevicePropertyV3> Invoke(DevicePropertyV3 property) {
+        return FlattenPropertyTreeV3(property);
+      }
+    }
+
+    [Serializable]
+    internal sealed class PropertyKeyMatches : FSharpFunc<DevicePropertyV3, bool> {
+      public string key;
+
+      internal PropertyKeyMatches(string key) {
+        this.key = key;
+      }
+
+      public override bool Invoke(DevicePropertyV3 prop) {
+        // Both sides are trimmed and lowercased, so " Serial " matches "serial".
+        return string.Equals(prop.key.Trim().ToLowerInvariant(), key.Trim().ToLowerInvariant());
+      }
+    }
+
+    [Serializable]
+    internal sealed class FindInChildDevices : OptimizedClosures.FSharpFunc<FSharpOption<DevicePropertyValueV3>, DeviceV3, FSharpOption<DevicePropertyValueV3>> {
+      public string key;
+
+      internal FindInChildDevices(string key) {
+        this.key = key;
+      }
+
+      public override FSharpOption<DevicePropertyValueV3> Invoke(FSharpOption<DevicePropertyValueV3> prevState, DeviceV3 nextChild) {
+        // The first child that yields a value wins; later children are not searched.
+        return prevState == null ? FindDeviceTreePropV3(key, nextChild) : prevState;
+      }
+    }
+
+    [Serializable]
+    internal sealed class FindServiceTagProperty : FSharpFunc<DeviceV3, FSharpOption<DevicePropertyValueV3>> {
+      internal FindServiceTagProperty() {
+      }
+
+      public override FSharpOption<DevicePropertyValueV3> Invoke(DeviceV3 root) {
+        return FindDeviceTreePropV3("ServiceTag", root);
+      }
+    }
+
+    [Serializable]
+    internal sealed class PropertyValueToString : FSharpFunc<DevicePropertyValueV3, string> {
+      internal PropertyValueToString() {
+      }
+
+      public override string Invoke(DevicePropertyValueV3 value) {
+        return value.LocalizedString;
+      }
+    }
+
+    [Serializable]
+    internal sealed class ReaverAdapterWrapper : FSharpFunc<Unit, FSharpOption<Version>> {
+      public IReaverAdapterV3 reaver;
+
+      internal ReaverAdapterWrapper(IReaverAdapterV3 reaver) {
+        this.reaver = reaver;
+      }
+
+      /// <summary>
+      /// The host's version as the reaver reports it; None when it has none.
+      /// </summary>
+      public override FSharpOption<Version> Invoke(Unit unitVar) {
+        return reaver.GetVersion();
+      }
     }
   }
 }

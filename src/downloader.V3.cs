@@ -21,7 +21,7 @@ namespace Addon.Common
         {
             /// <summary>
             /// Final step of a finished download. It clears the session's state entries, deletes
-            /// the download folder, and only then runs LogActivityComplete. The response is kept
+            /// the download folder, and only then runs sq. The response is kept
             /// here only so it can be passed on to that last step.
             /// </summary>
             [DebuggerNonUserCode]
@@ -41,12 +41,12 @@ namespace Addon.Common
             {
                 // Both state entries are removed every time, before the folder deletion is
                 // attempted. If TryDeleteDirectory fails, the state is already cleared and
-                // LogActivityComplete is skipped.
-                this.appstate.RemoveEntry(this.downloaderResources.StateWorkingFileDownloadSessionCookieKey);
-                this.appstate.RemoveEntry(this.downloaderResources.StateWritingFilePathSuffixKey);
-                // Bind calls LogActivityComplete only when TryDeleteDirectory succeeds. A failure
+                // sq is skipped.
+                this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
+                this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
+                // Bind calls sq only when TryDeleteDirectory succeeds. A failure
                 // is returned as it stands.
-                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.DownloadPath, this.logAndTrack), new UtilitiesV3.LogActivityComplete(this.metaData, this.response));
+                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV3.sq(this.metaData, this.response));
             }
         }
 
@@ -134,7 +134,7 @@ namespace Addon.Common
             public override FSharpChoice<Unit,ChoiceMessage> Invoke(long _arg6)
             { 
                 // The completion entry is logged only if VerifyFile succeeds.
-                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.VerifyFile(_arg6, this.requestGuid, this.downloaderResources.DownloadPath, this.downloaderResources.DownloadWritingPath, this.logAndTrack), new UtilitiesV3.LogDownloadComplete(this.logAndTrack, this.metaData, this.response));
+                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.VerifyFile(_arg6, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV3.LogDownloadComplete(this.logAndTrack, this.metaData, this.response));
             }
         }
 
@@ -242,7 +242,7 @@ namespace Addon.Common
             {
                 // WriteToDisk receives both the download path and the writing path, and the same
                 // pair is later given to VerifyFile.
-                return either.Bind<long,ChoiceMessage,Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.DownloadPath, this.downloaderResources.DownloadWritingPath, this.logAndTrack), new UtilitiesV3.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
+                return either.Bind<long,ChoiceMessage,Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV3.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
             }
         }
 
@@ -254,7 +254,7 @@ namespace Addon.Common
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class SizeMetaDataSequence : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed class SizeGuidMetaDataSequence : GeneratedSequenceBase<Tuple<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Guid requestGuid;
@@ -268,7 +268,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Tuple<string, string> current;
 
-            public SizeMetaDataSequence(Guid requestGuid, string x, int pc, Tuple<string, string> current)
+            public SizeGuidMetaDataSequence(Guid requestGuid, string x, int pc, Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.x = x;
@@ -284,7 +284,7 @@ namespace Addon.Common
                 {
                     case 1:
                         this.pc = 2;
-                        UtilitiesV3.SizeMetaDataSequence utilitiesmetadata = this;
+                        UtilitiesV3.SizeGuidMetaDataSequence utilitiesmetadata = this;
                         string text = "request_guid";
                         object objectValue = this.requestGuid;
                         string objectToString;
@@ -367,7 +367,7 @@ namespace Addon.Common
             [DebuggerNonUserCode]
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
-                return new UtilitiesV3.SizeMetaDataSequence(requestGuid, x, 0, null);
+                return new UtilitiesV3.SizeGuidMetaDataSequence(requestGuid, x, 0, null);
             }
         }
 
@@ -392,7 +392,7 @@ namespace Addon.Common
             {
                 // The two keys differ, so the map always holds exactly two entries. A null x is
                 // kept as a null value.
-                return MapModule.OfSeq<string, string>(new UtilitiesV3.SizeMetaDataSequence(this.requestGuid, x, 0, null));
+                return MapModule.OfSeq<string, string>(new UtilitiesV3.SizeGuidMetaDataSequence(this.requestGuid, x, 0, null));
             }
         }
 
@@ -439,7 +439,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Logs that a size value is being set, then stores that size under
-        /// StateWritingFilePathSuffixKey. DownloadActivityBody removes the same key once the
+        /// ContentLengthKey. DownloadActivityBody removes the same key once the
         /// download finishes.
         /// </summary>
         [Serializable]
@@ -471,7 +471,7 @@ namespace Addon.Common
                 // shows the attempt.
                 FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast(this.logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), this.sizeMetaData, LogLevel.Info);
                 AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate = this.appstate;
-                string downloaderResourcesKey = this.downloaderResources.StateWritingFilePathSuffixKey;
+                string downloaderResourcesKey = this.downloaderResources.ContentLengthKey;
                 string fileSize = x;
                 // x is stored as given. The formatting converters here produce invariant digits,
                 // which keeps the stored value culture-free.
@@ -524,7 +524,7 @@ namespace Addon.Common
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed partial class ClassifierMetaDataSequence : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed partial class EtagMetadataSequence : GeneratedSequenceBase<Tuple<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Guid requestGuid;
@@ -538,7 +538,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Tuple<string, string> current;
 
-            public ClassifierMetaDataSequence(Guid requestGuid, string s, int pc, Tuple<string, string> current)
+            public EtagMetadataSequence(Guid requestGuid, string s, int pc, Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.s = s;

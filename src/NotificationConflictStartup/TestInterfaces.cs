@@ -1,4 +1,6 @@
 namespace NotificationConflictStartup {
+    using Device.Resource.Conflict;
+
     internal static class TestInterfacesStartup {
         [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
         internal static readonly Microsoft.FSharp.Control.FSharpMailboxProcessor<Addon.Common.UtilitiesV3.LoadParameterMsgsV3> parameterState;
@@ -20,7 +22,7 @@ namespace NotificationConflictStartup {
             parameterState = Addon.Common.UtilitiesV3.ParameterStateV3;
             // Starting the agent here ties its lifetime to the type; AutoCancelAgent cancels the
             // agent when it is disposed, and nothing in this class disposes it.
-            addonAgent = FSharpx.Control.AutoCancelAgent<NotificationBase.AddonState>.Start(new NotificationBase.cl());
+            addonAgent = FSharpx.Control.AutoCancelAgent<NotificationBase.AddonState>.Start(new NotificationBase.StateAgentBody());
         }
     }
 }

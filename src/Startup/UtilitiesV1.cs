@@ -17,7 +17,7 @@ namespace Addon.Common.Startup
         {
             // The mailbox is started once, in the static constructor, before any member of this
             // class is used.
-            parameterState = FSharpMailboxProcessor<Addon.Common.UtilitiesV1.LoadParameterMsgs>.Start(new Addon.Common.UtilitiesV1.ajw(), null);
+            parameterState = FSharpMailboxProcessor<Addon.Common.UtilitiesV1.LoadParameterMsgs>.Start(FSharpFunc<FSharpMailboxProcessor<Addon.Common.UtilitiesV1.LoadParameterMsgs>, FSharpAsync<Unit>>.FromConverter(Addon.Common.UtilitiesV1.LoadParametersMsgPump), null);
         }
     }
 }

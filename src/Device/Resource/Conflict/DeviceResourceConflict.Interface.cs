@@ -16,8 +16,12 @@ namespace Device.Resource.Conflict
 
     public static class DeviceResourceConflict
     {
-        public class l : NotificationBase.ct
+        public class l : NotificationBase.CustomAlert
         {
+            public l() : base("Device.Resource.Conflict.Warning", 1)
+            {
+            }
+
             /// <summary>
             /// Runs next only on Choice1Of2. A ChoiceMessage passes through unchanged, which lets
             /// the nested lambdas act as an early-exit pipeline.
@@ -93,7 +97,7 @@ namespace Device.Resource.Conflict
                                          .Replace("/*{{css}}*/", _arg3)
                                          .Replace("{{RTL}}", NotificationBase.textDirection(loadParameters))
                                          .Replace("{{Title}}", System.Net.WebUtility.HtmlEncode(triggerResources.Title))
-                                         .Replace("{{Body}}", System.Net.WebUtility.HtmlEncode(triggerResources.Body))
+                                         .Replace("{{Body}}", System.Net.WebUtility.HtmlEncode(triggerResources.Message))
                                          .Replace("{{Status_Icon}}", @"<svg class=""status_icon"" version=""1.1"" id=""Layer_1"" xmlns=""http://www.w3.org/2000/svg"" xmlns:xlink=""http://www.w3.org/1999/xlink"" x=""0px"" y=""0px""
             viewBox=""0 0 48 48"" style=""enable-background:new 0 0 48 48;"" xml:space=""preserve"">
             <style type=""text/css"">
@@ -105,7 +109,7 @@ namespace Device.Resource.Conflict
             v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z""/>
             </svg>
             ")
-                                         .Replace("{{Display_Date}}", triggerResources.EventTimestamp.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(language)))
+                                         .Replace("{{Display_Date}}", triggerResources.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(language)))
                                          .Replace("{{Dismiss}}", _arg4)
                                          .Replace("{{DeviceManager}}", _arg5))));
                         })));
@@ -132,9 +136,7 @@ namespace Device.Resource.Conflict
 
                                      var isNewEvent = false;
                                      // Stored as "yyyy-MM-ddTHH:mm:ssZ" with no fractional
-                                     // seconds. An alert at 10:15:30.7 is written as 10:15:30,
-                                     // which then compares as earlier than the alert and treats it
-                                     // as new again.
+                                     // seconds, so the alert's time is compared in that same form.
                                      var lastEvent = _arg6.RequestEntry("notification.Device.Resource.Conflict.Warning.last.event.date");
                                      if (lastEvent != null)
                                      {
@@ -142,7 +144,7 @@ namespace Device.Resource.Conflict
                                          // A stored date that fails to parse, or is older than the
                                          // newest alert, counts as a new event: the stored date
                                          // moves forward and the notice is shown again.
-                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= _arg8.Alert.TimeStamp)) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ")); isNewEvent = true; }
+                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= Utilities.ParseISO8601(_arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ")).Item2)) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ")); isNewEvent = true; }
                                      }
                                      else
                                      {

@@ -19,7 +19,7 @@ namespace Device.Resource.Conflict
         {
             get
             {
-                return NotificationBaseStartup.parameterState;
+                return NotificationConflictStartup.TestInterfacesStartup.parameterState;
             }
         }
         /// <summary>
@@ -162,7 +162,7 @@ namespace Device.Resource.Conflict
         {
             get
             {
-                return NotificationBaseStartup.addonState;
+                return NotificationConflictStartup.TestInterfacesStartup.addonAgent;
             }
         }
         /// <summary>
@@ -196,6 +196,33 @@ namespace Device.Resource.Conflict
             // If none matches, the result is DoNotTrigger("failure_missing_resource",
             // resourceName).
             return Addon.Common.Utilities.OptionToChoice<Addon.Common.Utilities.ChoiceMessage, string>(Addon.Common.Utilities.ChoiceMessage.NewDoNotTrigger(System.Tuple.Create<string, Microsoft.FSharp.Core.FSharpOption<string>>("failure_missing_resource", Microsoft.FSharp.Core.FSharpOption<string>.Some(resourceName))), Microsoft.FSharp.Core.OptionModule.Map<string, string>(new NotificationBase.ReadResourceFunc(assembly), Microsoft.FSharp.Collections.ArrayModule.TryFind<string>(new NotificationBase.ResourceNameMatcher(resourceName), assembly.GetManifestResourceNames())));
+        }
+        /// <summary>
+        /// The app-state adapter of the load parameters, or DoNotTrigger "appstate_missing" when the host gave none.
+        /// </summary>
+        public static Microsoft.FSharp.Core.FSharpChoice<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, Addon.Common.Utilities.ChoiceMessage> getAppstate(Addon.Interfaces.V3.LoadParametersV3 loadParameters)
+        {
+            return Addon.Common.Utilities.OptionToChoice<Addon.Common.Utilities.ChoiceMessage, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1>(Addon.Common.Utilities.ChoiceMessage.NewDoNotTrigger(System.Tuple.Create<string, Microsoft.FSharp.Core.FSharpOption<string>>("appstate_missing", null)), loadParameters.appStateDataStoreAdapter);
+        }
+        /// <summary>
+        /// Reads the whole text of the named manifest resource.
+        /// </summary>
+        public static string readResource(string resourceName, System.Reflection.Assembly assembly)
+        {
+            using (System.IO.StreamReader reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(resourceName)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+        /// <summary>
+        /// Thrown by Load when the notice fails with an exception: which notice, the kind of failure, and the exception.
+        /// </summary>
+        public sealed class NotificationException : System.Exception
+        {
+            public NotificationException(Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification, string kind, Microsoft.FSharp.Core.FSharpOption<System.Exception> inner)
+                : base(kind + ": " + notification.Id, inner == null ? null : inner.Value)
+            {
+            }
         }
         internal static void LogChoiceMessage(Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> logger, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.Unit>>> telemetryAction, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>> telemetryException, Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Addon.Common.Utilities.ChoiceMessage> arg, Microsoft.FSharp.Core.Unit unitVar)
         {
@@ -1020,6 +1047,12 @@ namespace Device.Resource.Conflict
             {
                 this.resourceName = resourceName;
             }
+
+            public override bool Invoke(string name)
+            {
+                // The manifest name carries the namespace in front of the file's name.
+                return name.EndsWith(this.resourceName, System.StringComparison.Ordinal);
+            }
         }
         [Serializable()]
         [Microsoft.FSharp.Core.AbstractClass()]
@@ -1028,6 +1061,12 @@ namespace Device.Resource.Conflict
         {
             internal string id;
             internal int version;
+
+            protected CustomAlert(string id, int version)
+            {
+                this.id = id;
+                this.version = version;
+            }
             [Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {1, 1})]
             public abstract Microsoft.FSharp.Core.FSharpChoice<TestInterfaces.TriggerResources, Addon.Common.Utilities.ChoiceMessage> checkTriggering(Addon.Interfaces.V3.LoadParametersV3 p0, Addon.Interfaces.V3.IToolboxCustomNotificationV3 p1);
             [Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {1, 1, 1, 1})]
@@ -1457,8 +1496,8 @@ namespace Device.Resource.Conflict
                 // The record is posted, not sent with a reply, so the cache update can finish
                 // after Load has returned. Because the mailbox runs in order, a getter called
                 // afterwards still sees it.
-                NotificationBase.addonState.Post(NotificationBase.AddonState.NewSetState(new NotificationBase.AddonStateRecord(html, resources.title, resources.shortDescription, resources.toastDescription, resources.title, resources.date)));
-                return Microsoft.FSharp.Core.FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>.NewChoice1Of2(resources.shortDescription);
+                NotificationBase.addonState.Post(NotificationBase.AddonState.NewSetState(new NotificationBase.AddonStateRecord(html, resources.Title, resources.Message, resources.Message, resources.Title, resources.DisplayDate)));
+                return Microsoft.FSharp.Core.FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>.NewChoice1Of2(resources.Message);
             }
         }
         [Serializable()]
@@ -1467,6 +1506,14 @@ namespace Device.Resource.Conflict
             public NotificationBase.CustomAlert owner;
             public Addon.Interfaces.V3.LoadParametersV3 loadParameters;
             public Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification;
+
+            internal BuildHtmlFromResources(NotificationBase.CustomAlert owner, Addon.Interfaces.V3.LoadParametersV3 loadParameters, Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification)
+            {
+                this.owner = owner;
+                this.loadParameters = loadParameters;
+                this.notification = notification;
+            }
+
             public override Microsoft.FSharp.Core.FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage> Invoke(TestInterfaces.TriggerResources resources)
             {
                 // This resolves to the assembly that contains this code, which is not necessarily
@@ -1647,6 +1694,18 @@ namespace Device.Resource.Conflict
             public Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.Unit>>> telemetryAction;
             public Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>> telemetryException;
 
+            internal CallbackBody(NotificationBase.CustomAlert owner, string notificationEvent, System.Collections.Generic.IEnumerable<System.Tuple<string, string>> arguments, Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification, Addon.Interfaces.V3.LoadParametersV3 loadParameters, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> logger, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.Unit>>> telemetryAction, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>> telemetryException)
+            {
+                this.owner = owner;
+                this.notificationEvent = notificationEvent;
+                this.arguments = arguments;
+                this.notification = notification;
+                this.loadParameters = loadParameters;
+                this.logger = logger;
+                this.telemetryAction = telemetryAction;
+                this.telemetryException = telemetryException;
+            }
+
             public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
                 Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Addon.Common.Utilities.ChoiceMessage> resultAction = this.owner.handleAction(notificationEvent, arguments, loadParameters, notification);
@@ -1685,6 +1744,13 @@ namespace Device.Resource.Conflict
             public NotificationBase.CustomAlert owner;
             public string notificationEvent;
             public System.Collections.Generic.IEnumerable<System.Tuple<string, string>> arguments;
+
+            internal CallbackDelay(NotificationBase.CustomAlert owner, string notificationEvent, System.Collections.Generic.IEnumerable<System.Tuple<string, string>> arguments)
+            {
+                this.owner = owner;
+                this.notificationEvent = notificationEvent;
+                this.arguments = arguments;
+            }
 
             public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
