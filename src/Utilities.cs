@@ -759,6 +759,8 @@ namespace Addon.Common {
       internal static readonly AddonActionStrings _unique_SetAppstateValue = new AddonActionStrings(22);
       internal static readonly AddonActionStrings _unique_TaskComplete = new AddonActionStrings(23);
       internal static readonly AddonActionStrings _unique_Verification = new AddonActionStrings(24);
+      internal static readonly AddonActionStrings _unique_ConnectionError = new AddonActionStrings(25);
+      internal static readonly AddonActionStrings _unique_DownloadCompleteNoRedirection = new AddonActionStrings(26);
 
       internal AddonActionStrings(int _tag) {
         this._tag = _tag;
@@ -987,6 +989,24 @@ namespace Addon.Common {
 
       public bool IsVerification {
         get { return Tag == 24; }
+      }
+
+      public static AddonActionStrings ConnectionError {
+        [CompilationMapping(SourceConstructFlags.UnionCase, 25)]
+        get { return _unique_ConnectionError; }
+      }
+
+      public bool IsConnectionError {
+        get { return Tag == 25; }
+      }
+
+      public static AddonActionStrings DownloadCompleteNoRedirection {
+        [CompilationMapping(SourceConstructFlags.UnionCase, 26)]
+        get { return _unique_DownloadCompleteNoRedirection; }
+      }
+
+      public bool IsDownloadCompleteNoRedirection {
+        get { return Tag == 26; }
       }
 
       public int Tag {

@@ -35,7 +35,7 @@ namespace Addon.Common
                     // RequestHeader call then finds no tag and chooses FULL, even if the delete
                     // fails.
                     appstate.RemoveEntry(downloaderResources.EtagKey);
-                    appstate.RemoveEntry(downloaderResources.SizeKey);
+                    appstate.RemoveEntry(downloaderResources.ContentLengthKey);
 
                     // Bind short-circuits, so a failed directory delete is returned in place of
                     // DownloadComplete.
@@ -98,7 +98,7 @@ namespace Addon.Common
 
                     // The size is written back to appstate so that stored state agrees with the
                     // verified file.
-                    appstate.AddEntry(downloaderResources.SizeKey, size.Value.ToString(CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, size.Value.ToString(CultureInfo.InvariantCulture));
 
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), cachedSize, Utilities.LogLevel.Info);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
@@ -141,7 +141,7 @@ namespace Addon.Common
 
                     // clean up on exit
                     appstate.RemoveEntry(downloaderResources.EtagKey);
-                    appstate.RemoveEntry(downloaderResources.SizeKey);
+                    appstate.RemoveEntry(downloaderResources.ContentLengthKey);
 
                     return Utilities.either.Bind(tryDeleteBaseDir.Invoke(requestGuid),
                         FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>.FromConverter(_ =>
