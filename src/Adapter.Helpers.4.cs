@@ -123,23 +123,34 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.owner = owner;
             }
+
+            /// <summary>
+            /// The saved ETag and the saved full size, each None when it is not in app state. The
+            /// size was stored as invariant digits, and text that is not a number throws here.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>> Invoke(Unit unitVar)
+            {
+                var savedEtag = appstate.RequestEntry(downloaderResources.EtagKey);
+                var savedSize = OptionModule.Map(new ParseInt64Func(), appstate.RequestEntry(downloaderResources.ContentLengthKey));
+                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(Tuple.Create(savedEtag, savedSize));
+            }
         }
 
         #endregion
 
         #region DownloadWithResumeHelperV1
 
-        internal sealed partial class DownloadWithResumeHelperV1V2<a> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<a>>>
+        internal sealed partial class GuidHandler<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
         {
-            #region Overrides of FSharpFunc<Guid,FSharpChoice<Unit,ChoiceOverload<a>>>
+            #region Overrides of FSharpFunc<Guid,FSharpChoice<Unit,ChoiceOverload<T>>>
 
             /// <summary>
             /// Cleanup step: removes the whole destination folder before or after a download. A
             /// missing folder is not an error.
             /// </summary>
-            public override FSharpChoice<Unit, Utilities.ChoiceOverload<a>> Invoke(Guid requestGuid)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid)
             {
-                var tmp = bhe;
+                var tmp = this;
                 // The tag map holds one pair, "request_guid" -> the GUID in its default hyphenated
                 // form. The same map is reused for both the success and failure log calls.
                 var enumerable = new FSharpMap<string, string>(new RequestTagSequence(requestGuid, 0, null));
@@ -148,11 +159,11 @@ namespace Addon.Common
                 {
                     // The existence check makes repeated cleanup a no-op. When there is nothing to
                     // delete, no FileDelete event is logged and the result is still success.
-                    if (Directory.Exists(tmp.downloaderResources.fullDestinationDirPath))
+                    if (Directory.Exists(tmp.downloaderResources.BaseDirPath))
                     {
                         // The recursive delete removes every file and subfolder. It throws if a
                         // file is locked or access is denied, which lands in the catch below.
-                        Directory.Delete(tmp.downloaderResources.fullDestinationDirPath, true);
+                        Directory.Delete(tmp.downloaderResources.BaseDirPath, true);
                         FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(
                             tmp.logAndTrack,
                             Utilities.AddonActionStrings.FileDelete,
@@ -162,7 +173,7 @@ namespace Addon.Common
                         );
                     }
                     // F# represents unit as null, so Choice1Of2(null) means success with no value.
-                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice1Of2(null);
+                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                     return returner;
                 }
                 catch (Exception _e)
@@ -179,8 +190,8 @@ namespace Addon.Common
                             Utilities.LogLevel.Error);
                     // The failure is returned rather than rethrown. The caller sees an
                     // EarlyFailure tagged with this helper's name instead of an exception.
-                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice2Of2(
-                        Utilities.ChoiceOverload<a>.NewEarlyFailure(
+                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(
+                        Utilities.ChoiceOverload<T>.NewEarlyFailure(
                             Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(fe, "DownloadWithResumeHelperV1"))));
                     return returner;
                 }
@@ -320,7 +331,7 @@ namespace Addon.Common
                 var requestTag = FSharpOption<FSharpMap<string, string>>.Some(enumerable);
                 // This read is outside any try. A missing destination file makes FileInfo.Length
                 // throw FileNotFoundException to the caller instead of producing an EarlyFailure.
-                var fileSize = new FileInfo(tmp.downloaderResources.fullDestinationFilePath).Length;
+                var fileSize = new FileInfo(tmp.downloaderResources.DestPath).Length;
                 // Only an exact match passes. A file longer than expected counts as a mismatch
                 // just like a truncated one.
                 if (fileSize == expectedLength)
@@ -340,7 +351,7 @@ namespace Addon.Common
                     // On a mismatch the whole destination folder is removed so a later resume
                     // cannot continue from corrupt data. Unlike the cleanup helper, there is no
                     // existence check, so a missing folder also lands in the catch.
-                    Directory.Delete(tmp.downloaderResources.fullDestinationDirPath, true);
+                    Directory.Delete(tmp.downloaderResources.BaseDirPath, true);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(
                         tmp.logAndTrack,
                         Utilities.AddonActionStrings.FileDelete,

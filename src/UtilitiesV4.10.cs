@@ -212,7 +212,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Closure that records the content length in app state under the downloaderResources.bjs
+        /// Closure that records the content length in app state under the downloaderResources.ContentLengthKey
         /// key and then logs a SetAppstateValue event at Info level.
         /// </summary>
         [Serializable]
@@ -238,7 +238,7 @@ namespace Addon.Common
                 string contentLength = x.ToString(CultureInfo.InvariantCulture);
                 // The app-state write happens before logging, so the log entry only appears once
                 // AddEntry has returned without throwing.
-                this.appstate.AddEntry(this.downloaderResources.bjs, contentLength);
+                this.appstate.AddEntry(this.downloaderResources.ContentLengthKey, contentLength);
                 // The map is built from a fresh SizeMetadata starting at pc 0, giving exactly the
                 // keys "size" and "request_guid"; FSharpMap keeps one value per key, so no
                 // duplicates are possible.

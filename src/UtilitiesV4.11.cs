@@ -84,12 +84,12 @@ namespace Addon.Common
                 }
                 else
                 {
-                    var sizeMap = new FSharpMap<string, string>(new ls(requestGuid, bytesWritten, 0, null));
+                    var sizeMap = new FSharpMap<string, string>(new DownloadedSizeMetadata(requestGuid, bytesWritten, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<MetaData, Utilities.LogLevel, Unit>(
                         logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), MetaData.Some(sizeMap), Utilities.LogLevel.Info);
                     // Invariant culture keeps the stored size free of locale digit grouping, so it
                     // reads back the same on any machine.
-                    appstate.AddEntry(downloaderResources.bjs, bytesWritten.ToString(CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, bytesWritten.ToString(CultureInfo.InvariantCulture));
 
                     verified = FSharpFunc<long, Guid>.InvokeFast(verify, bytesWritten, requestGuid);
                 }
@@ -132,8 +132,8 @@ namespace Addon.Common
                 // into None, which later tells VerifyFileStep to fall back on the bytes actually
                 // written.
                 FSharpOption<long> cachedContentLength = OptionModule.OfNullable<long>(_arg6.Content.Headers.ContentLength);
-                // Iterate runs lq only when a length was reported. With None nothing happens here.
-                OptionModule.Iterate<long>(new lq(appstate, downloaderResources, logAndTrack, requestGuid), cachedContentLength);
+                // Iterate runs StoreContentLength only when a length was reported. With None nothing happens here.
+                OptionModule.Iterate<long>(new StoreContentLength(appstate, downloaderResources, logAndTrack, requestGuid), cachedContentLength);
 
                 // ETag is null when the response has no ETag header, so cachedEtag is null in that
                 // case. When present, Tag keeps its surrounding quotes, and it is stored that way.
@@ -142,19 +142,19 @@ namespace Addon.Common
                 // Log etag
                 if (string.IsNullOrEmpty(cachedEtag))
                 {
-                    // A missing etag is logged at Info and nothing is written under bjr.
+                    // A missing etag is logged at Info and nothing is written under the etag key.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<MetaData, Utilities.LogLevel, Unit>(
                         logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), defaultMetaData, Utilities.LogLevel.Info);
                 }
                 else
                 {
-                    var etagMap = new FSharpMap<string, string>(new lr(requestGuid, cachedEtag, 0, null));
+                    var etagMap = new FSharpMap<string, string>(new EtagMetadata(requestGuid, cachedEtag, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<MetaData, Utilities.LogLevel, Unit>(
                         logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), MetaData.Some(etagMap), Utilities.LogLevel.Info);
 
                     // Size and etag are stored before the body is written. They are therefore
                     // already in appstate when the write step returns a failure.
-                    appstate.AddEntry(downloaderResources.bjr, cachedEtag);
+                    appstate.AddEntry(downloaderResources.EtagKey, cachedEtag);
                 }
 
                 // Same cast rule as in VerifyFileStep: the shape must be response -> Guid ->

@@ -30,18 +30,18 @@ namespace Addon.Common
                         // A 200 can also answer a range request, because a server may ignore Range
                         // and send the whole body. So this branch must treat the response as a
                         // complete file and not append it.
-                        result = Utilities.bje(Utilities.either, new UtilitiesV4.lw(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                        result = Utilities.either.Run(new UtilitiesV4.DeleteBaseDirStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
                         break;
                     case HttpStatusCode.PartialContent:
                         // Only the 206 path gets the cached length and entity tag, so it can check
                         // that the partial body belongs to the copy already on disk.
-                        result = Utilities.bje(Utilities.either, new UtilitiesV4.lo(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+                        result = Utilities.either.Run(new UtilitiesV4.CachedEtagCheck(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
                         break;
                     case HttpStatusCode.RequestedRangeNotSatisfiable:
                         // Under HTTP, 416 means the offset lies at or past the end of the server
                         // resource. This branch gets tryDeleteBaseDir but no writer, because no
                         // body is written here.
-                        result = Utilities.bje(Utilities.either, new UtilitiesV4.le(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+                        result = Utilities.either.Run(UtilitiesV4.terminateDownload(defaultMetaData, response, downloaderResources, appstate, tryDeleteBaseDir, requestGuid));
                         break;
                     default:
                         Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadComplete;
@@ -102,10 +102,10 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // The base metadata carries only the request identifier. It is reused for the
                 // full-download log and for every status handler.
-                var defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV4.lb(requestGuid, 0, null)));
+                var defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(UtilitiesV4.getRequestTags(requestGuid)));
                 switch (requestType.Tag)
                 {
-                    case UtilitiesV1.REQUEST_TYPE.Tags.PARTIAL:
+                    case 1: // PARTIAL
                         UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL)requestType;
                         long offset = partial.item2;
                         // The open-ended range asks for everything from the offset to the end. An
@@ -118,7 +118,7 @@ namespace Addon.Common
                         client.DefaultRequestHeaders.Add("Range", range);
                         // Partial downloads also record the offset, so a resumed attempt can be
                         // told apart from a fresh one in the log.
-                        var metaData = new FSharpMap<string, string>(new UtilitiesV4.lc(requestGuid, offset, 0, null));
+                        var metaData = new FSharpMap<string, string>(UtilitiesV4.getRequestDict(requestGuid, offset));
                         FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(metaData), Utilities.LogLevel.Info);
                         break;
                     default:
@@ -131,7 +131,7 @@ namespace Addon.Common
                 // streamed by the status handlers instead of being buffered in memory first.
                 // RunSynchronously blocks the calling thread, and an exception from GetAsync
                 // propagates out of Invoke.
-                return Utilities.bjf(Utilities.either, FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.bjo, HttpCompletionOption.ResponseHeadersRead)), null, null), new UtilitiesV4.lx(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
+                return Utilities.Using(Utilities.either, FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead)), null, null), new UtilitiesV4.lx(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
             }
         }
         /// <summary>
@@ -174,7 +174,7 @@ namespace Addon.Common
                 var requestGuid = System.Guid.NewGuid();
                 // A client is built through the configured proxy when one is available; otherwise
                 // a plain HttpClient is used.
-                return Utilities.bjf(Utilities.either, OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new UtilitiesV4.kz(), OptionModule.Map(new UtilitiesV4.la(), UtilitiesV1.CreateWebProxyV1(appstate)))), new UtilitiesV4.ly(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+                return Utilities.Using(Utilities.either, OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(UtilitiesV4._client, OptionModule.Map(UtilitiesV4.getHandler, UtilitiesV1.CreateWebProxyV1(appstate)))), new UtilitiesV4.ly(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
             }
         }
         /// <summary>
@@ -182,7 +182,7 @@ namespace Addon.Common
         /// the local file size, then runs the attempt.
         /// </summary>
         [Serializable]
-        internal sealed class ma : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class ResumeDownloadStep : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -201,7 +201,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<long> fileSizeOption;
             [DebuggerNonUserCode]
-            internal ma(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            internal ResumeDownloadStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -217,15 +217,15 @@ namespace Addon.Common
             {
                 // The entity tag is read before the request type is chosen. The same value is
                 // later passed to the 206 handler, so both decisions use one reading of the store.
-                var cachedEtag = appstate.RequestEntry(downloaderResources.bjr);
+                var cachedEtag = appstate.RequestEntry(downloaderResources.EtagKey);
                 // A range request is only built when both a cached entity tag entry and a local
                 // file size exist. If either is missing, the download starts over with FULL,
                 // because the local bytes cannot be matched to the server copy.
-                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.bje(Utilities.either, new UtilitiesV4.ky(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.lz(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.either.Run(UtilitiesV4.requestHeaderfunc(logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value, downloaderResources, appstate)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.lz(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
             }
         }
         [Serializable]
-        internal sealed partial class mb : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed partial class DownloadAllowedCheck : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -244,7 +244,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<long> fileSizeOption;
             [DebuggerNonUserCode]
-            internal mb(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            internal DownloadAllowedCheck(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;

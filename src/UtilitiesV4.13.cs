@@ -74,18 +74,18 @@ namespace Addon.Common
             {
                 // Logged before any check, so every call leaves a record of the source URL, even
                 // when it ends early.
-                logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke("DownloadWithResumed called with url: " + downloaderResources.sourceUri.ToString());
+                logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke("DownloadWithResumed called with url: " + downloaderResources.RequestUrl.ToString());
 
                 // The cached content length is keyed by the temporary file's URI string; a None
                 // result means no length was recorded and a resume match is impossible.
-                var cachedContentLength = appstate.RequestEntry(downloaderResources.downloadTempToBeRenamedUriAsString);
+                var cachedContentLength = appstate.RequestEntry(downloaderResources.ContentLengthKey);
                 FSharpOption<long> fileSizeOption = null;
-                if (File.Exists(downloaderResources.intermediateFile))
+                if (File.Exists(downloaderResources.DestPath))
                 {
                     // A zero-length intermediate file is treated like a missing one, so
                     // fileSizeOption stays None and the later steps see no partial data to resume
                     // from.
-                    var length = new FileInfo(downloaderResources.intermediateFile).Length;
+                    var length = new FileInfo(downloaderResources.DestPath).Length;
                     if (length != 0L)
                     {
                         fileSizeOption = FSharpOption<long>.Some(length);
@@ -142,24 +142,6 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Formats metadata as entries separated by ";".
-        /// </summary>
-        [Serializable]
-        internal sealed class FormatMetaData : FSharpFunc<FSharpMap<string, string>, string>
-        {
-            internal FormatMetaData()
-            {
-            }
-
-            public override string Invoke(FSharpMap<string, string> meta)
-            {
-                // An empty map gives an empty string; with {"a": "1", "b": "2"} the result is "a:
-                // 1;b: 2", in the map's key order.
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new FormatMetaDataEntry(), meta));
-            }
-        }
-
-        /// <summary>
         /// Tracks an action with the telemetry and logger adapters.
         /// </summary>
         [Serializable]
@@ -176,6 +158,12 @@ namespace Addon.Common
                 this.details = details;
                 this.metaData = metaData;
                 this.addon = addon;
+            }
+
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
+            {
+                TrackWithAdapters(adapters.Item1, adapters.Item2, action, details, metaData, addon);
+                return null;
             }
         }
 
@@ -194,24 +182,6 @@ namespace Addon.Common
                 // The adapters are taken as they are in the load parameters and are not checked
                 // for null here.
                 return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-            }
-        }
-
-        /// <summary>
-        /// Builds the message asking for the current adapters.
-        /// </summary>
-        [Serializable]
-        internal sealed class GetAdaptersMessage : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>, LoadParameterMsgsV4>
-        {
-            internal GetAdaptersMessage()
-            {
-            }
-
-            public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>> rc)
-            {
-                // The reply channel goes inside the message so the receiver can send the current
-                // parameters back to the waiting caller.
-                return LoadParameterMsgsV4.NewGetAdapters(rc);
             }
         }
 

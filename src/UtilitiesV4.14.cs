@@ -10,55 +10,6 @@ namespace Addon.Common
 {
   public static partial class UtilitiesV4
   {
-    /// <summary>
-    /// Three-argument logger call at Info level. It derives from OptimizedClosures so that curried
-    /// callers can pass all arguments at once without building intermediate closures.
-    /// </summary>
-    [Serializable]
-    internal sealed class LogInfoClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogInfoClosure(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      /// <summary>
-      /// The arguments go straight through to ILoggerAdapterV1.Info in the same order. The result
-      /// is unit, which is null in F#.
-      /// </summary>
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        logger.Info(arg00, arg10, arg20);
-        return null;
-      }
-    }
-
-    /// <summary>
-    /// Same shape as LogInfoClosure, but it forwards to Debug.
-    /// </summary>
-    [Serializable]
-    internal sealed class LogDebugClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
-    {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
-
-      [DebuggerNonUserCode]
-      internal LogDebugClosure(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
-      {
-        this.logger = logger;
-      }
-
-      public override Unit Invoke(string arg00, int arg10, string arg20)
-      {
-        logger.Debug(arg00, arg10, arg20);
-        return null;
-      }
-    }
-
     [Serializable]
     internal sealed partial class LogToAdapterClosure<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>
     {
@@ -78,6 +29,23 @@ namespace Addon.Common
         this.level = level;
         this.msg = msg;
       }
+
+      /// <summary>
+      /// The level picks the logger method; any level not listed, Error included, is logged as an
+      /// error. The add-on's Name and Id go first, as in logMsg.
+      /// </summary>
+      public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
+      {
+        OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+        switch (this.level.Tag)
+        {
+          case Utilities.LogLevel.Tags.Warn: log = new LogWarnClosure(logger); break;
+          case Utilities.LogLevel.Tags.Info: log = new LogInfoClosure(logger); break;
+          case Utilities.LogLevel.Tags.Debug: log = new LogDebugClosure(logger); break;
+          default: log = new LogErrorClosure(logger); break;
+        }
+        return log.Invoke((string)((dynamic)this.addon).Name, (int)((dynamic)this.addon).Id, this.msg);
+      }
     }
 
     [Serializable]
@@ -95,24 +63,6 @@ namespace Addon.Common
       public override ILoggerAdapterV1 Invoke(LoadParametersV4 p)
       {
         return p.loggerAdapter;
-      }
-    }
-
-    [Serializable]
-    internal sealed class GetAdaptersMessageClosure : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>, LoadParameterMsgsV4>
-    {
-      [DebuggerNonUserCode]
-      internal GetAdaptersMessageClosure()
-      {
-      }
-
-      /// <summary>
-      /// Builds the GetAdapters request. The agent answers through rc with Some parameters, or None
-      /// if none have been set.
-      /// </summary>
-      public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> rc)
-      {
-        return LoadParameterMsgsV4.NewGetAdapters(rc);
       }
     }
 
@@ -464,6 +414,18 @@ namespace Addon.Common
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo1;
+
+      [DebuggerNonUserCode]
+      internal MessageFormat(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+      {
+        this.clo1 = clo1;
+      }
+
+      public override FSharpFunc<string, string> Invoke(string arg10)
+      {
+        var clo2 = clo1.Invoke(arg10);
+        return new MessageApply(clo2);
+      }
     }
   }
 }

@@ -16,6 +16,11 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
     {
         internal sealed partial class oj<T> : FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>
         {
+            public bool trackAction;
+            public T addon;
+            public string manifestUrl;
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
+            public FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction;
             [global::System.Diagnostics.DebuggerNonUserCode]
             internal oj(bool trackAction, T addon, string manifestUrl, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction)
             {
@@ -46,7 +51,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
                     // The "%s: %s" format joins the action name and the URL, giving for example
                     // "DownloadComplete: " followed by the manifest URL.
                     FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(b, c, e, FSharpFunc<string, string>.InvokeFast<string>(new oi(a), AddonActionStrings.DownloadComplete.ToString(), manifestUrl));
+                    FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(b, c, e, FSharpFunc<string, string>.InvokeFast<string>(new DownloadCompleteMessageFormat(a), AddonActionStrings.DownloadComplete.ToString(), manifestUrl));
                 }
                 // The downloaded bytes are passed on unchanged. Reporting never alters or fails
                 // the result.
@@ -107,7 +112,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
                     LogLevel f = LogLevel.Info;
                     // Builds a text such as "DownloadStart: " followed by the manifest URL.
                     FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(c, e, f, FSharpFunc<string, string>.InvokeFast<string>(new og(a), AddonActionStrings.DownloadStart.ToString(), manifestUrl));
+                    FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(c, e, f, FSharpFunc<string, string>.InvokeFast<string>(new DownloadStartMessageFormat(a), AddonActionStrings.DownloadStart.ToString(), manifestUrl));
                 }
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv action tagged
                 // "downloading", and the bytes are never reported as complete. Only a Some value
@@ -223,9 +228,9 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             /// </summary>
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
 {
-                FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> a = new nw<T>();
-                FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> b = new oe<T>();
-                return bje<byte[], ChoiceMessage>(either, new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, a, b));
+                FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> a = new LogAddonActionUsingParametersClosure<T>();
+                FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> b = new ox<T>();
+                return either.Run(new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, a, b));
             }
         }
         [Serializable]
@@ -303,59 +308,6 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
 {
                 logger.Debug(arg00, arg10, arg20);
                 return null;
-            }
-        }
-        [Serializable]
-        internal sealed partial class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-        {
-            [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            public T addon;
-            [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            public LogLevel level;
-            [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            public string msg;
-            /// <summary>
-            /// Captures one log call (add-on, level and text) so it can be applied later to
-            /// whatever adapter is found.
-            /// </summary>
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal LogToAdapter(T addon, LogLevel level, string msg)
-            {
-                this.addon = addon;
-                this.level = level;
-                this.msg = msg;
-            }
-        }
-        [Serializable]
-        internal sealed class SelectLoggerAdapter : FSharpFunc<Addon.Interfaces.V4.LoadParametersV4, ILoggerAdapterV1>
-        {
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal SelectLoggerAdapter()
-            {
-            }
-            /// <summary>
-            /// Used through Option.Map, so it only runs when the load parameters are Some. A loaded
-            /// parameter set whose loggerAdapter is null would still be passed on as Some.
-            /// </summary>
-            public override ILoggerAdapterV1 Invoke(Addon.Interfaces.V4.LoadParametersV4 p)
-            {
-                return p.loggerAdapter;
-            }
-        }
-        [Serializable]
-        internal sealed class RequestAdapters : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>, LoadParameterMsgsV4>
-        {
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal RequestAdapters()
-            {
-            }
-            /// <summary>
-            /// Wraps the reply channel in a GetAdapters message. The reply arrives on that channel,
-            /// not as a return value.
-            /// </summary>
-            public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>> rc)
-            {
-                return LoadParameterMsgsV4.NewGetAdapters(rc);
             }
         }
         [Serializable]

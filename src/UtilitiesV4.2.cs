@@ -31,9 +31,17 @@ namespace Addon.Common
 
             public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
             {
-                // Invoke always throws NotSupportedException, whatever logger is passed. The
-                // captured addon, level and msg are stored but never read by this body.
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // The level picks the logger method; any level not listed, Error included, is
+                // logged as an error. The add-on's Name and Id go first, as in logMsg.
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn: log = new LogWarnClosure(logger); break;
+                    case Utilities.LogLevel.Tags.Info: log = new LogInfoClosure(logger); break;
+                    case Utilities.LogLevel.Tags.Debug: log = new LogDebugClosure(logger); break;
+                    default: log = new LogErrorClosure(logger); break;
+                }
+                return log.Invoke((string)((dynamic)addon).Name, (int)((dynamic)addon).Id, msg);
             }
         }
 
@@ -137,8 +145,7 @@ namespace Addon.Common
         internal sealed partial class IReaverAdapterVersionClosure : FSharpFunc<Unit, FSharpOption<Version>>
         {
             /// <summary>
-            /// Holds the V4 adapter captured at construction. This part of the class declares no
-            /// Invoke for it.
+            /// Holds the V4 adapter captured at construction.
             /// </summary>
             public IReaverAdapterV4 reaver;
 
@@ -146,6 +153,14 @@ namespace Addon.Common
             internal IReaverAdapterVersionClosure(IReaverAdapterV4 reaver)
             {
                 this.reaver = reaver;
+            }
+
+            /// <summary>
+            /// The host's version as the reaver reports it; None when it has none.
+            /// </summary>
+            public override FSharpOption<Version> Invoke(Unit unitVar)
+            {
+                return reaver.GetVersion();
             }
         }
 
@@ -450,11 +465,10 @@ namespace Addon.Common
             public override Unit Invoke
                 (Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> adapters)
             {
-                // Invoking this closure always throws, so any addon action that reaches a loaded
-                // adapter pair ends in NotSupportedException rather than a log entry. Callers
-                // through LogAddonActionUsingParametersClosure see the throw only when parameters
-                // are loaded.
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                // Reached only through LogAddonActionUsingParametersClosure, once parameters are
+                // loaded.
+                TrackWithAdapters(adapters.Item1, adapters.Item2, action, details, metaData, addon);
+                return null;
             }
         }
 
@@ -595,7 +609,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class LogMessageV4Closure<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>
+        internal sealed partial class LogMessageClosure<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>
         {
             /// <summary>
             /// Keeps the addon, level and message for the log call. This part of the partial class
@@ -607,14 +621,6 @@ namespace Addon.Common
             public Utilities.LogLevel level;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public string msg;
-
-            [DebuggerNonUserCode]
-            internal LogMessageV4Closure(T addon, Utilities.LogLevel level, string msg)
-            {
-                this.addon = addon;
-                this.level = level;
-                this.msg = msg;
-            }
         }
     }
 }

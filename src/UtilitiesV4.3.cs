@@ -13,9 +13,6 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV4
     {
-        internal sealed partial class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-        {
-        }
         [Serializable]
         internal sealed class GetLoggerAdapter : FSharpFunc<LoadParametersV4, ILoggerAdapterV1>
         {
@@ -40,22 +37,6 @@ namespace Addon.Common
                 // Wraps the reply channel in a GetAdapters message so the parameter state can
                 // answer with the current load parameters.
                 return LoadParameterMsgsV4.NewGetAdapters(rc);
-            }
-        }
-        [Serializable]
-        internal sealed class LogMessage<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
-        {
-            [DebuggerNonUserCode]
-            internal LogMessage()
-            {
-            }
-            public override Unit Invoke(T addon, Utilities.LogLevel level, string msg)
-            {
-                // Asks the parameter state for its current load parameters and logs only if they
-                // are present; when the reply is None the message is silently dropped.
-                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV4.LogToAdapter<T>(addon, level, msg), OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new UtilitiesV4.GetLoggerAdapter(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new UtilitiesV4.GetAdaptersMessage(), null)));
-                // Unit is represented by null, as F# functions returning unit do.
-                return null;
             }
         }
         [Serializable]
@@ -89,57 +70,6 @@ namespace Addon.Common
                 // then wrapped to take the second string.
                 FSharpFunc<string, string> clo2 = clo1.Invoke(first);
                 return new FormatSecond(clo2);
-            }
-        }
-        [Serializable]
-        internal sealed class LogAndTrack<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
-        {
-            public T addon;
-            public Utilities.ResumeDownloaderResources downloaderResources;
-            [DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
-            [DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
-            [DebuggerNonUserCode]
-            internal LogAndTrack(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
-            {
-                this.addon = addon;
-                this.downloaderResources = downloaderResources;
-                this.telemetryFunction = telemetryFunction;
-                this.logFunction = logFunction;
-            }
-            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level)
-            {
-                // When the resources flag is set the event goes only to telemetry and nothing is
-                // written to the log; otherwise it is only logged.
-                if (this.downloaderResources.bjt)
-                {
-                    return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, action, description, metaData, this.addon);
-                }
-                string str;
-                if (description != null)
-                {
-                    // Formats the line as "action: description", for example action
-                    // DownloadComplete with description "ok" gives "DownloadComplete: ok".
-                    FSharpFunc<string, FSharpFunc<string, string>> clo = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    UtilitiesV4.FormatFirst clo1 = new UtilitiesV4.FormatFirst(clo);
-                    // A null action becomes an empty string, so the line starts with ": " in that
-                    // case.
-                    string actionText = action != null ? action.ToString() : "";
-                    string descriptionText = description.Value;
-                    string text = FSharpFunc<string, string>.InvokeFast<string>(clo1, actionText, descriptionText);
-                    str = text;
-                }
-                else
-                {
-                    // Without a description the log line is just the action text, with no
-                    // separator.
-                    string actionText = action != null ? action.ToString() : "";
-                    string text = actionText;
-                    str = text;
-                }
-                string arg3 = str;
-                return FSharpFunc<T, Utilities.LogLevel>.InvokeFast<FSharpFunc<string, Unit>>(this.logFunction, this.addon, level).Invoke(arg3);
             }
         }
         [Serializable]
@@ -507,13 +437,13 @@ namespace Addon.Common
             {
                 // Both saved resume entries are removed before the temporary directory is deleted,
                 // so they are gone even when the deletion later fails.
-                this.appstate.RemoveEntry(this.downloaderResources.bjr);
-                this.appstate.RemoveEntry(this.downloaderResources.bjs);
+                this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
+                this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
                 UtilitiesV4.ReturnDownloadComplete k = new UtilitiesV4.ReturnDownloadComplete(this.metaData, this.response);
                 // The completion result is produced only if the directory deletion returns
                 // Choice1Of2; a Choice2Of2 from TryDeleteDirectory short-circuits the bind and
                 // ReturnDownloadComplete never runs.
-                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.bjp, this.logAndTrack), k);
+                return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), k);
             }
         }
     }

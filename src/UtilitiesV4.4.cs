@@ -72,7 +72,7 @@ namespace Addon.Common
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(long expectedSize)
             {
                 return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(
-                    mDownLoaderHelper.VerifyFile(expectedSize, requestGuid, downloaderResources.bjp, downloaderResources.bjq, logAndTrack),
+                    mDownLoaderHelper.VerifyFile(expectedSize, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack),
                     new LogDownloadComplete(logAndTrack, metaData, response));
             }
         }
@@ -152,7 +152,7 @@ namespace Addon.Common
                 // The write always happens before the expected size is checked, so a missing size
                 // still leaves the written file on disk and only fails afterwards.
                 return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(
-                    mDownLoaderHelper.WriteToDisk(response, downloaderResources.bjp, downloaderResources.bjq, logAndTrack),
+                    mDownLoaderHelper.WriteToDisk(response, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack),
                     new RequireExpectedFileSize(downloaderResources, mDownLoaderHelper, logAndTrack, expectedFileSize, requestGuid, metaData, response));
             }
         }
@@ -232,7 +232,7 @@ namespace Addon.Common
                     Utilities.LogLevel.Info);
                 // The size is stored as the invariant-culture string it was given, so it has to be
                 // read back with invariant parsing.
-                appstate.AddEntry(downloaderResources.bjs, size);
+                appstate.AddEntry(downloaderResources.ContentLengthKey, size);
                 // Null is the F# unit value.
                 return null;
             }

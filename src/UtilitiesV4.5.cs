@@ -112,41 +112,6 @@ namespace Addon.Common
                 return new UtilitiesV4.SizeAppstateMetadata(this.requestGuid, this.fileSize, 0, null);
             }
         }
-        /// <summary>
-        /// Final step: logs DownloadComplete at Info with the reply's status and the request
-        /// metadata, then always returns success.
-        /// </summary>
-        [Serializable]
-        internal sealed class LogDownloadComplete : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpOption<FSharpMap<string, string>> metaData;
-
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public HttpResponseMessage response;
-
-            [DebuggerNonUserCode]
-            internal LogDownloadComplete(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
-            {
-                this.logAndTrack = logAndTrack;
-                this.metaData = metaData;
-                this.response = response;
-            }
-
-            public override FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit unitVar)
-            {
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> log = this.logAndTrack;
-                Utilities.AddonActionStrings actionStringsType = Utilities.AddonActionStrings.DownloadComplete;
-                HttpStatusCode statusCode = this.response.StatusCode;
-                // The status enum name is lowercased, e.g. HttpStatusCode.OK gives "ok" and
-                // PartialContent gives "partialcontent". It is the name, not the numeric code.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(log, actionStringsType, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.metaData, Utilities.LogLevel.Info);
-                return Utilities.either.Return<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>(null);
-            }
-        }
         
         /// <summary>
         /// Receives the byte count written to disk and checks the file against the expected size.
@@ -198,19 +163,19 @@ namespace Addon.Common
                 // store or log a size.
                 if (this.sizeHeader != null)
                 {
-                    verified = this.mDownLoaderHelper.VerifyFile(this.sizeHeader.Value, this.requestGuid, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack);
+                    verified = this.mDownLoaderHelper.VerifyFile(this.sizeHeader.Value, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack);
                 }
                 else
                 {
                     // With no Content-Length, the written count becomes the size, and it is logged
                     // and stored just as a header value would be. For example, 52428 bytes written
-                    // stores "52428" under bjs and verifies against 52428.
+                    // stores "52428" under the content-length key and verifies against 52428.
                     FSharpMap<string, string> sizeMetadata = new FSharpMap<string, string>(new UtilitiesV4.SizeAppstateMetadata(this.requestGuid, writtenSize, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(sizeMetadata), Utilities.LogLevel.Info);
                     // Stored as invariant decimal text so that parsing it back gives the same
                     // number under any culture.
-                    this.appstate.AddEntry(this.downloaderResources.bjs, writtenSize.ToString(null, CultureInfo.InvariantCulture));
-                    verified = this.mDownLoaderHelper.VerifyFile(writtenSize, this.requestGuid, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack);
+                    this.appstate.AddEntry(this.downloaderResources.ContentLengthKey, writtenSize.ToString(null, CultureInfo.InvariantCulture));
+                    verified = this.mDownLoaderHelper.VerifyFile(writtenSize, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack);
                 }
                 // Completion is logged only as the continuation of a successful verification. A
                 // verification failure is returned as is and nothing is logged for completion.
@@ -286,28 +251,28 @@ namespace Addon.Common
                     sizeHeader = null;
                 }
 
-                FSharpOption<FSharpMap<string, string>> sizeMetadata = OptionModule.Map<string, FSharpMap<string, string>>(new UtilitiesV4.it(this.requestGuid), OptionModule.Map<long, string>(new UtilitiesV4.iu(), sizeHeader));
-                OptionModule.Iterate<string>(new UtilitiesV4.iv(this.appstate, this.downloaderResources, this.logAndTrack, sizeMetadata), OptionModule.Map<long, string>(new UtilitiesV4.iw(), sizeHeader));
+                FSharpOption<FSharpMap<string, string>> sizeMetadata = OptionModule.Map<string, FSharpMap<string, string>>(new UtilitiesV4.BuildSizeMetaData(this.requestGuid), OptionModule.Map<long, string>(new UtilitiesV4.FormatFileSize(), sizeHeader));
+                OptionModule.Iterate<string>(new UtilitiesV4.StoreSizeInAppState(this.appstate, this.downloaderResources, this.logAndTrack, sizeMetadata), OptionModule.Map<long, string>(new UtilitiesV4.FormatContentLength(), sizeHeader));
 
                 // The header values are logged and stored before the write. They therefore stay in
                 // app state even when WriteToDisk fails.
                 if (etag != null)
                 {
                     string tag = etag.Value;
-                    FSharpMap<string, string> etagMetadata = new FSharpMap<string, string>(new UtilitiesV4.ix(this.requestGuid, tag, 0, null));
+                    FSharpMap<string, string> etagMetadata = new FSharpMap<string, string>(UtilitiesV4.EtagMetaDataEntries(this.requestGuid, tag));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), FSharpOption<FSharpMap<string, string>>.Some(etagMetadata), Utilities.LogLevel.Info);
-                    this.appstate.AddEntry(this.downloaderResources.bjr, tag);
+                    this.appstate.AddEntry(this.downloaderResources.EtagKey, tag);
                 }
                 else
                 {
                     // A missing ETag is only logged, at Info level, and does not stop the
-                    // download. Nothing is written under bjr in this case.
+                    // download. Nothing is written under the etag key in this case.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), this.metaData, Utilities.LogLevel.Info);
                 }
 
                 // sizeHeader is carried forward so that verification compares against the declared
                 // length when the server sent one. Verification runs only if WriteToDisk succeeds.
-                return Utilities.either.Bind<long, Utilities.ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.bjp, this.downloaderResources.bjq, this.logAndTrack), new UtilitiesV4.VerifyDownloadedFile(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response, sizeHeader));
+                return Utilities.either.Bind<long, Utilities.ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV4.VerifyDownloadedFile(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response, sizeHeader));
             }
         }
 
@@ -351,7 +316,7 @@ namespace Addon.Common
 
             public override FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
-                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.bjp, this.logAndTrack), new UtilitiesV4.SaveHeadersAndWriteToDisk(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response));
+                return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage, Microsoft.FSharp.Core.Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV4.SaveHeadersAndWriteToDisk(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response));
             }
         }
 
@@ -383,6 +348,43 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.expectedFileSize = expectedFileSize;
                 this.requestType = requestType;
+            }
+
+            /// <summary>
+            /// Sends the GET for the chosen request type, through the proxy from app state when one
+            /// is set, and dispatches on the status: 200 replaces the folder and writes the whole
+            /// body, 206 appends to the part on disk and checks the stored full size, and any other
+            /// status clears the resume state and fails with the status name.
+            /// </summary>
+            public override FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                Guid requestGuid = Guid.NewGuid();
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV4.RequestGuidSequence(requestGuid, 0, null)));
+                HttpClient client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new UtilitiesV4.CreateHttpClient(), OptionModule.Map(new UtilitiesV4.CreateHttpClientHandler(), UtilitiesV1.CreateWebProxyV1(this.appstate))));
+                return Utilities.Using(Utilities.either, client, FSharpFunc<HttpClient, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>.FromConverter(c =>
+                {
+                    c.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                    if (this.requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL partial)
+                    {
+                        // The part on disk is kept, so only the bytes after it are asked for.
+                        c.DefaultRequestHeaders.Add("Range", "bytes=" + partial.item2.ToString(CultureInfo.InvariantCulture) + "-");
+                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV4.SizeAndRequestGuidSequence(requestGuid, partial.item2, 0, null))), Utilities.LogLevel.Info);
+                    }
+                    else
+                    {
+                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), metaData, Utilities.LogLevel.Info);
+                    }
+                    HttpResponseMessage response = this.mDownLoaderHelper.MakeConditionalGetRequest(this.downloaderResources.RequestUrl, c);
+                    switch (response.StatusCode)
+                    {
+                        case HttpStatusCode.OK:
+                            return Utilities.either.Run(new UtilitiesV4.jc(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
+                        case HttpStatusCode.PartialContent:
+                            return Utilities.either.Run(new UtilitiesV4.WriteResponseToDisk(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, requestGuid, metaData, response));
+                        default:
+                            return Utilities.either.Run(new UtilitiesV4.CleanupDownload(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
+                    }
+                }));
             }
         }
     }

@@ -39,15 +39,15 @@ namespace Addon.Common
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction,
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
         {
-            logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke("ConditionalDownloadWithResume called with url: " + downloaderResources.UrlAndIndexFile.ToString());
-            FSharpOption<long> expectedFileSize = mDownLoaderHelper.GetFileSize(downloaderResources.VerifyUrl);
-            FSharpOption<string> fileSizeEntry = appstate.RequestEntry(downloaderResources.FileSizeKey);
+            logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke("ConditionalDownloadWithResume called with url: " + downloaderResources.RequestUrl.ToString());
+            FSharpOption<long> expectedFileSize = mDownLoaderHelper.GetFileSize(downloaderResources.DestPath);
+            FSharpOption<string> fileSizeEntry = appstate.RequestEntry(downloaderResources.ContentLengthKey);
             // A stored size that is not a number makes ParseInt64 throw before any request is
             // chosen.
             FSharpOption<long> filesizeIndex = fileSizeEntry == null
                 ? null
                 : FSharpOption<long>.Some(LanguagePrimitives.ParseInt64(fileSizeEntry.Value));
-            FSharpOption<string> headerIndex = appstate.RequestEntry(downloaderResources.HeaderKey);
+            FSharpOption<string> headerIndex = appstate.RequestEntry(downloaderResources.EtagKey);
 
             UtilitiesV1.REQUEST_TYPE requestType;
             // If the remote size can't be read, the sizes can't be compared, so a stored size or
@@ -88,7 +88,16 @@ namespace Addon.Common
             {
                 return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
             }
-            return ResumeDownload(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, filesizeIndex, requestType);
+            return Utilities.either.Run(new jd(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, filesizeIndex, requestType));
+        }
+
+        /// <summary>
+        /// Sends the action to the telemetry adapter under the add-on's Name and Id, the pair logMsg
+        /// hands to the logger. The details and metadata options go through unchanged.
+        /// </summary>
+        internal static void TrackWithAdapters<T>(ITelemetryAdapterV1 telemetry, ILoggerAdapterV1 logger, Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+        {
+            telemetry.TrackAddonAction((string)((dynamic)addon).Name, (int)((dynamic)addon).Id, action.ToString(), details, metaData);
         }
 
         /// <summary>

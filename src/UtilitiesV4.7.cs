@@ -12,33 +12,6 @@ using Microsoft.FSharp.Collections;
 namespace Addon.Common
 {
 public static partial class UtilitiesV4 {
-  internal sealed partial class ErrorLog : OptimizedClosures.FSharpFunc<string,int,string,Unit> {
-    [DebuggerNonUserCode]
-    internal ErrorLog(AddOn.Interfaces.V1.ILoggerAdapterV1 logger){
-      this.logger = logger;
-    }
-    /// <summary>
-    /// Returning null is how F# represents unit, so callers treat this as a completed call with no
-    /// result.
-    /// </summary>
-    public override Unit Invoke(string source, int code, string message){
-      this.logger.Error(source, code, message);
-      return null;
-    }
-  }
-  [global::System.Serializable]
-  internal sealed class WarnLog : OptimizedClosures.FSharpFunc<string,int,string,Unit> {
-    [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
-    public AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
-    [DebuggerNonUserCode]
-    internal WarnLog(AddOn.Interfaces.V1.ILoggerAdapterV1 logger){
-      this.logger = logger;
-    }
-    public override Unit Invoke(string source, int code, string message){
-      this.logger.Warn(source, code, message);
-      return null;
-    }
-  }
   [global::System.Serializable]
   internal sealed class InfoLog : OptimizedClosures.FSharpFunc<string,int,string,Unit> {
     [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
@@ -80,7 +53,16 @@ public static partial class UtilitiesV4 {
       this.msg = msg;
     }
     public override Unit Invoke(ILoggerAdapterV1 logger){
-      throw new System.NotSupportedException("Dynamic invocation of get_Id is not supported");
+      // The level picks the logger method; any level not listed, Error included, is logged as an
+      // error. The add-on's Name and Id go first, as in logMsg.
+      OptimizedClosures.FSharpFunc<string,int,string,Unit> log;
+      switch(this.level.Tag){
+        case Utilities.LogLevel.Tags.Warn: log = new WarnLog(logger); break;
+        case Utilities.LogLevel.Tags.Info: log = new InfoLog(logger); break;
+        case Utilities.LogLevel.Tags.Debug: log = new DebugLog(logger); break;
+        default: log = new ErrorLog(logger); break;
+      }
+      return log.Invoke((string)((dynamic)this.addon).Name, (int)((dynamic)this.addon).Id, this.msg);
     }
   }
   [global::System.Serializable]
@@ -177,10 +159,10 @@ public static partial class UtilitiesV4 {
         FSharpFunc<string,FSharpFunc<string,string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string,FSharpFunc<string,string>>>(new PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
         msg = FSharpFunc<string,string>.InvokeFast<string>(new FormatWithAction(format), msg, details);
       }
-      // Exactly one path runs, never both. When bjt is set, telemetry gets the raw action,
+      // Exactly one path runs, never both. When TrackAction is set, telemetry gets the raw action,
       // description and metadata, and the formatted msg and the level are not used. Otherwise only
       // the log gets msg at the given level, and metaData is ignored.
-      if (this.downloaderResources.bjt) {
+      if (this.downloaderResources.TrackAction) {
         return FSharpFunc<Utilities.AddonActionStrings,FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string,string>>,T,Unit>(telemetryFunction, action, description, metaData, addon);
       }
       // The log function is curried: addon first, then level, then the message.
@@ -278,6 +260,26 @@ public static partial class UtilitiesV4 {
       this.downloaderResources = downloaderResources;
       this.logAndTrack = logAndTrack;
       this.typeFunc = typeFunc;
+    }
+    /// <summary>
+    /// Appends the response body to the destination file, creating the file and its folder when
+    /// missing: after a 200 the folder was just deleted, after a 206 the part on disk grows. Gives
+    /// the number of bytes written; a failure is logged and becomes an EarlyFailure.
+    /// </summary>
+    public override FSharpChoice<long,Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid){
+      FSharpOption<FSharpMap<string,string>> tags = FSharpOption<FSharpMap<string,string>>.Some(new FSharpMap<string,string>(new FirstRequestGuidParams(requestGuid, 0, null)));
+      try {
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(this.downloaderResources.DestPath)));
+        using (System.IO.Stream body = response.Content.ReadAsStream())
+        using (System.IO.FileStream file = new System.IO.FileStream(this.downloaderResources.DestPath, System.IO.FileMode.Append, System.IO.FileAccess.Write)) {
+          long start = file.Position;
+          body.CopyTo(file);
+          return FSharpChoice<long,Utilities.ChoiceOverload<T>>.NewChoice1Of2(file.Position - start);
+        }
+      } catch (Exception ex) {
+        this.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(tags).Invoke(Utilities.LogLevel.Error);
+        return FSharpChoice<long,Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception,string>(ex, "DownloadWithResumeHelperV1"))));
+      }
     }
   }
   [global::System.Serializable]

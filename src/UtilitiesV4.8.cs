@@ -28,8 +28,8 @@ namespace Addon.Common {
           && tupledArg.Item2 != null
           && tupledArg.Item2.Value == fSize) {
         var metadata = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new[] { new Tuple<string, string>("size", fSize.ToString(CultureInfo.InvariantCulture)) }));
-        // Store the size under bjs. It equals fSize because of the check above.
-        appstate.AddEntry(downloaderResources.bjs, tupledArg.Item2.Value.ToString(CultureInfo.InvariantCulture));
+        // Store the size under the content-length key. It equals fSize because of the check above.
+        appstate.AddEntry(downloaderResources.ContentLengthKey, tupledArg.Item2.Value.ToString(CultureInfo.InvariantCulture));
 
         logAndTrack.Invoke(AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("size")).Invoke(metadata).Invoke(LogLevel.Info);
         logAndTrack.Invoke(AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(null).Invoke(LogLevel.Info);
@@ -88,8 +88,8 @@ namespace Addon.Common {
       return FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(unitVar => {
         // Saved state is cleared before the directory delete, so it is gone even if the delete
         // fails.
-        appstate.RemoveEntry(downloaderResources.bjr);
-        appstate.RemoveEntry(downloaderResources.bjs);
+        appstate.RemoveEntry(downloaderResources.EtagKey);
+        appstate.RemoveEntry(downloaderResources.ContentLengthKey);
         // If the delete fails, that failure is returned. Otherwise the result is still an
         // EarlyFailure tagged with the lowercased status code, e.g. HttpStatusCode.NotFound gives
         // "notfound".

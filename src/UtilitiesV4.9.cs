@@ -7,7 +7,7 @@ using Microsoft.FSharp.Collections;
 using AddOn.Interfaces.V1;
 using FSharpx;
 
-using static Utilities;
+using static Addon.Common.Utilities;
 
 namespace Addon.Common
 {
@@ -15,6 +15,12 @@ namespace Addon.Common
   {
     internal sealed partial class lg : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
+      public IAppStateDataStoreAdapterV1 appstate;
+      public ResumeDownloaderResources downloaderResources;
+      public FSharpTypeFunc tryDeleteBaseDir;
+      public Guid requestGuid;
+      public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+
       [DebuggerNonUserCode]
       internal lg(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
       {
@@ -31,8 +37,8 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unitVar)
       {
-        appstate.RemoveEntry(downloaderResources.bjr);
-        appstate.RemoveEntry(downloaderResources.bjs);
+        appstate.RemoveEntry(downloaderResources.EtagKey);
+        appstate.RemoveEntry(downloaderResources.ContentLengthKey);
         Choice.EitherBuilder builder = either;
 
         FSharpTypeFunc deleteBaseDir = tryDeleteBaseDir;
@@ -40,8 +46,8 @@ namespace Addon.Common
         Guid guid = requestGuid;
 
         // The folder delete returns an either value; only on success does the chain continue into
-        // lf with the default metadata.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>) deleteBaseDir.Specialize<Unit>()).Invoke(guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.lf(defaultMetaData));
+        // reportMetaDataMismatch with the default metadata.
+        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>) deleteBaseDir.Specialize<Unit>()).Invoke(guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) UtilitiesV4.reportMetaDataMismatch(defaultMetaData));
       }
     }
 
@@ -68,7 +74,7 @@ namespace Addon.Common
     /// Final step: records a DownloadComplete event at Info level and returns success.
     /// </summary>
     [Serializable]
-    internal sealed class LogDownloadComplete : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+    internal sealed class LogDownloadCompleteOverload : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack;
@@ -80,7 +86,7 @@ namespace Addon.Common
       public HttpResponseMessage response;
 
       [DebuggerNonUserCode]
-      internal LogDownloadComplete(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+      internal LogDownloadCompleteOverload(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
       {
         this.logAndTrack = logAndTrack;
         this.defaultMetaData = defaultMetaData;
@@ -153,7 +159,7 @@ namespace Addon.Common
 
         // Only a successful verify reaches the completion log, so a DownloadComplete event always
         // follows a passed size check.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>) verify.Specialize<Unit>(), expectedLength, guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.LogDownloadComplete(logAndTrack, defaultMetaData, response));
+        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>) verify.Specialize<Unit>(), expectedLength, guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.LogDownloadCompleteOverload(logAndTrack, defaultMetaData, response));
       }
     }
 
@@ -323,7 +329,7 @@ namespace Addon.Common
         // string.Equals is ordinal and null-tolerant: two nulls count as equal, so no cleanup
         // runs; null against a non-null value counts as a change and triggers it.
         if (!string.Equals(cachedValue, currentValue))
-          cleanup = Utilities.bje<Unit, ChoiceOverload<Unit>>(Utilities.either, (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.lg(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
+          cleanup = Utilities.either.Run((FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.lg(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
         else
           cleanup = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit) null);
         // Cleanup is bound before the write, so a failed cleanup short-circuits the either chain

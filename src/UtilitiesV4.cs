@@ -156,7 +156,7 @@ namespace Addon.Common
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox)
             {
                 // The state starts out as the empty option, not as a default parameter set.
-                return bhc<Unit>(inbox, null);
+                return ProcessParameterMessages<Unit>(inbox, null);
             }
         }
 
@@ -193,9 +193,10 @@ namespace Addon.Common
                     // None.
                     rc.Reply(parameters);
 
-                    // The same mailbox and the current parameters go back to bhc, so the agent
-                    // keeps handling messages one at a time with state carried from call to call.
-                    return bhc<TResult>(inbox, parameters);
+                    // The same mailbox and the current parameters go back to
+                    // ProcessParameterMessages, so the agent keeps handling messages one at a time
+                    // with state carried from call to call.
+                    return ProcessParameterMessages<TResult>(inbox, parameters);
                 }
                 else
                 {
@@ -204,7 +205,7 @@ namespace Addon.Common
 
                     // Each Load replaces the whole stored value with Some of the new parameters. A
                     // later Load wins and earlier ones are not merged.
-                    return bhc<TResult>(inbox, FSharpOption<LoadParametersV4>.Some(p));
+                    return ProcessParameterMessages<TResult>(inbox, FSharpOption<LoadParametersV4>.Some(p));
                 }
             }
         }
@@ -294,23 +295,6 @@ namespace Addon.Common
                 // Both arguments are applied in one call. The key fills the first %s and the value
                 // fills the second.
                 return FSharpFunc<string, string>.InvokeFast<string>(new KeyValueFormatKey(format), kvp.Key, kvp.Value);
-            }
-        }
-
-        [global::System.Serializable]
-        internal sealed class FormatMetaData : FSharpFunc<Microsoft.FSharp.Collections.FSharpMap<string, string>, string>
-        {
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal FormatMetaData()
-            {
-            }
-
-            public override string Invoke(Microsoft.FSharp.Collections.FSharpMap<string, string> meta)
-            {
-                // Pairs are joined with ";" and no space. The pairs come out in map key order, so
-                // a map of a=1 and b=2 gives "a: 1;b: 2". An empty map gives an empty string.
-                return string.Join(";",
-                    global::Microsoft.FSharp.Collections.SeqModule.Map<KeyValuePair<string, string>, string>(new FormatKeyValuePair(), meta));
             }
         }
 
@@ -468,7 +452,8 @@ namespace Addon.Common
 
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
             {
-                throw new global::System.NotSupportedException("Dynamic invocation of get_Id is not supported");
+                TrackWithAdapters(tupledArg.Item1, tupledArg.Item2, action, details, metaData, addon);
+                return null;
             }
         }
 
@@ -485,22 +470,6 @@ namespace Addon.Common
                 // The telemetry adapter comes first in the pair and the logger second. Callers
                 // that split the tuple rely on this order.
                 return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-            }
-        }
-
-        [global::System.Serializable]
-        internal sealed class RequestAdapters : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>, LoadParameterMsgsV4>
-        {
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal RequestAdapters()
-            {
-            }
-
-            public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> rc)
-            {
-                // This wraps the caller's reply channel in a GetAdapters message. The agent must
-                // call Reply on it, or the caller waits for ever.
-                return LoadParameterMsgsV4.NewGetAdapters(rc);
             }
         }
 
@@ -580,14 +549,6 @@ namespace Addon.Common
                 logger.Debug(arg00, arg10, arg20);
                 return null;
             }
-        }
-
-        [global::System.Serializable]
-        internal sealed partial class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-        {
-            public T addon;
-            public Utilities.LogLevel level;
-            public string msg;
         }
     }
 }

@@ -83,21 +83,21 @@ namespace Addon.Common{
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV1(IReaverAdapterV4 reaver, string suffix) => Utilities.BuildLocalDestinationPathHelper(new ReaverPathProvider(reaver), suffix);
+    public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV1(IReaverAdapterV4 reaver, string suffix) => Utilities.BuildLocalDestinationPathHelper(new IReaverAdapterVersionClosure(reaver), suffix);
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> ConditionalDownloadWithResumeV4<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources){
       // A fresh default resume helper is created on each call, so no resume state is shared
       // between calls through this object.
       UtilitiesV1.IDownloadResumeHelper defaultDownloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new ConditionalDownloadTelemetry<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ConditionalDownloadLog<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new LogAddonActionUsingParametersClosure<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogMessage<T>();
       // The report closure captures the addon, resources, telemetry and log so each download step
       // can record both a telemetry action and a log line at once.
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> report = new ConditionalDownloadReport<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> report = new LogAndTrack<T>(addon, downloaderResources, telemetry, log);
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try{
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new ConditionalDownloadBody<T>(addon, appstate, downloaderResources, defaultDownloadResumeHelper, log, report));
+        result = ConditionalDownloadWithResume<T>(addon, appstate, downloaderResources, defaultDownloadResumeHelper, log, report);
       }
       catch (Exception ex){
         // Non-Exception throws arrive wrapped, so the inner object is unwrapped before it is
@@ -112,18 +112,18 @@ namespace Addon.Common{
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV4<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources){
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new DownloadTelemetry<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new DownloadLog<T>();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> report = new DownloadReport<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new LogAndTrackAction<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogLevelImplClosure<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> report = new LogAndTrack<T>(addon, downloaderResources, telemetry, log);
       // The stage functions are built before the body runs and share the same resources and report
       // closure, so every stage reports through the same channel.
-      FSharpTypeFunc stageOne = new DownloadStageOne(downloaderResources, report);
-      FSharpTypeFunc stageTwo = new DownloadStageTwo(downloaderResources, report);
-      FSharpTypeFunc stageThree = new DownloadStageThree(downloaderResources, report);
-      FSharpTypeFunc stageWithAppState = new DownloadStageWithAppState(appstate, downloaderResources, report);
+      FSharpTypeFunc stageOne = new ResponseHandlerFunc(downloaderResources, report);
+      FSharpTypeFunc stageTwo = new GuidHandlerFunc(downloaderResources, report);
+      FSharpTypeFunc stageThree = new DownloadWithResumeHelperV2Helper(downloaderResources, report);
+      FSharpTypeFunc stageWithAppState = new CutProduceHelper(appstate, downloaderResources, report);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try{
-        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, report, stageOne, stageTwo, stageThree, stageWithAppState));
+        result = Utilities.either.Run(new DownloadWithResumeStart<T>(addon, appstate, downloaderResources, log, report, stageOne, stageTwo, stageThree, stageWithAppState));
       }
       catch (Exception ex){
         Exception exception = ex is RuntimeWrappedException ? (Exception) ((RuntimeWrappedException) ex).WrappedException : ex;
@@ -152,7 +152,7 @@ namespace Addon.Common{
     /// The loop is delayed so nothing runs until the processor starts it; parameters carries the
     /// current state between messages, starting from whatever is passed in.
     /// </summary>
-    internal static FSharpAsync<TResult> ProcessParameterMessages<TResult>(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<Addon.Interfaces.V4.LoadParametersV4> parameters) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ProcessParameterMessagesBody<TResult>(inbox, parameters));
+    internal static FSharpAsync<TResult> ProcessParameterMessages<TResult>(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<Addon.Interfaces.V4.LoadParametersV4> parameters) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ParameterReceiveLoop<TResult>(inbox, parameters));
 
     [CompilationMapping(SourceConstructFlags.Value)]
     public static FSharpFunc<DeviceV3, FSharpList<DeviceV3>> FlattenDeviceTreeV4 => UtilitiesV4Startup.flattenDeviceTreeV4;
@@ -179,39 +179,38 @@ namespace Addon.Common{
     public static FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> ETagRequestV4 => UtilitiesV4Startup.eTagRequestV4;
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
-    public static void TelemetryAddonActionV4<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) => OptionModule.Iterate(new TelemetryAddonActionInvoke<T>(action, details, metaData, addon), OptionModule.Map(new TelemetryAdaptersOfParameters(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new TelemetryGetAdaptersRequest(), (FSharpOption<int>) null)));
+    public static void TelemetryAddonActionV4<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) => OptionModule.Iterate(new NotifyAdapters<T>(action, details, metaData, addon), OptionModule.Map(new GetAdaptersFromParameters(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new RequestAdapters(), (FSharpOption<int>) null)));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
-    public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg) => OptionModule.Iterate(new LogAddonInvoke<T>(addon, level, msg), OptionModule.Map(new LoggerOfParameters(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new LogGetAdaptersRequest(), (FSharpOption<int>) null)));
+    public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg) => OptionModule.Iterate(new LogMessageClosure<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterClosure(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new GetAdaptersMessageClosure(), (FSharpOption<int>) null)));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV4<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl){
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new ManifestTelemetry<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ManifestLog<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new LogAndTrackAction<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogLevelImplClosure<T>();
       // Failures are returned as Choice2Of2 from the body; this method itself has no catch, so an
       // exception thrown inside the body reaches the caller.
-      return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new DownloadManifestBody<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
+      return Utilities.either.Run(new DownloadIfAllowedClosure<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1, 1 })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVV4<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction){
       // The manifest download is partially applied with trackAction so the CSV body can fetch the
       // list without knowing about tracking.
-      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> fSharpFunc = new ServiceTagManifestDownload<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ServiceTagLog<T>();
+      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> fSharpFunc = new oo<T>(trackAction);
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ox<T>();
       // The ETag and targeted keys are passed through so the body can consult and update stored
       // state for this CSV.
-      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new ServiceTagInCSVBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, fSharpFunc, log));
+      return Utilities.either.Run(new ServiceTagInCSVBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, fSharpFunc, log));
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
+    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations){
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new TranslationFromJsonLog<T>();
+    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations) where T : IAddOnV1{
       // Same lookup over preloaded JSON documents instead of assembly resources.
-      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new TranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
+      return getTranslationFromJson(addon, name, language, defaultLanguage, jsonTranslations);
     }
   }
 }
