@@ -25,9 +25,9 @@ namespace Device.Resource.Conflict.Tests {
       return path;
     }
 
-    private LoadParametersV3 Parameters(string eventsPath, string language = "en") =>
+    private LoadParametersV3 Parameters(string eventsPath, string language = "en", bool appState = true) =>
       new LoadParametersV3(new TextWriterLogger(output), new TextWriterTelemetry(output),
-                           FSharpOption<IAppStateDataStoreAdapterV1>.Some(new JsonFileAppStateStore(temp.File("appstate.json"))),
+                           appState ? FSharpOption<IAppStateDataStoreAdapterV1>.Some(new JsonFileAppStateStore(temp.File("appstate.json"))) : null,
                            eventsPath == null ? null : FSharpOption<IEventDataStoreAdapterV2>.Some(new JsonFileEventStore(eventsPath)),
                            new ReaverAdapter(language, null));
 
@@ -58,6 +58,8 @@ namespace Device.Resource.Conflict.Tests {
       Assert.Equal(Tuple.Create(false, "title_missing"), notice.Load(Parameters(Events(("resourceconflict", Recent, " ", "m")))));
       Assert.Equal(Tuple.Create(false, "message_missing"), notice.Load(Parameters(Events(("resourceconflict", Recent, "t", "")))));
       Assert.Equal(Tuple.Create(false, "event_datastore_missing"), notice.Load(Parameters(null)));
+      Assert.Equal(Tuple.Create(false, "appstate_missing"), notice.Load(Parameters(Events(("resourceconflict", Recent, "t", "m")), appState: false)));
+      Assert.Throws<NotificationBase.NotificationException>(() => notice.Load(Parameters(temp.File("missing.json"))));
     }
 
     [Fact]
