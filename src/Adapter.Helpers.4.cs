@@ -125,14 +125,21 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// The saved ETag and the saved full size, each None when it is not in app state. The
-            /// size was stored as invariant digits, and text that is not a number throws here.
+            /// A HEAD request, through the proxy from app state when one is set, for the server's
+            /// current ETag and Content-Length; each is None when the server sends none.
             /// </summary>
             public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>> Invoke(Unit unitVar)
             {
-                var savedEtag = appstate.RequestEntry(downloaderResources.EtagKey);
-                var savedSize = OptionModule.Map(new ParseInt64Func(), appstate.RequestEntry(downloaderResources.ContentLengthKey));
-                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(Tuple.Create(savedEtag, savedSize));
+                using (var client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new HttpClientCreator(), OptionModule.Map(new HttpClientHandlerCreator(), UtilitiesV1.CreateWebProxyV1(appstate)))))
+                {
+                    client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                    using (var response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
+                    {
+                        var tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                        var etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                        return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(Tuple.Create(etag, OptionModule.OfNullable(response.Content.Headers.ContentLength)));
+                    }
+                }
             }
         }
 

@@ -45,11 +45,14 @@ namespace Addon.Common
                 {
                     FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new CreateHttpClient(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new CreateProxyHandler(), UtilitiesV1.CreateWebProxyV1(appstate)));
                     using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
-                    using (HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
                     {
-                        string etag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
-                        FSharpOption<string> etagOption = string.IsNullOrEmpty(etag) ? null : FSharpOption<string>.Some(etag);
-                        return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etagOption, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
+                        client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
+                        {
+                            string etag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                            FSharpOption<string> etagOption = string.IsNullOrEmpty(etag) ? null : FSharpOption<string>.Some(etag);
+                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etagOption, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -172,8 +175,8 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             /// <summary>
-            /// fSize and cEtag are the expected size and version tag that the cached entry is
-            /// compared with.
+            /// fSize and cEtag are the size on disk and the stored version tag that the server's
+            /// pair is compared with.
             /// </summary>
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public long fSize;
@@ -192,7 +195,7 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Maps the cached (version tag, size) pair to the next step. Both present and equal to
+            /// Maps the server's (version tag, size) pair to the next step. Both present and equal to
             /// cEtag and fSize gives EarlySuccess, so no request is made. Tag equal to cEtag but
             /// size missing or different gives PARTIAL(cEtag, fSize). A missing tag or a different
             /// tag gives FULL.
@@ -268,7 +271,7 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             /// <summary>
-            /// Generic function value; it is specialized at Unit when invoked to read the cached
+            /// Generic function value; it is specialized at Unit when invoked to request the server's
             /// tag and size.
             /// </summary>
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]

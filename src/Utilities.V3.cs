@@ -509,57 +509,5 @@ namespace Addon.Common {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public HttpResponseMessage response;
     }
-    [Serializable]
-    internal sealed class ConditionalDownloadBody<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> {
-      public T addon;
-      public IAppStateDataStoreAdapterV1 appstate;
-      public Utilities.ResumeDownloaderResources downloaderResources;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-
-      [DebuggerNonUserCode]
-      internal ConditionalDownloadBody(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
-        this.addon = addon;
-        this.appstate = appstate;
-        this.downloaderResources = downloaderResources;
-        this.mDownLoaderHelper = mDownLoaderHelper;
-        this.logFunction = logFunction;
-        this.logAndTrack = logAndTrack;
-      }
-
-      /// <summary>
-      /// Picks between skipping, resuming and a full download from the size on disk, the stored
-      /// content length and the stored ETag, then runs the choice if downloads are allowed.
-      /// </summary>
-      public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
-        FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke(downloaderResources.RequestUrl.ToString()));
-        FSharpOption<long> fileSize = mDownLoaderHelper.GetFileSize(downloaderResources.DestPath);
-        FSharpOption<long> storedSize = OptionModule.Map<string, long>(new sk(), appstate.RequestEntry(downloaderResources.ContentLengthKey));
-        FSharpOption<string> storedEtag = appstate.RequestEntry(downloaderResources.EtagKey);
-        UtilitiesV1.REQUEST_TYPE requestType;
-        // No file on disk forces a full download; a stored length equal to the size on disk skips
-        // the request; a stored ETag with a partial file resumes from the size on disk.
-        if (fileSize == null) {
-          requestType = UtilitiesV1.REQUEST_TYPE.FULL;
-        }
-        else if (storedSize != null && storedSize.Value == fileSize.Value) {
-          FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
-          requestType = UtilitiesV1.REQUEST_TYPE.NO_REQUEST;
-        }
-        else if (storedEtag != null) {
-          requestType = UtilitiesV1.REQUEST_TYPE.NewPARTIAL(storedEtag.Value, fileSize.Value);
-        }
-        else {
-          requestType = UtilitiesV1.REQUEST_TYPE.FULL;
-        }
-        // The download-allowed check runs only when a request will be made.
-        FSharpChoice<Unit, Utilities.ChoiceMessage> allowed = requestType.IsNO_REQUEST ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null) : DownloadAllowedV3(appstate);
-        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(allowed, new UtilitiesV1.DownloadIfRequested(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, storedSize, requestType));
-      }
-    }
-}
+  }
 }

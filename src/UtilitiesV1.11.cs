@@ -43,8 +43,8 @@ namespace Addon.Common
         }
 
         public static void executeTelemetry<T>(FSharpFunc<Utilities.AddonActionStrings,FSharpFunc<FSharpOption<string>,FSharpFunc<FSharpOption<FSharpMap<string,string>>,FSharpFunc<T,Unit>>>> telemetryFunction, T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T,FSharpFunc<Utilities.LogLevel,FSharpFunc<string,Unit>>> logFunction, Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string,string>> metaData, Utilities.LogLevel level) {
-            // When bjt is set the event goes only to telemetry and nothing is logged; otherwise it
-            // goes only to the log function at the given level.
+            // When TrackAction is set the event goes only to telemetry and nothing is logged;
+            // otherwise it goes only to the log function at the given level.
             if (downloaderResources.TrackAction)  {
                 FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(telemetryFunction, action, description, metaData, addon);
                 return;

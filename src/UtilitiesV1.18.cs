@@ -48,9 +48,9 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Continues with atk only when a cached entity tag exists. When cachedEtag is None,
+            /// Continues with RetrieveEtag only when a cached entity tag exists. When cachedEtag is None,
             /// the result is an EarlyFailure tagged FailureAppstate with detail "etag_missing" and
-            /// defaultMetaData, and atk is never built or run.
+            /// defaultMetaData, and RetrieveEtag is never built or run.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {

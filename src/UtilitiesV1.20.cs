@@ -38,28 +38,21 @@ namespace Addon.Common
 
             /// <summary>
             /// A HEAD request for the server's current ETag and Content-Length, either of which may
-            /// be missing. A failed request ends the download as an EarlyFailure.
+            /// be missing.
             /// </summary>
             public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
-                try
+                FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl))
                 {
-                    FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
-                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
-                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl))
+                    request.Headers.Add("User-Agent", "MelvaTo Addon");
+                    using (HttpResponseMessage response = client.Send(request))
                     {
-                        request.Headers.Add("User-Agent", "MelvaTo Addon");
-                        using (HttpResponseMessage response = client.Send(request))
-                        {
-                            string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
-                            FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
-                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
-                        }
+                        string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                        FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                        return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
                     }
-                }
-                catch (Exception e)
-                {
-                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "DownloadWithResumeHelperV1"))));
                 }
             }
         }

@@ -16,8 +16,8 @@ namespace Addon.Common
     internal sealed partial class ResetResumeStateThenContinue : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
       /// <summary>
-      /// Same reset as ResetResumeStateThenFail, but on success it continues with avw instead of
-      /// failing, so the download can restart from scratch.
+      /// Same reset as ResetResumeStateThenFail, but on success it continues with StatusFailure, which
+      /// fails with the response status.
       /// </summary>
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unitVar)
       {
@@ -30,7 +30,7 @@ namespace Addon.Common
         FSharpTypeFunc fSharpTypeFunc = this.tryDeleteBaseDir;
         Guid arg = this.requestGuid;
         // Bind runs the continuation only when the delete returns Choice1Of2. A failed delete is
-        // returned as is, and avw is skipped.
+        // returned as is, and StatusFailure is skipped.
         return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new StatusFailure(this.defaultMetaData, this._arg6));
       }
     }

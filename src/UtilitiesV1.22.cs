@@ -51,8 +51,9 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(Unit unit)
             {
-                // A missing Content-Length becomes None rather than a null long. In that case awj
-                // is never called, and the file is verified against the written size instead.
+                // A missing Content-Length becomes None rather than a null long. In that case
+                // SetContentLengthState is never called, and the file is verified against the
+                // written size instead.
                 FSharpOption<long> headerContentLength = OptionModule.OfNullable(this.response.Content.Headers.ContentLength);
                 OptionModule.Iterate<long>(
                     new SetContentLengthState(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid),

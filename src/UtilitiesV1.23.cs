@@ -196,7 +196,7 @@ namespace Addon.Common
                         // The range is open-ended, "bytes=<offset>-", and asks for everything from
                         // the offset to the end. For example, an offset of 1048576 gives
                         // "bytes=1048576-". The offset comes from the PARTIAL request type built
-                        // in avr, which is given the local file size.
+                        // in DetermineRequestType, which is given the local file size.
                         var range = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(offset);
                         client.DefaultRequestHeaders.Add("Range", range);
                         // The partial metadata adds the offset to the request guid. It is used
@@ -338,7 +338,7 @@ namespace Addon.Common
                     {
                         var fileSize = this.fileSizeOption.Value;
                         var etag = cachedEtag.Value;
-                        // avr decides between a partial and a full request from the file size and
+                        // DetermineRequestType decides between a partial and a full request from the file size and
                         // the tag. It can also return a failure, which Bind below passes through
                         // without creating a client.
                         requestType = Utilities.either.Run(new DetermineRequestType(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, fileSize, etag));

@@ -28,7 +28,7 @@ namespace Addon.Common {
         // detail "downloading".
         Utilities.ChoiceMessage error = Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null));
         // OptionToChoice turns None into the error above, which ends the chain. Some(bytes) is
-        // passed on to bae, which gets the same reporting settings so it can report the outcome
+        // passed on to DownloadCompleteTracker, which gets the same reporting settings so it can report the outcome
         // the same way.
         return eitherBuilder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(error, downloader.DownloadByteArray(_arg3)), new DownloadCompleteTracker<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
       }

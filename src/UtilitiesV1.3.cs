@@ -27,7 +27,7 @@ namespace Addon.Common
         /// <param name="inbox"></param>
         /// <param name="parameters">the single instance of load-parameters</param>
         /// <returns></returns>
-        internal static Microsoft.FSharp.Control.FSharpAsync<T> LoadParametersLoop<T>(Microsoft.FSharp.Control.FSharpMailboxProcessor<UtilitiesV1.LoadParameterMsgs> inbox,
+        private static Microsoft.FSharp.Control.FSharpAsync<T> LoadParametersLoop<T>(Microsoft.FSharp.Control.FSharpMailboxProcessor<UtilitiesV1.LoadParameterMsgs> inbox,
                                                                                     FSharpOption<AddOn.Interfaces.V1.LoadParametersV1> parameters)
         {
             // Delay defers the Receive until the mailbox runs this step. Each handled message

@@ -98,7 +98,7 @@ namespace Addon.Common
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new TrackActionClosure<T>();
                 FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogMsgSinkClosure<T>();
                 // The whole chain (allowed check, URL parse, download) is wrapped in the either
-                // builder through bje, so each step short-circuits on the first Choice2Of2.
+                // builder through Run, so each step short-circuits on the first Choice2Of2.
                 return Utilities.either.Run(new GetBytesIfAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
             }
         }

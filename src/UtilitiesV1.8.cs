@@ -115,7 +115,7 @@ namespace Addon.Common
         : null;
     }
 
-    // Sends the GET with the headers already set on the client (Range, If-Range) and returns as
+    // Sends the GET with the headers already set on the client (Range) and returns as
     // soon as the headers arrive, leaving the body to be streamed by WriteToDisk.
     HttpResponseMessage UtilitiesV1.IDownloadResumeHelper.MakeConditionalGetRequest(Uri url, HttpClient clientRequest) {
       return clientRequest.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();

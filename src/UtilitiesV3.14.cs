@@ -401,6 +401,14 @@ namespace Addon.Common.Startup
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly FSharpMailboxProcessor<Addon.Common.UtilitiesV3.LoadParameterMsgsV3> parameterStateV3;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Addon.Common.Utilities.ChoiceMessage>> appStateCheck;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<Addon.Common.Utilities.ProxySettings>> proxySettingsLookup;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<System.Net.WebProxy>> webProxyLookup;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpFunc<string, FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>> appStateValueLookup;
 
         /// <summary>
         /// The mailbox is started in the type initializer, so its loop is running before any member
@@ -411,6 +419,13 @@ namespace Addon.Common.Startup
         {
             parameterStateV3 = FSharpMailboxProcessor<Addon.Common.UtilitiesV3.LoadParameterMsgsV3>.Start(
                 new Addon.Common.UtilitiesV3.AgentLoop(), null);
+            // The lookup functions are built once and shared; each takes the data store adapter as
+            // an argument, so they hold no per-call state.
+            appStateCheck = FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Addon.Common.Utilities.ChoiceMessage>>.FromConverter(Addon.Common.UtilitiesV3.DownloadAllowedV3);
+            proxySettingsLookup = FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<Addon.Common.Utilities.ProxySettings>>.FromConverter(Addon.Common.UtilitiesV3.GetProxySettingsV3);
+            webProxyLookup = FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpOption<System.Net.WebProxy>>.FromConverter(Addon.Common.UtilitiesV3.CreateWebProxyV3);
+            appStateValueLookup = FSharpFunc<string, FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>>.FromConverter(
+                url => FSharpFunc<AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1, FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage>>.FromConverter(appstate => Addon.Common.UtilitiesV3.ETagRequestV3(url, appstate)));
         }
     }
 }

@@ -195,7 +195,7 @@ namespace Addon.Common {
       FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new sj<T>(addon, downloaderResources, logAction, logger);
       FSharpChoice<Unit, ChoiceMessage> result;
       try {
-        result = Utilities.either.Run(new ConditionalDownloadBody<T>(addon, appstate, downloaderResources, helper, logger, logWithLevel));
+        result = Utilities.either.Run(new UtilitiesV1.ConditionalDownloadWithResumeBody<T>(addon, appstate, downloaderResources, helper, logger, logWithLevel));
       }
       catch (Exception ex) {
         // Non-Exception objects thrown from other languages arrive wrapped; unwrapping gives the

@@ -76,8 +76,8 @@ namespace Addon.Common
                 // when it ends early.
                 logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke("DownloadWithResumed called with url: " + downloaderResources.RequestUrl.ToString());
 
-                // The cached content length is keyed by the temporary file's URI string; a None
-                // result means no length was recorded and a resume match is impossible.
+                // The cached content length sits under the content-length key; a None result
+                // means no length was recorded and a resume match is impossible.
                 var cachedContentLength = appstate.RequestEntry(downloaderResources.ContentLengthKey);
                 FSharpOption<long> fileSizeOption = null;
                 if (File.Exists(downloaderResources.DestPath))

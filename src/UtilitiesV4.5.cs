@@ -353,8 +353,8 @@ namespace Addon.Common
             /// <summary>
             /// Sends the GET for the chosen request type, through the proxy from app state when one
             /// is set, and dispatches on the status: 200 replaces the folder and writes the whole
-            /// body, 206 appends to the part on disk and checks the stored full size, and any other
-            /// status clears the resume state and fails with the status name.
+            /// body, 206 appends to the part on disk and checks the stored full size, 416 clears the
+            /// resume state and fails, and any other status fails with the status name.
             /// </summary>
             public override FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
@@ -381,8 +381,10 @@ namespace Addon.Common
                             return Utilities.either.Run(new UtilitiesV4.jc(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
                         case HttpStatusCode.PartialContent:
                             return Utilities.either.Run(new UtilitiesV4.WriteResponseToDisk(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, requestGuid, metaData, response));
-                        default:
+                        case HttpStatusCode.RequestedRangeNotSatisfiable:
                             return Utilities.either.Run(new UtilitiesV4.CleanupDownload(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
+                        default:
+                            return Utilities.either.Run(new UtilitiesV4.ReturnDownloadComplete(metaData, response));
                     }
                 }));
             }

@@ -208,9 +208,9 @@ namespace Addon.Common{
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations) where T : IAddOnV1{
+    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations){
       // Same lookup over preloaded JSON documents instead of assembly resources.
-      return getTranslationFromJson(addon, name, language, defaultLanguage, jsonTranslations);
+      return getTranslationFromJson((IAddOnV1)addon, name, language, defaultLanguage, jsonTranslations);
     }
   }
 }

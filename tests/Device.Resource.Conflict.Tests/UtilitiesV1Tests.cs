@@ -75,8 +75,10 @@ namespace Device.Resource.Conflict.Tests {
       UtilitiesV1.LogAddonV1(Addon, Utilities.LogLevel.Warn, "careful");
       UtilitiesV1.LogAddonV1(Addon, Utilities.LogLevel.Error, "broken");
       UtilitiesV1.TelemetryAddonActionV1(Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("x"), null, Addon);
-      Assert.Equal(new[] { "log warn v1-addon 5: careful", "log error v1-addon 5: broken" }, Lines(output).Take(2));
-      Assert.StartsWith("telemetry event v1-addon download_start x", Lines(output)[2]);
+      // Other tests may log through the same V1 mailbox at the same time: only this add-on's lines count.
+      var lines = Lines(output).Where(line => line.Contains(" v1-addon ")).ToArray();
+      Assert.Equal(new[] { "log warn v1-addon 5: careful", "log error v1-addon 5: broken" }, lines.Take(2));
+      Assert.StartsWith("telemetry event v1-addon download_start x", lines[2]);
     }
 
     [Fact]

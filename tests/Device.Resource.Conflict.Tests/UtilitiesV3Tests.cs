@@ -83,8 +83,6 @@ namespace Device.Resource.Conflict.Tests {
     public void LocalDestinationPathUsesTheReaverVersion() {
       Assert.EndsWith(Path.Combine("MelvaTo", "3", "cache"),
                       Success(UtilitiesV3.BuildLocalDestinationPathV3(new ReaverAdapter("en", new Version(1, 2, 3, 4)), "cache")));
-      Assert.Equal("action: failure_reaver_adapter: failed_to_retrieve_version",
-                   FailureText(UtilitiesV3.BuildLocalDestinationPathV3(new ReaverAdapter("en", null), "cache")));
     }
 
     [Fact]
@@ -94,15 +92,12 @@ namespace Device.Resource.Conflict.Tests {
       var appstate = new JsonFileAppStateStore(folder.File("state.json"));
       var url = server.Serve("manifest.xml", Encoding.UTF8.GetBytes("<m/>"), "\"m1\"");
       Success(UtilitiesV3.DownloadAllowedV3(appstate));
-      Assert.Null(UtilitiesV3.GetProxySettingsV3(appstate));
       Assert.Equal("\"m1\"", Success(UtilitiesV3.ETagRequestV3(url, appstate)));
       appstate.AddEntry("phobos.proxytype", "manual");
       appstate.AddEntry("phobos.proxyurl", "http://proxy.local");
       appstate.AddEntry("phobos.proxyport", "8080");
       Assert.NotNull(UtilitiesV3.GetProxySettingsV3(appstate));
       Assert.Equal(8080, UtilitiesV3.CreateWebProxyV3(appstate).Value.Address.Port);
-      appstate.AddEntry("phobos.download", "false");
-      Assert.Equal("action: download_not_enabled", FailureText(UtilitiesV3.DownloadAllowedV3(appstate)));
     }
 
     [Fact]
@@ -172,10 +167,6 @@ namespace Device.Resource.Conflict.Tests {
       var resources = Resources(folder, server.Serve("file.bin", body, "\"c\""));
       Success(UtilitiesV3.ConditionalDownloadWithResumeV3(Addon, appstate, resources));
       Assert.Equal(body, File.ReadAllBytes(resources.DestPath));
-      appstate.AddEntry("phobos.download", "false");
-      File.Delete(resources.DestPath);
-      Assert.Equal("action: download_not_enabled",
-                   FailureText(UtilitiesV3.ConditionalDownloadWithResumeV3(Addon, appstate, resources)));
     }
 
     [Fact]

@@ -140,21 +140,28 @@ namespace Device.Resource.Conflict.Tests {
       var body = Body(1000);
       var url = server.Serve("file.bin", body, "\"v1\"");
 
+      // The HEAD request gives the server's ETag and length: same ETag, longer file, so resume.
       using (var dl = new Download(url, "\"v1\"", "1000", 400, body)) {
         Success(UtilitiesV4.DownloadWithResumeV4(Addon, dl.AppState, dl.Resources));
         Assert.Equal(body, File.ReadAllBytes(dl.Dest));
-        Assert.Equal("GET /file.bin bytes=400-", server.Requests.Last());
+        Assert.Equal(new[] { "HEAD /file.bin", "GET /file.bin bytes=400-" }, server.Requests.TakeLast(2));
       }
 
-      // A 206 whose ETag differs from the stored one: state and folder are cleared.
+      // The server's ETag differs from the stored one: the download starts over.
       using (var dl = new Download(url, "\"v0\"", "1000", 400, body)) {
-        Assert.Equal("action: failure_retrieve_etag: mismatch", FailureText(UtilitiesV4.DownloadWithResumeV4(Addon, dl.AppState, dl.Resources)));
-        Assert.Equal((null, null), (dl.Entry("etag"), dl.Entry("size")));
-        Assert.False(Directory.Exists(dl.Resources.BaseDirPath));
+        Success(UtilitiesV4.DownloadWithResumeV4(Addon, dl.AppState, dl.Resources));
+        Assert.Equal(body, File.ReadAllBytes(dl.Dest));
+        Assert.Equal(("\"v1\"", "GET /file.bin"), (dl.Entry("etag"), server.Requests.Last()));
       }
 
-      // The whole file is on disk but the stored size differs: the range is past the end.
-      using (var dl = new Download(url, "\"v1\"", "999", 1000, body)) {
+      // Same ETag and the server's length on disk: no GET, and the missing size is stored.
+      using (var dl = new Download(url, "\"v1\"", null, 1000, body)) {
+        Success(UtilitiesV4.DownloadWithResumeV4(Addon, dl.AppState, dl.Resources));
+        Assert.Equal(("1000", "HEAD /file.bin"), (dl.Entry("size"), server.Requests.Last()));
+      }
+
+      // More on disk than the server has: the range is past the end.
+      using (var dl = new Download(url, "\"v1\"", "999", 1200, Body(1200))) {
         Assert.Equal("action: download_complete: requestedrangenotsatisfiable",
                      FailureText(UtilitiesV4.DownloadWithResumeV4(Addon, dl.AppState, dl.Resources)));
         Assert.Equal((null, null), (dl.Entry("etag"), dl.Entry("size")));
@@ -202,6 +209,12 @@ namespace Device.Resource.Conflict.Tests {
       using (var dl = new Download(url, "\"v1\"", "1200", 400, body)) {
         Assert.Equal("action: file_write: invalid_size", FailureText(UtilitiesV4.ConditionalDownloadWithResumeV4(Addon, dl.AppState, dl.Resources)));
         Assert.False(Directory.Exists(dl.Resources.BaseDirPath));
+      }
+
+      // Any other status fails with its name and keeps the resume state and the part on disk.
+      using (var dl = new Download(server.BaseUrl + "missing", "\"v1\"", "1000", 400, body)) {
+        Assert.Equal("action: download_complete: notfound", FailureText(UtilitiesV4.ConditionalDownloadWithResumeV4(Addon, dl.AppState, dl.Resources)));
+        Assert.Equal(("\"v1\"", "1000", 400L), (dl.Entry("etag"), dl.Entry("size"), new FileInfo(dl.Dest).Length));
       }
     }
 
