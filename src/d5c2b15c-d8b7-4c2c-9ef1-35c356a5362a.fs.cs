@@ -201,11 +201,11 @@ namespace Addon.Common{
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ox<T>();
       // The ETag and targeted keys are passed through so the body can consult and update stored
       // state for this CSV.
-      return Utilities.either.Run(new ServiceTagInCSVBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, fSharpFunc, log));
+      return Utilities.either.Run(new UtilitiesV3.CheckServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, fSharpFunc, log));
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
+    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new UtilitiesV3.TranslationWithFallback<T>(addon, name, language, defaultLanguage, notificationAssembly));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations){

@@ -269,7 +269,6 @@ namespace Device.Resource.Conflict.Tests {
       var documents = Success(Utilities.LoadJsonTranslationsFromAssembly(assembly));
       Assert.Equal("Dismiss", Success(UtilitiesV4.GetDefaultTranslationFromJsonV4(Addon, "Dismiss", "de", "en", documents)));
       Assert.Equal(new[] {
-        "log warn v4-addon 4: warning: de_Dismiss_missing", "log info v4-addon 4: Attempting to retrieve default language: en",
         "log warn v4-addon 4: warning: de_Dismiss_missing", "log info v4-addon 4: Attempting to retrieve default language: en"
       }, Lines());
       Assert.StartsWith("donottrigger: failure_missing_item", FailureText(UtilitiesV4.GetDefaultTranslationV4(Addon, "Close", "de", "en", assembly)));
