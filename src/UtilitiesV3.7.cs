@@ -351,58 +351,5 @@ namespace Addon.Common
                     new UtilitiesV3.vn(logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
             }
         }
-        /// <summary>
-        /// The 206 step: the stored ETag must exist and the response must carry one; when the two
-        /// differ the saved state and folder are cleared and the mismatch ends the chain, otherwise
-        /// the partial body is written and verified through vo.
-        /// </summary>
-        [global::System.Serializable]
-        internal sealed class vr : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
-        {
-            public IAppStateDataStoreAdapterV1 appstate;
-            public Utilities.ResumeDownloaderResources downloaderResources;
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public FSharpTypeFunc writeHelper;
-            public FSharpTypeFunc tryDeleteBaseDir;
-            public FSharpTypeFunc verifyFile;
-            public FSharpOption<string> cachedContentLength;
-            public FSharpOption<string> cachedEtag;
-            public Guid requestGuid;
-            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
-            public HttpResponseMessage _arg6;
-
-            [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vr(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
-            {
-                this.appstate = appstate;
-                this.downloaderResources = downloaderResources;
-                this.logAndTrack = logAndTrack;
-                this.writeHelper = writeHelper;
-                this.tryDeleteBaseDir = tryDeleteBaseDir;
-                this.verifyFile = verifyFile;
-                this.cachedContentLength = cachedContentLength;
-                this.cachedEtag = cachedEtag;
-                this.requestGuid = requestGuid;
-                this.defaultMetaData = defaultMetaData;
-                this._arg6 = _arg6;
-            }
-
-            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
-            {
-                if (cachedEtag == null)
-                {
-                    return FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("etag_missing"), defaultMetaData))));
-                }
-                string etag = _arg6.Headers.ETag == null ? null : _arg6.Headers.ETag.Tag;
-                if (string.IsNullOrEmpty(etag))
-                {
-                    return FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), defaultMetaData))));
-                }
-                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> cleanup = string.Equals(cachedEtag.Value, etag)
-                    ? FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null)
-                    : Utilities.either.Run(new UtilitiesV3.vj(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
-                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(cleanup, new UtilitiesV3.vo(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, _arg6));
-            }
-        }
-}
+    }
 }

@@ -80,7 +80,7 @@ namespace Addon.Common
                 HttpStatusCode a = _arg6.StatusCode;
                 FSharpChoice<Unit, ChoiceOverload<Unit>> f;
                 // Each nested switch subtracts one status value and takes case 0 only on an exact
-                // match. So 200 goes to ProcessDownloadResponseClosure, 206 to vr, 416 to CacheDownloadClosure, and any other status falls to
+                // match. So 200 goes to ProcessDownloadResponseClosure, 206 to UtilitiesV4.CachedEtagCheck, 416 to CacheDownloadClosure, and any other status falls to
                 // the innermost default.
                 switch ((int)a - (int)HttpStatusCode.OK)
                 {
@@ -116,7 +116,7 @@ namespace Addon.Common
                             break;
                             case 0:
                                 // Only the 206 path receives cachedContentLength and cachedEtag.
-                                f = Utilities.either.Run(new UtilitiesV3.vr(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
+                                f = Utilities.either.Run(new UtilitiesV4.CachedEtagCheck(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, _arg6));
                                 break;
                         }
                     break;
