@@ -333,7 +333,8 @@ namespace Addon.Common
       }
 
       /// <summary>
-      /// The request step: a PARTIAL request asks for the rest of the file from the size on disk.
+      /// The request step: a PARTIAL request asks for the rest of the file from the size on disk
+      /// if the server still holds the stored ETag (If-Range).
       /// 200 starts over, 206 continues the file, 416 clears the saved state and the folder;
       /// every answer other than 200 and 206 ends the chain with DownloadComplete and the status.
       /// </summary>
@@ -347,6 +348,7 @@ namespace Addon.Common
         if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL partial)
         {
           client.DefaultRequestHeaders.Add("Range", $"bytes={partial.Item2}-");
+          client.DefaultRequestHeaders.Add("If-Range", partial.Item1);
           FSharpOption<FSharpMap<string, string>> partialMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, partial.Item2, 0, null)));
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), partialMetaData, LogLevel.Info);
         }

@@ -32,7 +32,7 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// The HTTP request step: a GET (with Range "bytes=N-" for a PARTIAL request)
+            /// The HTTP request step: a GET (with Range "bytes=N-" and If-Range the stored ETag for a PARTIAL request)
             /// through the helper, then 200 clears the folder and writes the whole body, 206
             /// appends and verifies against the stored size, 416 clears the resume state and
             /// fails, and any other status fails with the status name.
@@ -48,6 +48,7 @@ namespace Addon.Common
                 if (requestType is REQUEST_TYPE.PARTIAL partial)
                 {
                     client.DefaultRequestHeaders.Add("Range", PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(partial.item2));
+                    client.DefaultRequestHeaders.Add("If-Range", partial.item1);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new SizeMetaDataSequence(requestGuid, partial.item2, 0, null))), Utilities.LogLevel.Info);
                 }
                 else

@@ -366,8 +366,10 @@ namespace Addon.Common
                     c.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                     if (this.requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL partial)
                     {
-                        // The part on disk is kept, so only the bytes after it are asked for.
+                        // The part on disk is kept, so only the bytes after it are asked for, if the server
+                        // still holds the stored ETag.
                         c.DefaultRequestHeaders.Add("Range", "bytes=" + partial.item2.ToString(CultureInfo.InvariantCulture) + "-");
+                        c.DefaultRequestHeaders.Add("If-Range", partial.item1);
                         FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV4.SizeAndRequestGuidSequence(requestGuid, partial.item2, 0, null))), Utilities.LogLevel.Info);
                     }
                     else

@@ -22,7 +22,8 @@ namespace Device.Resource.Conflict.Tests {
 
   /// <summary>
   /// An HttpListener on 127.0.0.1 with a free port, serving files by path: HEAD gives the headers,
-  /// a Range "bytes=N-" gives 206 with the rest, or 416 when N is past the end.
+  /// a Range "bytes=N-" gives 206 with the rest, or 416 when N is past the end; an If-Range other
+  /// than the file's ETag drops the Range, so the whole file comes back with 200.
   /// </summary>
   public sealed class LocalHttpServer : IDisposable {
     private readonly HttpListener listener = new HttpListener();
@@ -58,6 +59,7 @@ namespace Device.Resource.Conflict.Tests {
         var request = context.Request;
         var response = context.Response;
         var range = request.Headers["Range"];
+        var ifRange = request.Headers["If-Range"];
         Requests.Enqueue($"{request.HttpMethod} {request.Url.AbsolutePath}{(range == null ? "" : " " + range)}");
         if (!Files.TryGetValue(request.Url.AbsolutePath.TrimStart('/'), out var file)) {
           response.StatusCode = 404;
@@ -68,7 +70,7 @@ namespace Device.Resource.Conflict.Tests {
         if (file.ETag != null) response.Headers["ETag"] = file.ETag;
         var body = file.Body;
         response.StatusCode = file.Status ?? 200;
-        if (file.Status == null && range != null && range.StartsWith("bytes=")) {
+        if (file.Status == null && range != null && range.StartsWith("bytes=") && (ifRange == null || ifRange == file.ETag)) {
           var start = long.Parse(range.Substring(6).Split('-')[0]);
           if (start >= body.Length) {
             response.StatusCode = 416;

@@ -225,6 +225,30 @@ namespace Device.Resource.Conflict.Tests {
     }
 
     [Fact]
+    public void ConditionalDownloadRefetchesAChangedFileAndResetsOnRangePastTheEnd() {
+      using var folder = new TempFolder();
+      using var server = new LocalHttpServer();
+      var appstate = new JsonFileAppStateStore(folder.File("state.json"));
+      var body = Encoding.UTF8.GetBytes("conditional body");
+      var resources = Resources(folder, server.Serve("file.bin", body, "\"new\""));
+      Directory.CreateDirectory(resources.BaseDirPath);
+      // The head of the old file of the same size: If-Range with its ETag brings the new file whole.
+      File.WriteAllText(resources.DestPath, "OLD H");
+      appstate.AddEntry("dl.etag", "\"old\"");
+      appstate.AddEntry("dl.length", "16");
+      Success(UtilitiesV1.ConditionalDownloadWithResumeV1(Addon, appstate, resources));
+      Assert.Equal(body, File.ReadAllBytes(resources.DestPath));
+      Assert.Equal("\"new\"", appstate.RequestEntry("dl.etag").Value);
+
+      File.WriteAllText(resources.DestPath, "conditional body and more");
+      appstate.AddEntry("dl.length", "30");
+      Assert.Equal("action: download_complete: requestedrangenotsatisfiable",
+                   FailureText(UtilitiesV1.ConditionalDownloadWithResumeV1(Addon, appstate, resources)));
+      Assert.Null(appstate.RequestEntry("dl.etag"));
+      Assert.False(Directory.Exists(resources.BaseDirPath));
+    }
+
+    [Fact]
     public void FileAndManifestDownloadsGoThroughTheHostDownloader() {
       using var folder = new TempFolder();
       using var server = new LocalHttpServer();

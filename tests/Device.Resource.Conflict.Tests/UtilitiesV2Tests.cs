@@ -167,12 +167,15 @@ namespace Device.Resource.Conflict.Tests {
       Assert.Contains("log info v2-addon 7: download_start: get_partial", Lines(output));
     }
 
-    [Fact]
-    public void ResumeWithAChangedETagStartsOver() {
+    [Theory]
+    [InlineData(true, new[] { "GET /file.bin bytes=4-" })]
+    [InlineData(false, new[] { "HEAD /file.bin", "GET /file.bin" })]
+    public void ResumeWithAChangedETagStartsOver(bool conditional, string[] requests) {
       using var download = new Download("\"new\"", "\"old\"", "10", 4);
-      Success(download.Run(false));
+      File.WriteAllText(download.Dest, "OLD ");
+      Success(download.Run(conditional));
       Assert.Equal(Body, File.ReadAllBytes(download.Dest));
-      Assert.Equal(new[] { "HEAD /file.bin", "GET /file.bin" }, download.Requests);
+      Assert.Equal(requests, download.Requests);
       Assert.Equal("\"new\"", download.AppState.RequestEntry("v2.etag").Value);
     }
 

@@ -219,6 +219,17 @@ namespace Device.Resource.Conflict.Tests {
     }
 
     [Fact]
+    public void ConditionalDownloadRefetchesAFileChangedOnTheServer() {
+      using var server = new LocalHttpServer();
+      var body = Body(1000);
+      // 400 bytes of an old file of the same size under the old ETag: If-Range brings the new one whole.
+      using var dl = new Download(server.Serve("file.bin", body, "\"v2\""), "\"v1\"", "1000", 400, new byte[1000]);
+      Success(UtilitiesV4.ConditionalDownloadWithResumeV4(Addon, dl.AppState, dl.Resources));
+      Assert.Equal(body, File.ReadAllBytes(dl.Dest));
+      Assert.Equal("\"v2\"", dl.Entry("etag"));
+    }
+
+    [Fact]
     public void DownloadManifestReportsThroughTelemetryOrLog() {
       using var server = new LocalHttpServer();
       using var temp = new TempFolder();
