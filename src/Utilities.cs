@@ -272,7 +272,7 @@ namespace Addon.Common {
     public static string ToISO8601(DateTime dateToConvert) {
       // The 'T' and 'Z' are written as literal characters. The DateTime's Kind is not consulted,
       // so a local time is written with a trailing 'Z' exactly as given.
-      return dateToConvert.ToString("yyyy-MM-ddTHH:mm:ssZ");
+      return dateToConvert.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
     public static Tuple<bool, DateTime> ParseISO8601(string s) {

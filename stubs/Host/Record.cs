@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Host.StandIn {
-  /// <summary>Structural equality over the fields a record lists, as F# records have it.</summary>
+  /// <summary>Structural equality over the fields a record lists, as F# records have it, with a hash that is the same in every run.</summary>
   public abstract class Record : IStructuralEquatable {
     protected abstract object[] Fields { get; }
 
@@ -28,7 +28,9 @@ namespace Host.StandIn {
 
     private static int FieldHash(object field, IEqualityComparer comparer) {
       if (field == null) return 0;
-      if (field is string || !(field is IEnumerable sequence)) return comparer.GetHashCode(field);
+      // Strings hash over their characters, the same in every process, as the host's records do.
+      if (field is string text) return text.Aggregate(0, (hash, c) => hash * 31 + c);
+      if (!(field is IEnumerable sequence)) return comparer.GetHashCode(field);
       return sequence.Cast<object>().Aggregate(19, (hash, item) => hash * 31 + FieldHash(item, comparer));
     }
   }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using Addon.Common;
@@ -38,7 +39,11 @@ namespace Device.Resource.Conflict.Tests {
     [Fact]
     public void Iso8601RoundTripsAndRejectsOtherText() {
       var time = new DateTime(2026, 3, 4, 10, 15, 30, DateTimeKind.Utc);
-      var parsed = Utilities.ParseISO8601(Utilities.ToISO8601(time));
+      var culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("da-DK");
+      var text = Utilities.ToISO8601(time);
+      CultureInfo.CurrentCulture = culture;
+      var parsed = Utilities.ParseISO8601(text);
       Assert.True(parsed.Item1);
       Assert.Equal(time, parsed.Item2.ToUniversalTime());
       Assert.False(Utilities.ParseISO8601("2026-03-04 10:15:30.5").Item1);

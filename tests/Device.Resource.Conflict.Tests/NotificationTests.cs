@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Addon.Interfaces.V3;
@@ -96,6 +97,17 @@ namespace Device.Resource.Conflict.Tests {
 
     [Fact]
     public void ButtonsSetTheStatusAndDismissLastsUntilANewerEvent() {
+      // A culture whose time separator is '.': the stored dates must still read back.
+      var culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("da-DK");
+      try {
+        DismissThenOtherButtons();
+      } finally {
+        CultureInfo.CurrentCulture = culture;
+      }
+    }
+
+    private void DismissThenOtherButtons() {
       var alertTime = new DateTime(Recent.Year, Recent.Month, Recent.Day, 10, 15, 30, 700, DateTimeKind.Utc);
       var events = Events(("resourceconflict", alertTime, "t", "m"));
       notice.Load(Parameters(events));

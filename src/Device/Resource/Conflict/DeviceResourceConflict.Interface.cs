@@ -1,6 +1,7 @@
 namespace Device.Resource.Conflict
 {
     using System;
+    using System.Globalization;
     using System.Linq;
     using System.Reflection;
     using Addon.Common;
@@ -144,11 +145,11 @@ namespace Device.Resource.Conflict
                                          // A stored date that fails to parse, or is older than the
                                          // newest alert, counts as a new event: the stored date
                                          // moves forward and the notice is shown again.
-                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= Utilities.ParseISO8601(_arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ")).Item2)) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ")); isNewEvent = true; }
+                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= Utilities.ParseISO8601(_arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Item2)) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); isNewEvent = true; }
                                      }
                                      else
                                      {
-                                         _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                                         _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
                                          isNewEvent = true;
                                      }
 
@@ -156,7 +157,7 @@ namespace Device.Resource.Conflict
                                      // A new event resets the display date to now and clears any
                                      // dismissed, archived or read status, so a later conflict
                                      // brings back a notice the user already closed.
-                                     if (isNewEvent) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ")); _arg6.RemoveEntry("notification.Device.Resource.Conflict.Warning.status"); }
+                                     if (isNewEvent) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); _arg6.RemoveEntry("notification.Device.Resource.Conflict.Warning.status"); }
                                      else
                                      {
                                          // The same event seen again keeps its first display date.
@@ -167,9 +168,9 @@ namespace Device.Resource.Conflict
                                          {
                                              var parsedDisplayTime = Utilities.ParseISO8601(displayTime.Value);
                                              if (parsedDisplayTime.Item1) { dateTime = parsedDisplayTime.Item2; }
-                                             else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ")); }
+                                             else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
                                          }
-                                         else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ")); }
+                                         else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
                                      }
 
                                      // The notice shows when it was first displayed for this
