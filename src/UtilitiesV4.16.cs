@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using FSharp.Data.Runtime.BaseTypes;
@@ -78,6 +80,41 @@ namespace Addon.Common
             }
 
             return Utilities.either.ReturnFrom(translation);
+        }
+
+        /// <summary>
+        /// getTranslationFromJson over the assembly's Translation.json, for GetDefaultTranslationV4.
+        /// </summary>
+        [Serializable]
+        internal sealed class DefaultTranslationBody<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+        {
+            public T addon;
+            public string name;
+            public string language;
+            public string defaultLanguage;
+            public Assembly notificationAssembly;
+
+            internal DefaultTranslationBody(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+            {
+                this.addon = addon;
+                this.name = name;
+                this.language = language;
+                this.defaultLanguage = defaultLanguage;
+                this.notificationAssembly = notificationAssembly;
+            }
+
+            public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                FSharpChoice<string, Utilities.ChoiceMessage> translation = Utilities.GetTranslation(name, language, notificationAssembly);
+                var missing = translation as FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2;
+                if (missing != null && missing.Item.IsDoNotTrigger)
+                {
+                    logFunction((IAddOnV1)addon, Utilities.LogLevel.Warn, string.Format("warning: {0}_{1}_missing", language, name));
+                    logFunction((IAddOnV1)addon, Utilities.LogLevel.Info, string.Format("Attempting to retrieve default language: {0}", defaultLanguage));
+                    translation = Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
+                }
+                return Utilities.either.ReturnFrom(translation);
+            }
         }
     }
 }

@@ -205,7 +205,7 @@ namespace Addon.Common{
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
-    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new UtilitiesV3.TranslationWithFallback<T>(addon, name, language, defaultLanguage, notificationAssembly));
+    public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) => Utilities.either.Run(new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations){

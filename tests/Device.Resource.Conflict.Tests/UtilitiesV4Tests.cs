@@ -17,6 +17,11 @@ namespace Device.Resource.Conflict.Tests {
     public int Id => 4;
   }
 
+  /// <summary>Runs after the parallel collections: a test here loads the V1 mailbox too.</summary>
+  [CollectionDefinition("V4 mailbox", DisableParallelization = true)]
+  public class V4MailboxCollection {
+  }
+
   [Collection("V4 mailbox")]
   public class UtilitiesV4Tests {
     private static readonly V4Addon Addon = new V4Addon();
@@ -276,12 +281,13 @@ namespace Device.Resource.Conflict.Tests {
     public void TranslationsFallBackToTheDefaultLanguage() {
       var assembly = new InMemoryAssembly(new Dictionary<string, string> { ["Test.Translation.json"] = Translations });
       Assert.Equal("Ignorer", Success(UtilitiesV4.GetDefaultTranslationV4(Addon, "Dismiss", "fr", "en", assembly)));
+      // With V1's mailbox loaded too, the fallback lines still reach the V4 logger.
+      UtilitiesV1.ParameterStateV1.Post(UtilitiesV1.LoadParameterMsgs.NewLoad(new LoadParametersV1(new TextWriterLogger(TextWriter.Null), new TextWriterTelemetry(TextWriter.Null))));
       Assert.Equal("Dismiss", Success(UtilitiesV4.GetDefaultTranslationV4(Addon, "Dismiss", "de", "en", assembly)));
       var documents = Success(Utilities.LoadJsonTranslationsFromAssembly(assembly));
       Assert.Equal("Dismiss", Success(UtilitiesV4.GetDefaultTranslationFromJsonV4(Addon, "Dismiss", "de", "en", documents)));
-      Assert.Equal(new[] {
-        "log warn v4-addon 4: warning: de_Dismiss_missing", "log info v4-addon 4: Attempting to retrieve default language: en"
-      }, Lines());
+      var fallback = new[] { "log warn v4-addon 4: warning: de_Dismiss_missing", "log info v4-addon 4: Attempting to retrieve default language: en" };
+      Assert.Equal(fallback.Concat(fallback), Lines());
       Assert.StartsWith("donottrigger: failure_missing_item", FailureText(UtilitiesV4.GetDefaultTranslationV4(Addon, "Close", "de", "en", assembly)));
       Assert.StartsWith("donottrigger: failure_missing_item", FailureText(UtilitiesV4.getTranslationFromJson(Addon, "Close", "de", "en", documents)));
     }
