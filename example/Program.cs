@@ -13,7 +13,7 @@ using Microsoft.FSharp.Core;
 public static class Program {
   public static int Main(string[] args) {
     if (args.Length >= 4 && args[0] == "notify") return Notify(args[1], args[2], args[3], args.Length > 4 ? args[4] : null);
-    if (args.Length == 3 && args[0] == "download") return Download(new Uri(args[1]), args[2]);
+    if (args.Length == 3 && args[0] == "download" && Uri.TryCreate(args[1], UriKind.Absolute, out var url)) return Download(url, args[2]);
     Console.Error.WriteLine("usage: notify <events.json> <appstate.json> <language> [event]");
     Console.Error.WriteLine("       download <url> <folder>");
     return 2;
@@ -67,7 +67,13 @@ public static class Program {
     var resources = new Utilities.ResumeDownloaderResources(url, folder, Path.Combine(folder, Path.GetFileName(url.LocalPath)),
                                                             "addon.example.download.etag", "addon.example.download.size", true);
     var result = UtilitiesV1.DownloadWithResumeV1(new ExampleAddon(), appState, resources);
-    Console.WriteLine(result.IsChoice1Of2 ? $"downloaded: {resources.DestPath}" : $"failed: {((FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2)result).Item}");
-    return result.IsChoice1Of2 ? 0 : 1;
+    if (result.IsChoice1Of2) {
+      Console.WriteLine($"downloaded: {resources.DestPath}");
+      return 0;
+    }
+
+    var failure = ((FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2)result).Item;
+    Console.WriteLine(failure is Utilities.ChoiceMessage.Except except ? $"failed: {except.Item.Item2}: {except.Item.Item1.Message}" : $"failed: {failure}");
+    return 1;
   }
 }
