@@ -56,20 +56,12 @@ namespace AddOn.Interfaces.V1 {
       Id = id;
       Action = action;
       Details = details;
-      Page = page;
-      Element = element;
-      Target = target;
       Properties = properties;
-      Category = category;
     }
 
     public string Id { get; }
     public string Action { get; }
     public string Details { get; }
-    public FSharpOption<string> Page { get; }
-    public FSharpOption<string> Element { get; }
-    public FSharpOption<string> Target { get; }
     public FSharpOption<FSharpMap<string, string>> Properties { get; }
-    public string Category { get; }
   }
 }

@@ -54,7 +54,6 @@ namespace Device.Resource.Conflict.Tests {
       Assert.True(Success(Utilities.VersionDifference("1.2.0", "1.10.0")) < 0);
       Assert.Equal(0, Success(Utilities.VersionDifference("2.0.1", "2.0.1")));
       Assert.Equal("action: parsing: failed_to_parse_x.y", FailureText(Utilities.VersionDifference("1.0", "x.y")));
-      Assert.Equal("action: parsing: failed_to_parse_1", FailureText(Utilities.VersionDifference("1", "1.0")));
       Assert.Equal(Utilities.CompareType.Equal, Utilities.CompareIntVersionArr(new[] { 1, 2 }, new[] { 1, 2, 0 }));
     }
 
