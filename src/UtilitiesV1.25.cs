@@ -245,12 +245,7 @@ namespace Addon.Common
 
       public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
       {
-        ITelemetryAdapterV1 item1 = tupledArg.Item1;
-        ILoggerAdapterV1 item2 = tupledArg.Item2;
-        // The add-on's Id is read at run time, so T must expose a readable Id property.
-        string id = ((dynamic)addon).Id;
-        item1.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
-        return null;
+        return new TrackActionEvent<T>(addon, action, details, metaData).Invoke(tupledArg);
       }
     }
 
@@ -575,12 +570,7 @@ namespace Addon.Common
 
       public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
       {
-        ITelemetryAdapterV1 item1 = tupledArg.Item1;
-        ILoggerAdapterV1 item2 = tupledArg.Item2;
-        // Sent the same way as the process-start step.
-        string id = ((dynamic)addon).Id;
-        item1.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
-        return null;
+        return new TrackActionEvent<T>(addon, action, details, metaData).Invoke(tupledArg);
       }
     }
 

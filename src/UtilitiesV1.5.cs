@@ -199,11 +199,7 @@ namespace Addon.Common {
         this.metaData = metaData;
       }
       public override Unit Invoke(Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> tupledArg) {
-        AddOn.Interfaces.V1.ITelemetryAdapterV1 telemetry = tupledArg.Item1;
-        AddOn.Interfaces.V1.ILoggerAdapterV1 logger = tupledArg.Item2;
-        string id = ((dynamic)addon).Id;
-        telemetry.TrackEvent(new AddOn.Interfaces.V1.TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
-        return null;
+        return new TrackActionEvent<T>(addon, action, details, metaData).Invoke(tupledArg);
       }
     }
     

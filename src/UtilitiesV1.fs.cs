@@ -398,11 +398,7 @@ namespace Addon.Common
             public override Unit Invoke(
                 Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
             {
-                ITelemetryAdapterV1 telemetry = adapters.Item1;
-                ILoggerAdapterV1 logger = adapters.Item2;
-                string id = ((dynamic)addon).Id;
-                telemetry.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
-                return null;
+                return new TrackActionEvent<T>(addon, action, details, metaData).Invoke(adapters);
             }
         }
 
