@@ -257,8 +257,8 @@ namespace Addon.Common
         }
 
       /// <summary>
-      /// Sends an add-on action either to telemetry or to the log, depending on the downloader's
-      /// track_telemetry flag.
+      /// Sends an add-on action either to telemetry or to the log, depending on
+      /// downloaderResources.TrackAction.
       /// </summary>
       public override Unit Invoke(AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, LogLevel level)
         {

@@ -136,7 +136,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Returns the manifest bytes as Choice1Of2. There is no try/catch here, so an exception
-        /// escaping runEither reaches the caller instead of becoming a ChoiceMessage.
+        /// escaping Utilities.either.Run reaches the caller instead of becoming a ChoiceMessage.
         /// </summary>
         public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileHelperV1<T>(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction, Boolean trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String manifestUrl)
         {

@@ -28,7 +28,7 @@ namespace Addon.Common
 
         /// <summary>
         /// ResponseHandler sends the reply to the full-body, partial-body or range-rejected path by
-        /// status code. Each path is wrapped by bje in the either builder, so a failure anywhere
+        /// status code. Each path is run by Utilities.either.Run, so a failure anywhere
         /// ends the chain as Choice2Of2.
         /// </summary>
         [Serializable]

@@ -97,7 +97,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Deferred download step, run through Utilities.bje only when the cached result cannot be
+        /// Deferred download step, run through Utilities.either.Run only when the cached result cannot be
         /// used. hostedEtag here is the tag just retrieved, not the stored one.
         /// </summary>
         internal sealed class bbp<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
