@@ -124,7 +124,7 @@ namespace Addon.Common
         if (sizeHeader != null)
         {
           FSharpOption<long> some = sizeHeader;
-          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack);
+          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
         }
         else
         {
@@ -132,7 +132,7 @@ namespace Addon.Common
           FSharpOption<FSharpMap<string, string>> some1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), some1, LogLevel.Info);
           IAppStateDataStoreAdapterV1 appStateDataStoreAdapterV1 = appstate;
-          string bjs = downloaderResources.contentLengthKey;
+          string bjs = downloaderResources.ContentLengthKey;
           // The size is formatted with the invariant culture so the stored text parses the same
           // way under any user locale; a long is always IFormattable, so the other branches never
           // run for this value.
@@ -156,7 +156,7 @@ namespace Addon.Common
           // The size is saved in app state before verification, so even a failed check leaves the
           // written length recorded for a later resume attempt.
           appStateDataStoreAdapterV1.AddEntry(bjs, entryValue);
-          x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack);
+          x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
         }
         // The completion log entry is emitted only when verification succeeds; a failed check
         // short-circuits the Either chain and skips it.
@@ -242,7 +242,7 @@ namespace Addon.Common
           FSharpMap<string, string> map = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>) new UtilitiesV2.EtagMetaDataSequence(requestGuid, etag, 0, null));
           FSharpOption<FSharpMap<string, string>> o1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), o1, LogLevel.Info);
-          appstate.AddEntry(downloaderResources.etagKey, etag);
+          appstate.AddEntry(downloaderResources.EtagKey, etag);
         }
         else
         {
@@ -252,7 +252,7 @@ namespace Addon.Common
         }
         // WriteToDisk yields the number of bytes written; verification runs only if the write
         // succeeded, and receives the Content-Length option captured above as its expected size.
-        return Utilities.either.Bind<long, ChoiceMessage, Unit>(mDownLoaderHelper.WriteToDisk(response, downloaderResources.baseDirPath, downloaderResources.destPath, logAndTrack), new UtilitiesV2.VerifyWrittenFileStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response, contentLengthHeader));
+        return Utilities.either.Bind<long, ChoiceMessage, Unit>(mDownLoaderHelper.WriteToDisk(response, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack), new UtilitiesV2.VerifyWrittenFileStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response, contentLengthHeader));
       }
     }
 
@@ -298,7 +298,7 @@ namespace Addon.Common
       {
         // Header recording and writing run only if the folder deletion succeeded; a deletion
         // failure ends the chain with its ChoiceMessage.
-        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.baseDirPath, logAndTrack), new UtilitiesV2.RecordHeadersAndWriteStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response));
+        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.BaseDirPath, logAndTrack), new UtilitiesV2.RecordHeadersAndWriteStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, requestGuid, metaData, response));
       }
     }
 
@@ -356,7 +356,7 @@ namespace Addon.Common
         {
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), metaData, LogLevel.Info);
         }
-        HttpResponseMessage response = mDownLoaderHelper.MakeConditionalGetRequest(downloaderResources.requestUrl, client);
+        HttpResponseMessage response = mDownLoaderHelper.MakeConditionalGetRequest(downloaderResources.RequestUrl, client);
         FSharpChoice<Unit, ChoiceMessage> completed = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), metaData)));
         switch ((int)response.StatusCode)
         {
@@ -365,9 +365,9 @@ namespace Addon.Common
           case 206:
             return new UtilitiesV2.WriteResponseToDisk(downloaderResources, mDownLoaderHelper, logAndTrack, expectedFileSize, requestGuid, metaData, response).Invoke(null);
           case 416:
-            appstate.RemoveEntry(downloaderResources.etagKey);
-            appstate.RemoveEntry(downloaderResources.contentLengthKey);
-            return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.baseDirPath, logAndTrack), FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>.FromConverter(deleted => completed));
+            appstate.RemoveEntry(downloaderResources.EtagKey);
+            appstate.RemoveEntry(downloaderResources.ContentLengthKey);
+            return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.BaseDirPath, logAndTrack), FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>.FromConverter(deleted => completed));
           default:
             return completed;
         }

@@ -168,7 +168,7 @@ namespace Addon.Common
       {
         // The size is stored as an invariant-culture string, matching the string form in which a
         // cached content length is read back.
-        appstate.AddEntry(downloaderResources.contentLengthKey, size.ToString(null, CultureInfo.InvariantCulture));
+        appstate.AddEntry(downloaderResources.ContentLengthKey, size.ToString(null, CultureInfo.InvariantCulture));
         // The map is built from key/value pairs; duplicate keys would keep only the last value,
         // but the two keys here differ.
         var metaData = new FSharpMap<string, string>(sizeMetaData(requestGuid, size));

@@ -85,7 +85,7 @@ namespace Addon.Common
           // The count is written with the invariant culture, so 1048576 is stored as "1048576"
           // with no group separators whatever the machine locale. That keeps the stored text a
           // plain digit string that reads back the same on any culture.
-          appstate.AddEntry(downloaderResources.contentLengthKey, _arg8.ToString(CultureInfo.InvariantCulture));
+          appstate.AddEntry(downloaderResources.ContentLengthKey, _arg8.ToString(CultureInfo.InvariantCulture));
           tupledArg = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(
             (FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)(object)verifyFile.Specialize<Unit>(),
             _arg8,
@@ -168,7 +168,7 @@ namespace Addon.Common
           FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), metaData, Utilities.LogLevel.Info);
           // The tag is stored before the body is written. A later resume can then send it back,
           // even if this transfer is cut off part way.
-          appstate.AddEntry(downloaderResources.etagKey, etag);
+          appstate.AddEntry(downloaderResources.EtagKey, etag);
         }
         FSharpx.Choice.EitherBuilder either = Utilities.either;
         // The write result is bound, so VerifySizeStep runs only after a successful write. A

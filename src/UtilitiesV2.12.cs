@@ -88,7 +88,7 @@ namespace Addon.Common
                 var either = Utilities.either;
                 // With ResponseHeadersRead, GetAsync completes once the headers arrive. The body
                 // is left unbuffered for ResponseStep to read.
-                var responseAsync = FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.requestUrl, HttpCompletionOption.ResponseHeadersRead));
+                var responseAsync = FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead));
                 // RunSynchronously blocks the calling thread until the response headers arrive or
                 // the request fails.
                 return new ResponseStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag,
@@ -174,7 +174,7 @@ namespace Addon.Common
             {
                 // The cached entry is looked up by the resource key. In F# a None option is null
                 // here.
-                var cachedEtag = appstate.RequestEntry(downloaderResources.etagKey);
+                var cachedEtag = appstate.RequestEntry(downloaderResources.EtagKey);
                 var either = Utilities.either;
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
 

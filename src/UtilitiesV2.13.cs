@@ -38,13 +38,13 @@ public static partial class UtilitiesV2 {
     }
     public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar) {
       // Logged before any check, so every attempt leaves a trace, including ones that end early.
-      FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.requestUrl.ToString()));
+      FSharpFunc<T, Utilities.LogLevel>.InvokeFast(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.RequestUrl.ToString()));
       // This is None when the store holds no entry under contentLengthKey, and then the download always
       // proceeds.
-      FSharpOption<string> storedSize = appstate.RequestEntry(downloaderResources.contentLengthKey);
+      FSharpOption<string> storedSize = appstate.RequestEntry(downloaderResources.ContentLengthKey);
       FSharpOption<long> sizeOnDisk;
-      if (System.IO.File.Exists(downloaderResources.destPath)) {
-        long length = new System.IO.FileInfo(downloaderResources.destPath).Length;
+      if (System.IO.File.Exists(downloaderResources.DestPath)) {
+        long length = new System.IO.FileInfo(downloaderResources.DestPath).Length;
         FSharpOption<long> found;
         // An empty file is treated the same as a missing one. A zero-byte leftover therefore never
         // matches a stored size and never short-circuits the download.

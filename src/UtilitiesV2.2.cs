@@ -463,15 +463,11 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Sends the action as a telemetry event under the add-on's Id. The details option must
-            /// be Some, because a None option is null and .Value would throw.
+            /// Sends the action as a telemetry event through UtilitiesV1.TrackActionEvent.
             /// </summary>
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
             {
-                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
-                string id = ((dynamic)addon).Id;
-                telemetry.TrackEvent(new TelemetryEventArgsV1(id, action.ToString(), details.Value, null, null, null, metaData, " "));
-                return null;
+                return new UtilitiesV1.TrackActionEvent<T>(addon, action, details, metaData).Invoke(tupledArg);
             }
         }
         [Serializable]

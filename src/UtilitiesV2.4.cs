@@ -38,7 +38,7 @@ namespace Addon.Common {
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(long expectedSize) {
         // The final path and the temp path are both passed to the helper. Completion is logged
         // only through the continuation that Bind receives.
-        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.VerifyFile(expectedSize, this.requestGuid, this.downloaderResources.baseDirPath, this.downloaderResources.destPath, this.logAndTrack), new UtilitiesV2.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.VerifyFile(expectedSize, this.requestGuid, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV2.LogDownloadCompleteStep(this.logAndTrack, this.metaData, this.response));
       }
     }
     [Serializable]
@@ -110,7 +110,7 @@ namespace Addon.Common {
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar) {
         // WriteToDisk reports a byte count, which is handed on to CheckExpectedFileSize as its
         // argument.
-        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.baseDirPath, this.downloaderResources.destPath, this.logAndTrack), new UtilitiesV2.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
+        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(this.mDownLoaderHelper.WriteToDisk(this.response, this.downloaderResources.BaseDirPath, this.downloaderResources.DestPath, this.logAndTrack), new UtilitiesV2.CheckExpectedFileSize(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, this.requestGuid, this.metaData, this.response));
       }
     }
     [Serializable]
@@ -283,7 +283,7 @@ namespace Addon.Common {
         // The size is stored as text under the key that downloaderResources provides. Callers are
         // expected to pass an invariant-formatted number, such as the output of
         // FormatSizeInvariant.
-        this.appstate.AddEntry(this.downloaderResources.contentLengthKey, sizeText);
+        this.appstate.AddEntry(this.downloaderResources.ContentLengthKey, sizeText);
         return null;
       }
     }

@@ -78,7 +78,7 @@ namespace Addon.Common
             {
                 // The URL is converted to text once so it can be passed to the curried format
                 // function.
-                string arg20 = downloaderResources.requestUrl.ToString();
+                string arg20 = downloaderResources.RequestUrl.ToString();
                 // The URL is logged at Info before any state is read, so every call leaves a trace
                 // even when it ends in a skip.
                 FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(logFunction, addon, LogLevel.Info, 
@@ -89,14 +89,14 @@ namespace Addon.Common
                 
                 // A null result means no size is known on disk, and that always leads to a full
                 // download.
-                var currentFileSize = mDownLoaderHelper.GetFileSize(downloaderResources.destPath);
-                // The expected size comes from the app state entry parsed by ParseFileSize. A
+                var currentFileSize = mDownLoaderHelper.GetFileSize(downloaderResources.DestPath);
+                // The expected size comes from the app state entry parsed by parseInt64. A
                 // missing entry stays None rather than becoming zero, so an empty file is never
                 // taken as complete when no size was stored.
-                var _expectedFileSize = OptionModule.Map<string, long>(parseInt64, appstate.RequestEntry(downloaderResources.contentLengthKey));
+                var _expectedFileSize = OptionModule.Map<string, long>(parseInt64, appstate.RequestEntry(downloaderResources.ContentLengthKey));
                 // The marker is stored under its own key. Its presence is what allows a resume,
                 // and its value is passed on with the current size.
-                var _partialRequestMarker = appstate.RequestEntry(downloaderResources.etagKey);
+                var _partialRequestMarker = appstate.RequestEntry(downloaderResources.EtagKey);
 
                 // The order of these tests matters. With no size on disk the result is always
                 // FULL. A file already at the expected size needs no request. A partial file

@@ -139,12 +139,12 @@ namespace Addon.Common
             this.logFunction = logFunction;
         }
         /// <summary>
-        /// When downloaderResources.trackAction is true, only the telemetry function runs and no text log
+        /// When downloaderResources.TrackAction is true, only the telemetry function runs and no text log
         /// line is written. Otherwise only the log function runs, never both.
         /// </summary>
         public override Microsoft.FSharp.Core.Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level)
         {
-            if (downloaderResources.trackAction)
+            if (downloaderResources.TrackAction)
             {
                 return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Microsoft.FSharp.Core.Unit>(telemetryFunction, (action), (description), (metaData), addon);
             }
@@ -278,31 +278,12 @@ namespace Addon.Common
             this.typeFunc = typeFunc;
         }
         /// <summary>
-        /// Appends the response body to the download file and returns the number of bytes written.
-        /// A 200 answer reaches here after the folder was cleared, so the file starts empty; a 206
-        /// answer continues the partial file. A failed write is logged and becomes an EarlyFailure.
+        /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
+        /// hands it to the default helper's WriteToDisk; a failed write becomes an EarlyFailure.
         /// </summary>
         public override FSharpChoice<long, Utilities.ChoiceOverload<TResult>> Invoke(HttpResponseMessage response, Guid requestGuid)
         {
-            FSharpMap<string, string> metaDataMap = new FSharpMap<string, string>((new ResponseMetaDataSequence(requestGuid, 0, null)));
-            FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(metaDataMap);
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(downloaderResources.destPath));
-                using (Stream body = response.Content.ReadAsStream())
-                using (FileStream file = new FileStream(downloaderResources.destPath, FileMode.Append, FileAccess.Write))
-                {
-                    long start = file.Position;
-                    body.CopyTo(file);
-                    return FSharpChoice<long, Utilities.ChoiceOverload<TResult>>.NewChoice1Of2(file.Position - start);
-                }
-            }
-            catch (Exception exn)
-            {
-                Exception ex = ((exn is RuntimeWrappedException) ? (Exception)((RuntimeWrappedException)(exn)).WrappedException : exn);
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("failure"), (metaData), Utilities.LogLevel.Error);
-                return FSharpChoice<long, Utilities.ChoiceOverload<TResult>>.NewChoice2Of2(Utilities.ChoiceOverload<TResult>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
-            }
+            return new UtilitiesV1.ResponseHandler<TResult>(downloaderResources, logAndTrack, null).Invoke(response, requestGuid);
         }
     }
     [Serializable]
@@ -410,12 +391,12 @@ namespace Addon.Common
                 // If the folder is already gone, nothing is deleted and nothing is logged, but the
                 // result is still success. Calling this twice for the same request is therefore
                 // harmless.
-                if (Directory.Exists(downloaderResources.baseDirPath))
+                if (Directory.Exists(downloaderResources.BaseDirPath))
                 {
                     // The recursive flag removes the folder together with any partial files in it.
                     // Without it, a folder that still holds files would throw and be reported as a
                     // failure.
-                    Directory.Delete(downloaderResources.baseDirPath, true);
+                    Directory.Delete(downloaderResources.BaseDirPath, true);
                     // Success is logged only after Delete returns. A delete that throws part way
                     // never produces a success entry.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), (metaData), Utilities.LogLevel.Info);

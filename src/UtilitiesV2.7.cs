@@ -240,7 +240,7 @@ namespace Addon.Common
                 // FileInfo.Length throws FileNotFoundException when the file is absent, and
                 // nothing here catches it. The caller must make sure the download file exists
                 // before this check runs.
-                long e = new FileInfo(r.downloaderResources.destPath).Length;
+                long e = new FileInfo(r.downloaderResources.DestPath).Length;
                 // Only an exact byte match counts as success. For example, 1048575 bytes against
                 // an expected 1048576 is a mismatch and takes the cleanup path, the same as a
                 // larger file does.
@@ -257,7 +257,7 @@ namespace Addon.Common
                 {
                     // The delete is recursive and removes everything under the folder, not only
                     // the mismatched file. A retry must therefore start from an empty folder.
-                    Directory.Delete(r.downloaderResources.baseDirPath, true);
+                    Directory.Delete(r.downloaderResources.BaseDirPath, true);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(r.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), b, Utilities.LogLevel.Info);
                 }
                 catch (Exception)
@@ -434,19 +434,13 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Asks the server for the file's tag and length with a HEAD request, through the
-            /// configured proxy when there is one. A missing or empty tag and a missing length are
-            /// None.
+            /// Asks the server for the file's tag and length with UtilitiesV1.StoredHeaderFunc's HEAD
+            /// request, through the configured proxy when there is one. A missing or empty tag and a
+            /// missing length are None.
             /// </summary>
             public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>> Invoke(Unit unitVar)
             {
-                HttpClient client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new CreateHttpClient(), OptionModule.Map(new CreateHttpClientHandler(), UtilitiesV1.CreateWebProxyV1(appstate))));
-                client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
-                HttpResponseMessage response = FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.SendAsync(new HttpRequestMessage(HttpMethod.Head, downloaderResources.requestUrl))), null, null);
-                string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
-                FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
-                FSharpOption<long> length = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, length));
+                return new UtilitiesV1.StoredHeaderFunc<a>(appstate, downloaderResources, logAndTrack, null).Invoke(unitVar);
             }
         }
 
@@ -564,7 +558,7 @@ namespace Addon.Common
                 if (etag != null && size != null && string.Equals(etag.Value, cEtag) && size.Value == fSize)
                 {
                     var requestMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new FileSizeMetadata(fSize, 0, null)));
-                    appstate.AddEntry(downloaderResources.contentLengthKey, size.Value.ToString(CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthKey, size.Value.ToString(CultureInfo.InvariantCulture));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue,
                         FSharpOption<string>.Some("size"), requestMetaData, Utilities.LogLevel.Info);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification,

@@ -69,8 +69,8 @@ namespace Addon.Common
                 // The response etag must contain the request guid. Otherwise the saved range and
                 // size are dropped before the folder is deleted, so a failed delete still leaves
                 // no stale state. A delete failure then replaces the mismatch result.
-                appstate.RemoveEntry(downloaderResources.etagKey);
-                appstate.RemoveEntry(downloaderResources.contentLengthKey);
+                appstate.RemoveEntry(downloaderResources.EtagKey);
+                appstate.RemoveEntry(downloaderResources.ContentLengthKey);
                 return either.Bind(deleteBaseDir.Invoke(requestGuid), FuncConvert.FromFunc((Microsoft.FSharp.Core.Unit _arg12) =>
                     either.ReturnFrom(
                         FSharpChoice<Microsoft.FSharp.Core.Unit, ChoiceOverload<Microsoft.FSharp.Core.Unit>>.NewChoice2Of2(
@@ -84,8 +84,8 @@ namespace Addon.Common
             // A finished download also ends through EarlyFailure, so no later step in the chain
             // runs. The status code becomes lowercase detail; for example, PartialContent gives
             // "partialcontent".
-            appstate.RemoveEntry(downloaderResources.etagKey);
-            appstate.RemoveEntry(downloaderResources.contentLengthKey);
+            appstate.RemoveEntry(downloaderResources.EtagKey);
+            appstate.RemoveEntry(downloaderResources.ContentLengthKey);
             return either.Bind(deleteBaseDir.Invoke(requestGuid), FuncConvert.FromFunc((Microsoft.FSharp.Core.Unit _arg17) =>
             {
                 return either.ReturnFrom(

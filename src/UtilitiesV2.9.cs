@@ -115,26 +115,6 @@ namespace Addon.Common
         }
         
         /// <summary>
-        /// Drops the saved tag and length, deletes the download folder and stops the chain with a
-        /// tag mismatch.
-        /// </summary>
-        internal static FSharpChoice<Unit, ChoiceOverload<Unit>> ResetDownloadState(
-            IAppStateDataStoreAdapterV1 appstate,
-            ResumeDownloaderResources downloaderResources,
-            FSharpTypeFunc tryDeleteBaseDir,
-            Guid requestGuid,
-            FSharpOption<FSharpMap<string, string>> defaultMetaData)
-        {
-            appstate.RemoveEntry(downloaderResources.etagKey);
-            appstate.RemoveEntry(downloaderResources.contentLengthKey);
-            var deleteBaseDir = (FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>();
-            return either.Bind(deleteBaseDir.Invoke(requestGuid), FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
-                (u) => either.ReturnFrom(FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(
-                    ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(Tuple.Create(
-                        AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("mismatch"), defaultMetaData)))))));
-        }
-
-        /// <summary>
         /// Clears the old download folder and saved state when the hashes differ, which stops the
         /// chain; otherwise reads the content length, writes and verifies.
         /// </summary>
@@ -156,11 +136,13 @@ namespace Addon.Common
             // Runs only when the stored and current hashes differ; string.Equals is ordinal, so a
             // case-only difference also resets. Two nulls count as equal and skip the reset. When
             // they match, a success value is passed on so the content-length read still runs.
+            // The reset is validateDownload's mismatch branch: the request guid is never sent, so
+            // the server's tag can't hold it.
             return either.Bind<Unit, ChoiceOverload<Unit>, Unit>( 
                     !string.Equals(cachedHash, currentHash)
                         ? either.Run(
                             FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
-                                (u) => ResetDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData)))
+                                (u) => validateDownload(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response)))
                         : FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit)null),
                     FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
                         (fs) => ReadContentLengthAndWrite(logAndTrack, writeHelper, verifyFile, cachedContentLength,
