@@ -117,23 +117,7 @@ namespace Addon.Common {
       /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
       /// </summary>
       public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
-        // T carries Id and Version as properties the F# code read through a member constraint.
-        string id = ((dynamic)addon).Id;
-        int version = ((dynamic)addon).Version;
-        FSCore.OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
-        if (level.IsError) {
-          log = new LoggerErrorCall(logger);
-        }
-        else if (level.IsWarn) {
-          log = new LoggerWarnCall(logger);
-        }
-        else if (level.IsInfo) {
-          log = new LoggerInfoCall(logger);
-        }
-        else {
-          log = new LoggerDebugCall(logger);
-        }
-        return log.Invoke(id, version, msg);
+        return new sd<T>(addon, level, msg).Invoke(logger);
       }
     }
     [Serializable]
