@@ -191,7 +191,7 @@ namespace Addon.Common {
                 var headerContentLength = OptionModule.OfNullable(response.Content.Headers.ContentLength);
                 // The size entry is recorded before any content is written, so a later resumed
                 // attempt can see the expected total even if this write is interrupted.
-                OptionModule.Iterate(new ContentLengthEntryClosure(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
+                OptionModule.Iterate(new UtilitiesV4.StoreContentLength(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
 
                 string etag = response.Headers.ETag?.Tag;
 
@@ -238,29 +238,5 @@ namespace Addon.Common {
                 this.response = response;
             }
         }
-        /// <summary>
-        /// Stores the response's content length under ContentLengthKey, then logs SetAppstateValue
-        /// "size" with the size and request_guid.
-        /// </summary>
-        [Serializable]
-        internal sealed class ContentLengthEntryClosure : FSharpFunc<long, Unit> {
-            public IAppStateDataStoreAdapterV1 appstate;
-            public ResumeDownloaderResources downloaderResources;
-            public LogAndTrack logAndTrack;
-            public Guid requestGuid;
-
-            internal ContentLengthEntryClosure(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, LogAndTrack logAndTrack, Guid requestGuid) {
-                this.appstate = appstate;
-                this.downloaderResources = downloaderResources;
-                this.logAndTrack = logAndTrack;
-                this.requestGuid = requestGuid;
-            }
-
-            public override Unit Invoke(long x) {
-                appstate.AddEntry(downloaderResources.ContentLengthKey, x.ToString(null, CultureInfo.InvariantCulture));
-                Log(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(SizeMetadata(requestGuid, x))), LogLevel.Info);
-                return null;
-            }
-        }
-}
+    }
 }
