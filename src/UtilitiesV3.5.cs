@@ -334,25 +334,11 @@ namespace Addon.Common {
         this.typeFunc = typeFunc;
       }
       /// <summary>
-      /// Appends the response body to the destination file, creating the file and its folder when
-      /// missing, and returns the number of bytes written. A failure is logged and becomes an
-      /// EarlyFailure carrying the exception.
+      /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
+      /// hands it to the default helper's WriteToDisk; a failed write becomes an EarlyFailure.
       /// </summary>
       public override FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>> Invoke(System.Net.Http.HttpResponseMessage response, System.Guid requestGuid) {
-        FSCore.FSharpOption<FSharpMap<string, string>> tags = FSCore.FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null)));
-        try {
-          System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(downloaderResources.DestPath)));
-          using (System.IO.Stream body = response.Content.ReadAsStream())
-          using (System.IO.FileStream file = new System.IO.FileStream(downloaderResources.DestPath, System.IO.FileMode.Append, System.IO.FileAccess.Write)) {
-            long start = file.Position;
-            body.CopyTo(file);
-            return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice1Of2(file.Position - start);
-          }
-        }
-        catch (Exception ex) {
-          logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSCore.FSharpOption<string>.Some("failure")).Invoke(tags).Invoke(Utilities.LogLevel.Error);
-          return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice2Of2(Utilities.ChoiceOverload<TValue>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(Tuple.Create(ex, "DownloadWithResumeHelperV1"))));
-        }
+        return new UtilitiesV1.ResponseHandler<TValue>(downloaderResources, logAndTrack, null).Invoke(response, requestGuid);
       }
     }
     [Serializable]

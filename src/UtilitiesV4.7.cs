@@ -253,11 +253,12 @@ public static partial class UtilitiesV4 {
       this.typeFunc = typeFunc;
     }
     /// <summary>
-    /// Appends the response body to the destination file as V3's GetResumeOffset does: after a 200
-    /// the folder was just deleted, after a 206 the part on disk grows.
+    /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
+    /// hands it to the default helper's WriteToDisk: after a 200 the folder was just deleted,
+    /// after a 206 the part on disk grows.
     /// </summary>
     public override FSharpChoice<long,Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid){
-      return new UtilitiesV3.GetResumeOffset<T>(this.downloaderResources, this.logAndTrack, new UtilitiesV3.GetResumeOffsetTypeFunc(this.downloaderResources, this.logAndTrack)).Invoke(response, requestGuid);
+      return new UtilitiesV1.ResponseHandler<T>(this.downloaderResources, this.logAndTrack, null).Invoke(response, requestGuid);
     }
   }
   [global::System.Serializable]
