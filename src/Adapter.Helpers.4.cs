@@ -125,12 +125,21 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// V1's HEAD request, through the proxy from app state when one is set, for the server's
+            /// A HEAD request, through the proxy from app state when one is set, for the server's
             /// current ETag and Content-Length; each is None when the server sends none.
             /// </summary>
             public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>> Invoke(Unit unitVar)
             {
-                return new UtilitiesV1.StoredHeaderFunc<a>(appstate, downloaderResources, logAndTrack, new UtilitiesV1.ReadDownloadState(appstate, downloaderResources, logAndTrack)).Invoke(unitVar);
+                using (var client = OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(new HttpClientCreator(), OptionModule.Map(new HttpClientHandlerCreator(), UtilitiesV1.CreateWebProxyV1(appstate)))))
+                {
+                    client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                    using (var response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
+                    {
+                        var tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                        var etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                        return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<a>>.NewChoice1Of2(Tuple.Create(etag, OptionModule.OfNullable(response.Content.Headers.ContentLength)));
+                    }
+                }
             }
         }
 

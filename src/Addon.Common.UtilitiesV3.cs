@@ -33,12 +33,33 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Asks the server for the current tag and size with V1's HEAD request (through the
-            /// configured proxy, if any).
+            /// Asks the server for the current tag and size with a HEAD request (through the
+            /// configured proxy, if any). A request that throws is logged and becomes an
+            /// EarlyFailure carrying the exception.
             /// </summary>
             public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar)
             {
-                return new UtilitiesV1.StoredHeaderFunc<T>(appstate, downloaderResources, logAndTrack, new UtilitiesV1.ReadDownloadState(appstate, downloaderResources, logAndTrack)).Invoke(unitVar);
+                Guid requestGuid = Guid.NewGuid();
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new ResumeRequestGuidTags(requestGuid, 0, null)));
+                try
+                {
+                    FSharpOption<HttpClient> proxyClient = OptionModule.Map<HttpClientHandler, HttpClient>(new CreateHttpClient(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new CreateProxyHandler(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxyClient))
+                    {
+                        client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Head, downloaderResources.RequestUrl)))
+                        {
+                            string etag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                            FSharpOption<string> etagOption = string.IsNullOrEmpty(etag) ? null : FSharpOption<string>.Some(etag);
+                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etagOption, OptionModule.OfNullable<long>(response.Content.Headers.ContentLength)));
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("request"), metaData, Utilities.LogLevel.Error);
+                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
             }
         }
 

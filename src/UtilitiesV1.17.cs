@@ -12,6 +12,44 @@ namespace Addon.Common
 
     public static partial class UtilitiesV1
     {
+        internal sealed partial class ClearDownloadState : FSharpFunc<Unit, UnitResult>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public Guid requestGuid;
+            public MetaData defaultMetaData;
+
+            /// <summary>
+            /// The store, the key names and the deleter are all held only for the clear step. Other
+            /// steps do not touch the store.
+            /// </summary>
+            internal ClearDownloadState(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, MetaData defaultMetaData)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.requestGuid = requestGuid;
+                this.defaultMetaData = defaultMetaData;
+            }
+
+            /// <summary>
+            /// Both stored keys are removed before the folder is deleted. If the delete then fails,
+            /// no tag or length remains that would point at partial data.
+            /// </summary>
+            public override UnitResult Invoke(Unit unitVar)
+            {
+                appstate.RemoveEntry(downloaderResources.EtagKey);
+                appstate.RemoveEntry(downloaderResources.ContentLengthKey);
+                // The folder deleter is generic, so it is instantiated at Unit here. The cast must
+                // match its real signature, Guid to result, or it throws at runtime.
+                var deleteBaseDir = (FSharpFunc<Guid, UnitResult>)tryDeleteBaseDir.Specialize<Unit>();
+                // After a successful delete, control passes to FailOnEtagMismatch with the
+                // default metadata. The delete result decides whether the chain goes on.
+                return Utilities.either.Bind(deleteBaseDir.Invoke(requestGuid), new FailOnEtagMismatch(defaultMetaData));
+            }
+        }
+
         [Serializable]
         internal sealed class ParseContentLength : FSharpFunc<string, long>
         {
@@ -184,7 +222,7 @@ namespace Addon.Common
                     // The clearing step runs through Utilities.either.Run, so its result joins the
                     // same success or failure chain as the other steps.
                     cleared = Utilities.either.Run(
-                        new ResetResumeStateThenFail(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
+                        new ClearDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
                 }
                 else
                 {

@@ -413,12 +413,31 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// The helper's check (bbq) with the defaults: the ETag read by ETagRequestV1, the list
-            /// decompressed by Utilities.UncompressServiceTags and compared by Utilities.CompareParsedCSV.
+            /// Same outcomes as the helper's check, with the ETag read by ETagRequestV1: without a
+            /// hosted tag the stored targeted flag decides; a hosted tag equal to the stored one
+            /// with a targeted flag stored skips the download; otherwise the list is downloaded,
+            /// decompressed and compared.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
-                return new bbq<T>(addon, downloader, appstate, FuncConvert.FromFunc<string, IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>(ETagRequestV1), csvDownloader, FuncConvert.FromFunc<byte[], FSharpOption<string[]>>(Utilities.UncompressServiceTags), FuncConvert.FromFunc<string, string[], bool>(Utilities.CompareParsedCSV), csvUrl, serviceTag, etagKey, targetedKey, logger).Invoke(unitVar);
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logger, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string>("CSV URL: %s")).Invoke(csvUrl));
+                FSharpChoice<string, Utilities.ChoiceMessage> hosted = UtilitiesV1.ETagRequestV1(csvUrl, appstate);
+                FSharpChoice<Unit, Utilities.ChoiceMessage> result;
+                if (hosted is FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)
+                {
+                    result = appstate.RequestEntry(targetedKey) == null
+                        ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)))
+                        : FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+                }
+                else
+                {
+                    string hostedEtag = ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice1Of2)hosted).Item;
+                    FSharpOption<string> storedEtag = appstate.RequestEntry(etagKey);
+                    result = storedEtag != null && appstate.RequestEntry(targetedKey) != null && string.Equals(storedEtag.Value, hostedEtag)
+                        ? FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null)
+                        : Utilities.either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
+                }
+                return Utilities.either.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result);
             }
         }
     }

@@ -210,9 +210,9 @@ namespace Addon.Common
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
             {
                 // The telemetry and log functions are created fresh on each call instead of being
-                // passed in, so every caller uses the default ones, which read ParameterStateV2.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TrackAction<T>();
-                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new agz<T>();
+                // passed in, so every caller uses the default ones.
+                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TelemetryFunction<T>();
+                FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogFunction<T>();
                 // Run starts the chain inside the either builder. All fields are copied into each
                 // step so that later steps can still reach them.
                 return Utilities.either.Run(new CheckDownloadAllowedStep<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));

@@ -278,12 +278,31 @@ namespace Addon.Common
             this.typeFunc = typeFunc;
         }
         /// <summary>
-        /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
-        /// hands it to the default helper's WriteToDisk; a failed write becomes an EarlyFailure.
+        /// Appends the response body to the download file and returns the number of bytes written.
+        /// A 200 answer reaches here after the folder was cleared, so the file starts empty; a 206
+        /// answer continues the partial file. A failed write is logged and becomes an EarlyFailure.
         /// </summary>
         public override FSharpChoice<long, Utilities.ChoiceOverload<TResult>> Invoke(HttpResponseMessage response, Guid requestGuid)
         {
-            return new UtilitiesV1.ResponseHandler<TResult>(downloaderResources, logAndTrack, null).Invoke(response, requestGuid);
+            FSharpMap<string, string> metaDataMap = new FSharpMap<string, string>((new ResponseMetaDataSequence(requestGuid, 0, null)));
+            FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(metaDataMap);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(downloaderResources.DestPath));
+                using (Stream body = response.Content.ReadAsStream())
+                using (FileStream file = new FileStream(downloaderResources.DestPath, FileMode.Append, FileAccess.Write))
+                {
+                    long start = file.Position;
+                    body.CopyTo(file);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<TResult>>.NewChoice1Of2(file.Position - start);
+                }
+            }
+            catch (Exception exn)
+            {
+                Exception ex = ((exn is RuntimeWrappedException) ? (Exception)((RuntimeWrappedException)(exn)).WrappedException : exn);
+                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("failure"), (metaData), Utilities.LogLevel.Error);
+                return FSharpChoice<long, Utilities.ChoiceOverload<TResult>>.NewChoice2Of2(Utilities.ChoiceOverload<TResult>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+            }
         }
     }
     [Serializable]

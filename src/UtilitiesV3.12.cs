@@ -341,7 +341,23 @@ namespace Addon.Common
             /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
             /// </summary>
             public override Unit Invoke(ILoggerAdapterV1 logger) {
-              return new sd<T>(addon, level, msg).Invoke(logger);
+              // T carries Id and Version as properties the F# code read through a member constraint.
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+              if (level.IsError) {
+                log = new LogError(logger);
+              }
+              else if (level.IsWarn) {
+                log = new LogWarn(logger);
+              }
+              else if (level.IsInfo) {
+                log = new LogInfo(logger);
+              }
+              else {
+                log = new LogDebug(logger);
+              }
+              return log.Invoke(id, version, msg);
             }
         }
 

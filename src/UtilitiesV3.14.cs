@@ -193,7 +193,23 @@ namespace Addon.Common
             /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
             /// </summary>
             public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
-              return new sd<T>(addon, level, msg).Invoke(logger);
+              // T carries Id and Version as properties the F# code read through a member constraint.
+              string id = ((dynamic)addon).Id;
+              int version = ((dynamic)addon).Version;
+              OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+              if (level.IsError) {
+                log = new ErrorLogCall(logger);
+              }
+              else if (level.IsWarn) {
+                log = new WarnLogCall(logger);
+              }
+              else if (level.IsInfo) {
+                log = new InfoLogCall(logger);
+              }
+              else {
+                log = new DebugLogCall(logger);
+              }
+              return log.Invoke(id, version, msg);
             }
         }
 

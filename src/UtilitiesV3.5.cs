@@ -117,7 +117,23 @@ namespace Addon.Common {
       /// Logs msg at its level through the given adapter, under the add-on's Id and Version.
       /// </summary>
       public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
-        return new sd<T>(addon, level, msg).Invoke(logger);
+        // T carries Id and Version as properties the F# code read through a member constraint.
+        string id = ((dynamic)addon).Id;
+        int version = ((dynamic)addon).Version;
+        FSCore.OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+        if (level.IsError) {
+          log = new LoggerErrorCall(logger);
+        }
+        else if (level.IsWarn) {
+          log = new LoggerWarnCall(logger);
+        }
+        else if (level.IsInfo) {
+          log = new LoggerInfoCall(logger);
+        }
+        else {
+          log = new LoggerDebugCall(logger);
+        }
+        return log.Invoke(id, version, msg);
       }
     }
     [Serializable]
@@ -334,11 +350,25 @@ namespace Addon.Common {
         this.typeFunc = typeFunc;
       }
       /// <summary>
-      /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
-      /// hands it to the default helper's WriteToDisk; a failed write becomes an EarlyFailure.
+      /// Appends the response body to the destination file, creating the file and its folder when
+      /// missing, and returns the number of bytes written. A failure is logged and becomes an
+      /// EarlyFailure carrying the exception.
       /// </summary>
       public override FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>> Invoke(System.Net.Http.HttpResponseMessage response, System.Guid requestGuid) {
-        return new UtilitiesV1.ResponseHandler<TValue>(downloaderResources, logAndTrack, null).Invoke(response, requestGuid);
+        FSCore.FSharpOption<FSharpMap<string, string>> tags = FSCore.FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null)));
+        try {
+          System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(downloaderResources.DestPath)));
+          using (System.IO.Stream body = response.Content.ReadAsStream())
+          using (System.IO.FileStream file = new System.IO.FileStream(downloaderResources.DestPath, System.IO.FileMode.Append, System.IO.FileAccess.Write)) {
+            long start = file.Position;
+            body.CopyTo(file);
+            return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice1Of2(file.Position - start);
+          }
+        }
+        catch (Exception ex) {
+          logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSCore.FSharpOption<string>.Some("failure")).Invoke(tags).Invoke(Utilities.LogLevel.Error);
+          return FSCore.FSharpChoice<long, Utilities.ChoiceOverload<TValue>>.NewChoice2Of2(Utilities.ChoiceOverload<TValue>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(Tuple.Create(ex, "DownloadWithResumeHelperV1"))));
+        }
       }
     }
     [Serializable]

@@ -30,9 +30,21 @@ namespace Addon.Common
         this.msg = msg;
       }
 
+      /// <summary>
+      /// The level picks the logger method; any level not listed, Error included, is logged as an
+      /// error. The add-on's Name and Id go first, as in logMsg.
+      /// </summary>
       public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
       {
-        return new LogMessageClosure<T>(this.addon, this.level, this.msg).Invoke(logger);
+        OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+        switch (this.level.Tag)
+        {
+          case Utilities.LogLevel.Tags.Warn: log = new LogWarnClosure(logger); break;
+          case Utilities.LogLevel.Tags.Info: log = new LogInfoClosure(logger); break;
+          case Utilities.LogLevel.Tags.Debug: log = new LogDebugClosure(logger); break;
+          default: log = new LogErrorClosure(logger); break;
+        }
+        return log.Invoke((string)((dynamic)this.addon).Name, (int)((dynamic)this.addon).Id, this.msg);
       }
     }
 

@@ -53,7 +53,16 @@ public static partial class UtilitiesV4 {
       this.msg = msg;
     }
     public override Unit Invoke(ILoggerAdapterV1 logger){
-      return new LogMessageClosure<T>(this.addon, this.level, this.msg).Invoke(logger);
+      // The level picks the logger method; any level not listed, Error included, is logged as an
+      // error. The add-on's Name and Id go first, as in logMsg.
+      OptimizedClosures.FSharpFunc<string,int,string,Unit> log;
+      switch(this.level.Tag){
+        case Utilities.LogLevel.Tags.Warn: log = new WarnLog(logger); break;
+        case Utilities.LogLevel.Tags.Info: log = new InfoLog(logger); break;
+        case Utilities.LogLevel.Tags.Debug: log = new DebugLog(logger); break;
+        default: log = new ErrorLog(logger); break;
+      }
+      return log.Invoke((string)((dynamic)this.addon).Name, (int)((dynamic)this.addon).Id, this.msg);
     }
   }
   [global::System.Serializable]
@@ -253,12 +262,24 @@ public static partial class UtilitiesV4 {
       this.typeFunc = typeFunc;
     }
     /// <summary>
-    /// Writes the response body to the download file through UtilitiesV1.ResponseHandler, which
-    /// hands it to the default helper's WriteToDisk: after a 200 the folder was just deleted,
-    /// after a 206 the part on disk grows.
+    /// Appends the response body to the destination file, creating the file and its folder when
+    /// missing: after a 200 the folder was just deleted, after a 206 the part on disk grows. Gives
+    /// the number of bytes written; a failure is logged and becomes an EarlyFailure.
     /// </summary>
     public override FSharpChoice<long,Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid){
-      return new UtilitiesV1.ResponseHandler<T>(this.downloaderResources, this.logAndTrack, null).Invoke(response, requestGuid);
+      FSharpOption<FSharpMap<string,string>> tags = FSharpOption<FSharpMap<string,string>>.Some(new FSharpMap<string,string>(new FirstRequestGuidParams(requestGuid, 0, null)));
+      try {
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(this.downloaderResources.DestPath)));
+        using (System.IO.Stream body = response.Content.ReadAsStream())
+        using (System.IO.FileStream file = new System.IO.FileStream(this.downloaderResources.DestPath, System.IO.FileMode.Append, System.IO.FileAccess.Write)) {
+          long start = file.Position;
+          body.CopyTo(file);
+          return FSharpChoice<long,Utilities.ChoiceOverload<T>>.NewChoice1Of2(file.Position - start);
+        }
+      } catch (Exception ex) {
+        this.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(tags).Invoke(Utilities.LogLevel.Error);
+        return FSharpChoice<long,Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception,string>(ex, "DownloadWithResumeHelperV1"))));
+      }
     }
   }
   [global::System.Serializable]

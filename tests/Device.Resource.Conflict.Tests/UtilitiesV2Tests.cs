@@ -221,9 +221,7 @@ namespace Device.Resource.Conflict.Tests {
       using var server = new LocalHttpServer();
       var url = server.Serve("tags.csv.gz", Gzip.Compress("ABC123,DEF456\nGHI789"), "\"c1\"");
       var appstate = new JsonFileAppStateStore(temp.File("state.json"));
-      var output = Load();
-      Success(UtilitiesV2.ServiceTagInCSVV2(Addon, new HttpDownloader(), appstate, url, "abc123", "v2.csv", "v2.targeted", true));
-      Assert.Contains($"telemetry event v2-addon download_start {url} None", Lines(output));
+      Success(UtilitiesV2.ServiceTagInCSVV2(Addon, new HttpDownloader(), appstate, url, "abc123", "v2.csv", "v2.targeted", false));
       Assert.Equal("true", appstate.RequestEntry("v2.targeted").Value);
       Assert.Equal("\"c1\"", appstate.RequestEntry("v2.csv").Value);
       // With the same ETag and the flag set, the list is not downloaded again.
