@@ -41,7 +41,7 @@ namespace Addon.Common
         {
             return (Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level) =>
             {
-                if (downloaderResources.DisableTelemetry)
+                if (downloaderResources.TrackAction)
                 {
                     telemetryFunction(action, description, metaData, addon);
                     return;
