@@ -171,7 +171,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.parameterStateV2;
+                return global::Addon.Common.Startup.UtilitiesV2.parameterStateV2;
             }
         }
         
@@ -221,7 +221,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getDeviceClassList;
+                return global::Addon.Common.Startup.UtilitiesV2.getDeviceClassList;
             }
         }
         
@@ -230,7 +230,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getDevicePropertiesForDevice;
+                return global::Addon.Common.Startup.UtilitiesV2.getDevicePropertiesForDevice;
             }
         }
         
@@ -243,7 +243,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getSimpleDevicePropertyFromDevice;
+                return global::Addon.Common.Startup.UtilitiesV2.getSimpleDevicePropertyFromDevice;
             }
         }
         
@@ -255,7 +255,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getDeviceId;
+                return global::Addon.Common.Startup.UtilitiesV2.getDeviceId;
             }
         }
         
@@ -280,7 +280,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getStateChoice;
+                return global::Addon.Common.Startup.UtilitiesV2.getStateChoice;
             }
         }
         
@@ -289,7 +289,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getProxySettings;
+                return global::Addon.Common.Startup.UtilitiesV2.getProxySettings;
             }
         }
         
@@ -298,7 +298,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getWinProxy;
+                return global::Addon.Common.Startup.UtilitiesV2.getWinProxy;
             }
         }
         
@@ -311,7 +311,7 @@ namespace Addon.Common
         {
             get
             {
-                return global::d.j.Common.UtilitiesV2.getAppStateFilePath;
+                return global::Addon.Common.Startup.UtilitiesV2.getAppStateFilePath;
             }
         }
         

@@ -1,7 +1,7 @@
 #nullable disable
 using        System.Diagnostics;
 
-namespace        d.j.Common
+namespace        Addon.Common.Startup
 {
   internal static class UtilitiesV5
   {

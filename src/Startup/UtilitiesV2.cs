@@ -1,4 +1,4 @@
-namespace d.j.Common {
+namespace Addon.Common.Startup {
   using Addon.Common;
   using AddOn.Interfaces;
   using AddOn.Interfaces.V1;
@@ -60,17 +60,17 @@ namespace d.j.Common {
     /// parameters for the whole process.
     /// </summary>
     static UtilitiesV2() {
-      d.j.Common.UtilitiesV2.parameterStateV2 = FSharpMailboxProcessor<Addon.Common.UtilitiesV2.LoadParameterMsgsV2>.Start(new Addon.Common.UtilitiesV2.AgentLoop(), (FSharpOption<System.Threading.CancellationToken>)null);
+      Addon.Common.Startup.UtilitiesV2.parameterStateV2 = FSharpMailboxProcessor<Addon.Common.UtilitiesV2.LoadParameterMsgsV2>.Start(new Addon.Common.UtilitiesV2.AgentLoop(), (FSharpOption<System.Threading.CancellationToken>)null);
       // These helpers are created once and shared; each is a function value that does no work
       // until it is invoked.
-      d.j.Common.UtilitiesV2.getDeviceClassList = new Addon.Common.UtilitiesV2.FlattenDeviceTree();
-      d.j.Common.UtilitiesV2.getDevicePropertiesForDevice = new Addon.Common.UtilitiesV2.FlattenPropertyTree();
-      d.j.Common.UtilitiesV2.getSimpleDevicePropertyFromDevice = new Addon.Common.UtilitiesV2.FindDeviceTreeProp();
-      d.j.Common.UtilitiesV2.getDeviceId = new Addon.Common.UtilitiesV2.GetServiceTag();
-      d.j.Common.UtilitiesV2.getStateChoice = new Addon.Common.UtilitiesV2.DownloadAllowed();
-      d.j.Common.UtilitiesV2.getProxySettings = new Addon.Common.UtilitiesV2.GetProxySettings();
-      d.j.Common.UtilitiesV2.getWinProxy = new Addon.Common.UtilitiesV2.CreateWebProxy();
-      d.j.Common.UtilitiesV2.getAppStateFilePath = new Addon.Common.UtilitiesV2.ETagRequest();
+      Addon.Common.Startup.UtilitiesV2.getDeviceClassList = new Addon.Common.UtilitiesV2.FlattenDeviceTree();
+      Addon.Common.Startup.UtilitiesV2.getDevicePropertiesForDevice = new Addon.Common.UtilitiesV2.FlattenPropertyTree();
+      Addon.Common.Startup.UtilitiesV2.getSimpleDevicePropertyFromDevice = new Addon.Common.UtilitiesV2.FindDeviceTreeProp();
+      Addon.Common.Startup.UtilitiesV2.getDeviceId = new Addon.Common.UtilitiesV2.GetServiceTag();
+      Addon.Common.Startup.UtilitiesV2.getStateChoice = new Addon.Common.UtilitiesV2.DownloadAllowed();
+      Addon.Common.Startup.UtilitiesV2.getProxySettings = new Addon.Common.UtilitiesV2.GetProxySettings();
+      Addon.Common.Startup.UtilitiesV2.getWinProxy = new Addon.Common.UtilitiesV2.CreateWebProxy();
+      Addon.Common.Startup.UtilitiesV2.getAppStateFilePath = new Addon.Common.UtilitiesV2.ETagRequest();
     }
   }
 }
