@@ -84,18 +84,18 @@ namespace Device.Resource.Conflict
             }
 
             public override FSharpChoice buildHtml(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, Assembly assembly, TestInterfaces.TriggerResources triggerResources) =>
-                Bind(NotificationBase.loadResource("Notification.html", assembly), _arg1 =>
-                    Bind(NotificationBase.loadResource("Notification.js", assembly), _arg2 =>
-                        Bind(NotificationBase.loadResource("Notification.css", assembly), _arg3 =>
+                Bind(NotificationBase.loadResource("Notification.html", assembly), html =>
+                    Bind(NotificationBase.loadResource("Notification.js", assembly), script =>
+                        Bind(NotificationBase.loadResource("Notification.css", assembly), css =>
                         {
                             // The id and version are written into the script before it is inlined,
                             // so the page's action calls identify this notification.
-                            var js = _arg2.Replace("{{id}}", notification.Id).Replace("{{version}}", notification.Version.ToString());
+                            var js = script.Replace("{{id}}", notification.Id).Replace("{{version}}", notification.Version.ToString());
                             var language = loadParameters.reaverAdapter.GetLocale().language;
-                            return Bind(GetTranslation("Dismiss", language, assembly, notification), _arg4 =>
-                                Bind(GetTranslation("Device Manager", language, assembly, notification), _arg5 =>
-                                    FSharpChoice.NewChoice1Of2(_arg1.Replace("/*{{javascript}}*/", js)
-                                         .Replace("/*{{css}}*/", _arg3)
+                            return Bind(GetTranslation("Dismiss", language, assembly, notification), dismissText =>
+                                Bind(GetTranslation("Device Manager", language, assembly, notification), deviceManagerText =>
+                                    FSharpChoice.NewChoice1Of2(html.Replace("/*{{javascript}}*/", js)
+                                         .Replace("/*{{css}}*/", css)
                                          .Replace("{{RTL}}", NotificationBase.textDirection(loadParameters))
                                          .Replace("{{Title}}", System.Net.WebUtility.HtmlEncode(triggerResources.Title))
                                          .Replace("{{Body}}", System.Net.WebUtility.HtmlEncode(triggerResources.Message))
@@ -111,8 +111,8 @@ namespace Device.Resource.Conflict
             </svg>
             ")
                                          .Replace("{{Display_Date}}", triggerResources.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(language)))
-                                         .Replace("{{Dismiss}}", _arg4)
-                                         .Replace("{{DeviceManager}}", _arg5))));
+                                         .Replace("{{Dismiss}}", dismissText)
+                                         .Replace("{{DeviceManager}}", deviceManagerText))));
                         })));
 
             /// <summary>
@@ -121,35 +121,35 @@ namespace Device.Resource.Conflict
             /// each yields DoNotTrigger with its reason string.
             /// </summary>
             public override FSharpChoiceTrigger checkTriggering(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification) =>
-                Bind(NotificationBase.getAppstate(loadParameters), _arg6 =>
-                    Bind(Utilities.OptionToChoice(DoNotTrigger("event_datastore_missing"), loadParameters.eventDataStoreAdapter), _arg7 =>
+                Bind(NotificationBase.getAppstate(loadParameters), appState =>
+                    Bind(Utilities.OptionToChoice(DoNotTrigger("event_datastore_missing"), loadParameters.eventDataStoreAdapter), eventDataStore =>
                         Bind(Utilities.OptionToChoice(DoNotTrigger("warning_not_found"),
                                 Microsoft.FSharp.Collections.SeqModule.TryHead(
-                                    _arg7.GetSystemEvents(DateTime.UtcNow.Subtract(TimeSpan.FromDays(30)))
+                                    eventDataStore.GetSystemEvents(DateTime.UtcNow.Subtract(TimeSpan.FromDays(30)))
                                          .Where(x => String.Equals(x.Alert.Key.ToLowerInvariant().Trim(), "resourceconflict"))
-                                         .OrderByDescending(x => x.Alert.TimeStamp))), _arg8 =>
-                             Bind(String.IsNullOrWhiteSpace(_arg8.Alert.Title) ? FSharpChoice.NewChoice2Of2(DoNotTrigger("title_missing")) : FSharpChoice.NewChoice1Of2(_arg8.Alert.Title), _arg9 =>
-                                 Bind(String.IsNullOrWhiteSpace(_arg8.Alert.Message) ? FSharpChoice.NewChoice2Of2(DoNotTrigger("message_missing")) : FSharpChoice.NewChoice1Of2(_arg8.Alert.Message), _arg10 =>
+                                         .OrderByDescending(x => x.Alert.TimeStamp))), conflict =>
+                             Bind(String.IsNullOrWhiteSpace(conflict.Alert.Title) ? FSharpChoice.NewChoice2Of2(DoNotTrigger("title_missing")) : FSharpChoice.NewChoice1Of2(conflict.Alert.Title), title =>
+                                 Bind(String.IsNullOrWhiteSpace(conflict.Alert.Message) ? FSharpChoice.NewChoice2Of2(DoNotTrigger("message_missing")) : FSharpChoice.NewChoice1Of2(conflict.Alert.Message), message =>
                                  {
                                      // Passed through without a blank check, unlike title and
                                      // message.
-                                     string deviceName = _arg8.Alert.DeviceName;
+                                     string deviceName = conflict.Alert.DeviceName;
 
                                      var isNewEvent = false;
                                      // Stored as "yyyy-MM-ddTHH:mm:ssZ" with no fractional
                                      // seconds, so the alert's time is compared in that same form.
-                                     var lastEvent = _arg6.RequestEntry("notification.Device.Resource.Conflict.Warning.last.event.date");
+                                     var lastEvent = appState.RequestEntry(TestInterfaces.lastEventDate);
                                      if (lastEvent != null)
                                      {
                                          var parsedLastEvent = Utilities.ParseISO8601(lastEvent.Value);
                                          // A stored date that fails to parse, or is older than the
                                          // newest alert, counts as a new event: the stored date
                                          // moves forward and the notice is shown again.
-                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= Utilities.ParseISO8601(_arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Item2)) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); isNewEvent = true; }
+                                         if (!(parsedLastEvent.Item1 && parsedLastEvent.Item2 >= Utilities.ParseISO8601(conflict.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Item2)) { appState.AddEntry(TestInterfaces.lastEventDate, conflict.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); isNewEvent = true; }
                                      }
                                      else
                                      {
-                                         _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.last.event.date", _arg8.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
+                                         appState.AddEntry(TestInterfaces.lastEventDate, conflict.Alert.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
                                          isNewEvent = true;
                                      }
 
@@ -157,28 +157,26 @@ namespace Device.Resource.Conflict
                                      // A new event resets the display date to now and clears any
                                      // dismissed, archived or read status, so a later conflict
                                      // brings back a notice the user already closed.
-                                     if (isNewEvent) { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); _arg6.RemoveEntry("notification.Device.Resource.Conflict.Warning.status"); }
+                                     if (isNewEvent) { appState.AddEntry(TestInterfaces.displayDateKey, (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); appState.RemoveEntry(TestInterfaces.statusKey); }
                                      else
                                      {
                                          // The same event seen again keeps its first display date.
                                          // A missing or unparsable value is replaced with now and
                                          // saved.
-                                         var displayTime = _arg6.RequestEntry("notification.Device.Resource.Conflict.Warning.display.date");
+                                         var displayTime = appState.RequestEntry(TestInterfaces.displayDateKey);
                                          if (displayTime != null)
                                          {
                                              var parsedDisplayTime = Utilities.ParseISO8601(displayTime.Value);
                                              if (parsedDisplayTime.Item1) { dateTime = parsedDisplayTime.Item2; }
-                                             else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
+                                             else { appState.AddEntry(TestInterfaces.displayDateKey, (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
                                          }
-                                         else { _arg6.AddEntry("notification.Device.Resource.Conflict.Warning.display.date", (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
+                                         else { appState.AddEntry(TestInterfaces.displayDateKey, (dateTime = DateTime.UtcNow).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
                                      }
 
                                      // The notice shows when it was first displayed for this
                                      // event, not when the conflict was logged. buildHtml formats
                                      // this value as the visible date.
-                                     var eventTimestamp = dateTime;
-
-                                     return FSharpChoiceTrigger.NewChoice1Of2(new TestInterfaces.TriggerResources(eventTimestamp, deviceName, _arg9, _arg10));
+                                     return FSharpChoiceTrigger.NewChoice1Of2(new TestInterfaces.TriggerResources(dateTime, deviceName, title, message));
                                  })))));
 
             /// <summary>
@@ -186,7 +184,7 @@ namespace Device.Resource.Conflict
             /// every path succeeds, including device_manager, which only records the click.
             /// </summary>
             public override FSharpChoiceUnit handleAction(string notificationEvent, System.Collections.Generic.IEnumerable<Tuple<string, string>> arguments, LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification) =>
-                Bind(NotificationBase.getAppstate(loadParameters), _arg11 =>
+                Bind(NotificationBase.getAppstate(loadParameters), appState =>
                 {
                     if (string.Equals(notificationEvent, "dismiss"))
                     {
@@ -194,17 +192,17 @@ namespace Device.Resource.Conflict
                         loadParameters.telemetryAdapter.TrackClick("button_dismiss", "/notifications/details", FSharpOption<string>.Some(notification.Id), FSharpOption<int>.Some(notification.Version), "navigate", FSharpOption<string>.Some("/notifications/overview"), null);
                         LogAddonAction(notification, Utilities.AddonActionStrings.SetAppstateValue, "dismissed");
                         // The status is cleared by checkTriggering when a newer alert arrives.
-                        _arg11.AddEntry("notification.Device.Resource.Conflict.Warning.status", "dismissed");
+                        appState.AddEntry(TestInterfaces.statusKey, "dismissed");
                     }
                     else if (string.Equals(notificationEvent, "archive"))
                     {
                         LogAddonAction(notification, Utilities.AddonActionStrings.SetAppstateValue, "archived");
-                        _arg11.AddEntry("notification.Device.Resource.Conflict.Warning.status", "archived");
+                        appState.AddEntry(TestInterfaces.statusKey, "archived");
                     }
                     else if (string.Equals(notificationEvent, "read"))
                     {
                         LogAddonAction(notification, Utilities.AddonActionStrings.SetAppstateValue, "read");
-                        _arg11.AddEntry("notification.Device.Resource.Conflict.Warning.status", "read");
+                        appState.AddEntry(TestInterfaces.statusKey, "read");
                     }
                     else if (string.Equals(notificationEvent, "device_manager"))
                     {

@@ -1215,7 +1215,7 @@ namespace Device.Resource.Conflict
                             AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appStateDataStoreAdapter = option2.Value;
                             // The status lives in the app state data store under this fixed key.
                             // Its values are compared ordinally and are case-sensitive.
-                            Microsoft.FSharp.Core.FSharpOption<string> entry = appStateDataStoreAdapter.RequestEntry("notification.Device.Resource.Conflict.Warning.status");
+                            Microsoft.FSharp.Core.FSharpOption<string> entry = appStateDataStoreAdapter.RequestEntry(TestInterfaces.statusKey);
                             if (entry == null)
                             {
                                 return Addon.Interfaces.V3.ToolboxNotificationStatusV3.Unread;
