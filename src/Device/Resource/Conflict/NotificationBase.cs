@@ -1068,11 +1068,11 @@ namespace Device.Resource.Conflict
                 this.version = version;
             }
             [Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {1, 1})]
-            public abstract Microsoft.FSharp.Core.FSharpChoice<TestInterfaces.TriggerResources, Addon.Common.Utilities.ChoiceMessage> checkTriggering(Addon.Interfaces.V3.LoadParametersV3 p0, Addon.Interfaces.V3.IToolboxCustomNotificationV3 p1);
+            public abstract Microsoft.FSharp.Core.FSharpChoice<TestInterfaces.TriggerResources, Addon.Common.Utilities.ChoiceMessage> checkTriggering(Addon.Interfaces.V3.LoadParametersV3 loadParameters, Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification);
             [Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {1, 1, 1, 1})]
-            public abstract Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Addon.Common.Utilities.ChoiceMessage> handleAction(string p0, System.Collections.Generic.IEnumerable<System.Tuple<string, string>> p1, Addon.Interfaces.V3.LoadParametersV3 p2, Addon.Interfaces.V3.IToolboxCustomNotificationV3 p3);
+            public abstract Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Addon.Common.Utilities.ChoiceMessage> handleAction(string notificationEvent, System.Collections.Generic.IEnumerable<System.Tuple<string, string>> arguments, Addon.Interfaces.V3.LoadParametersV3 loadParameters, Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification);
             [Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {1, 1, 1, 1})]
-            public abstract Microsoft.FSharp.Core.FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage> buildHtml(Addon.Interfaces.V3.LoadParametersV3 p0, Addon.Interfaces.V3.IToolboxCustomNotificationV3 p1, System.Reflection.Assembly p2, TestInterfaces.TriggerResources p3);
+            public abstract Microsoft.FSharp.Core.FSharpChoice<string, Addon.Common.Utilities.ChoiceMessage> buildHtml(Addon.Interfaces.V3.LoadParametersV3 loadParameters, Addon.Interfaces.V3.IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, TestInterfaces.TriggerResources triggerResources);
             string Addon.Interfaces.V3.IToolboxCustomNotificationV3.Id
             {
                 get
