@@ -11,8 +11,8 @@ using static Addon.Common.Utilities;
 
 namespace Addon.Common
 {
-  using Astring = Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>;
-  using Amessage = Utilities.ChoiceMessage;
+  using ActionDetails = Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>;
+  using ChoiceMessage = Utilities.ChoiceMessage;
   using LogAndTrackFunc = FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>>;
 
   public static partial class UtilitiesV2
@@ -60,7 +60,7 @@ namespace Addon.Common
         // comparison, since a resume cannot be matched against an unknown version.
         if (string.IsNullOrEmpty(etagTag))
         {
-          etagChoice = FSharpChoice<string, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlyFailure(Amessage.NewAction(new Astring(AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), defaultMetaData))));
+          etagChoice = FSharpChoice<string, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(new ActionDetails(AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), defaultMetaData))));
         }
         else
         {
@@ -121,7 +121,7 @@ namespace Addon.Common
       {
         // None becomes an EarlyFailure tagged "etag_missing"; Some yields the cached tag for the
         // next step.
-        var etagChoice = OptionToChoice<ChoiceOverload<Unit>, string>(ChoiceOverload<Unit>.NewEarlyFailure(Amessage.NewAction(new Astring(AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("etag_missing"), defaultMetaData))), cachedEtag);
+        var etagChoice = OptionToChoice<ChoiceOverload<Unit>, string>(ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(new ActionDetails(AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("etag_missing"), defaultMetaData))), cachedEtag);
         // The cached tag is passed on to CheckResponseEtag as its Invoke argument rather than
         // through its constructor.
         return either.Bind<string, ChoiceOverload<Unit>, Unit>(etagChoice, new CheckResponseEtag(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
