@@ -20,7 +20,7 @@ using AddOn.Interfaces.V1;
 using static Addon.Common.Utilities;
 
 namespace Addon.Common {
-    using ResourceTag = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>;
+    using DownloadResult = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>;
     using LogAndTrack = FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>>;
 
     public static partial class UtilitiesV3 {
@@ -83,16 +83,16 @@ namespace Addon.Common {
             logAndTrack.Invoke(action).Invoke(value).Invoke(metaData).Invoke(level);
         }
 
-        private static ResourceTag VerifyFile(FSharpTypeFunc verifyFile, long length, Guid requestGuid) {
+        private static DownloadResult VerifyFile(FSharpTypeFunc verifyFile, long length, Guid requestGuid) {
             // verifyFile is a generic F# function value and must be specialized at Unit before it
             // can be cast to its curried long -> Guid -> result shape. A different type argument
             // would make this cast fail at runtime.
-            var verify = (FSharpFunc<long, FSharpFunc<Guid, ResourceTag>>)verifyFile.Specialize<Unit>();
+            var verify = (FSharpFunc<long, FSharpFunc<Guid, DownloadResult>>)verifyFile.Specialize<Unit>();
             return verify.Invoke(length).Invoke(requestGuid);
         }
 
         [Serializable]
-        internal sealed class LogDownloadCompleteClosure : FSharpFunc<Unit, ResourceTag> {
+        internal sealed class LogDownloadCompleteClosure : FSharpFunc<Unit, DownloadResult> {
             public LogAndTrack logAndTrack;
             public FSharpOption<FSharpMap<string, string>> defaultMetaData;
             public HttpResponseMessage response;
@@ -103,7 +103,7 @@ namespace Addon.Common {
                 this.response = response;
             }
 
-            public override ResourceTag Invoke(Unit _) {
+            public override DownloadResult Invoke(Unit _) {
                 // The status code is logged as its lower-cased enum name, such as "ok" or
                 // "partialcontent", not as the numeric code.
                 Log(logAndTrack, AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), defaultMetaData, LogLevel.Info);
@@ -113,7 +113,7 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class VerifyWrittenFileClosure : FSharpFunc<long, ResourceTag> {
+        internal sealed class VerifyWrittenFileClosure : FSharpFunc<long, DownloadResult> {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;
             public LogAndTrack logAndTrack;
@@ -140,8 +140,8 @@ namespace Addon.Common {
             /// size. Only without the header is the written length trusted and stored as the size
             /// entry.
             /// </summary>
-            public override ResourceTag Invoke(long writtenLength) {
-                ResourceTag verification;
+            public override DownloadResult Invoke(long writtenLength) {
+                DownloadResult verification;
                 if (headerContentLength != null) {
                     verification = VerifyFile(verifyFile, headerContentLength.Value, requestGuid);
                 } else {
@@ -164,7 +164,7 @@ namespace Addon.Common {
         /// content, and then hands off to verification.
         /// </summary>
         [Serializable]
-        internal sealed class RetrieveProcessFilesClosure : FSharpFunc<Unit, ResourceTag> {
+        internal sealed class RetrieveProcessFilesClosure : FSharpFunc<Unit, DownloadResult> {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;
             public LogAndTrack logAndTrack;
@@ -185,7 +185,7 @@ namespace Addon.Common {
                 this.response = response;
             }
 
-            public override ResourceTag Invoke(Unit _) {
+            public override DownloadResult Invoke(Unit _) {
                 // A null ContentLength becomes None, which leaves the size entry unset here and
                 // makes VerifyWrittenFileClosure fall back to the byte count actually written.
                 var headerContentLength = OptionModule.OfNullable(response.Content.Headers.ContentLength);
@@ -215,7 +215,7 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed partial class ProcessDownloadResponseClosure : FSharpFunc<Unit, ResourceTag> {
+        internal sealed partial class ProcessDownloadResponseClosure : FSharpFunc<Unit, DownloadResult> {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;
             public LogAndTrack logAndTrack;
