@@ -20,7 +20,7 @@ namespace Addon.Common
     {
         /// <summary>
         /// Closure that runs the second check of the resume chain: it needs a non-empty ETag on the
-        /// server response before handing both tags and all shared resources on to lm.
+        /// server response before handing both tags and all shared resources on to CompareEtag.
         /// </summary>
         [Serializable]
         internal sealed class EtagHeaderCheck : FSharpFunc<string, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
@@ -74,10 +74,10 @@ namespace Addon.Common
                 {
                     etagChoice = FSharpChoice<string, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(etag);
                 }
-                // Binding on the either builder means lm only runs when etagChoice is Choice1Of2;
+                // Binding on the either builder means CompareEtag only runs when etagChoice is Choice1Of2;
                 // an early failure passes straight through as the result without touching app
                 // state or files.
-                return builder.Bind<string, Utilities.ChoiceOverload<Unit>, Unit>(etagChoice, new UtilitiesV4.lm(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response, cachedEtag));
+                return builder.Bind<string, Utilities.ChoiceOverload<Unit>, Unit>(etagChoice, new UtilitiesV4.CompareEtag(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response, cachedEtag));
             }
         }
 
@@ -386,13 +386,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class lt : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed partial class LogDownloadCompleteStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             public FSharpOption<FSharpMap<string, string>> defaultMetaData;
             public HttpResponseMessage _arg6;
 
-            internal lt(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
+            internal LogDownloadCompleteStep(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
             {
                 this.logAndTrack = logAndTrack;
                 this.defaultMetaData = defaultMetaData;

@@ -21,7 +21,7 @@ namespace Addon.Common
 
     public static partial class UtilitiesV4
     {
-        internal sealed partial class lt : FSharpFunc<Unit, DownloadResult>
+        internal sealed partial class LogDownloadCompleteStep : FSharpFunc<Unit, DownloadResult>
         {
             /// <summary>
             /// Final step: logs the completion entry with the response status.
@@ -94,7 +94,7 @@ namespace Addon.Common
                     verified = FSharpFunc<long, Guid>.InvokeFast(verify, bytesWritten, requestGuid);
                 }
 
-                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(verified, new lt(logAndTrack, defaultMetaData, _arg6));
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(verified, new LogDownloadCompleteStep(logAndTrack, defaultMetaData, _arg6));
             }
         }
 
@@ -210,7 +210,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class lx : FSharpFunc<HttpResponseMessage, DownloadResult>
+        internal sealed partial class HandleResponseStep : FSharpFunc<HttpResponseMessage, DownloadResult>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -223,7 +223,7 @@ namespace Addon.Common
             public Guid requestGuid;
             public MetaData defaultMetaData;
 
-            internal lx(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, MetaData defaultMetaData)
+            internal HandleResponseStep(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, MetaData defaultMetaData)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;

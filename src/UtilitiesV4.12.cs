@@ -14,7 +14,7 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV4
     {
-        internal sealed partial class lx : FSharpFunc<HttpResponseMessage, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed partial class HandleResponseStep : FSharpFunc<HttpResponseMessage, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
         {
             /// <summary>
             /// Maps the response status to the next step. 200 writes a full body, 206 appends to
@@ -60,7 +60,7 @@ namespace Addon.Common
         /// the response to the status dispatcher.
         /// </summary>
         [Serializable]
-        internal sealed class ly : FSharpFunc<HttpClient, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class SendRequestStep : FSharpFunc<HttpClient, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -81,7 +81,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Guid requestGuid;
             [DebuggerNonUserCode]
-            internal ly(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, UtilitiesV1.REQUEST_TYPE requestType, Guid requestGuid)
+            internal SendRequestStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, UtilitiesV1.REQUEST_TYPE requestType, Guid requestGuid)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -113,7 +113,7 @@ namespace Addon.Common
                         // 1048576 bytes already on disk.
                         string range = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<long, string>, _, string, string, long>("bytes=%i-")).Invoke(offset);
                         // The header goes into DefaultRequestHeaders, so it applies to every
-                        // request made by this client. This is only correct because lz creates a
+                        // request made by this client. This is only correct because CreateClientStep creates a
                         // client for each attempt.
                         client.DefaultRequestHeaders.Add("Range", range);
                         // Partial downloads also record the offset, so a resumed attempt can be
@@ -131,7 +131,7 @@ namespace Addon.Common
                 // streamed by the status handlers instead of being buffered in memory first.
                 // RunSynchronously blocks the calling thread, and an exception from GetAsync
                 // propagates out of Invoke.
-                return Utilities.Using(Utilities.either, FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead)), null, null), new UtilitiesV4.lx(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
+                return Utilities.Using(Utilities.either, FSharpAsync.RunSynchronously(FSharpAsync.AwaitTask(client.GetAsync(downloaderResources.RequestUrl, HttpCompletionOption.ResponseHeadersRead)), null, null), new UtilitiesV4.HandleResponseStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
             }
         }
         /// <summary>
@@ -139,7 +139,7 @@ namespace Addon.Common
         /// identifier and the client.
         /// </summary>
         [Serializable]
-        internal sealed class lz : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class CreateClientStep : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -156,7 +156,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<string> cachedEtag;
             [DebuggerNonUserCode]
-            internal lz(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
+            internal CreateClientStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -174,7 +174,7 @@ namespace Addon.Common
                 var requestGuid = System.Guid.NewGuid();
                 // A client is built through the configured proxy when one is available; otherwise
                 // a plain HttpClient is used.
-                return Utilities.Using(Utilities.either, OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(UtilitiesV4._client, OptionModule.Map(UtilitiesV4.getHandler, UtilitiesV1.CreateWebProxyV1(appstate)))), new UtilitiesV4.ly(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+                return Utilities.Using(Utilities.either, OptionModule.DefaultValue(new HttpClient(), OptionModule.Map(UtilitiesV4._client, OptionModule.Map(UtilitiesV4.getHandler, UtilitiesV1.CreateWebProxyV1(appstate)))), new UtilitiesV4.SendRequestStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
             }
         }
         /// <summary>
@@ -221,7 +221,7 @@ namespace Addon.Common
                 // A range request is only built when both a cached entity tag entry and a local
                 // file size exist. If either is missing, the download starts over with FULL,
                 // because the local bytes cannot be matched to the server copy.
-                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.either.Run(UtilitiesV4.requestHeaderfunc(logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value, downloaderResources, appstate)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.lz(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.either.Run(UtilitiesV4.requestHeaderfunc(logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value, downloaderResources, appstate)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.CreateClientStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
             }
         }
         [Serializable]

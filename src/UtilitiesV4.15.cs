@@ -14,7 +14,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
 
     public static partial class UtilitiesV4
     {
-        internal sealed partial class oj<T> : FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>
+        internal sealed partial class ReportDownloadComplete<T> : FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>
         {
             public bool trackAction;
             public T addon;
@@ -22,7 +22,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
             public FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction;
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal oj(bool trackAction, T addon, string manifestUrl, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            internal ReportDownloadComplete(bool trackAction, T addon, string manifestUrl, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction)
             {
                 this.trackAction = trackAction;
                 this.addon = addon;
@@ -60,7 +60,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
         }
         /// <summary>
         /// Third step of the chain. It reports the start, downloads the bytes, then continues with
-        /// oj.
+        /// ReportDownloadComplete.
         /// </summary>
         [Serializable]
         internal sealed class DownloadFromUri<T> : FSharpFunc<Uri, FSharpChoice<byte[], ChoiceMessage>>
@@ -116,8 +116,8 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
                 }
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv action tagged
                 // "downloading", and the bytes are never reported as complete. Only a Some value
-                // reaches oj, which logs completion.
-                return b.Bind(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(_arg3)), new oj<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
+                // reaches ReportDownloadComplete, which logs completion.
+                return b.Bind(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(_arg3)), new ReportDownloadComplete<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
             }
         }
         /// <summary>
@@ -214,11 +214,11 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             }
         }
         [Serializable]
-        internal sealed class oo<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], ChoiceMessage>>
+        internal sealed class DownloadManifestFile<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], ChoiceMessage>>
         {
             public bool trackAction;
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal oo(bool trackAction)
+            internal DownloadManifestFile(bool trackAction)
             {
                 this.trackAction = trackAction;
             }
@@ -229,7 +229,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
 {
                 FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> a = new LogAddonActionUsingParametersClosure<T>();
-                FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> b = new ox<T>();
+                FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> b = new LogToLoadedAdapter<T>();
                 return either.Run(new CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, a, b));
             }
         }
@@ -311,10 +311,10 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             }
         }
         [Serializable]
-        internal sealed class ox<T> : OptimizedClosures.FSharpFunc<T, LogLevel, string, Unit>
+        internal sealed class LogToLoadedAdapter<T> : OptimizedClosures.FSharpFunc<T, LogLevel, string, Unit>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal ox()
+            internal LogToLoadedAdapter()
             {
             }
             /// <summary>

@@ -281,7 +281,7 @@ namespace Addon.Common
         /// happen only if that call succeeds.
         /// </summary>
         [Serializable]
-        internal sealed class jc : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>
+        internal sealed class DeleteDirectoryThenWrite : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -303,7 +303,7 @@ namespace Addon.Common
             public HttpResponseMessage response;
 
             [DebuggerNonUserCode]
-            internal jc(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, Guid requestGuid, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
+            internal DeleteDirectoryThenWrite(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, Guid requestGuid, FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -321,7 +321,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class jd : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>
+        internal sealed class ConditionalDownloadRequest : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -340,7 +340,7 @@ namespace Addon.Common
             public UtilitiesV1.REQUEST_TYPE requestType;
 
             [DebuggerNonUserCode]
-            internal jd(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+            internal ConditionalDownloadRequest(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -380,7 +380,7 @@ namespace Addon.Common
                     switch (response.StatusCode)
                     {
                         case HttpStatusCode.OK:
-                            return Utilities.either.Run(new UtilitiesV4.jc(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
+                            return Utilities.either.Run(new UtilitiesV4.DeleteDirectoryThenWrite(this.appstate, this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, requestGuid, metaData, response));
                         case HttpStatusCode.PartialContent:
                             return Utilities.either.Run(new UtilitiesV4.WriteResponseToDisk(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.expectedFileSize, requestGuid, metaData, response));
                         case HttpStatusCode.RequestedRangeNotSatisfiable:

@@ -88,7 +88,7 @@ namespace Addon.Common
             {
                 return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
             }
-            return Utilities.either.Run(new jd(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, filesizeIndex, requestType));
+            return Utilities.either.Run(new ConditionalDownloadRequest(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, filesizeIndex, requestType));
         }
 
         /// <summary>

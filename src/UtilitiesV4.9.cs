@@ -13,7 +13,7 @@ namespace Addon.Common
 {
   public static partial class UtilitiesV4
   {
-    internal sealed partial class lg : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+    internal sealed partial class ClearDownloadState : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
       public IAppStateDataStoreAdapterV1 appstate;
       public ResumeDownloaderResources downloaderResources;
@@ -22,7 +22,7 @@ namespace Addon.Common
       public FSharpOption<FSharpMap<string, string>> defaultMetaData;
 
       [DebuggerNonUserCode]
-      internal lg(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
+      internal ClearDownloadState(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;
@@ -272,7 +272,7 @@ namespace Addon.Common
     /// in (currentValue) and, only when they differ, clears resume state before going on.
     /// </summary>
     [Serializable]
-    internal sealed class lm : FSharpFunc<string, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+    internal sealed class CompareEtag : FSharpFunc<string, FSharpChoice<Unit, ChoiceOverload<Unit>>>
     {
       public IAppStateDataStoreAdapterV1 appstate;
 
@@ -306,7 +306,7 @@ namespace Addon.Common
       public string cachedValue;
 
       [DebuggerNonUserCode]
-      internal lm(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response, string cachedValue)
+      internal CompareEtag(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response, string cachedValue)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;
@@ -329,7 +329,7 @@ namespace Addon.Common
         // string.Equals is ordinal and null-tolerant: two nulls count as equal, so no cleanup
         // runs; null against a non-null value counts as a change and triggers it.
         if (!string.Equals(cachedValue, currentValue))
-          cleanup = Utilities.either.Run((FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.lg(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
+          cleanup = Utilities.either.Run((FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.ClearDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
         else
           cleanup = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit) null);
         // Cleanup is bound before the write, so a failed cleanup short-circuits the either chain

@@ -197,8 +197,8 @@ namespace Addon.Common{
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVV4<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction){
       // The manifest download is partially applied with trackAction so the CSV body can fetch the
       // list without knowing about tracking.
-      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> fSharpFunc = new oo<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ox<T>();
+      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> fSharpFunc = new DownloadManifestFile<T>(trackAction);
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogToLoadedAdapter<T>();
       // The ETag and targeted keys are passed through so the body can consult and update stored
       // state for this CSV.
       return Utilities.either.Run(new UtilitiesV3.CheckServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, fSharpFunc, log));
