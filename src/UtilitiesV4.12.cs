@@ -8,22 +8,20 @@ using System.Net.Http;
 
 using V1 = AddOn.Interfaces.V1;
 
-using _ = Microsoft.FSharp.Core.Unit;
-
 namespace Addon.Common
 {
     public static partial class UtilitiesV4
     {
-        internal sealed partial class HandleResponseStep : FSharpFunc<HttpResponseMessage, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed partial class HandleResponseStep : FSharpFunc<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             /// <summary>
             /// Maps the response status to the next step. 200 writes a full body, 206 appends to
             /// the partial file, 416 handles an offset past the end, and anything else fails.
             /// </summary>
-            public override FSharpChoice<_, Utilities.ChoiceOverload<_>> Invoke(HttpResponseMessage response)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(HttpResponseMessage response)
             {
                 HttpStatusCode statusCode = response.StatusCode;
-                FSharpChoice<_, Utilities.ChoiceOverload<_>> result;
+                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
                 switch (statusCode)
                 {
                     case HttpStatusCode.OK:
@@ -49,7 +47,7 @@ namespace Addon.Common
                         // Any other status ends the chain as an early failure, so nothing is
                         // written or verified. The detail is the lowercased enum name, so NotFound
                         // is logged as "notfound".
-                        result = FSharpChoice<_, Utilities.ChoiceOverload<_>>.NewChoice2Of2(Utilities.ChoiceOverload<_>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(action, FSharpOption<string>.Some(failedStatus.ToString().ToLowerInvariant()), defaultMetaData))));
+                        result = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(action, FSharpOption<string>.Some(failedStatus.ToString().ToLowerInvariant()), defaultMetaData))));
                         break;
                 }
                 return Utilities.either.ReturnFrom(result);
@@ -60,12 +58,12 @@ namespace Addon.Common
         /// the response to the status dispatcher.
         /// </summary>
         [Serializable]
-        internal sealed class SendRequestStep : FSharpFunc<HttpClient, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class SendRequestStep : FSharpFunc<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpTypeFunc writeHelper;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -81,7 +79,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public Guid requestGuid;
             [DebuggerNonUserCode]
-            internal SendRequestStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, UtilitiesV1.REQUEST_TYPE requestType, Guid requestGuid)
+            internal SendRequestStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, UtilitiesV1.REQUEST_TYPE requestType, Guid requestGuid)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -94,7 +92,7 @@ namespace Addon.Common
                 this.requestType = requestType;
                 this.requestGuid = requestGuid;
             }
-            public override FSharpChoice<_, Utilities.ChoiceOverload<_>> Invoke(HttpClient client)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(HttpClient client)
             {
                 // Connection: close stops a half-read response from leaving a pooled connection
                 // behind for the next attempt.
@@ -111,7 +109,7 @@ namespace Addon.Common
                         // The open-ended range asks for everything from the offset to the end. An
                         // offset of 1048576 gives "bytes=1048576-", so the server skips the first
                         // 1048576 bytes already on disk.
-                        string range = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<long, string>, _, string, string, long>("bytes=%i-")).Invoke(offset);
+                        string range = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(offset);
                         // The header goes into DefaultRequestHeaders, so it applies to every
                         // request made by this client. This is only correct because CreateClientStep creates a
                         // client for each attempt.
@@ -139,12 +137,12 @@ namespace Addon.Common
         /// identifier and the client.
         /// </summary>
         [Serializable]
-        internal sealed class CreateClientStep : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class CreateClientStep : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpTypeFunc writeHelper;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -156,7 +154,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<string> cachedEtag;
             [DebuggerNonUserCode]
-            internal CreateClientStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
+            internal CreateClientStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -167,7 +165,7 @@ namespace Addon.Common
                 this.cachedContentLength = cachedContentLength;
                 this.cachedEtag = cachedEtag;
             }
-            public override FSharpChoice<_, Utilities.ChoiceOverload<_>> Invoke(UtilitiesV1.REQUEST_TYPE requestType)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(UtilitiesV1.REQUEST_TYPE requestType)
             {
                 // A fresh identifier for each attempt ties the start log, the status handling and
                 // the failure metadata of a single request together.
@@ -182,12 +180,12 @@ namespace Addon.Common
         /// the local file size, then runs the attempt.
         /// </summary>
         [Serializable]
-        internal sealed class ResumeDownloadStep : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpTypeFunc writeHelper;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -201,7 +199,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<long> fileSizeOption;
             [DebuggerNonUserCode]
-            internal ResumeDownloadStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            internal ResumeDownloadStep(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -213,7 +211,7 @@ namespace Addon.Common
                 this.cachedContentLength = cachedContentLength;
                 this.fileSizeOption = fileSizeOption;
             }
-            public override FSharpChoice<_, Utilities.ChoiceOverload<_>> Invoke(_ unitValue)
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitValue)
             {
                 // The entity tag is read before the request type is chosen. The same value is
                 // later passed to the 206 handler, so both decisions use one reading of the store.
@@ -221,16 +219,16 @@ namespace Addon.Common
                 // A range request is only built when both a cached entity tag entry and a local
                 // file size exist. If either is missing, the download starts over with FULL,
                 // because the local bytes cannot be matched to the server copy.
-                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.either.Run(UtilitiesV4.requestHeaderfunc(logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value, downloaderResources, appstate)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<_>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.CreateClientStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+                return Utilities.either.Bind(cachedEtag != null ? !(fileSizeOption == null) ? Utilities.either.Run(UtilitiesV4.requestHeaderfunc(logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value, downloaderResources, appstate)) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL) : FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL), new UtilitiesV4.CreateClientStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
             }
         }
         [Serializable]
-        internal sealed partial class DownloadAllowedCheck : FSharpFunc<_, FSharpChoice<_, Utilities.ChoiceOverload<_>>>
+        internal sealed partial class DownloadAllowedCheck : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpTypeFunc writeHelper;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -244,7 +242,7 @@ namespace Addon.Common
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpOption<long> fileSizeOption;
             [DebuggerNonUserCode]
-            internal DownloadAllowedCheck(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, _>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            internal DownloadAllowedCheck(V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
