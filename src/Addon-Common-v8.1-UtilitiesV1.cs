@@ -71,14 +71,14 @@ namespace Addon.Common
                 {
                     // The range step decides the request type from the file size and the stored
                     // range value. It is delayed so it runs only inside the either workflow, and a
-                    // failure there short-circuits before atw.
+                    // failure there short-circuits before StartDownloadAttempt.
                     requestType = Utilities.either.Run(new DetermineRequestType(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, this.fileSizeOption.Value, rangeEntry.Value));
                 }
                 else requestType = FSharpChoice<REQUEST_TYPE, ChoiceOverload<Unit>>.NewChoice1Of2(REQUEST_TYPE.FULL);
 
-                // rangeEntry goes to atw even when the request type is FULL, so that step
+                // rangeEntry goes to StartDownloadAttempt even when the request type is FULL, so that step
                 // sees what was stored regardless of which branch was taken.
-                return Utilities.either.Bind<REQUEST_TYPE, ChoiceOverload<Unit>, Unit>(requestType, new atw(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, rangeEntry));
+                return Utilities.either.Bind<REQUEST_TYPE, ChoiceOverload<Unit>, Unit>(requestType, new StartDownloadAttempt(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, rangeEntry));
             }
         }
         

@@ -246,7 +246,7 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed partial class apw : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+    internal sealed partial class SendConditionalGetStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
     {
       public IDownloadResumeHelper mDownLoaderHelper;
       

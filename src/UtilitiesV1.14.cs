@@ -47,7 +47,7 @@ namespace Addon.Common
       // The same HTTP request step as the helper pipeline's.
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
         {
-        return new apw(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, expectedFileSize, requestType).Invoke(null);
+        return new SendConditionalGetStep(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, expectedFileSize, requestType).Invoke(null);
         }
       }
 

@@ -315,7 +315,7 @@ namespace Addon.Common
         /// the configured proxy when one exists.
         /// </summary>
         [Serializable]
-        internal sealed class atw : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+        internal sealed class StartDownloadAttempt : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -333,7 +333,7 @@ namespace Addon.Common
 
             public FSharpOption<string> cachedEtag;
 
-            internal atw(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
+            internal StartDownloadAttempt(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
                 : base()
             {
                 this.appstate = appstate;

@@ -140,7 +140,7 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileHelperV1<T>(FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction, Boolean trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String manifestUrl)
         {
-            return Utilities.either.Run(new bah<T>(telemetryFunction, logFunction, trackAction, addon, downloader, appstate, manifestUrl));
+            return Utilities.either.Run(new CheckAllowedThenDownloadFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, appstate, manifestUrl));
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<byte[], ChoiceMessage> DownloadManifestFileV1<T>(Boolean trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, String manifestUrl)
         {
-            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new baw<T>();
+            FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new TrackAddonActionFunc<T>();
             FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogAddonMsgFunc<T>();
 
             return Utilities.either.Run(new DownloadIfAllowedFunc<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
@@ -163,7 +163,7 @@ namespace Addon.Common
         /// </summary>
         public static FSharpChoice<Unit, ChoiceMessage> ServiceTagInCSVHelperV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> retrieveEtag, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], Boolean>> compareParsedCSV, String csvUrl, String serviceTag, String etagKey, String targetedKey, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger)
         {
-            return Utilities.either.Run(new bbq<T>(addon, downloader, appstate, retrieveEtag, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, logger));
+            return Utilities.either.Run(new CheckServiceTagInCsvHelperFunc<T>(addon, downloader, appstate, retrieveEtag, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, logger));
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace Addon.Common
             FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader = new DefaultGetBytes<T>(trackAction);
             FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogToAdapter<T>();
 
-            return Utilities.either.Run(new bdi<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, logger));
+            return Utilities.either.Run(new CheckServiceTagInCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, logger));
         }
 
         /// <summary>

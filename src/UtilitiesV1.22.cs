@@ -18,7 +18,7 @@ namespace Addon.Common
         /// gives one, records the etag, writes the body, then verifies and logs completion.
         /// </summary>
         [Serializable]
-        internal sealed class awo : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+        internal sealed class FullDownloadWriter : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;
@@ -36,7 +36,7 @@ namespace Addon.Common
             public HttpResponseMessage response;
 
             [DebuggerNonUserCode]
-            internal awo(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+            internal FullDownloadWriter(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
                 : base()
             {
                 this.appstate = appstate;
@@ -97,7 +97,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class awp : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
+        internal sealed partial class FullDownloadRestarter : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public ResumeDownloaderResources downloaderResources;
@@ -117,7 +117,7 @@ namespace Addon.Common
             public HttpResponseMessage _arg6;
 
             [DebuggerNonUserCode]
-            internal awp(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
+            internal FullDownloadRestarter(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
                 : base()
             {
                 this.appstate = appstate;

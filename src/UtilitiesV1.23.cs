@@ -12,7 +12,7 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV1
     {
-        internal sealed partial class awp : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed partial class FullDownloadRestarter : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
                 public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
                 {
@@ -20,9 +20,9 @@ namespace Addon.Common
                     var deleteBaseDir = this.tryDeleteBaseDir;
                     var guid = this.requestGuid;
                     // The base directory for this request is cleared before the body is written.
-                    // If the delete returns a failure choice, Bind short-circuits and awo never
+                    // If the delete returns a failure choice, Bind short-circuits and FullDownloadWriter never
                     // runs, so nothing is written over a directory that could not be cleared.
-                    return builder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)deleteBaseDir.Specialize<Unit>()).Invoke(guid), new UtilitiesV1.awo(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this._arg6));
+                    return builder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)deleteBaseDir.Specialize<Unit>()).Invoke(guid), new UtilitiesV1.FullDownloadWriter(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this._arg6));
                 }
         }
 
@@ -93,7 +93,7 @@ namespace Addon.Common
                             // A full 200 reply gets no cached length or entity tag, unlike the 206
                             // branch. When the server ignores the Range header it sends the whole
                             // body, and nothing from an earlier partial download applies to it.
-                            result = Utilities.either.Run(new UtilitiesV1.awp(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
+                            result = Utilities.either.Run(new UtilitiesV1.FullDownloadRestarter(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
                             break;
                         case 206 - 200:
                             // A 206 reply also carries the cached content length and entity tag.
@@ -277,11 +277,11 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// awt chooses between a resumed and a full download from the stored entity tag and the
+        /// RequestTypeChooser chooses between a resumed and a full download from the stored entity tag and the
         /// local file size, then starts the request.
         /// </summary>
         [Serializable]
-        internal sealed class awt : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class RequestTypeChooser : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
                 public IAppStateDataStoreAdapterV1 appstate;
 
@@ -309,7 +309,7 @@ namespace Addon.Common
                 public FSharpOption<long> fileSizeOption;
 
                 [DebuggerNonUserCode]
-                internal awt(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+                internal RequestTypeChooser(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
                     : base()
                 {
                     this.appstate = appstate;

@@ -11,7 +11,7 @@ namespace Addon.Common {
 
     /// <summary>
     /// Second step of a resumed download: checks that downloading is allowed, then hands on to
-    /// awt with all captured state.
+    /// RequestTypeChooser with all captured state.
     /// </summary>
     internal sealed class ResumeIfDownloadAllowed : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> {
       public IAppStateDataStoreAdapterV1 appstate;
@@ -44,14 +44,14 @@ namespace Addon.Common {
         FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> allowedResult;
         if (denied != null) {
           // A refusal becomes EarlyFailure carrying the refusal message, and Bind then skips
-          // awt.
+          // RequestTypeChooser.
           allowedResult = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(denied.Item));
         } else {
           allowedResult = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
         }
-        // awt runs only when the download is allowed; it receives the same
+        // RequestTypeChooser runs only when the download is allowed; it receives the same
         // helpers and the size values worked out earlier.
-        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(allowedResult, new awt(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(allowedResult, new RequestTypeChooser(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
       }
     }
 

@@ -38,7 +38,7 @@ namespace Addon.Common {
     /// inside the either chain until Unit is supplied.
     /// </summary>
     [Serializable]
-    internal sealed class bag<T> : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
+    internal sealed class ParseUrlThenDownloadFunc<T> : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
       public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction;
       public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction;
       public bool trackAction;
@@ -46,7 +46,7 @@ namespace Addon.Common {
       public IDownloaderV1 downloader;
       public string manifestUrl;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bag(
+      internal ParseUrlThenDownloadFunc(
         FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction, 
         FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction, 
         bool trackAction, 
@@ -86,7 +86,7 @@ namespace Addon.Common {
     /// runs only if the one before it succeeded.
     /// </summary>
     [Serializable]
-    internal sealed class bah<T> : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
+    internal sealed class CheckAllowedThenDownloadFunc<T> : FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>> {
       public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction;
       public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction;
       public bool trackAction;
@@ -95,7 +95,7 @@ namespace Addon.Common {
       public IAppStateDataStoreAdapterV1 appstate;
       public string manifestUrl;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bah(
+      internal CheckAllowedThenDownloadFunc(
         FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction, 
         FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction, 
         bool trackAction, 
@@ -117,19 +117,19 @@ namespace Addon.Common {
       /// </summary>
       public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Microsoft.FSharp.Core.Unit unitVar) {
         // The error from DownloadAllowedV1 is returned unchanged. Its Unit success value only
-        // tells the chain to continue into bag.
+        // tells the chain to continue into ParseUrlThenDownloadFunc.
         return Utilities.either.Bind<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage, byte[]>(
           UtilitiesV1.DownloadAllowedV1(appstate), 
-          new UtilitiesV1.bag<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl)
+          new UtilitiesV1.ParseUrlThenDownloadFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl)
         );
       }
     }
     [Serializable]
-    internal sealed class bai : FSharpFunc<string, string> {
+    internal sealed class MetaEntryValueFormatFunc : FSharpFunc<string, string> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> clo2;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bai(FSharpFunc<string, string> clo2) {
+      internal MetaEntryValueFormatFunc(FSharpFunc<string, string> clo2) {
         this.clo2 = clo2;
       }
       public override string Invoke(string arg20) {
@@ -137,31 +137,31 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class baj : FSharpFunc<string, FSharpFunc<string, string>> {
+    internal sealed class MetaEntryKeyFormatFunc : FSharpFunc<string, FSharpFunc<string, string>> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo1;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal baj(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
+      internal MetaEntryKeyFormatFunc(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
         this.clo1 = clo1;
       }
       public override FSharpFunc<string, string> Invoke(string arg10) {
         FSharpFunc<string, string> clo2 = clo1.Invoke(arg10);
-        return new UtilitiesV1.bai(clo2);
+        return new UtilitiesV1.MetaEntryValueFormatFunc(clo2);
       }
     }
     /// <summary>
     /// Formats one metadata entry as "key: value". For example, ("os", "10") gives "os: 10".
     /// </summary>
     [Serializable]
-    internal sealed class bak : FSharpFunc<KeyValuePair<string, string>, string> {
+    internal sealed class FormatMetaEntryFunc : FSharpFunc<KeyValuePair<string, string>, string> {
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bak() {
+      internal FormatMetaEntryFunc() {
       }
       public override string Invoke(KeyValuePair<string, string> kvp) {
         // A fresh formatter is built on each call. It is then applied to the key and the value
-        // through the baj/bai wrappers.
+        // through the MetaEntryKeyFormatFunc/MetaEntryValueFormatFunc wrappers.
         FSharpFunc<string, FSharpFunc<string, string>> clo1 = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<string, string>>("%s: %s"));
-        return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.baj(clo1), kvp.Key, kvp.Value);
+        return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.MetaEntryKeyFormatFunc(clo1), kvp.Key, kvp.Value);
       }
     }
     /// <summary>
@@ -169,23 +169,23 @@ namespace Addon.Common {
     /// b=2} gives "a: 1;b: 2".
     /// </summary>
     [Serializable]
-    internal sealed class bal : FSharpFunc<FSharpMap<string, string>, string> {
+    internal sealed class FormatMetaDataFunc : FSharpFunc<FSharpMap<string, string>, string> {
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bal() {
+      internal FormatMetaDataFunc() {
       }
       public override string Invoke(FSharpMap<string, string> meta) {
         // FSharpMap enumerates in key order, so the output is sorted by key no matter the
         // insertion order. An empty map gives the empty string. Keys or values that contain ";" or
         // ": " are not escaped, so the pairs can no longer be split apart reliably.
-        return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.bak(), meta));
+        return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.FormatMetaEntryFunc(), meta));
       }
     }
     [Serializable]
-    internal sealed class bam : FSharpFunc<string, string> {
+    internal sealed class PairFormatSecondFunc : FSharpFunc<string, string> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> clo2;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bam(FSharpFunc<string, string> clo2) {
+      internal PairFormatSecondFunc(FSharpFunc<string, string> clo2) {
         this.clo2 = clo2;
       }
       public override string Invoke(string arg20) {
@@ -193,24 +193,24 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class ban : FSharpFunc<string, FSharpFunc<string, string>> {
+    internal sealed class PairFormatFirstFunc : FSharpFunc<string, FSharpFunc<string, string>> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo1;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal ban(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
+      internal PairFormatFirstFunc(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
         this.clo1 = clo1;
       }
       public override FSharpFunc<string, string> Invoke(string arg10) {
         FSharpFunc<string, string> clo2 = clo1.Invoke(arg10);
-        return new UtilitiesV1.bam(clo2);
+        return new UtilitiesV1.PairFormatSecondFunc(clo2);
       }
     }
     [Serializable]
-    internal sealed class bao : FSharpFunc<string, string> {
+    internal sealed class TripleFormatThirdFunc : FSharpFunc<string, string> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> clo3;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bao(FSharpFunc<string, string> clo3) {
+      internal TripleFormatThirdFunc(FSharpFunc<string, string> clo3) {
         this.clo3 = clo3;
       }
       public override string Invoke(string arg30) {
@@ -218,37 +218,37 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class bap : FSharpFunc<string, FSharpFunc<string, string>> {
+    internal sealed class TripleFormatSecondFunc : FSharpFunc<string, FSharpFunc<string, string>> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo2;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bap(FSharpFunc<string, FSharpFunc<string, string>> clo2) {
+      internal TripleFormatSecondFunc(FSharpFunc<string, FSharpFunc<string, string>> clo2) {
         this.clo2 = clo2;
       }
       public override FSharpFunc<string, string> Invoke(string arg20) {
         FSharpFunc<string, string> clo3 = clo2.Invoke(arg20);
-        return new UtilitiesV1.bao(clo3);
+        return new UtilitiesV1.TripleFormatThirdFunc(clo3);
       }
     }
     [Serializable]
-    internal sealed class baq : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
+    internal sealed class TripleFormatFirstFunc : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal baq(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) {
+      internal TripleFormatFirstFunc(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) {
         this.clo1 = clo1;
       }
       public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10) {
         FSharpFunc<string, FSharpFunc<string, string>> clo2 = clo1.Invoke(arg10);
-        return new UtilitiesV1.bap(clo2);
+        return new UtilitiesV1.TripleFormatSecondFunc(clo2);
       }
     }
     [Serializable]
-    internal sealed class bar : FSharpFunc<string, string> {
+    internal sealed class OtherPairFormatSecondFunc : FSharpFunc<string, string> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> clo2;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bar(FSharpFunc<string, string> clo2) {
+      internal OtherPairFormatSecondFunc(FSharpFunc<string, string> clo2) {
         this.clo2 = clo2;
       }
       public override string Invoke(string arg20) {
@@ -256,25 +256,25 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class bas : FSharpFunc<string, FSharpFunc<string, string>> {
+    internal sealed class OtherPairFormatFirstFunc : FSharpFunc<string, FSharpFunc<string, string>> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo1;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bas(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
+      internal OtherPairFormatFirstFunc(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
         this.clo1 = clo1;
       }
       public override FSharpFunc<string, string> Invoke(string arg10) {
         FSharpFunc<string, string> clo2 = clo1.Invoke(arg10);
-        return new UtilitiesV1.bar(clo2);
+        return new UtilitiesV1.OtherPairFormatSecondFunc(clo2);
       }
     }
     /// <summary>
     /// Picks out only the telemetry and logger adapters from the load parameters.
     /// </summary>
     [Serializable]
-    internal sealed class bau : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> {
+    internal sealed class GetTrackingAdaptersFunc : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> {
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bau() {
+      internal GetTrackingAdaptersFunc() {
       }
       public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV1 p) {
         return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
@@ -285,9 +285,9 @@ namespace Addon.Common {
     /// parameters once loaded, or None.
     /// </summary>
     [Serializable]
-    internal sealed class bav : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs> {
+    internal sealed class GetTrackingAdaptersMsgFunc : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs> {
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bav() {
+      internal GetTrackingAdaptersMsgFunc() {
       }
       public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc) {
         return LoadParameterMsgs.NewGetAdapters(rc);
@@ -298,9 +298,9 @@ namespace Addon.Common {
     /// details, metadata, add-on).
     /// </summary>
     [Serializable]
-    internal sealed class baw<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Microsoft.FSharp.Core.Unit> {
+    internal sealed class TrackAddonActionFunc<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Microsoft.FSharp.Core.Unit> {
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal baw() {
+      internal TrackAddonActionFunc() {
       }
       public override Microsoft.FSharp.Core.Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
         // Asks ParameterStateV1 synchronously for the current load parameters. If it answers None,
@@ -308,9 +308,9 @@ namespace Addon.Common {
         OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
           new UtilitiesV1.TrackActionWithAdapters<T>(action, details, metaData, addon), 
           OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-            new UtilitiesV1.bau(), 
+            new UtilitiesV1.GetTrackingAdaptersFunc(), 
             ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
-              new UtilitiesV1.bav(), 
+              new UtilitiesV1.GetTrackingAdaptersMsgFunc(), 
               null
             )
           )
@@ -324,11 +324,11 @@ namespace Addon.Common {
     /// in the same order.
     /// </summary>
     [Serializable]
-    internal sealed class bax : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
+    internal sealed class LogErrorFunc : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public ILoggerAdapterV1 logger;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bax(ILoggerAdapterV1 logger) {
+      internal LogErrorFunc(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
       public override Microsoft.FSharp.Core.Unit Invoke(string arg00, int arg10, string arg20) {
@@ -341,11 +341,11 @@ namespace Addon.Common {
     /// the same order as for errors.
     /// </summary>
     [Serializable]
-    internal sealed class bay : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
+    internal sealed class LogWarnFunc : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit> {
       [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
       public ILoggerAdapterV1 logger;
       [System.Diagnostics.DebuggerNonUserCodeAttribute]
-      internal bay(ILoggerAdapterV1 logger) {
+      internal LogWarnFunc(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
       public override Microsoft.FSharp.Core.Unit Invoke(string arg00, int arg10, string arg20) {

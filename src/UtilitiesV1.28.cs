@@ -45,7 +45,7 @@ namespace Addon.Common
                     // before the download). The next check with the same hosted tag then downloads
                     // again, because the cache check also needs the flag.
                     this.appstate.AddEntry(this.etagKey, this.hostedEtag);
-                    // Same failure shape as the no-tag, no-flag path in bbq, so callers see one
+                    // Same failure shape as the no-tag, no-flag path in CheckServiceTagInCsvHelperFunc, so callers see one
                     // not_on_csv action whether the miss is fresh or remembered.
                     result = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), (FSharpOption<FSharpMap<string, string>>)null)));
                 }
@@ -58,7 +58,7 @@ namespace Addon.Common
         /// Continuation after a successful download: it decompresses the bytes into rows and hands
         /// them to CompareServiceTagsFunc together with the state keys and the hosted tag.
         /// </summary>
-        internal sealed class bbo : FSharpFunc<byte[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed class DecompressServiceTagsFunc : FSharpFunc<byte[], FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -75,7 +75,7 @@ namespace Addon.Common
             public string hostedEtag;
 
             [DebuggerNonUserCode]
-            internal bbo(IAppStateDataStoreAdapterV1 appstate, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string serviceTag, string etagKey, string targetedKey, string hostedEtag) : base()
+            internal DecompressServiceTagsFunc(IAppStateDataStoreAdapterV1 appstate, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string serviceTag, string etagKey, string targetedKey, string hostedEtag) : base()
             {
                 this.appstate = appstate;
                 this.decompressCSV = decompressCSV;
@@ -100,7 +100,7 @@ namespace Addon.Common
         /// Deferred download step, run through Utilities.either.Run only when the cached result cannot be
         /// used. hostedEtag here is the tag just retrieved, not the stored one.
         /// </summary>
-        internal sealed class bbp<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed class DownloadServiceTagCsvFunc<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public T addon;
 
@@ -125,7 +125,7 @@ namespace Addon.Common
             public string hostedEtag;
 
             [DebuggerNonUserCode]
-            internal bbp(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string csvUrl, string serviceTag, string etagKey, string targetedKey, string hostedEtag) : base()
+            internal DownloadServiceTagCsvFunc(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string csvUrl, string serviceTag, string etagKey, string targetedKey, string hostedEtag) : base()
             {
                 this.addon = addon;
                 this.downloader = downloader;
@@ -147,7 +147,7 @@ namespace Addon.Common
                 // so a stale "true" can never pair with a new tag and pass the cached branch in
                 // the caller.
                 this.appstate.RemoveEntry(this.targetedKey);
-                return Utilities.either.Bind<byte[], Utilities.ChoiceMessage, Unit>(FSharpFunc<T, IDownloaderV1>.InvokeFast<IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>(this.csvDownloader, this.addon, this.downloader, this.appstate, this.csvUrl), new UtilitiesV1.bbo(this.appstate, this.decompressCSV, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
+                return Utilities.either.Bind<byte[], Utilities.ChoiceMessage, Unit>(FSharpFunc<T, IDownloaderV1>.InvokeFast<IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>(this.csvDownloader, this.addon, this.downloader, this.appstate, this.csvUrl), new UtilitiesV1.DecompressServiceTagsFunc(this.appstate, this.decompressCSV, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
             }
         }
 
@@ -155,7 +155,7 @@ namespace Addon.Common
         /// Deferred top-level check for one addon. It logs the list URL, compares the hosted tag
         /// with the stored one, and only downloads when the cached answer is not usable.
         /// </summary>
-        internal sealed class bbq<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed class CheckServiceTagInCsvHelperFunc<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public T addon;
 
@@ -182,7 +182,7 @@ namespace Addon.Common
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger;
 
             [DebuggerNonUserCode]
-            internal bbq(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> retrieveEtag, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string csvUrl, string serviceTag, string etagKey, string targetedKey, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger) : base()
+            internal CheckServiceTagInCsvHelperFunc(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> retrieveEtag, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string csvUrl, string serviceTag, string etagKey, string targetedKey, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger) : base()
             {
                 this.addon = addon;
                 this.downloader = downloader;
@@ -245,7 +245,7 @@ namespace Addon.Common
                         // The freshly retrieved tag is passed on as hostedEtag, and it is stored
                         // only after decompression works. A failed download or decompression
                         // therefore leaves the old tag in place, and the next call retries.
-                        result2 = Utilities.either.Run(new UtilitiesV1.bbp<T>(this.addon, this.downloader, this.appstate, this.csvDownloader, this.decompressCSV, this.compareParsedCSV, this.csvUrl, this.serviceTag, this.etagKey, this.targetedKey, item));
+                        result2 = Utilities.either.Run(new UtilitiesV1.DownloadServiceTagCsvFunc<T>(this.addon, this.downloader, this.appstate, this.csvDownloader, this.decompressCSV, this.compareParsedCSV, this.csvUrl, this.serviceTag, this.etagKey, this.targetedKey, item));
                     }
                 }
                 return choice.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result2);
@@ -256,13 +256,13 @@ namespace Addon.Common
         /// Holds the printf closure after its first argument has been applied; invoking it supplies
         /// the second argument and returns the text.
         /// </summary>
-        internal sealed class bbr : FSharpFunc<string, string>
+        internal sealed class MetaEntryValueTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> clo2;
 
             [DebuggerNonUserCode]
-            internal bbr(FSharpFunc<string, string> clo2) : base()
+            internal MetaEntryValueTail(FSharpFunc<string, string> clo2) : base()
             {
                 this.clo2 = clo2;
             }
@@ -275,15 +275,15 @@ namespace Addon.Common
 
         /// <summary>
         /// First step of the two-argument formatter; it applies the first string and wraps the rest
-        /// in bbr.
+        /// in MetaEntryValueTail.
         /// </summary>
-        internal sealed class bbs : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class MetaEntryKeyFormatter : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> clo1;
 
             [DebuggerNonUserCode]
-            internal bbs(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
+            internal MetaEntryKeyFormatter(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
             {
                 this.clo1 = clo1;
             }
@@ -291,26 +291,26 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> arg30 = this.clo1.Invoke(arg10);
-                return new UtilitiesV1.bbr(arg30);
+                return new UtilitiesV1.MetaEntryValueTail(arg30);
             }
         }
 
         /// <summary>
         /// Formats one metadata pair as "key: value", e.g. key "a" and value "1" give "a: 1".
         /// </summary>
-        internal sealed class bbt : FSharpFunc<KeyValuePair<string, string>, string>
+        internal sealed class MetaEntryToString : FSharpFunc<KeyValuePair<string, string>, string>
         {
             [DebuggerNonUserCode]
-            internal bbt() : base()
+            internal MetaEntryToString() : base()
             {
             }
 
             public override string Invoke(KeyValuePair<string, string> kvp)
             {
-                // The printf format is curried. bbs and bbr wrap each partial application, so both
+                // The printf format is curried. MetaEntryKeyFormatter and MetaEntryValueTail wrap each partial application, so both
                 // arguments are applied before a string comes back.
                 FSharpFunc<string, FSharpFunc<string, string>> fSharpFunc = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>("%s: %s"));
-                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.bbs(fSharpFunc), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.MetaEntryKeyFormatter(fSharpFunc), kvp.Key, kvp.Value);
             }
         }
 
@@ -318,26 +318,26 @@ namespace Addon.Common
         /// Joins every metadata pair with ";" and no spaces. For example {a=1, b=2} gives "a: 1;b:
         /// 2", ordered by key as FSharpMap enumerates. An empty map gives an empty string.
         /// </summary>
-        internal sealed class bbu : FSharpFunc<FSharpMap<string, string>, string>
+        internal sealed class MetaDataToString : FSharpFunc<FSharpMap<string, string>, string>
         {
             [DebuggerNonUserCode]
-            internal bbu() : base()
+            internal MetaDataToString() : base()
             {
             }
 
             public override string Invoke(FSharpMap<string, string> meta)
             {
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.bbt(), meta));
+                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.MetaEntryToString(), meta));
             }
         }
 
-        internal sealed class bbv : FSharpFunc<string, string>
+        internal sealed class PairTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> clo2;
 
             [DebuggerNonUserCode]
-            internal bbv(FSharpFunc<string, string> clo2) : base()
+            internal PairTail(FSharpFunc<string, string> clo2) : base()
             {
                 this.clo2 = clo2;
             }
@@ -348,13 +348,13 @@ namespace Addon.Common
             }
         }
 
-        internal sealed class bbw : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class PairFormatter : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> clo1;
 
             [DebuggerNonUserCode]
-            internal bbw(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
+            internal PairFormatter(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
             {
                 this.clo1 = clo1;
             }
@@ -362,17 +362,17 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> arg30 = this.clo1.Invoke(arg10);
-                return new UtilitiesV1.bbv(arg30);
+                return new UtilitiesV1.PairTail(arg30);
             }
         }
 
-        internal sealed class bbx : FSharpFunc<string, string>
+        internal sealed class TripleTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> clo3;
 
             [DebuggerNonUserCode]
-            internal bbx(FSharpFunc<string, string> clo3) : base()
+            internal TripleTail(FSharpFunc<string, string> clo3) : base()
             {
                 this.clo3 = clo3;
             }
@@ -383,13 +383,13 @@ namespace Addon.Common
             }
         }
 
-        internal sealed class bby : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class TripleMiddleFormatter : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> clo2;
 
             [DebuggerNonUserCode]
-            internal bby(FSharpFunc<string, FSharpFunc<string, string>> clo2) : base()
+            internal TripleMiddleFormatter(FSharpFunc<string, FSharpFunc<string, string>> clo2) : base()
             {
                 this.clo2 = clo2;
             }
@@ -397,17 +397,17 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg20)
             {
                 FSharpFunc<string, string> arg30 = this.clo2.Invoke(arg20);
-                return new UtilitiesV1.bbx(arg30);
+                return new UtilitiesV1.TripleTail(arg30);
             }
         }
 
-        internal sealed class bbz : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+        internal sealed class TripleFormatter : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1;
 
             [DebuggerNonUserCode]
-            internal bbz(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) : base()
+            internal TripleFormatter(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) : base()
             {
                 this.clo1 = clo1;
             }
@@ -415,17 +415,17 @@ namespace Addon.Common
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
             {
                 FSharpFunc<string, FSharpFunc<string, string>> arg30 = this.clo1.Invoke(arg10);
-                return new UtilitiesV1.bby(arg30);
+                return new UtilitiesV1.TripleMiddleFormatter(arg30);
             }
         }
 
-        internal sealed class bca : FSharpFunc<string, string>
+        internal sealed class OtherPairTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> clo2;
 
             [DebuggerNonUserCode]
-            internal bca(FSharpFunc<string, string> clo2) : base()
+            internal OtherPairTail(FSharpFunc<string, string> clo2) : base()
             {
                 this.clo2 = clo2;
             }
@@ -437,15 +437,15 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Two-argument curried formatter in the same form as bbs, finishing in bca.
+        /// Two-argument curried formatter in the same form as MetaEntryKeyFormatter, finishing in OtherPairTail.
         /// </summary>
-        internal sealed class bcb : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class OtherPairFormatter : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> clo1;
 
             [DebuggerNonUserCode]
-            internal bcb(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
+            internal OtherPairFormatter(FSharpFunc<string, FSharpFunc<string, string>> clo1) : base()
             {
                 this.clo1 = clo1;
             }
@@ -453,7 +453,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> arg30 = this.clo1.Invoke(arg10);
-                return new UtilitiesV1.bca(arg30);
+                return new UtilitiesV1.OtherPairTail(arg30);
             }
         }
 

@@ -387,7 +387,7 @@ namespace Addon.Common
             }
         }
 
-        internal sealed partial class bdi<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed partial class CheckServiceTagInCsv<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public T addon;
             public IDownloaderV1 downloader;
@@ -399,7 +399,7 @@ namespace Addon.Common
             public FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader;
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger;
 
-            internal bdi(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger)
+            internal CheckServiceTagInCsv(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger)
             {
                 this.addon = addon;
                 this.downloader = downloader;

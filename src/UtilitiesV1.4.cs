@@ -7,9 +7,9 @@ using System.Collections.Generic;
 
 namespace Addon.Common {
   public static partial class UtilitiesV1 {
-    internal sealed partial class aks : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
+    internal sealed partial class PrefixArg1Closure : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
       public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1;
-      internal aks(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) {
+      internal PrefixArg1Closure(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> clo1) {
         this.clo1 = clo1;
       }
       /// <summary>

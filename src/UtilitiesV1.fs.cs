@@ -11,11 +11,11 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV1
     {
-        internal sealed partial class apw :
+        internal sealed partial class SendConditionalGetStep :
             FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             [DebuggerNonUserCode]
-            internal apw(IDownloadResumeHelper mDownLoaderHelper,
+            internal SendConditionalGetStep(IDownloadResumeHelper mDownLoaderHelper,
                 IAppStateDataStoreAdapterV1 appstate,
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>,
@@ -123,7 +123,7 @@ namespace Addon.Common
                 else
                 {
                     FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
-                        download = new apw(mDownLoaderHelper, appstate, downloaderResources,
+                        download = new SendConditionalGetStep(mDownLoaderHelper, appstate, downloaderResources,
                             logAndTrack, expectedFileSize, requestType);
                     result = download.Invoke((Unit)null);
                 }
