@@ -15,14 +15,14 @@ namespace Addon.Common {
   using System.Runtime.InteropServices;
 
   public static partial class UtilitiesV3 {
-    internal sealed partial class sa : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
+    internal sealed partial class LogWarnCall : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
       [DebuggerNonUserCode]
-      internal sa(ILoggerAdapterV1 logger) {
+      internal LogWarnCall(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
 
       /// <summary>
-      /// Forwards to the logger's Warn severity. Its siblings sb and sc do the same for Info and
+      /// Forwards to the logger's Warn severity. Its siblings LogInfoCall and LogDebugCall do the same for Info and
       /// Debug, with the same three arguments.
       /// </summary>
       public override Unit Invoke(string arg00, int arg10, string arg20) {
@@ -31,12 +31,12 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sb : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
+    internal sealed class LogInfoCall : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public ILoggerAdapterV1 logger;
 
       [DebuggerNonUserCode]
-      internal sb(ILoggerAdapterV1 logger) {
+      internal LogInfoCall(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
 
@@ -46,12 +46,12 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sc : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
+    internal sealed class LogDebugCall : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public ILoggerAdapterV1 logger;
 
       [DebuggerNonUserCode]
-      internal sc(ILoggerAdapterV1 logger) {
+      internal LogDebugCall(ILoggerAdapterV1 logger) {
         this.logger = logger;
       }
 
@@ -61,7 +61,7 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sd<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
+    internal sealed class LogWithAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public T addon;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -70,7 +70,7 @@ namespace Addon.Common {
       public string msg;
 
       [DebuggerNonUserCode]
-      internal sd(T addon, Utilities.LogLevel level, string msg) {
+      internal LogWithAdapter(T addon, Utilities.LogLevel level, string msg) {
         this.addon = addon;
         this.level = level;
         this.msg = msg;
@@ -88,21 +88,21 @@ namespace Addon.Common {
           log = new LogErrorCall(logger);
         }
         else if (level.IsWarn) {
-          log = new sa(logger);
+          log = new LogWarnCall(logger);
         }
         else if (level.IsInfo) {
-          log = new sb(logger);
+          log = new LogInfoCall(logger);
         }
         else {
-          log = new sc(logger);
+          log = new LogDebugCall(logger);
         }
         return log.Invoke(id, version, msg);
       }
     }
     [Serializable]
-    internal sealed class se : FSharpFunc<LoadParametersV3, ILoggerAdapterV1> {
+    internal sealed class SelectLoggerAdapter : FSharpFunc<LoadParametersV3, ILoggerAdapterV1> {
       [DebuggerNonUserCode]
-      internal se() {
+      internal SelectLoggerAdapter() {
       }
 
       /// <summary>
@@ -113,9 +113,9 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sf : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, LoadParameterMsgsV3> {
+    internal sealed class GetAdaptersRequest : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, LoadParameterMsgsV3> {
       [DebuggerNonUserCode]
-      internal sf() {
+      internal GetAdaptersRequest() {
       }
 
       /// <summary>
@@ -126,25 +126,25 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sg<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit> {
+    internal sealed class LogToAdapters<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit> {
       [DebuggerNonUserCode]
-      internal sg() {
+      internal LogToAdapters() {
       }
 
       public override Unit Invoke(T addon, Utilities.LogLevel level, string msg) {
         // Asks the parameter state agent for the current load parameters and waits for the reply.
         // If no parameters have been loaded yet (None), nothing is logged and no error is raised.
-        OptionModule.Iterate<ILoggerAdapterV1>(new sd<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new se(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new sf(), null)));
+        OptionModule.Iterate<ILoggerAdapterV1>(new LogWithAdapter<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new SelectLoggerAdapter(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetAdaptersRequest(), null)));
         return null;
       }
     }
     [Serializable]
-    internal sealed class sh : FSharpFunc<string, string> {
+    internal sealed class FormatSecondArgument : FSharpFunc<string, string> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> clo2;
 
       [DebuggerNonUserCode]
-      internal sh(FSharpFunc<string, string> clo2) {
+      internal FormatSecondArgument(FSharpFunc<string, string> clo2) {
         this.clo2 = clo2;
       }
 
@@ -153,12 +153,12 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class si : FSharpFunc<string, FSharpFunc<string, string>> {
+    internal sealed class FormatFirstArgument : FSharpFunc<string, FSharpFunc<string, string>> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> clo1;
 
       [DebuggerNonUserCode]
-      internal si(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
+      internal FormatFirstArgument(FSharpFunc<string, FSharpFunc<string, string>> clo1) {
         this.clo1 = clo1;
       }
 
@@ -168,11 +168,11 @@ namespace Addon.Common {
       /// </summary>
       public override FSharpFunc<string, string> Invoke(string arg10) {
         FSharpFunc<string, string> next = clo1.Invoke(arg10);
-        return new sh(next);
+        return new FormatSecondArgument(next);
       }
     }
     [Serializable]
-    internal sealed class sj<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit> {
+    internal sealed class LogOrTrack<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit> {
       public T addon;
       public Utilities.ResumeDownloaderResources downloaderResources;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -181,7 +181,7 @@ namespace Addon.Common {
       public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
 
       [DebuggerNonUserCode]
-      internal sj(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
+      internal LogOrTrack(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction) {
         this.addon = addon;
         this.downloaderResources = downloaderResources;
         this.telemetryFunction = telemetryFunction;
@@ -217,7 +217,7 @@ namespace Addon.Common {
         // ok". Without one it is the action text alone, with no trailing colon.
         if ((object) description != null) {
           FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-          message = FSharpFunc<string, string>.InvokeFast<string>(new si(format), actionText, description.Value);
+          message = FSharpFunc<string, string>.InvokeFast<string>(new FormatFirstArgument(format), actionText, description.Value);
         } else {
           message = actionText;
         }
@@ -228,9 +228,9 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sk : FSharpFunc<string, long> {
+    internal sealed class ParseInt64Func : FSharpFunc<string, long> {
       [DebuggerNonUserCode]
-      internal sk() {
+      internal ParseInt64Func() {
       }
 
       /// <summary>
@@ -245,7 +245,7 @@ namespace Addon.Common {
     [CompilationMapping(SourceConstructFlags.Closure)]
     [SpecialName]
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal sealed class sl : GeneratedSequenceBase<Tuple<string, string>> {
+    internal sealed class RequestGuidMetaData : GeneratedSequenceBase<Tuple<string, string>> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Guid requestGuid;
 
@@ -255,7 +255,7 @@ namespace Addon.Common {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Tuple<string, string> current;
 
-      public sl(Guid requestGuid, int pc, Tuple<string, string> current) {
+      public RequestGuidMetaData(Guid requestGuid, int pc, Tuple<string, string> current) {
         this.requestGuid = requestGuid;
         this.pc = pc;
         this.current = current;
@@ -302,13 +302,13 @@ namespace Addon.Common {
 
       [DebuggerNonUserCode]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
-        return new sl(requestGuid, 0, null);
+        return new RequestGuidMetaData(requestGuid, 0, null);
       }
     }
     [Serializable]
-    internal sealed class sm : FSharpFunc<HttpClientHandler, HttpClient> {
+    internal sealed class HttpClientFromHandler : FSharpFunc<HttpClientHandler, HttpClient> {
       [DebuggerNonUserCode]
-      internal sm() {
+      internal HttpClientFromHandler() {
       }
 
       /// <summary>
@@ -319,9 +319,9 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed class sn : FSharpFunc<WebProxy, HttpClientHandler> {
+    internal sealed class HandlerFromProxy : FSharpFunc<WebProxy, HttpClientHandler> {
       [DebuggerNonUserCode]
-      internal sn() {
+      internal HandlerFromProxy() {
       }
 
       /// <summary>
@@ -337,7 +337,7 @@ namespace Addon.Common {
     [CompilationMapping(SourceConstructFlags.Closure)]
     [SpecialName]
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal sealed class so : GeneratedSequenceBase<Tuple<string, string>> {
+    internal sealed class SizeAndRequestGuidSequence : GeneratedSequenceBase<Tuple<string, string>> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Guid requestGuid;
 
@@ -350,7 +350,7 @@ namespace Addon.Common {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Tuple<string, string> current;
 
-      public so(Guid requestGuid, long size, int pc, Tuple<string, string> current) {
+      public SizeAndRequestGuidSequence(Guid requestGuid, long size, int pc, Tuple<string, string> current) {
         this.requestGuid = requestGuid;
         this.size = size;
         this.pc = pc;
@@ -401,14 +401,14 @@ namespace Addon.Common {
 
       [DebuggerNonUserCode]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
-        return new so(requestGuid, size, 0, null);
+        return new SizeAndRequestGuidSequence(requestGuid, size, 0, null);
       }
     }
     [Serializable]
     [CompilationMapping(SourceConstructFlags.Closure)]
     [SpecialName]
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal sealed class sp : GeneratedSequenceBase<Tuple<string, string>> {
+    internal sealed class OtherRequestGuidSequence : GeneratedSequenceBase<Tuple<string, string>> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Guid requestGuid;
 
@@ -418,14 +418,14 @@ namespace Addon.Common {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public Tuple<string, string> current;
 
-      public sp(Guid requestGuid, int pc, Tuple<string, string> current) {
+      public OtherRequestGuidSequence(Guid requestGuid, int pc, Tuple<string, string> current) {
         this.requestGuid = requestGuid;
         this.pc = pc;
         this.current = current;
       }
 
       /// <summary>
-      /// Same single-pair sequence as sl: it yields ("request_guid", guid) once and then ends.
+      /// Same single-pair sequence as RequestGuidMetaData: it yields ("request_guid", guid) once and then ends.
       /// </summary>
       public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next) {
         switch (pc) {
@@ -459,11 +459,11 @@ namespace Addon.Common {
 
       [DebuggerNonUserCode]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
-        return new sp(requestGuid, 0, null);
+        return new OtherRequestGuidSequence(requestGuid, 0, null);
       }
     }
     [Serializable]
-    internal sealed class sq : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> {
+    internal sealed class ReturnDownloadComplete : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpOption<FSharpMap<string, string>> metaData;
 
@@ -471,7 +471,7 @@ namespace Addon.Common {
       public HttpResponseMessage response;
 
       [DebuggerNonUserCode]
-      internal sq(FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response) {
+      internal ReturnDownloadComplete(FSharpOption<FSharpMap<string, string>> metaData, HttpResponseMessage response) {
         this.metaData = metaData;
         this.response = response;
       }

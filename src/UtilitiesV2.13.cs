@@ -307,7 +307,7 @@ public static partial class UtilitiesV2 {
     }
   }
   [Serializable]
-  internal sealed partial class agw<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit> {
+  internal sealed partial class DownloadManifestLogToAdapter<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit> {
     /// <summary>
     /// Captures addon, level and msg for a later call with a logger.
     /// </summary>
@@ -318,7 +318,7 @@ public static partial class UtilitiesV2 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     public string msg;
     [DebuggerNonUserCode()]
-    internal agw(T addon, Utilities.LogLevel level, string msg) {
+    internal DownloadManifestLogToAdapter(T addon, Utilities.LogLevel level, string msg) {
       this.addon = addon;
       this.level = level;
       this.msg = msg;

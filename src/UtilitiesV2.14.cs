@@ -29,10 +29,10 @@ namespace Addon.Common
         /// along to the message closure but plays no part in the lookup.
         /// </summary>
         [Serializable]
-        internal sealed class agz<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+        internal sealed class DownloadManifestLogHandler<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
         {
             [DebuggerNonUserCode]
-            internal agz()
+            internal DownloadManifestLogHandler()
             {
             }
 
@@ -41,7 +41,7 @@ namespace Addon.Common
                 // Asks the parameter state for the load parameters and waits for the reply with no
                 // timeout. If no parameters have been loaded yet, the reply is None, the mapped
                 // adapter is None, and the message is silently dropped rather than queued.
-                OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>) new agw<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>) new LoggerAdapterOf(), ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2>) new GetAdaptersRequest(), (FSharpOption<int>) null)));
+                OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>) new DownloadManifestLogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>) new LoggerAdapterOf(), ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2>) new GetAdaptersRequest(), (FSharpOption<int>) null)));
                 return (Unit) null;
             }
         }
@@ -237,7 +237,7 @@ namespace Addon.Common
         /// completion report.
         /// </summary>
         [Serializable]
-        internal sealed class ahh<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+        internal sealed class DownloadManifestFileBody<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
         {
             public bool trackAction;
             public T addon;
@@ -250,7 +250,7 @@ namespace Addon.Common
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
 
             [DebuggerNonUserCode]
-            internal ahh(bool trackAction, T addon, AddOn.Interfaces.V1.IDownloaderV1 downloader, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            internal DownloadManifestFileBody(bool trackAction, T addon, AddOn.Interfaces.V1.IDownloaderV1 downloader, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
             {
                 this.trackAction = trackAction;
                 this.addon = addon;
@@ -270,10 +270,10 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class ahk : FSharpFunc<KeyValuePair<string, string>, string>
+        internal sealed class FormatKeyValuePair : FSharpFunc<KeyValuePair<string, string>, string>
         {
             [DebuggerNonUserCode]
-            internal ahk()
+            internal FormatKeyValuePair()
             {
             }
 
@@ -285,10 +285,10 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class ahl : FSharpFunc<FSharpMap<string, string>, string>
+        internal sealed partial class JoinMetaEntries : FSharpFunc<FSharpMap<string, string>, string>
         {
             [DebuggerNonUserCode]
-            internal ahl()
+            internal JoinMetaEntries()
             {
             }
 

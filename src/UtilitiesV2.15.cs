@@ -6,7 +6,7 @@ namespace Addon.Common {
   using System;
 
   public static partial class UtilitiesV2 {
-    internal sealed partial class ahl : FSharpFunc<FSharpMap<string, string>, string> {
+    internal sealed partial class JoinMetaEntries : FSharpFunc<FSharpMap<string, string>, string> {
       public override string Invoke(FSharpMap<string, string> meta) {
         // Entries are joined with ";" in the map's key order, because FSharpMap enumerates sorted
         // by key. An empty map gives an empty string. The entry format never escapes ";", so a key

@@ -423,9 +423,9 @@ namespace Addon.Common
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> handler;
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logHandler;
             handler = new Addon.Common.UtilitiesV2.TrackAction<T>();
-            logHandler = new Addon.Common.UtilitiesV2.agz<T>();
+            logHandler = new Addon.Common.UtilitiesV2.DownloadManifestLogHandler<T>();
             // trackAction is passed to the body along with the telemetry and log handlers.
-            return Utilities.either.Run(new Addon.Common.UtilitiesV2.ahh<T>(trackAction, addon, downloader, appstate, manifestUrl, handler, logHandler));
+            return Utilities.either.Run(new Addon.Common.UtilitiesV2.DownloadManifestFileBody<T>(trackAction, addon, downloader, appstate, manifestUrl, handler, logHandler));
         }
         
         [CompilationArgumentCounts(new int[]

@@ -318,7 +318,7 @@ namespace Addon.Common
 
 
         [Serializable]
-        internal sealed partial class yv<T> : FSharpFunc<ILoggerAdapterV1, Unit>
+        internal sealed partial class LogMessageToAdapterV3<T> : FSharpFunc<ILoggerAdapterV1, Unit>
         {
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
             public T addon;
@@ -330,7 +330,7 @@ namespace Addon.Common
             public string msg;
 
             [System.Diagnostics.DebuggerNonUserCode()]
-            internal yv(T addon, Utilities.LogLevel level, string msg)
+            internal LogMessageToAdapterV3(T addon, Utilities.LogLevel level, string msg)
             {
                 this.addon = addon;
                 this.level = level;

@@ -18,7 +18,7 @@ namespace Addon.Common
     [CompilationMapping(SourceConstructFlags.Module)]
     public static partial class UtilitiesV3
     {
-        internal sealed partial class yv<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>
+        internal sealed partial class LogMessageToAdapterV3<T> : FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>
         {
         }
 
@@ -57,7 +57,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Logs through the host adapter when one is loaded, and otherwise does nothing. The addon
-        /// value is only passed along to yv.
+        /// value is only passed along to LogMessageToAdapterV3.
         /// </summary>
         [Serializable]
         internal sealed class LogToAdapterV3<T> : OptimizedClosures.FSharpFunc<T, LogLevel, string, Unit>
@@ -71,7 +71,7 @@ namespace Addon.Common
                 // Asks the parameter agent for the current load parameters and waits for the reply
                 // with no timeout, since the timeout is null. If no parameters are loaded yet the
                 // option is None, so the message is dropped silently instead of raising an error.
-                OptionModule.Iterate(new yv<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterOfParametersV3(), ParameterStateV3.PostAndReply(new GetAdaptersMessageV3(), (FSharpOption<int>)null)));
+                OptionModule.Iterate(new LogMessageToAdapterV3<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterOfParametersV3(), ParameterStateV3.PostAndReply(new GetAdaptersMessageV3(), (FSharpOption<int>)null)));
                 // F# unit is represented as null in C#, so null is the normal result here.
                 return null;
             }

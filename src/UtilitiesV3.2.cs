@@ -554,7 +554,7 @@ namespace Addon.Common
       }
 
     [global::System.Serializable]
-    internal sealed partial class sa : global::Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<string, int, string, Unit>
+    internal sealed partial class LogWarnCall : global::Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<string, int, string, Unit>
     {
       public global::AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
     }

@@ -12,7 +12,7 @@ namespace Addon.Common {
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
   public static partial class UtilitiesV3 {
-    internal sealed partial class tx : FSCore.FSharpFunc<FSharpAsyncReplyChannel<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>, LoadParameterMsgsV3> {
+    internal sealed partial class RequestAdaptersForTelemetryV3 : FSCore.FSharpFunc<FSharpAsyncReplyChannel<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>, LoadParameterMsgsV3> {
       public override LoadParameterMsgsV3 Invoke(FSharpAsyncReplyChannel<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>> rc) {
         return LoadParameterMsgsV3.NewGetAdapters(rc);
       }
@@ -34,7 +34,7 @@ namespace Addon.Common {
       public override Unit Invoke(Utilities.AddonActionStrings action, FSCore.FSharpOption<string> details, FSCore.FSharpOption<FSharpMap<string, string>> metaData, T addon) {
         // ParameterStateV3 is asked once per call, so each tracked action sees the adapters
         // current at that moment, not ones cached when this closure was built.
-        FSCore.OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), FSCore.OptionModule.Map<Addon.Interfaces.V3.LoadParametersV3, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new SelectAdapters(), ParameterStateV3.PostAndReply<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>(new tx(), null)));
+        FSCore.OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new TrackWithAdapters<T>(action, details, metaData, addon), FSCore.OptionModule.Map<Addon.Interfaces.V3.LoadParametersV3, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new SelectAdapters(), ParameterStateV3.PostAndReply<FSCore.FSharpOption<Addon.Interfaces.V3.LoadParametersV3>>(new RequestAdaptersForTelemetryV3(), null)));
         return null;
       }
     }
@@ -426,7 +426,7 @@ namespace Addon.Common {
       }
     }
     [Serializable]
-    internal sealed partial class uo : FSCore.FSharpTypeFunc {
+    internal sealed partial class CleanupResumeDirectoryTypeFunc : FSCore.FSharpTypeFunc {
       public Utilities.ResumeDownloaderResources downloaderResources;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSCore.FSharpFunc<Utilities.AddonActionStrings, FSCore.FSharpFunc<FSCore.FSharpOption<string>, FSCore.FSharpFunc<FSCore.FSharpOption<FSharpMap<string, string>>, FSCore.FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;

@@ -16,10 +16,10 @@ namespace Addon.Common
 {
   public static partial class UtilitiesV3
   {
-    internal sealed partial class uo : FSharpTypeFunc
+    internal sealed partial class CleanupResumeDirectoryTypeFunc : FSharpTypeFunc
     {
       [DebuggerNonUserCode()]
-      internal uo(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+      internal CleanupResumeDirectoryTypeFunc(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
       {
         this.downloaderResources = downloaderResources;
         this.logAndTrack = logAndTrack;
@@ -42,9 +42,9 @@ namespace Addon.Common
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public UtilitiesV3.uo typeFunc;
+      public UtilitiesV3.CleanupResumeDirectoryTypeFunc typeFunc;
       [DebuggerNonUserCode()]
-      internal CleanupResumeDirectory(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.uo typeFunc)
+      internal CleanupResumeDirectory(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.CleanupResumeDirectoryTypeFunc typeFunc)
       {
         this.downloaderResources = downloaderResources;
         this.logAndTrack = logAndTrack;

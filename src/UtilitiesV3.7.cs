@@ -20,8 +20,8 @@ namespace Addon.Common
         internal sealed partial class CacheDownloadClosure : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             /// <summary>
-            /// Works like vj: it clears the saved URL and ETag, then deletes the base folder for
-            /// this request. After that it continues with StatusCodeFailureClosure instead of vi.
+            /// Works like ResetResumeStateThenFail: it clears the saved URL and ETag, then deletes the base folder for
+            /// this request. After that it continues with StatusCodeFailureClosure instead of FailOnEtagMismatch.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
@@ -41,13 +41,13 @@ namespace Addon.Common
         }
 
         [global::System.Serializable]
-        internal sealed class vi : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class FailOnEtagMismatch : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpOption<FSharpMap<string, string>> defaultMetaData;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vi(FSharpOption<FSharpMap<string, string>> defaultMetaData)
+            internal FailOnEtagMismatch(FSharpOption<FSharpMap<string, string>> defaultMetaData)
             {
                 this.defaultMetaData = defaultMetaData;
             }
@@ -74,7 +74,7 @@ namespace Addon.Common
         }
 
         [global::System.Serializable]
-        internal sealed class vj : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class ResetResumeStateThenFail : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -90,7 +90,7 @@ namespace Addon.Common
             public FSharpOption<FSharpMap<string, string>> defaultMetaData;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vj(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir,
+            internal ResetResumeStateThenFail(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpTypeFunc tryDeleteBaseDir,
                Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
             {
                 this.appstate = appstate;
@@ -111,20 +111,20 @@ namespace Addon.Common
                 Choice.EitherBuilder either = Utilities.either;
                 FSharpTypeFunc arg = tryDeleteBaseDir;
                 Guid requestGuid = this.requestGuid;
-                // The folder delete runs next. vi runs only if the delete succeeds. If the delete
+                // The folder delete runs next. FailOnEtagMismatch runs only if the delete succeeds. If the delete
                 // fails, its failure is returned instead of the "mismatch" failure.
                 return
                     either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
                        )arg.Specialize<Unit>()).Invoke(requestGuid),
-                        (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.vi(defaultMetaData));
+                        (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.FailOnEtagMismatch(defaultMetaData));
             }
         }
 
         [global::System.Serializable]
-        internal sealed class vk : FSharpFunc<string, long>
+        internal sealed class ParseContentLength : FSharpFunc<string, long>
         {
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vk()
+            internal ParseContentLength()
             {
             }
 
@@ -140,7 +140,7 @@ namespace Addon.Common
         }
 
         [global::System.Serializable]
-        internal sealed class vl : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class LogDownloadCompleteStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<
@@ -153,7 +153,7 @@ namespace Addon.Common
             public HttpResponseMessage _arg6;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vl(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<
+            internal LogDownloadCompleteStep(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<
                FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
             FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
             {
@@ -183,7 +183,7 @@ namespace Addon.Common
         }
 
         [global::System.Serializable]
-        internal sealed class vm : FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class VerifyDownloadThenLog : FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
@@ -205,7 +205,7 @@ namespace Addon.Common
             public long _arg14;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vm(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
+            internal VerifyDownloadThenLog(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
                FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc verifyFile,
                Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6, long _arg14)
             {
@@ -229,14 +229,14 @@ namespace Addon.Common
                 long item = _arg14;
                 Guid requestGuid = this.requestGuid;
                 long arg3 = item;
-                // verifyFile is curried as long, then Guid. Bind runs vl only if verification
+                // verifyFile is curried as long, then Guid. Bind runs LogDownloadCompleteStep only if verification
                 // succeeds, so a failed check never logs DownloadComplete.
-                return eitherBuilder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.vl(logAndTrack, defaultMetaData, _arg6));
+                return eitherBuilder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.LogDownloadCompleteStep(logAndTrack, defaultMetaData, _arg6));
             }
         }
 
         [global::System.Serializable]
-        internal sealed class vn : FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class WriteDownloadThenVerify : FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
@@ -258,7 +258,7 @@ namespace Addon.Common
             public HttpResponseMessage _arg6;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vn(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
+            internal WriteDownloadThenVerify(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
                FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper,
                FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData,
                HttpResponseMessage _arg6)
@@ -272,8 +272,8 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// _arg14 is the parsed saved content length from vo. This step writes the response
-            /// with writeHelper. Its long result goes to vm as _arg15, and _arg14 is passed along
+            /// _arg14 is the parsed saved content length from DownloadWithCachedLength. This step writes the response
+            /// with writeHelper. Its long result goes to VerifyDownloadThenLog as _arg15, and _arg14 is passed along
             /// unchanged.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(long _arg14)
@@ -287,12 +287,12 @@ namespace Addon.Common
                 // picks the instance, and the cast must match its curried shape: response, then
                 // Guid, then a choice of long. A different signature makes the cast throw
                 // InvalidCastException at run time.
-                return eitherBuilder.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.vm(logAndTrack, verifyFile, requestGuid, defaultMetaData, _arg6, _arg14));
+                return eitherBuilder.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.VerifyDownloadThenLog(logAndTrack, verifyFile, requestGuid, defaultMetaData, _arg6, _arg14));
             }
         }
 
         [global::System.Serializable]
-        internal sealed class vo : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class DownloadWithCachedLength : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             [global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
@@ -317,7 +317,7 @@ namespace Addon.Common
             public HttpResponseMessage _arg6;
 
             [global::System.Diagnostics.DebuggerNonUserCode]
-            internal vo(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
+            internal DownloadWithCachedLength(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<
                FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper,
                FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, Guid requestGuid,
                FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage _arg6)
@@ -340,15 +340,15 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit _arg13)
             {
-                // The Map with vk runs only when the option is Some. A Some holding a non-numeric
+                // The Map with ParseContentLength runs only when the option is Some. A Some holding a non-numeric
                 // string throws from ParseInt64 instead of giving the content_length_missing
                 // failure.
                 return Utilities.either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(
                     Utilities.OptionToChoice<Utilities.ChoiceOverload<Unit>, long>(
                             Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(
                                new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate,
-                                  FSharpOption<string>.Some("content_length_missing"), null))), OptionModule.Map<string, long>(new UtilitiesV3.vk(), cachedContentLength)),
-                    new UtilitiesV3.vn(logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
+                                  FSharpOption<string>.Some("content_length_missing"), null))), OptionModule.Map<string, long>(new UtilitiesV3.ParseContentLength(), cachedContentLength)),
+                    new UtilitiesV3.WriteDownloadThenVerify(logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
             }
         }
     }

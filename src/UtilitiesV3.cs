@@ -138,7 +138,7 @@ namespace Addon.Common {
     public static void LogAddonV3<T>(T addon, LogLevel level, string msg) {
       // Same lookup as telemetry: logging before a Load message has been posted does nothing
       // rather than failing, and the call blocks until the mailbox answers.
-      OptionModule.Iterate<ILoggerAdapterV1>(new sd<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new se(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new sf(), null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new LogWithAdapter<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new SelectLoggerAdapter(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetAdaptersRequest(), null)));
       return;
     }
     
@@ -191,8 +191,8 @@ namespace Addon.Common {
       // between calls.
       UtilitiesV1.IDownloadResumeHelper helper = new UtilitiesV1.DefaultDownloadResumeHelper();
       FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> logAction = new TrackActionV3<T>();
-      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new sg<T>();
-      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new sj<T>(addon, downloaderResources, logAction, logger);
+      FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogToAdapters<T>();
+      FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new LogOrTrack<T>(addon, downloaderResources, logAction, logger);
       FSharpChoice<Unit, ChoiceMessage> result;
       try {
         result = Utilities.either.Run(new UtilitiesV1.ConditionalDownloadWithResumeBody<T>(addon, appstate, downloaderResources, helper, logger, logWithLevel));
@@ -215,7 +215,7 @@ namespace Addon.Common {
       FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger = new LogV3<T>();
       FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logWithLevel = new LogPostAsResource<T>(addon, downloaderResources, logAction, logger);
       FSharpTypeFunc onHTTPAvailableResumeFileHandleRequestError = new GetResumeOffsetTypeFunc(downloaderResources, logWithLevel);
-      FSharpTypeFunc onHTTPAvailableResumeMemoryStreamHandleRequestError = new uo(downloaderResources, logWithLevel);
+      FSharpTypeFunc onHTTPAvailableResumeMemoryStreamHandleRequestError = new CleanupResumeDirectoryTypeFunc(downloaderResources, logWithLevel);
       FSharpTypeFunc onDownloadAnalyzeOffsetsHandleRequestError = new VerifyDownloadSizeTypeFunc(downloaderResources, logWithLevel);
       FSharpTypeFunc onDownloadFailedSizeGreaterOrEqualHandleRequestError = new ReadResumeStateTypeFunc(appstate, downloaderResources, logWithLevel);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> source;

@@ -21,7 +21,7 @@ namespace Addon.Common
         {
             /// <summary>
             /// Final step of a finished download. It clears the session's state entries, deletes
-            /// the download folder, and only then runs sq. The response is kept
+            /// the download folder, and only then runs ReturnDownloadComplete. The response is kept
             /// here only so it can be passed on to that last step.
             /// </summary>
             [DebuggerNonUserCode]
@@ -41,12 +41,12 @@ namespace Addon.Common
             {
                 // Both state entries are removed every time, before the folder deletion is
                 // attempted. If TryDeleteDirectory fails, the state is already cleared and
-                // sq is skipped.
+                // ReturnDownloadComplete is skipped.
                 this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
                 this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
-                // Bind calls sq only when TryDeleteDirectory succeeds. A failure
+                // Bind calls ReturnDownloadComplete only when TryDeleteDirectory succeeds. A failure
                 // is returned as it stands.
-                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV3.sq(this.metaData, this.response));
+                return either.Bind<Unit,ChoiceMessage,Unit>(this.mDownLoaderHelper.TryDeleteDirectory(this.requestGuid, this.downloaderResources.BaseDirPath, this.logAndTrack), new UtilitiesV3.ReturnDownloadComplete(this.metaData, this.response));
             }
         }
 
