@@ -70,7 +70,7 @@ namespace Addon.Common
                         this.current = new Tuple<string, string>("size", this.size.ToString(CultureInfo.InvariantCulture));
                         return 1;
                 }
-                this.current = (Tuple<string, string>)null;
+                this.current = null;
                 return 0;
             }
 
@@ -136,7 +136,7 @@ namespace Addon.Common
                         this.current = new Tuple<string, string>("request_guid", this.requestGuid.ToString(null, CultureInfo.InvariantCulture));
                         return 1;
                 }
-                this.current = (Tuple<string, string>)null;
+                this.current = null;
                 return 0;
             }
 

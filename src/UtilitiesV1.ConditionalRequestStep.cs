@@ -118,14 +118,14 @@ namespace Addon.Common
                 FSharpChoice<Unit, Utilities.ChoiceMessage> result;
                 if (requestType is REQUEST_TYPE._NO_REQUEST)
                 {
-                    result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+                    result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
                     FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
                         download = new SendConditionalGetStep(mDownLoaderHelper, appstate, downloaderResources,
                             logAndTrack, expectedFileSize, requestType);
-                    result = download.Invoke((Unit)null);
+                    result = download.Invoke(null);
                 }
 
                 return builder
@@ -214,7 +214,7 @@ namespace Addon.Common
                 FSharpChoice<Unit, Utilities.ChoiceMessage> allowed;
                 if (nextRequest is REQUEST_TYPE._NO_REQUEST)
                 {
-                    allowed = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+                    allowed = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
@@ -439,7 +439,7 @@ namespace Addon.Common
                         ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
                             (FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>
                                 , LoadParameterMsgs>)(new RequestAdaptersMessage()), null)));
-                return (Unit)null;
+                return null;
             }
         }
     }

@@ -53,8 +53,8 @@ namespace Addon.Common
         // The parameter state is queried synchronously on every call, with no timeout. If it holds
         // no loaded parameters the reply is None, and the action is silently dropped rather than
         // raising.
-        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)new UtilitiesV1.TrackActionWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)new UtilitiesV1.SelectTracingLogging(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetAdaptersRequest(), (FSharpOption<int>)null)));
-        return (Unit)null;
+        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)new UtilitiesV1.TrackActionWithAdapters<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)new UtilitiesV1.SelectTracingLogging(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetAdaptersRequest(), null)));
+        return null;
       }
     }
 
@@ -87,8 +87,8 @@ namespace Addon.Common
         // Same lookup as for telemetry: when no parameters are loaded yet, the message is dropped
         // without error. The blocking reply means each log call waits for the parameter state to
         // answer.
-        OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1, Unit>)new UtilitiesV1.WriteToLogger<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>((FSharpFunc<LoadParametersV1, ILoggerAdapterV1>)new UtilitiesV1.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetLoggerRequest(), (FSharpOption<int>)null)));
-        return (Unit)null;
+        OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1, Unit>)new UtilitiesV1.WriteToLogger<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>((FSharpFunc<LoadParametersV1, ILoggerAdapterV1>)new UtilitiesV1.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>)new UtilitiesV1.GetLoggerRequest(), null)));
+        return null;
       }
     }
 
@@ -218,7 +218,7 @@ namespace Addon.Common
         // manifest address as details and no metadata, otherwise it goes to the log at Info level
         // as "DownloadComplete: <manifestUrl>".
         if (this.trackAction)
-          this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadComplete).Invoke(FSharpOption<string>.Some(this.manifestUrl)).Invoke((FSharpOption<FSharpMap<string, string>>) null).Invoke(this.addon);
+          this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadComplete).Invoke(FSharpOption<string>.Some(this.manifestUrl)).Invoke(null).Invoke(this.addon);
         else
           this.logFunction.Invoke(this.addon).Invoke(Utilities.LogLevel.Info).Invoke(new UtilitiesV1.CompleteMessageFormatter(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>("%s: %s"))).Invoke(Utilities.AddonActionStrings.DownloadComplete.ToString()).Invoke(this.manifestUrl));
         // The downloaded bytes are passed on unchanged as the success branch; this step never
@@ -267,14 +267,14 @@ namespace Addon.Common
         // leaves a start record but no completion record. When trackAction is set it goes to
         // telemetry only; otherwise it goes to the log only, never to both.
         if (this.trackAction)
-          this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadStart).Invoke(FSharpOption<string>.Some(this.manifestUrl)).Invoke((FSharpOption<FSharpMap<string, string>>) null).Invoke(this.addon);
+          this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadStart).Invoke(FSharpOption<string>.Some(this.manifestUrl)).Invoke(null).Invoke(this.addon);
         else
           this.logFunction.Invoke(this.addon).Invoke(Utilities.LogLevel.Info).Invoke(new UtilitiesV1.StartMessageFormatter(ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>("%s: %s"))).Invoke(Utilities.AddonActionStrings.DownloadStart.ToString()).Invoke(this.manifestUrl));
         // The fetched bytes are turned into a choice: when DownloadByteArray yields None, the
         // result is the failure branch tagged FailureServiceTagCsv with detail "downloading", and
         // DownloadCompleteStep is skipped, so no completion is reported. Only a Some result is
         // bound into the completion step.
-        return Utilities.either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>) null)), this.downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV1.DownloadCompleteStep<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+        return Utilities.either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV1.DownloadCompleteStep<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
       }
     }
 

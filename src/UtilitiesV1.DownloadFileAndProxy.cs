@@ -177,7 +177,7 @@ namespace Addon.Common
         }
         else
         {
-          return Utilities.either.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(Tuple.Create<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some("failure_downloading"), (FSharpOption<FSharpMap<string, string>>)null))));
+          return Utilities.either.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(Tuple.Create<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some("failure_downloading"), null))));
         }
       }
     }

@@ -36,7 +36,7 @@ namespace Addon.Common
                 FSharpFunc<LoadParametersV1, ILoggerAdapterV1>.FromConverter(p => p.loggerAdapter),
                 ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(
                     FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>.FromConverter(rc => LoadParameterMsgs.NewGetAdapters(rc)),
-                    (FSharpOption<int>)null));
+                    null));
             if (adapter != null)  {
                 new WriteToLogger<T>(addon, level, msg).Invoke(adapter.Value);
             }

@@ -140,7 +140,7 @@ namespace Addon.Common
 
                     prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlyFailure(message));
                 }
-                else prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit)null);
+                else prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2(null);
 
                 // The content length and file size found by the first step are passed along
                 // unchanged, so later steps do not touch the disk or the store again for them.
@@ -229,7 +229,7 @@ namespace Addon.Common
                     FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(this.logAndTrack, AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, LogLevel.Info);
                     prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice2Of2(ChoiceOverload<Unit>.NewEarlySuccess(null));
                 }
-                else prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit)null);
+                else prc = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2(null);
 
                 // contentLength and fileSizeOption are computed once here and threaded through
                 // every later step.

@@ -37,7 +37,7 @@ namespace Addon.Common
                     // succeeds when both exist and the stored tag equals the hosted one.
                     this.appstate.AddEntry(this.etagKey, this.hostedEtag);
                     this.appstate.AddEntry(this.targetedKey, "true");
-                    result = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Microsoft.FSharp.Core.Unit)null);
+                    result = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
@@ -47,7 +47,7 @@ namespace Addon.Common
                     this.appstate.AddEntry(this.etagKey, this.hostedEtag);
                     // Same failure shape as the no-tag, no-flag path in CheckServiceTagInCsvHelperFunc, so callers see one
                     // not_on_csv action whether the miss is fresh or remembered.
-                    result = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), (FSharpOption<FSharpMap<string, string>>)null)));
+                    result = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)));
                 }
                 // ReturnFrom passes the prepared choice through the either builder unchanged.
                 return choice.ReturnFrom<FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>>(result);
@@ -92,7 +92,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(byte[] _arg1)
             {
-                return Utilities.either.Bind<string[], Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, string[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), (FSharpOption<FSharpMap<string, string>>)null)), this.decompressCSV.Invoke(_arg1)), new UtilitiesV1.CompareServiceTagsFunc(this.appstate, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
+                return Utilities.either.Bind<string[], Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, string[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), null)), this.decompressCSV.Invoke(_arg1)), new UtilitiesV1.CompareServiceTagsFunc(this.appstate, this.compareParsedCSV, this.serviceTag, this.etagKey, this.targetedKey, this.hostedEtag));
             }
         }
 
@@ -219,11 +219,11 @@ namespace Addon.Common
                 {
                     if (this.appstate.RequestEntry(this.targetedKey) == null)
                     {
-                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), (FSharpOption<FSharpMap<string, string>>)null)));
+                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)));
                     }
                     else
                     {
-                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Microsoft.FSharp.Core.Unit)null);
+                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                     }
                 }
                 else
@@ -238,7 +238,7 @@ namespace Addon.Common
                     // again instead of being reported as a hit.
                     if (storedEtag != null && storedTargeted != null && string.Equals(storedEtag.Value, item))
                     {
-                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Microsoft.FSharp.Core.Unit)null);
+                        result2 = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
                     }
                     else
                     {

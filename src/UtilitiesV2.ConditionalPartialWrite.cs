@@ -74,7 +74,7 @@ namespace Addon.Common {
         // When no expected size is known (None), the result is a FailureAppstate action tagged
         // "content_length_missing" with no metadata, and VerifyDownloadedFile is never built or
         // invoked. When it is Some, that value goes on to VerifyDownloadedFile.
-        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, long>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("content_length_missing"), (FSharpOption<FSharpMap<string, string>>)null)), this.expectedFileSize), new UtilitiesV2.VerifyDownloadedFile(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response));
+        return Utilities.either.Bind<long, Utilities.ChoiceMessage, Unit>(Utilities.OptionToChoice<Utilities.ChoiceMessage, long>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("content_length_missing"), null)), this.expectedFileSize), new UtilitiesV2.VerifyDownloadedFile(this.downloaderResources, this.mDownLoaderHelper, this.logAndTrack, this.requestGuid, this.metaData, this.response));
       }
     }
     [Serializable]
@@ -155,7 +155,7 @@ namespace Addon.Common {
             else {
               IFormattable formattable = value as IFormattable;
               if (null != formattable) {
-                guidText = formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+                guidText = formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
               }
               else {
                 guidText = value.ToString();
@@ -214,7 +214,7 @@ namespace Addon.Common {
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
         // Each enumeration starts from a new instance at pc 0, so enumerating the map source twice
         // gives both pairs both times.
-        return new UtilitiesV2.SizeMetaDataSequence(this.requestGuid, this.sizeText, 0, (Tuple<string, string>)null);
+        return new UtilitiesV2.SizeMetaDataSequence(this.requestGuid, this.sizeText, 0, null);
       }
     }
     
@@ -231,7 +231,7 @@ namespace Addon.Common {
       /// the order in which the sequence yields pairs does not affect the result.
       /// </summary>
       public override FSharpMap<string, string> Invoke(string sizeText) {
-        return new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV2.SizeMetaDataSequence(this.requestGuid, sizeText, 0, (Tuple<string, string>)null));
+        return new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>)new UtilitiesV2.SizeMetaDataSequence(this.requestGuid, sizeText, 0, null));
       }
     }
     [Serializable]
@@ -250,7 +250,7 @@ namespace Addon.Common {
         if (boxed != null) {
           IFormattable formattable = boxed as IFormattable;
           if (null != formattable) {
-            return formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+            return formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
           } else {
             return boxed.ToString();
           }
@@ -301,7 +301,7 @@ namespace Addon.Common {
         if (boxed != null) {
           IFormattable formattable = boxed as IFormattable;
           if (null != formattable) {
-            return formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+            return formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
           } else {
             return boxed.ToString();
           }
@@ -357,7 +357,7 @@ namespace Addon.Common {
             else {
               IFormattable formattable = value as IFormattable;
               if (null != formattable) {
-                guidText = formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+                guidText = formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
               }
               else {
                 guidText = value.ToString();
@@ -402,7 +402,7 @@ namespace Addon.Common {
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator() {
         // A fresh instance at pc 0 lets the sequence be enumerated again from the beginning.
-        return new UtilitiesV2.EtagMetaDataSequence(this.requestGuid, this.etag, 0, (Tuple<string, string>)null);
+        return new UtilitiesV2.EtagMetaDataSequence(this.requestGuid, this.etag, 0, null);
       }
     }
     [Serializable]
@@ -443,7 +443,7 @@ namespace Addon.Common {
             else {
               IFormattable formattable = value as IFormattable;
               if (null != formattable) {
-                guidText = formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+                guidText = formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
               }
               else {
                 guidText = value.ToString();
@@ -471,7 +471,7 @@ namespace Addon.Common {
             else {
               IFormattable formattable = value as IFormattable;
               if (null != formattable) {
-                sizeText = formattable.ToString((string)null, (IFormatProvider)CultureInfo.InvariantCulture);
+                sizeText = formattable.ToString(null, (IFormatProvider)CultureInfo.InvariantCulture);
               }
               else {
                 sizeText = value.ToString();

@@ -68,7 +68,7 @@ namespace Addon.Common
         HttpStatusCode statusCode = response.StatusCode;
         // For example, HttpStatusCode.PartialContent is logged as "partialcontent".
         FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), metaData, LogLevel.Info);
-        return Utilities.either.Return<Unit, ChoiceMessage>((Unit) null);
+        return Utilities.either.Return<Unit, ChoiceMessage>(null);
       }
     }
 
@@ -143,7 +143,7 @@ namespace Addon.Common
             if (obj is IFormattable formattable)
             {
               IFormattable formattable1 = formattable;
-              entryValue = formattable1.ToString((string) null, (IFormatProvider) CultureInfo.InvariantCulture);
+              entryValue = formattable1.ToString(null, (IFormatProvider) CultureInfo.InvariantCulture);
             }
             else
             {
@@ -210,11 +210,11 @@ namespace Addon.Common
           // ETag is null when the server sends no entity tag, which throws here; the catch turns
           // that, like an empty tag, into None rather than failing the download.
           string tag = response.Headers.ETag.Tag;
-          etagHeader = string.IsNullOrEmpty(tag) ? (FSharpOption<string>) null : FSharpOption<string>.Some(tag);
+          etagHeader = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
         }
         catch (Exception)
         {
-          etagHeader = (FSharpOption<string>) null;
+          etagHeader = null;
         }
         FSharpOption<long> contentLengthHeader;
         try
@@ -225,7 +225,7 @@ namespace Addon.Common
         }
         catch (Exception)
         {
-          contentLengthHeader = (FSharpOption<long>) null;
+          contentLengthHeader = null;
         }
         // Size metadata for logging is built only when a Content-Length is present; otherwise
         // sizeMetaData stays None.

@@ -432,7 +432,7 @@ namespace Addon.Common
         // PostAndReply blocks the calling thread until the parameter store answers; the null
         // timeout means it waits with no time limit, so a store that never replies stalls every
         // caller of this logger.
-        FSharpOption<LoadParametersV2> parameters = ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.AdaptersQuery(), (FSharpOption<int>)null);
+        FSharpOption<LoadParametersV2> parameters = ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.AdaptersQuery(), null);
         // When the store holds no parameters the option stays None and the adapters are never
         // touched, so logging before parameters are loaded is silently dropped rather than
         // failing.
@@ -441,7 +441,7 @@ namespace Addon.Common
         // addon are captured here so the send closure can run with only the adapter pair as its
         // argument.
         OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.SendTelemetry<T>(action, details, metaData, addon), adapters);
-        return (Unit)null;
+        return null;
       }
     }
 

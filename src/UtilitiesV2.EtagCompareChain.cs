@@ -35,7 +35,7 @@ namespace Addon.Common
                 LogLevel.Info);
 
             // Logging cannot fail this step; it always returns success.
-            return Utilities.either.Return<Unit,ChoiceOverload<Unit>>((Unit)null);
+            return Utilities.either.Return<Unit,ChoiceOverload<Unit>>(null);
         }
 
         internal static FSharpChoice<Unit, ChoiceOverload<Unit>> VerifyFile(
@@ -143,7 +143,7 @@ namespace Addon.Common
                         ? either.Run(
                             FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
                                 (u) => validateDownload(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response)))
-                        : FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit)null),
+                        : FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2(null),
                     FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>.FromConverter(
                         (fs) => ReadContentLengthAndWrite(logAndTrack, writeHelper, verifyFile, cachedContentLength,
                                                           requestGuid, defaultMetaData, response))

@@ -64,7 +64,7 @@ namespace Addon.Common {
         // Asks the parameter state mailbox for the current load parameters and blocks until it
         // replies, with no timeout. When no parameters are held, the reply is None and the message
         // is dropped without error.
-        OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>(new UtilitiesV2.GetLoggerAdapter(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>(new UtilitiesV2.GetAdaptersRequest(), (FSharpOption<int>)null)));
+        OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>(new UtilitiesV2.GetLoggerAdapter(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>(new UtilitiesV2.GetAdaptersRequest(), null)));
         return default(Unit);
       }
     }

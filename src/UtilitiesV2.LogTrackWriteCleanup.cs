@@ -84,7 +84,7 @@ namespace Addon.Common
         {
             OptionModule.Iterate<ILoggerAdapterV1>((new LogToAdapter<T>(addon, level, msg)), 
                 OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, ILoggerAdapterV1>((new SelectLoggerAdapter()), 
-                    ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((new GetAdaptersRequest()), (FSharpOption<int>)null))
+                    ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((new GetAdaptersRequest()), null))
                 );
             return null;
         }
@@ -420,7 +420,7 @@ namespace Addon.Common
                     // never produces a success entry.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Microsoft.FSharp.Core.Unit>(logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), (metaData), Utilities.LogLevel.Info);
                 }
-                return FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<TResult>>.NewChoice1Of2((Microsoft.FSharp.Core.Unit) null);
+                return FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<TResult>>.NewChoice1Of2(null);
             }
             catch (Exception exn)
             {

@@ -41,8 +41,8 @@ namespace Addon.Common
                 // Asks the parameter state for the load parameters and waits for the reply with no
                 // timeout. If no parameters have been loaded yet, the reply is None, the mapped
                 // adapter is None, and the message is silently dropped rather than queued.
-                OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>) new DownloadManifestLogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>) new LoggerAdapterOf(), ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2>) new GetAdaptersRequest(), (FSharpOption<int>) null)));
-                return (Unit) null;
+                OptionModule.Iterate<AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<AddOn.Interfaces.V1.ILoggerAdapterV1, Unit>) new DownloadManifestLogToAdapter<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>((FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, AddOn.Interfaces.V1.ILoggerAdapterV1>) new LoggerAdapterOf(), ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, LoadParameterMsgsV2>) new GetAdaptersRequest(), null)));
+                return null;
             }
         }
 
@@ -135,7 +135,7 @@ namespace Addon.Common
                 // and no extra properties; otherwise it goes only to the Info log. The two paths
                 // never both fire.
                 if (this.trackAction)
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>) null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 else
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>) new UtilitiesV2.DownloadCompleteFormat(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 // The bytes are passed through unchanged as the success value; this step only adds
@@ -177,13 +177,13 @@ namespace Addon.Common
                 // Start is reported before the download is attempted, so a start record can exist
                 // with no matching completion when the download or an earlier bind fails.
                 if (this.trackAction)
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>) null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 else
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>) new UtilitiesV2.DownloadStartFormat(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv action tagged
                 // "downloading", which short-circuits the bind, so DownloadCompleted runs only
                 // when bytes actually came back.
-                return either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>) null)), this.downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV2.DownloadCompleted<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                return either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV2.DownloadCompleted<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
             }
         }
 
@@ -224,7 +224,7 @@ namespace Addon.Common
                 if (Uri.TryCreate(this.manifestUrl, UriKind.Absolute, out uri))
                     choice = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(uri);
                 else
-                    choice = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), (FSharpOption<FSharpMap<string, string>>) null)));
+                    choice = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 // Parsing runs before the start report, so an unparsable URL produces no
                 // DownloadStart entry.
                 return either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(choice, (FSharpFunc<Uri, FSharpChoice<byte[], Utilities.ChoiceMessage>>) new UtilitiesV2.DownloadFromUri<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));

@@ -64,7 +64,7 @@ public static partial class UtilitiesV2 {
       // "1048576" with a 1048576-byte file skips the download, but a 1048575-byte file does not.
       if ((object)storedSize != null && (object)sizeOnDisk != null && LanguagePrimitives.ParseInt64(storedSize.Value) == sizeOnDisk.Value) {
         // Records that the file was already on disk and attaches no metadata.
-        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), (FSharpOption<FSharpMap<string, string>>)null, Utilities.LogLevel.Info);
+        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
         check = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
       } else {
         check = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
@@ -249,7 +249,7 @@ public static partial class UtilitiesV2 {
     internal TrackAction() {
     }
     public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
-      OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new UtilitiesV2.TrackWithAdapters<T>(action, details, metaData, addon) as FSharpFunc<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit>, OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new UtilitiesV2.SelectAdapters() as FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>, UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>(new UtilitiesV2.RequestAdapters() as FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, UtilitiesV2.LoadParameterMsgsV2>, (FSharpOption<int>)null)));
+      OptionModule.Iterate<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new UtilitiesV2.TrackWithAdapters<T>(action, details, metaData, addon) as FSharpFunc<Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit>, OptionModule.Map<Addon.Interfaces.V2.LoadParametersV2, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>(new UtilitiesV2.SelectAdapters() as FSharpFunc<Addon.Interfaces.V2.LoadParametersV2, Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>>, UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>(new UtilitiesV2.RequestAdapters() as FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<Addon.Interfaces.V2.LoadParametersV2>>, UtilitiesV2.LoadParameterMsgsV2>, null)));
       // Unit is represented as null.
       return null;
     }

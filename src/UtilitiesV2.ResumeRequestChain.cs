@@ -246,7 +246,7 @@ namespace Addon.Common
                 else
                 {
                     // F# unit is null on the C# side, so Choice1Of2 of null is the "go on" value.
-                    allowed = DownloadResult.NewChoice1Of2((Unit)null);
+                    allowed = DownloadResult.NewChoice1Of2(null);
                 }
 
                 return either.Bind(allowed,

@@ -364,12 +364,12 @@ namespace Addon.Common
                         // The message is logged only when the parameter state replies with Some. A
                         // None reply skips logging, and the fallback still runs.
                         OptionModule.Iterate(new UtilitiesV2.LogMissingTranslation<T>(addon, msg),
-                            OptionModule.Map(new UtilitiesV2.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetAdaptersMessageV1(), (FSharpOption<int>)null)));
+                            OptionModule.Map(new UtilitiesV2.SelectLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetAdaptersMessageV1(), null)));
 
                         msg = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Attempting to retrieve default language: %s")).Invoke(defaultLanguage);
 
                         OptionModule.Iterate(new UtilitiesV2.LogDefaultLanguageAttempt<T>(addon, msg),
-                            OptionModule.Map(new UtilitiesV2.SelectFallbackLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetFallbackAdaptersMessage(), (FSharpOption<int>)null)));
+                            OptionModule.Map(new UtilitiesV2.SelectFallbackLogger(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV2.GetFallbackAdaptersMessage(), null)));
 
                         // The default-language result is returned as it is. If it also fails, that
                         // failure goes back to the caller, with no further fallback.

@@ -121,13 +121,13 @@ namespace Addon.Common
           case 1:
             {
               this.pc = 2;
-              this.current = (Tuple<string, string>)null;
+              this.current = null;
               return 0;
             }
           // Any pc past 1, including the 2 that Close sets, reports the end with no value. Calling
           // again after the end is harmless.
           default:
-            this.current = (Tuple<string, string>)null;
+            this.current = null;
             return 0;
         }
       }
@@ -156,7 +156,7 @@ namespace Addon.Common
       {
         // Each enumeration starts a new instance at pc 0, so several enumerations of one sequence
         // never share position.
-        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.RequestGuidTags(this.requestGuid, 0, (Tuple<string, string>)null);
+        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.RequestGuidTags(this.requestGuid, 0, null);
       }
     }
 
@@ -217,11 +217,11 @@ namespace Addon.Common
           case 3:
             {
               this.pc = 4;
-              this.current = (Tuple<string, string>)null;
+              this.current = null;
               return 0;
             }
           default:
-            this.current = (Tuple<string, string>)null;
+            this.current = null;
             return 0;
         }
       }
@@ -245,7 +245,7 @@ namespace Addon.Common
       [DebuggerNonUserCode()]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
       {
-        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.SizeMismatchTags(this.expectedLength, this.requestGuid, this.fileSize, 0, (Tuple<string, string>)null);
+        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.SizeMismatchTags(this.expectedLength, this.requestGuid, this.fileSize, 0, null);
       }
     }
 
@@ -370,11 +370,11 @@ namespace Addon.Common
           case 1:
             {
               this.pc = 2;
-              this.current = (Tuple<string, string>)null;
+              this.current = null;
               return 0;
             }
           default:
-            this.current = (Tuple<string, string>)null;
+            this.current = null;
             return 0;
         }
       }
@@ -398,7 +398,7 @@ namespace Addon.Common
       [DebuggerNonUserCode()]
       public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
       {
-        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.ResumeRequestGuidTags(this.requestGuid, 0, (Tuple<string, string>)null);
+        return (IEnumerator<Tuple<string, string>>)new UtilitiesV3.ResumeRequestGuidTags(this.requestGuid, 0, null);
       }
     }
 

@@ -112,7 +112,7 @@ namespace Addon.Common
                 // changing one branch should keep the two events matched.
                 if (trackAction)
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -171,7 +171,7 @@ namespace Addon.Common
                 // Info log line is written instead, never both.
                 if (trackAction)
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -184,7 +184,7 @@ namespace Addon.Common
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv action message
                 // tagged "downloading", which ends the chain. DownloadCompleted then never runs,
                 // so a failed download records a start event but no completion event.
-                return builder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>)null)), this.downloader.DownloadByteArray(uri)), new DownloadCompleted<T>(trackAction, this.addon, manifestUrl, this.telemetryFunction, this.logFunction));
+                return builder.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), new DownloadCompleted<T>(trackAction, this.addon, manifestUrl, this.telemetryFunction, this.logFunction));
             }
         }
 
@@ -230,7 +230,7 @@ namespace Addon.Common
                 // Only an absolute URI passes. A relative address, a null string or an empty
                 // string fails TryCreate and yields a Parsing action message with "Failed to parse
                 // url" instead of an exception. The download is not attempted.
-                FSharpChoice<Uri, Utilities.ChoiceMessage> item2 = (Uri.TryCreate(manifestUrl, UriKind.Absolute, out item)) ? (FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(item)) : (FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), (FSharpOption<FSharpMap<string, string>>)null))));
+                FSharpChoice<Uri, Utilities.ChoiceMessage> item2 = (Uri.TryCreate(manifestUrl, UriKind.Absolute, out item)) ? (FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(item)) : (FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null))));
 
                 return builder.Bind<Uri, Utilities.ChoiceMessage, byte[]>(item2, new DownloadFromUri<T>(trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
             }

@@ -214,7 +214,7 @@ namespace Addon.Common
                 // RunSynchronously blocks this thread until the headers arrive. No cancellation
                 // token is passed, so only the client's Timeout bounds the wait. An exception from
                 // GetAsync propagates out of Invoke instead of becoming a Choice2Of2.
-                return Utilities.Using<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>(r, FSharpAsync.RunSynchronously<HttpResponseMessage>(p, (FSharpOption<int>)null, (FSharpOption<System.Threading.CancellationToken>)null), q);
+                return Utilities.Using<HttpResponseMessage, FSharpChoice<Unit, ChoiceOverload<Unit>>>(r, FSharpAsync.RunSynchronously<HttpResponseMessage>(p, null, null), q);
             }
         }
 

@@ -71,7 +71,7 @@ namespace Addon.Common
                 // Asks the parameter agent for the current load parameters and waits for the reply
                 // with no timeout, since the timeout is null. If no parameters are loaded yet the
                 // option is None, so the message is dropped silently instead of raising an error.
-                OptionModule.Iterate(new LogMessageToAdapterV3<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterOfParametersV3(), ParameterStateV3.PostAndReply(new GetAdaptersMessageV3(), (FSharpOption<int>)null)));
+                OptionModule.Iterate(new LogMessageToAdapterV3<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterOfParametersV3(), ParameterStateV3.PostAndReply(new GetAdaptersMessageV3(), null)));
                 // F# unit is represented as null in C#, so null is the normal result here.
                 return null;
             }
@@ -114,14 +114,14 @@ namespace Addon.Common
                     // The flag is stored as the string "true". Callers check only that it is
                     // present, not its value.
                     appstate.AddEntry(targetedKey, "true");
-                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit)null);
+                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
                     // The ETag is still recorded on a miss, but no match flag is written. A miss
                     // therefore never satisfies the cache check.
                     appstate.AddEntry(etagKey, hostedEtag);
-                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), (FSharpOption<FSharpMap<string, string>>)null)));
+                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)));
                 }
                 // ReturnFrom passes the prepared Choice through unchanged. The builder adds no
                 // extra work.
@@ -157,7 +157,7 @@ namespace Addon.Common
                 // UncompressServiceTags returns an option. None becomes a FailureServiceTagCsv
                 // action tagged "decompressing", so a corrupt payload is reported apart from a tag
                 // that is not on the list.
-                return either.Bind(Utilities.OptionToChoice(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), (FSharpOption<FSharpMap<string, string>>)null)), Utilities.UncompressServiceTags(compressed)), new StoreServiceTagMatch(appstate, serviceTag, etagKey, targetedKey, hostedEtag));
+                return either.Bind(Utilities.OptionToChoice(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("decompressing"), null)), Utilities.UncompressServiceTags(compressed)), new StoreServiceTagMatch(appstate, serviceTag, etagKey, targetedKey, hostedEtag));
             }
         }
 
@@ -254,9 +254,9 @@ namespace Addon.Common
                 if (etagResult is FSharpChoice<string, ChoiceMessage>.Choice2Of2)
                 {
                     if (appstate.RequestEntry(targetedKey) == null)
-                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), (FSharpOption<FSharpMap<string, string>>)null)));
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("not_on_csv"), null)));
                     else
-                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit)null);
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
@@ -269,7 +269,7 @@ namespace Addon.Common
                     // (ordinal compare). A device that was not matched has no flag stored. So with
                     // an unchanged ETag it still downloads and checks again on every call.
                     if (storedEtag != null && targeted != null && string.Equals(storedEtag.Value, hostedEtag))
-                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit)null);
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
                     else
                         result = either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
                 }

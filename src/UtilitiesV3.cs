@@ -239,7 +239,7 @@ namespace Addon.Common {
           return FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(item);
         }
       }
-      return FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit)null);
+      return FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
     }
     
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]

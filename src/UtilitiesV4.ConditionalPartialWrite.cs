@@ -41,7 +41,7 @@ namespace Addon.Common
                     metaData,
                     Utilities.LogLevel.Info);
                 // Completion always succeeds once the log call returns.
-                return Utilities.either.Return<Unit, Utilities.ChoiceMessage>((Unit)null);
+                return Utilities.either.Return<Unit, Utilities.ChoiceMessage>(null);
             }
         }
 

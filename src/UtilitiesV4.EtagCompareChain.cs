@@ -104,7 +104,7 @@ namespace Addon.Common
         // The status code is sent as its lower-cased enum name, e.g. HttpStatusCode.PartialContent
         // becomes "partialcontent" and OK becomes "ok".
         FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(track, action, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), defaultMetaData, LogLevel.Info);
-        return either.Return<Unit, ChoiceOverload<Unit>>((Unit) null);
+        return either.Return<Unit, ChoiceOverload<Unit>>(null);
       }
     }
 
@@ -263,7 +263,7 @@ namespace Addon.Common
       {
         // A None cached size becomes an EarlyFailure tagged FailureAppstate with
         // "content_length_missing" and no metadata; a Some value is parsed to long first.
-        return either.Bind<long, ChoiceOverload<Unit>, Unit>(Utilities.OptionToChoice<ChoiceOverload<Unit>, long>(ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("content_length_missing"), (FSharpOption<FSharpMap<string, string>>) null))), OptionModule.Map<string, long>((FSharpFunc<string, long>) new UtilitiesV4.ParseContentLength(), cachedContentLength)), (FSharpFunc<long, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.WriteResponse(logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
+        return either.Bind<long, ChoiceOverload<Unit>, Unit>(Utilities.OptionToChoice<ChoiceOverload<Unit>, long>(ChoiceOverload<Unit>.NewEarlyFailure(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureAppstate, FSharpOption<string>.Some("content_length_missing"), null))), OptionModule.Map<string, long>((FSharpFunc<string, long>) new UtilitiesV4.ParseContentLength(), cachedContentLength)), (FSharpFunc<long, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.WriteResponse(logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
       }
     }
 
@@ -331,7 +331,7 @@ namespace Addon.Common
         if (!string.Equals(cachedValue, currentValue))
           cleanup = Utilities.either.Run((FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.ClearDownloadState(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
         else
-          cleanup = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2((Unit) null);
+          cleanup = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2(null);
         // Cleanup is bound before the write, so a failed cleanup short-circuits the either chain
         // and no bytes reach disk for a stale resume.
         return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(cleanup, (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.ContinueWithContentLength(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));

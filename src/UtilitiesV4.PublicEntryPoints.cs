@@ -142,7 +142,7 @@ namespace Addon.Common{
           return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(((Utilities.ChoiceOverload<Unit>.EarlyFailure) fSharpChoice1).item);
       }
       // Success and every non-early failure both return Choice1Of2 unit.
-      return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit) null);
+      return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
     }
 
     [CompilationMapping(SourceConstructFlags.Value)]
@@ -179,10 +179,10 @@ namespace Addon.Common{
     public static FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> ETagRequestV4 => UtilitiesV4Startup.eTagRequestV4;
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
-    public static void TelemetryAddonActionV4<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) => OptionModule.Iterate(new NotifyAdapters<T>(action, details, metaData, addon), OptionModule.Map(new GetAdaptersFromParameters(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new RequestAdapters(), (FSharpOption<int>) null)));
+    public static void TelemetryAddonActionV4<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) => OptionModule.Iterate(new NotifyAdapters<T>(action, details, metaData, addon), OptionModule.Map(new GetAdaptersFromParameters(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new RequestAdapters(), null)));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
-    public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg) => OptionModule.Iterate(new LogMessageClosure<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterClosure(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new GetAdaptersMessageClosure(), (FSharpOption<int>) null)));
+    public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg) => OptionModule.Iterate(new LogMessageClosure<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterClosure(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new GetAdaptersMessageClosure(), null)));
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV4<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl){

@@ -60,7 +60,7 @@ namespace Addon.Common.Startup {
     /// parameters for the whole process.
     /// </summary>
     static UtilitiesV2() {
-      Addon.Common.Startup.UtilitiesV2.parameterStateV2 = FSharpMailboxProcessor<Addon.Common.UtilitiesV2.LoadParameterMsgsV2>.Start(new Addon.Common.UtilitiesV2.AgentLoop(), (FSharpOption<System.Threading.CancellationToken>)null);
+      Addon.Common.Startup.UtilitiesV2.parameterStateV2 = FSharpMailboxProcessor<Addon.Common.UtilitiesV2.LoadParameterMsgsV2>.Start(new Addon.Common.UtilitiesV2.AgentLoop(), null);
       // These helpers are created once and shared; each is a function value that does no work
       // until it is invoked.
       Addon.Common.Startup.UtilitiesV2.getDeviceClassList = new Addon.Common.UtilitiesV2.FlattenDeviceTree();
