@@ -618,15 +618,14 @@ namespace Addon.Common {
         array[index] = parsedCSV[index].ToLowerInvariant();
       }
 
-      var strArray = array;
-      if (strArray == null) {
+      if (array == null) {
         throw new ArgumentNullException("array");
       }
 
       var flag = false;
       // The loop stops at the first match. An empty array returns false.
-      for (var index = 0; !flag && index < strArray.Length; ++index) {
-        flag = string.Equals(lowerInvariant, strArray[index]);
+      for (var index = 0; !flag && index < array.Length; ++index) {
+        flag = string.Equals(lowerInvariant, array[index]);
       }
 
       return flag;

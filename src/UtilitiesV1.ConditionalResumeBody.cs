@@ -87,7 +87,6 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit _arg1)
         {
-        FSharpx.Choice.EitherBuilder b = either;
         FSharpChoice<Unit, ChoiceMessage> c;
 
         // NO_REQUEST ends the chain with success without touching the network; every other request
@@ -101,7 +100,7 @@ namespace Addon.Common
           FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> a = new ResumeDownloadStep(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, expectedFileSize, requestType);
           c = a.Invoke(null);
           }
-        return b.ReturnFrom(c);
+        return either.ReturnFrom(c);
         }
       }
 
@@ -170,7 +169,6 @@ namespace Addon.Common
           d = REQUEST_TYPE.FULL;
           }
 
-        FSharpx.Choice.EitherBuilder a = either;
         FSharpChoice<Unit, ChoiceMessage> einput;
         // The download-allowed check runs only when a request will be made, so a file already on
         // disk is accepted even where downloading is currently disallowed.
@@ -187,7 +185,7 @@ namespace Addon.Common
         FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> rest = new DownloadIfRequested(appstate, downloaderResources, mDownLoaderHelper, logAndTrack, b, d);
         // Bind runs the download step only when the allowed check succeeds; a failure message from
         // the check is returned unchanged and no request is sent.
-        return a.Bind(einput, rest);
+        return either.Bind(einput, rest);
         }
       }
 
@@ -275,8 +273,7 @@ namespace Addon.Common
         // one only the action text is logged.
         if (null != description)
           {
-          FSharpOption<string> b = description;
-          string addondiscription = b.Value;
+          string addondiscription = description.Value;
           FSharpFunc<string, FSharpFunc<string, string>> c = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
           FormatFirstArgument f2 = new FormatFirstArgument(c);
           string actionText;
@@ -319,9 +316,8 @@ namespace Addon.Common
             v = "";
             }
           }
-        string dest = v;
 
-        return FSharpFunc<T, LogLevel>.InvokeFast<FSharpFunc<string, Unit>>(logFunction, addon, level).Invoke(dest);
+        return FSharpFunc<T, LogLevel>.InvokeFast<FSharpFunc<string, Unit>>(logFunction, addon, level).Invoke(v);
         }
       }
 

@@ -50,8 +50,7 @@ namespace Addon.Common
                           return LoadParametersLoop<T>(inbox, parameters);
                       } else
                       {
-                          UtilitiesV1.LoadParameterMsgs assginParams = msg;
-                          AddOn.Interfaces.V1.LoadParametersV1 newParams = ((UtilitiesV1.LoadParameterMsgs.Load)assginParams).item;
+                          AddOn.Interfaces.V1.LoadParametersV1 newParams = ((UtilitiesV1.LoadParameterMsgs.Load)msg).item;
                           // The latest Load always replaces the earlier one. A null item is still
                           // wrapped as Some(null), which differs from None.
                           return LoadParametersLoop<T>(inbox, FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>.Some(newParams));

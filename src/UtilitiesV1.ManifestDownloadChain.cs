@@ -16,8 +16,7 @@ namespace Addon.Common
         {
             public override Unit Invoke(string message, int code, string detail)
             {
-                ILoggerAdapterV1 logger = this.logger;
-                logger.Info(message, code, detail);
+                this.logger.Info(message, code, detail);
                 // Null is how F# unit is represented, so returning null here means "no value".
                 return null;
             }
@@ -45,8 +44,7 @@ namespace Addon.Common
             /// </summary>
             public override Unit Invoke(string message, int code, string detail)
             {
-                ILoggerAdapterV1 logger = this.logger;
-                logger.Debug(message, code, detail);
+                this.logger.Debug(message, code, detail);
                 return null;
             }
         }
@@ -126,8 +124,7 @@ namespace Addon.Common
 
             public override string Invoke(string value)
             {
-                FSharpFunc<string, string> format = this.format;
-                return format.Invoke(value);
+                return this.format.Invoke(value);
             }
         }
 
@@ -145,10 +142,9 @@ namespace Addon.Common
 
             public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> format = this.format;
                 // The format's first argument is applied here. The remaining one-argument function
                 // is wrapped so InvokeFast can supply the second string.
-                FSharpFunc<string, string> rest = format.Invoke(value);
+                FSharpFunc<string, string> rest = this.format.Invoke(value);
                 return new StartUrlFormatFunc(rest);
             }
         }
@@ -167,8 +163,7 @@ namespace Addon.Common
 
             public override string Invoke(string value)
             {
-                FSharpFunc<string, string> format = this.format;
-                return format.Invoke(value);
+                return this.format.Invoke(value);
             }
         }
 
@@ -186,10 +181,9 @@ namespace Addon.Common
 
             public override FSharpFunc<string, string> Invoke(string value)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> format = this.format;
                 // This is the same two-step application as StartFormatFunc, used for the
                 // completion message.
-                FSharpFunc<string, string> rest = format.Invoke(value);
+                FSharpFunc<string, string> rest = this.format.Invoke(value);
                 return new CompleteUrlFormatFunc(rest);
             }
         }
@@ -221,13 +215,11 @@ namespace Addon.Common
 
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] bytes)
             {
-                bool trackAction = this.trackAction;
                 // With trackAction set, completion goes only to telemetry. Otherwise it becomes an
                 // Info log line, and the two are never both emitted.
-                if (trackAction)
+                if (this.trackAction)
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = this.telemetryFunction;
-                    FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>> withAction = telemetry.Invoke(Utilities.AddonActionStrings.DownloadComplete);
+                    FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>> withAction = this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadComplete);
                     FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>> withUrl = withAction.Invoke(FSharpOption<string>.Some(this.manifestUrl));
                     T addon = this.addon;
                     // Null is the compiled form of F# None, so telemetry gets no property map. The
@@ -243,8 +235,7 @@ namespace Addon.Common
                     // text, then ": ", then manifestUrl.
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     string message = FSharpFunc<string, string>.InvokeFast(new CompleteFormatFunc(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl);
-                    FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = this.logFunction;
-                    FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>> logForAddon = log.Invoke(this.addon);
+                    FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>> logForAddon = this.logFunction.Invoke(this.addon);
                     FSharpFunc<string, Unit> logInfo = logForAddon.Invoke(Utilities.LogLevel.Info);
                     logInfo.Invoke(message);
                 }
@@ -284,13 +275,11 @@ namespace Addon.Common
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri uri)
             {
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
-                bool trackAction = this.trackAction;
                 // With trackAction set, the start goes to telemetry. Otherwise it is written as an
                 // Info log line through logFunction.
-                if (trackAction)
+                if (this.trackAction)
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = this.telemetryFunction;
-                    FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>> withAction = telemetry.Invoke(Utilities.AddonActionStrings.DownloadStart);
+                    FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>> withAction = this.telemetryFunction.Invoke(Utilities.AddonActionStrings.DownloadStart);
                     FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>> withUrl = withAction.Invoke(FSharpOption<string>.Some(this.manifestUrl));
                     T addon = this.addon;
                     // Null stands for None here, so no property map goes with the start event. The
@@ -305,8 +294,7 @@ namespace Addon.Common
                     // line is the DownloadStart text, ": " and the URL.
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     string message = FSharpFunc<string, string>.InvokeFast(new StartFormatFunc(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl);
-                    FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = this.logFunction;
-                    FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>> logForAddon = log.Invoke(this.addon);
+                    FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>> logForAddon = this.logFunction.Invoke(this.addon);
                     FSharpFunc<string, Unit> logInfo = logForAddon.Invoke(Utilities.LogLevel.Info);
                     logInfo.Invoke(message);
                 }

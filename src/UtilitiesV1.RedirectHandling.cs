@@ -52,8 +52,7 @@ namespace Addon.Common
                 default:
                     // The detail is the enum name, such as "NotFound". A code with no enum name
                     // gives its number as a string.
-                    var _err = ActionFailure(Utilities.AddonActionStrings.ConnectionError, httpResponseMessage.StatusCode.ToString(), defaultMetaData);
-                    return Utilities.either.ReturnFrom(_err);
+                    return Utilities.either.ReturnFrom(ActionFailure(Utilities.AddonActionStrings.ConnectionError, httpResponseMessage.StatusCode.ToString(), defaultMetaData));
             }
         }
 
@@ -149,8 +148,7 @@ namespace Addon.Common
                                 httpResponseMessage.StatusCode.ToString().ToLowerInvariant(), defaultMetaData))));
 
                 default:
-                    var _err = ActionFailure(Utilities.AddonActionStrings.ConnectionError, httpResponseMessage.StatusCode.ToString(), defaultMetaData);
-                    return Utilities.either.ReturnFrom(_err);
+                    return Utilities.either.ReturnFrom(ActionFailure(Utilities.AddonActionStrings.ConnectionError, httpResponseMessage.StatusCode.ToString(), defaultMetaData));
             }
 
         }
@@ -161,23 +159,19 @@ namespace Addon.Common
             // A None proxy yields None, and no handler or client is built.
             var proxyHTTPClient = OptionModule.Map(FSharpFunc<WebProxy, HttpClientHandler>.FromConverter(x =>
                 {
-                    HttpClientHandler proxyHTTPClientHandler = new HttpClientHandler
+                    return new HttpClientHandler
                     {
                         Proxy = x
                     };
-                    return proxyHTTPClientHandler;
 
                 }), proxy);
 
-            var proxyClient = OptionModule.Map(FSharpFunc<HttpClientHandler, HttpClient>.FromConverter(x =>
+            return OptionModule.Map(FSharpFunc<HttpClientHandler, HttpClient>.FromConverter(x =>
             {
                 // The client owns the handler, so disposing the returned client also releases it.
-                HttpClient proxyHTTPClientInstance = new HttpClient(x);
-                return proxyHTTPClientInstance;
+                return new HttpClient(x);
 
             }), proxyHTTPClient);
-
-            return proxyClient;
         }
 
         /// <summary>

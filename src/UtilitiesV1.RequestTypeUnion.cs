@@ -257,13 +257,12 @@ namespace Addon.Common
                 REQUEST_TYPE requestType = obj as REQUEST_TYPE;
                 if (requestType != null)
                 {
-                    REQUEST_TYPE self = this;
                     if ((this is _NO_REQUEST ? 2 : this is PARTIAL ? 1 : 0) == (requestType is _NO_REQUEST ? 2 : requestType is PARTIAL ? 1 : 0))
                     {
                         // Equal tags are enough for FULL and NO_REQUEST, since each has a single
                         // shared instance. PARTIAL must also match on both the string and the
                         // offset.
-                        return this is PARTIAL ? string.Equals(((PARTIAL)self).item1, ((PARTIAL)requestType).item1) && ((PARTIAL)self).item2 == ((PARTIAL)requestType).item2 : true;
+                        return this is PARTIAL ? string.Equals(((PARTIAL)this).item1, ((PARTIAL)requestType).item1) && ((PARTIAL)this).item2 == ((PARTIAL)requestType).item2 : true;
                     }
                     return false;
                 }
@@ -277,10 +276,9 @@ namespace Addon.Common
                 }
                 if (obj != null)
                 {
-                    REQUEST_TYPE requestType = this;
                     if ((this is _NO_REQUEST ? 2 : this is PARTIAL ? 1 : 0) == (obj is _NO_REQUEST ? 2 : obj is PARTIAL ? 1 : 0))
                     {
-                        return this is PARTIAL ? string.Equals(((PARTIAL)requestType).item1, ((PARTIAL)obj).item1) && ((PARTIAL)requestType).item2 == ((PARTIAL)obj).item2 : true;
+                        return this is PARTIAL ? string.Equals(((PARTIAL)this).item1, ((PARTIAL)obj).item1) && ((PARTIAL)this).item2 == ((PARTIAL)obj).item2 : true;
                     }
                     return false;
                 }

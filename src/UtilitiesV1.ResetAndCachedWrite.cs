@@ -26,12 +26,10 @@ namespace Addon.Common
         // attempt cannot resume into a half-cleared directory.
         this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
         this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
-        EitherBuilder either = Utilities.@either;
-        FSharpTypeFunc fSharpTypeFunc = this.tryDeleteBaseDir;
         Guid arg = this.requestGuid;
         // Bind runs the continuation only when the delete returns Choice1Of2. A failed delete is
         // returned as is, and StatusFailure is skipped.
-        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new StatusFailure(this.defaultMetaData, this._arg6));
+        return Utilities.@either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>()).Invoke(arg), new StatusFailure(this.defaultMetaData, this._arg6));
       }
     }
     /// <summary>
@@ -93,12 +91,10 @@ namespace Addon.Common
       {
         this.appstate.RemoveEntry(this.downloaderResources.EtagKey);
         this.appstate.RemoveEntry(this.downloaderResources.ContentLengthKey);
-        EitherBuilder either = Utilities.@either;
-        FSharpTypeFunc fSharpTypeFunc = this.tryDeleteBaseDir;
         Guid arg = this.requestGuid;
         // If the delete itself fails, that failure is returned rather than "mismatch", because
         // Bind short-circuits before FailOnEtagMismatch is invoked.
-        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)fSharpTypeFunc.Specialize<Unit>()).Invoke(arg), new FailOnEtagMismatch(this.defaultMetaData));
+        return Utilities.@either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>()).Invoke(arg), new FailOnEtagMismatch(this.defaultMetaData));
       }
     }
     /// <summary>
@@ -142,14 +138,11 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(long writtenBytes)
       {
-        EitherBuilder either = Utilities.@either;
-        FSharpTypeFunc arg2 = this.verifyFile;
         long expectedLength = this.contentLength;
         Guid guid = this.requestGuid;
-        long file = expectedLength;
         // Logging only happens if verifyFile returns Choice1Of2. A failed verification is returned
         // unchanged and nothing is tracked as complete.
-        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>)arg2.Specialize<Unit>(), file, guid), new LogDownloadComplete(this.logAndTrack, this.defaultMetaData, this.response));
+        return Utilities.@either.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>)this.verifyFile.Specialize<Unit>(), expectedLength, guid), new LogDownloadComplete(this.logAndTrack, this.defaultMetaData, this.response));
       }
     }
     /// <summary>
@@ -192,14 +185,11 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(long contentLength)
       {
-        EitherBuilder either = Utilities.@either;
-        FSharpTypeFunc arg = this.writeHelper;
         HttpResponseMessage message = this.response;
         Guid guid = this.requestGuid;
-        HttpResponseMessage transfer = message;
         // Specialize<Unit> instantiates the generic helper before the cast. The cast throws if the
         // helper's shape differs from HttpResponseMessage -> Guid -> Choice<long, _>.
-        return either.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), transfer, guid), new VerifyDownloadThenLog(this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, contentLength));
+        return Utilities.@either.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)this.writeHelper.Specialize<Unit>(), message, guid), new VerifyDownloadThenLog(this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, contentLength));
       }
     }
 

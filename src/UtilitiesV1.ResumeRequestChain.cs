@@ -16,13 +16,11 @@ namespace Addon.Common
         {
                 public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
                 {
-                    var builder = Utilities.either;
-                    var deleteBaseDir = this.tryDeleteBaseDir;
                     var guid = this.requestGuid;
                     // The base directory for this request is cleared before the body is written.
                     // If the delete returns a failure choice, Bind short-circuits and FullDownloadWriter never
                     // runs, so nothing is written over a directory that could not be cleared.
-                    return builder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)deleteBaseDir.Specialize<Unit>()).Invoke(guid), new UtilitiesV1.FullDownloadWriter(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this._arg6));
+                    return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>()).Invoke(guid), new UtilitiesV1.FullDownloadWriter(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this._arg6));
                 }
         }
 

@@ -165,8 +165,7 @@ namespace Addon.Common
                 // None.
                 return SeqModule.Fold<DeviceV1, FSharpOption<string>>(FindInChildren(key), null, device.children);
             }
-            FSharpOption<DevicePropertyV1> option2 = option;
-            DevicePropertyV1 property = option2.Value;
+            DevicePropertyV1 property = option.Value;
             // A matching property with no values gives None here, and the child devices are not
             // searched in that case.
             return SeqModule.TryHead<string>(property.values);
@@ -190,8 +189,7 @@ namespace Addon.Common
             FSharpOption<bool> option = OptionModule.Bind<string, bool>(new StringToBoolClosure(), appstate.RequestEntry("phobos.download"));
             if (option != null)
             {
-                FSharpOption<bool> option2 = option;
-                if (!option2.Value)
+                if (!option.Value)
                 {
                     return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadNotEnabled, null, null)));
                 }

@@ -116,22 +116,19 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(long writtenSize)
       {
-        FSharpx.Choice.EitherBuilder either = Utilities.either;
         FSharpChoice<Unit, ChoiceMessage> x;
         // The Content-Length captured before writing takes priority as the expected size; only
         // without it does the written byte count become both the stored size and the size to
         // verify against, so a missing header can never fail verification on length alone.
         if (sizeHeader != null)
         {
-          FSharpOption<long> some = sizeHeader;
-          x = mDownLoaderHelper.VerifyFile(some.Value, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
+          x = mDownLoaderHelper.VerifyFile(sizeHeader.Value, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
         }
         else
         {
           FSharpMap<string, string> map = new FSharpMap<string, string>(new UtilitiesV2.FileSizeMetaDataSequence(requestGuid, writtenSize, 0, null));
           FSharpOption<FSharpMap<string, string>> some1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), some1, LogLevel.Info);
-          IAppStateDataStoreAdapterV1 appStateDataStoreAdapterV1 = appstate;
           string bjs = downloaderResources.ContentLengthKey;
           // The size is formatted with the invariant culture so the stored text parses the same
           // way under any user locale; a long is always IFormattable, so the other branches never
@@ -142,25 +139,23 @@ namespace Addon.Common
           {
             if (obj is IFormattable formattable)
             {
-              IFormattable formattable1 = formattable;
-              entryValue = formattable1.ToString(null, (IFormatProvider) CultureInfo.InvariantCulture);
+              entryValue = formattable.ToString(null, (IFormatProvider) CultureInfo.InvariantCulture);
             }
             else
             {
-              object o = obj;
-              entryValue = o.ToString();
+              entryValue = obj.ToString();
             }
           }
           else
             entryValue = "";
           // The size is saved in app state before verification, so even a failed check leaves the
           // written length recorded for a later resume attempt.
-          appStateDataStoreAdapterV1.AddEntry(bjs, entryValue);
+          appstate.AddEntry(bjs, entryValue);
           x = mDownLoaderHelper.VerifyFile(writtenSize, requestGuid, downloaderResources.BaseDirPath, downloaderResources.DestPath, logAndTrack);
         }
         // The completion log entry is emitted only when verification succeeds; a failed check
         // short-circuits the Either chain and skips it.
-        return either.Bind<Unit, ChoiceMessage, Unit>(x, new UtilitiesV2.LogDownloadCompleteStep(logAndTrack, metaData, response));
+        return Utilities.either.Bind<Unit, ChoiceMessage, Unit>(x, new UtilitiesV2.LogDownloadCompleteStep(logAndTrack, metaData, response));
       }
     }
 
@@ -237,8 +232,7 @@ namespace Addon.Common
         // the tag available for resuming against the same entity.
         if (etagHeader != null)
         {
-          FSharpOption<string> fsharpOption = etagHeader;
-          string etag = fsharpOption.Value;
+          string etag = etagHeader.Value;
           FSharpMap<string, string> map = new FSharpMap<string, string>((IEnumerable<Tuple<string, string>>) new UtilitiesV2.EtagMetaDataSequence(requestGuid, etag, 0, null));
           FSharpOption<FSharpMap<string, string>> o1 = FSharpOption<FSharpMap<string, string>>.Some(map);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), o1, LogLevel.Info);

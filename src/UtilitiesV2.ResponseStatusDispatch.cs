@@ -240,13 +240,12 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
       {
-        FSharpx.Choice.EitherBuilder either = Utilities.either;
         Guid requestGuid = this.requestGuid;
         // The base directory is cleared before headers are recorded or the body is written. A 200
         // answer carries the whole file, so leftover partial data from an earlier attempt must not
         // be mixed in. If the delete step fails, the rest of the chain does not run.
         FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> tupledArg = ((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)(object)tryDeleteBaseDir.Specialize<Unit>()).Invoke(requestGuid);
-        return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(tupledArg, new RecordHeadersStep(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(tupledArg, new RecordHeadersStep(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, _arg6));
       }
     }
 

@@ -472,10 +472,9 @@ namespace Addon.Common
                 FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast(this.logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), this.sizeMetaData, LogLevel.Info);
                 AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate = this.appstate;
                 string downloaderResourcesKey = this.downloaderResources.ContentLengthKey;
-                string fileSize = x;
                 // x is stored as given. The formatting converters here produce invariant digits,
                 // which keeps the stored value culture-free.
-                appstate.AddEntry(downloaderResourcesKey, fileSize);
+                appstate.AddEntry(downloaderResourcesKey, x);
                 // null is the unit value.
                 return null;
             }

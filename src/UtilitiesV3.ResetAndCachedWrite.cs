@@ -29,13 +29,11 @@ namespace Addon.Common
                 // if the delete step fails.
                 appstate.RemoveEntry(downloaderResources.EtagKey);
                 appstate.RemoveEntry(downloaderResources.ContentLengthKey);
-                Choice.EitherBuilder either = Utilities.either;
-                FSharpTypeFunc arg = tryDeleteBaseDir;
                 Guid requestGuid = this.requestGuid;
                 // StatusCodeFailureClosure runs only after a successful delete, and it is given the response in _arg6.
                 return
-                    either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
-                       )arg.Specialize<Unit>()).Invoke(requestGuid),
+                    Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+                       )tryDeleteBaseDir.Specialize<Unit>()).Invoke(requestGuid),
                         (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.StatusCodeFailureClosure(defaultMetaData, _arg6));
             }
         }
@@ -108,14 +106,12 @@ namespace Addon.Common
             {
                 appstate.RemoveEntry(downloaderResources.EtagKey);
                 appstate.RemoveEntry(downloaderResources.ContentLengthKey);
-                Choice.EitherBuilder either = Utilities.either;
-                FSharpTypeFunc arg = tryDeleteBaseDir;
                 Guid requestGuid = this.requestGuid;
                 // The folder delete runs next. FailOnEtagMismatch runs only if the delete succeeds. If the delete
                 // fails, its failure is returned instead of the "mismatch" failure.
                 return
-                    either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
-                       )arg.Specialize<Unit>()).Invoke(requestGuid),
+                    Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+                       )tryDeleteBaseDir.Specialize<Unit>()).Invoke(requestGuid),
                         (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.FailOnEtagMismatch(defaultMetaData));
             }
         }
@@ -224,14 +220,11 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(long _arg15)
             {
-                Choice.EitherBuilder eitherBuilder = Utilities.either;
-                FSharpTypeFunc arg = verifyFile;
                 long item = _arg14;
                 Guid requestGuid = this.requestGuid;
-                long arg3 = item;
                 // verifyFile is curried as long, then Guid. Bind runs LogDownloadCompleteStep only if verification
                 // succeeds, so a failed check never logs DownloadComplete.
-                return eitherBuilder.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.LogDownloadCompleteStep(logAndTrack, defaultMetaData, _arg6));
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)verifyFile.Specialize<Unit>(), item, requestGuid), (FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.LogDownloadCompleteStep(logAndTrack, defaultMetaData, _arg6));
             }
         }
 
@@ -278,16 +271,13 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(long _arg14)
             {
-                Choice.EitherBuilder eitherBuilder = Utilities.either;
-                FSharpTypeFunc arg = writeHelper;
                 HttpResponseMessage item = _arg6;
                 Guid requestGuid = this.requestGuid;
-                HttpResponseMessage arg3 = item;
                 // writeHelper is a generic F# function held as FSharpTypeFunc. Specialize<Unit>
                 // picks the instance, and the cast must match its curried shape: response, then
                 // Guid, then a choice of long. A different signature makes the cast throw
                 // InvalidCastException at run time.
-                return eitherBuilder.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)arg.Specialize<Unit>(), arg3, requestGuid), (FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.VerifyDownloadThenLog(logAndTrack, verifyFile, requestGuid, defaultMetaData, _arg6, _arg14));
+                return Utilities.either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)writeHelper.Specialize<Unit>(), item, requestGuid), (FSharpFunc<long, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)new UtilitiesV3.VerifyDownloadThenLog(logAndTrack, verifyFile, requestGuid, defaultMetaData, _arg6, _arg14));
             }
         }
 

@@ -25,12 +25,10 @@ namespace Addon.Common
                 // A 200 carries the whole body, so tryDeleteBaseDir runs for requestGuid before
                 // RetrieveProcessFilesClosure. Bind stops on a Choice2Of2, so if the delete fails, it never runs and that
                 // failure is returned.
-                EitherBuilder b = Utilities.either;
                 Guid a = requestGuid;
                 // tryDeleteBaseDir is generic and is instantiated at Unit before being called with
                 // the request Guid.
-                FSharpTypeFunc c = tryDeleteBaseDir;
-                return b.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)c.Specialize<Unit>()).Invoke(a), new UtilitiesV3.RetrieveProcessFilesClosure(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
+                return Utilities.either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>()).Invoke(a), new UtilitiesV3.RetrieveProcessFilesClosure(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
             }
         }
 
@@ -257,16 +255,12 @@ namespace Addon.Common
                 // A new Guid is made on every call. It goes into the log maps and later to
                 // tryDeleteBaseDir through ProcessDownloadResponseClosure.
                 Guid a = Guid.NewGuid();
-                EitherBuilder c = Utilities.either;
                 FSharpOption<WebProxy> b = UtilitiesV1.CreateWebProxyV1(appstate);
-                FSharpFunc<WebProxy, HttpClientHandler> d = new UtilitiesV3.CreateHandlerClosure();
                 // When CreateWebProxyV1 gives None, both Map steps leave None, and DefaultValue
                 // falls back to a plain HttpClient.
-                FSharpOption<HttpClientHandler> h = Microsoft.FSharp.Core.OptionModule.Map<WebProxy, HttpClientHandler>(d, b);
-                FSharpFunc<HttpClientHandler, HttpClient> f = new UtilitiesV3.CreateClientClosure();
-                FSharpOption<HttpClient> g = Microsoft.FSharp.Core.OptionModule.Map<HttpClientHandler, HttpClient>(f, h);
-                FSharpOption<HttpClient> q = g;
-                return Utilities.Using<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(c, Microsoft.FSharp.Core.OptionModule.DefaultValue<HttpClient>(new HttpClient(), q), new UtilitiesV3.SendRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, _arg4, a));
+                FSharpOption<HttpClientHandler> h = Microsoft.FSharp.Core.OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV3.CreateHandlerClosure(), b);
+                FSharpOption<HttpClient> g = Microsoft.FSharp.Core.OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV3.CreateClientClosure(), h);
+                return Utilities.Using<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(Utilities.either, Microsoft.FSharp.Core.OptionModule.DefaultValue<HttpClient>(new HttpClient(), g), new UtilitiesV3.SendRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, _arg4, a));
             }
         }
 
@@ -317,12 +311,10 @@ namespace Addon.Common
                 // a stored entry and a file size exist; every other combination gives FULL.
                 if (a != null)
                 {
-                    FSharpOption<string> requestEntry = a;
                     if (fileSizeOption != null)
                     {
-                        FSharpOption<long> c = fileSizeOption;
-                        long e = c.Value;
-                        string strUrl = requestEntry.Value;
+                        long e = fileSizeOption.Value;
+                        string strUrl = a.Value;
                         // PrepareCacheRequestClosure receives the known size and the stored entry. Its result is bound
                         // into CreateClient the same way FULL is.
                         f = Utilities.either.Run(new UtilitiesV3.PrepareCacheRequestClosure(appstate, downloaderResources, logAndTrack, requestHeader, e, strUrl));

@@ -102,7 +102,6 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, ChoiceMessage> Invoke(string[] tags)
             {
-                EitherBuilder builder = either;
                 FSharpChoice<Unit, ChoiceMessage> result;
                 // The parsed CSV rows are compared against this device's tag. An empty array gives
                 // the not-on-list branch, unless CompareParsedCSV treats it otherwise.
@@ -125,7 +124,7 @@ namespace Addon.Common
                 }
                 // ReturnFrom passes the prepared Choice through unchanged. The builder adds no
                 // extra work.
-                return builder.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(result);
+                return either.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(result);
             }
         }
 
@@ -242,7 +241,6 @@ namespace Addon.Common
             {
                 // Logged at Info on every check, before any network access.
                 FSharpFunc<T, LogLevel>.InvokeFast(logger, addon, LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("CSV URL: %s")).Invoke(csvUrl));
-                EitherBuilder builder = either;
                 // Choice1Of2 carries the hosted ETag string, and Choice2Of2 carries any failure
                 // from the request.
                 FSharpChoice<string, ChoiceMessage> etagResult = UtilitiesV3.ETagRequestV3(csvUrl, appstate);
@@ -274,7 +272,7 @@ namespace Addon.Common
                         result = either.Run(new DownloadServiceTagCsv<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
                 }
                 // Both branches already produce a full Choice, and ReturnFrom returns it as is.
-                return builder.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(result);
+                return either.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(result);
             }
         }
 

@@ -63,8 +63,7 @@ namespace Addon.Common
                         // there is at most one retry and no loop when language equals
                         // defaultLanguage.
                         var lastTry = Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
-                        var either2 = either1.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(lastTry);
-                        return either2;
+                        return either1.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(lastTry);
                     }
                     else
                     {
@@ -378,8 +377,7 @@ namespace Addon.Common
                         // The second lookup uses the same jsonTranslations array, so the default
                         // language has to be present there for the fallback to succeed.
                         var lastTry = Utilities.GetTranslationFromJson(name, defaultLanguage, jsonTranslations);
-                        var either2 = either1.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(lastTry);
-                        return either2;
+                        return either1.ReturnFrom<FSharpChoice<string, Utilities.ChoiceMessage>>(lastTry);
                     }
                     else
                     {

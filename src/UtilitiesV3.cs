@@ -166,8 +166,7 @@ namespace Addon.Common {
         result = SeqModule.Fold<DeviceV3, FSharpOption<DevicePropertyValueV3>>(new FindInChildDevices(key), null, device.children);
       }
       else {
-        FSharpOption<DevicePropertyV3> fSharpOption2 = fSharpOption;
-        DevicePropertyV3 value = fSharpOption2.Value;
+        DevicePropertyV3 value = fSharpOption.Value;
         // A matching property with an empty values list yields None; the search does not go on to
         // child devices in that case.
         result = SeqModule.TryHead<DevicePropertyValueV3>(value.values);

@@ -96,7 +96,6 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             /// </summary>
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(Uri _arg3)
 {
-                FSharpx.Choice.EitherBuilder b = either;
                 // DownloadStart is reported before the download is attempted, so a failed download
                 // still leaves a start record with no matching completion.
                 if (trackAction) 
@@ -117,7 +116,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv action tagged
                 // "downloading", and the bytes are never reported as complete. Only a Some value
                 // reaches ReportDownloadComplete, which logs completion.
-                return b.Bind(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(_arg3)), new ReportDownloadComplete<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
+                return either.Bind(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(_arg3)), new ReportDownloadComplete<T>(trackAction, addon, manifestUrl, telemetryFunction, logFunction));
             }
         }
         /// <summary>
@@ -153,7 +152,6 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
             /// </summary>
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(Unit _arg1)
 {
-                FSharpx.Choice.EitherBuilder b = either;
                 Uri a;
                 FSharpChoice<Uri, ChoiceMessage> c;
                 // Only absolute URLs pass, so a relative value such as "manifest.json" fails here.
@@ -168,7 +166,7 @@ using OptionModule = Microsoft.FSharp.Core.OptionModule;
                     // runs and no start is reported.
                     c = FSharpChoice<Uri, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 }
-                return b.Bind(c, new DownloadFromUri<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+                return either.Bind(c, new DownloadFromUri<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
             }
         }
         /// <summary>

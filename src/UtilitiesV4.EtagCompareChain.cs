@@ -39,15 +39,11 @@ namespace Addon.Common
       {
         appstate.RemoveEntry(downloaderResources.EtagKey);
         appstate.RemoveEntry(downloaderResources.ContentLengthKey);
-        Choice.EitherBuilder builder = either;
-
-        FSharpTypeFunc deleteBaseDir = tryDeleteBaseDir;
-
         Guid guid = requestGuid;
 
         // The folder delete returns an either value; only on success does the chain continue into
         // reportMetaDataMismatch with the default metadata.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>) deleteBaseDir.Specialize<Unit>()).Invoke(guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) UtilitiesV4.reportMetaDataMismatch(defaultMetaData));
+        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>) tryDeleteBaseDir.Specialize<Unit>()).Invoke(guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) UtilitiesV4.reportMetaDataMismatch(defaultMetaData));
       }
     }
 
@@ -149,17 +145,12 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(long bytesWritten)
       {
-        Choice.EitherBuilder builder = either;
-
-        FSharpTypeFunc verify = verifyFile;
-
-        long length = contentLength;
+        long expectedLength = contentLength;
         Guid guid = requestGuid;
-        long expectedLength = length;
 
         // Only a successful verify reaches the completion log, so a DownloadComplete event always
         // follows a passed size check.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>) verify.Specialize<Unit>(), expectedLength, guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.LogDownloadCompleteOverload(logAndTrack, defaultMetaData, response));
+        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>>) verifyFile.Specialize<Unit>(), expectedLength, guid), (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.LogDownloadCompleteOverload(logAndTrack, defaultMetaData, response));
       }
     }
 
@@ -205,17 +196,12 @@ namespace Addon.Common
       /// </summary>
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(long contentLength)
       {
-        Choice.EitherBuilder builder = either;
-
-        FSharpTypeFunc write = writeHelper;
-
         HttpResponseMessage message = response;
         Guid guid = requestGuid;
-        HttpResponseMessage responseMessage = message;
 
         // The write returns the number of bytes written as a long, which becomes the argument of
         // VerifyWrittenFile.
-        return builder.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>) write.Specialize<Unit>(), responseMessage, guid), (FSharpFunc<long, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.VerifyWrittenFile(logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
+        return either.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>) writeHelper.Specialize<Unit>(), message, guid), (FSharpFunc<long, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.VerifyWrittenFile(logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
       }
     }
 
@@ -323,8 +309,6 @@ namespace Addon.Common
 
       public override FSharpChoice<Unit, ChoiceOverload<Unit>> Invoke(string currentValue)
       {
-        Choice.EitherBuilder builder = either;
-
         FSharpChoice<Unit, ChoiceOverload<Unit>> cleanup;
         // string.Equals is ordinal and null-tolerant: two nulls count as equal, so no cleanup
         // runs; null against a non-null value counts as a change and triggers it.
@@ -334,7 +318,7 @@ namespace Addon.Common
           cleanup = FSharpChoice<Unit, ChoiceOverload<Unit>>.NewChoice1Of2(null);
         // Cleanup is bound before the write, so a failed cleanup short-circuits the either chain
         // and no bytes reach disk for a stale resume.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(cleanup, (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.ContinueWithContentLength(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
+        return either.Bind<Unit, ChoiceOverload<Unit>, Unit>(cleanup, (FSharpFunc<Unit, FSharpChoice<Unit, ChoiceOverload<Unit>>>) new UtilitiesV4.ContinueWithContentLength(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
       }
     }
   }

@@ -222,8 +222,7 @@ namespace Addon.Common
           var logFun = this.logFunction;
           var addonFsharpStar = this.addon;
           var clo2 = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, System.Tuple<string, string>>("%s: %s"));
-          var clo1 = new DownloadCompleteMessageFormat(clo2);
-          var e = FSharpFunc<string, string>.InvokeFast<string>(clo1, Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl);
+          var e = FSharpFunc<string, string>.InvokeFast<string>(new DownloadCompleteMessageFormat(clo2), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl);
           FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFun, addonFsharpStar, loglevel, e);
         }
         // The downloaded bytes are passed through unchanged as the success value. Reporting never
@@ -266,7 +265,6 @@ namespace Addon.Common
 
       public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri _arg3)
       {
-        var b = Utilities.either;
         // trackAction selects exactly one channel. When true, the start goes to telemetry with the
         // URL as its detail. When false, the same event is written to the log at Info level.
         if (this.trackAction)
@@ -281,8 +279,7 @@ namespace Addon.Common
           var logFun = this.logFunction;
           var addonFsharpStar = this.addon;
           var clo2 = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Microsoft.FSharp.Core.Unit, string, string, System.Tuple<string, string>>("%s: %s"));
-          var clo1 = new DownloadStartMessageFormat(clo2);
-          var e = FSharpFunc<string, string>.InvokeFast<string>(clo1, Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl);
+          var e = FSharpFunc<string, string>.InvokeFast<string>(new DownloadStartMessageFormat(clo2), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl);
           FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFun, addonFsharpStar, loglevel, e);
         }
         // A None from DownloadByteArray becomes a FailureServiceTagCsv failure tagged
@@ -292,7 +289,7 @@ namespace Addon.Common
         var clo4 = new DownloadCompleteClosure<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction);
         // DownloadCompleteClosure runs only when bytes came back, so completion is reported only
         // for a successful download.
-        return b.Bind<byte[], Utilities.ChoiceMessage, byte[]>(clo3, clo4);
+        return Utilities.either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(clo3, clo4);
       }
     }
 

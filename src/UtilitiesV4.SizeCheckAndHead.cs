@@ -93,8 +93,7 @@ namespace Addon.Common
             /// </summary>
             public override object Specialize<a>()
             {
-                var hInst = new ProduceHelper<a>(appstate, downloaderResources, logAndTrack, this);
-                return hInst;
+                return new ProduceHelper<a>(appstate, downloaderResources, logAndTrack, this);
             }
         }
 
@@ -180,8 +179,7 @@ namespace Addon.Common
                         );
                     }
                     // F# represents unit as null, so Choice1Of2(null) means success with no value.
-                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
-                    return returner;
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
                 catch (Exception _e)
                 {
@@ -197,10 +195,9 @@ namespace Addon.Common
                             Utilities.LogLevel.Error);
                     // The failure is returned rather than rethrown. The caller sees an
                     // EarlyFailure tagged with this helper's name instead of an exception.
-                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(
                         Utilities.ChoiceOverload<T>.NewEarlyFailure(
                             Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(fe, "DownloadWithResumeHelperV1"))));
-                    return returner;
                 }
             }
 
@@ -349,8 +346,7 @@ namespace Addon.Common
                         FSharpOption<string>.Some("success"),
                         requestTag,
                         Utilities.LogLevel.Info);
-                    var returner = FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice1Of2(null);
-                    return returner;
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice1Of2(null);
                 }
                 /* else */
                 try
@@ -392,9 +388,8 @@ namespace Addon.Common
                 actionMessage = Utilities.ChoiceMessage.NewAction(tu);
                 // A size mismatch is returned as an EarlyFailure carrying the action message,
                 // never as an exception.
-                var choice = FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice2Of2(
+                return FSharpChoice<Unit, Utilities.ChoiceOverload<a>>.NewChoice2Of2(
                     Utilities.ChoiceOverload<a>.NewEarlyFailure(actionMessage));
-                return choice;
             }
 
             #endregion
