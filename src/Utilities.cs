@@ -2382,7 +2382,6 @@ namespace Addon.Common {
       public override FSharpChoice<string, ChoiceMessage> Invoke(IJsonDocument[] translations) {
         var choice = OptionModule.Map<IJsonDocument, string>(new SubStringSelector(),
                                                              ArrayModule.TryFind(new LanguageMatcher(language), translations));
-        const string fsstringString = "failure_missing_item";
         // The format is applied in two steps, first the name and then the language.
         // MissingMessageName and MissingMessageLanguage only pass each argument on in that order.
         var formatMissing =
@@ -2392,7 +2391,7 @@ namespace Addon.Common {
         return OptionToChoice<ChoiceMessage, string>(
                                                      ChoiceMessage.NewDoNotTrigger(
                                                                                    new Tuple<string, FSharpOption<string>>(
-                                                                                                                           fsstringString,
+                                                                                                                           "failure_missing_item",
                                                                                                                            FSharpOption<string>.Some(
                                                                                                                                                      FSharpFunc<string, string>.InvokeFast<string>(
                                                                                                                                                                                                    new MissingMessageName(formatMissing),
@@ -2531,7 +2530,6 @@ namespace Addon.Common {
         var choice = OptionModule.Map<IJsonDocument, string>(new TranslationSubStringSelector(),
                                                              ArrayModule.TryFind(new TranslationLanguageMatcher(language),
                                                                                  translations));
-        const string fsstringString = "failure_missing_item";
         var formatMissing =
           PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(
                                                                                               new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>,
@@ -2539,7 +2537,7 @@ namespace Addon.Common {
         return OptionToChoice<ChoiceMessage, string>(
                                                      ChoiceMessage.NewDoNotTrigger(
                                                                                    new Tuple<string, FSharpOption<string>>(
-                                                                                                                           fsstringString,
+                                                                                                                           "failure_missing_item",
                                                                                                                            FSharpOption<string>.Some(
                                                                                                                                                      FSharpFunc<string, string>.InvokeFast<string>(
                                                                                                                                                                                                    new TranslationMissingName(formatMissing),
