@@ -12,7 +12,18 @@ namespace Addon.Common
     {
 
         /// <summary>
-        /// Handles a 302 response by implementing an infinite loop of redirection until its either not an HTTP 302 or
+        /// The most 302s in a row that Handle302 re-runs a download for.
+        /// </summary>
+        private const int MaxRedirects = 10;
+
+        /// <summary>
+        /// How many 302s in a row the download running in this flow has been re-run for. The count flows into a re-run
+        /// that runs on another thread.
+        /// </summary>
+        private static readonly System.Threading.AsyncLocal<int> redirectsFollowed = new System.Threading.AsyncLocal<int>();
+
+        /// <summary>
+        /// Handles a 302 response by re-running the download, at most MaxRedirects times in a row, until its either not an HTTP 302 or
         /// a new download is attempted and a fresh payload is presented
         /// </summary>
         internal static FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Handle302(HttpResponseMessage httpResponseMessage, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, 
@@ -46,9 +57,13 @@ namespace Addon.Common
                 case HttpStatusCode.UnsupportedMediaType:
                     return Utilities.either.ReturnFrom(ActionFailure(Utilities.AddonActionStrings.FailureRetrieveEtag, "mismatch", defaultMetaData));
                 case HttpStatusCode.Redirect:
-                    // Each 302 re-runs the whole download. Redirects repeat until some other
-                    // status is returned.
-                    return download.Invoke(null);
+                    // Each 302 re-runs the whole download, until some other status is returned or
+                    // MaxRedirects re-runs in a row have met a 302; the next one fails as below.
+                    if (redirectsFollowed.Value >= MaxRedirects)
+                        goto default;
+                    redirectsFollowed.Value++;
+                    try { return download.Invoke(null); }
+                    finally { redirectsFollowed.Value--; }
                 default:
                     // The detail is the enum name, such as "NotFound". A code with no enum name
                     // gives its number as a string.
